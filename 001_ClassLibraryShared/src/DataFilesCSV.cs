@@ -5,7 +5,6 @@ using System.Text;
 using System.Windows.Forms;
 using ClassLibraryShared;
 using GalmevanLibrary;
-using Ookii.Dialogs.WinForms;
 using static ClassLibraryShared.EphysDataArray;
 
 namespace ClassLibraryShared
@@ -308,7 +307,7 @@ namespace ClassLibraryShared
                             }
 
                             // if at end of file, break out of loop
-                            if (sr.BaseStream.Position >= sr.BaseStream.Length)
+                            if (sr.EndOfStream)
                             {
                                 reasonForStop = ReasonForStop.EndOfFile;
                                 break;
@@ -334,11 +333,11 @@ namespace ClassLibraryShared
                             if (items == null)
                                 break;
 
-                            // Every data line needs type, timestamp, channel ID and one more
-                            // column, in that order.
-                            if (items.Length < 4)
+                            // Every data line needs type, timestamp and channel ID, in that order;
+                            // an event written without a name has no more.
+                            if (items.Length < 3)
                             {
-                                MessageBox.Show("Error: data line " + i + " needs at least 4 comma-separated items: \"" +
+                                MessageBox.Show("Error: data line " + i + " needs at least 3 comma-separated items: \"" +
                                                 blockLine + "\"");
                                 break;
                             }
@@ -365,6 +364,11 @@ namespace ClassLibraryShared
                                     // Spike lines carry four leading columns, so a line of 36
                                     // columns holds 32 waveform samples.
                                     tmpReadDataBlockHeader.NumberOfWordsInWaveform = items.Length - 4;
+                                    // Column 3 is the unit as GetUnitName writes it; an unknown name
+                                    // falls outside the allowed range below.
+                                    string unitName = items[3].Trim();
+                                    tmpReadDataBlockHeader.Unit = (short)(unitName == "unsorted" ? 0 : unitName == "invalidated" ? -1
+                                        : unitName.Length == 1 ? unitName[0] - 'a' + 1 : short.MinValue);
                                     break;
                                 case "Event":
                                     tmpReadDataBlockHeader.Type = DataType.Event;
@@ -888,14 +892,14 @@ namespace ClassLibraryShared
         }
 
         /// <summary>
-        /// Reads one continuous block back from the binary reader at its stored position and
-        /// recomputes the block's min and max from the samples read.
+        /// Reads one continuous block back from its line of text and recomputes the block's min
+        /// and max from the samples read.
         /// </summary>
         public override bool ReadContinuousChannelData(ContinuousBlockInfo continuousBlockInfo)
         {
             try
             {
-                br.BaseStream.Seek(continuousBlockInfo.FileLocation, SeekOrigin.Begin);
+                string[] items = FindContinuousLine(continuousBlockInfo);
 
                 // A new buffer starts with the min and max that the caller left in the block,
                 // while a reused buffer resets them to the 16-bit extremes so that any sample
@@ -921,9 +925,9 @@ namespace ClassLibraryShared
                         short* ptr = pfix;
                         for (int i = 0; i < continuousBlockInfo.NumSamples; i++)
                         {
-                            // ReadInt16 throws at end of stream, which lands in the catch and
-                            // fails the whole block, so NumSamples must not run past the file.
-                            Int16 val = br.ReadInt16();
+                            // A line shorter than NumSamples throws, which lands in the catch and
+                            // fails the whole block.
+                            Int16.TryParse(items[3 + i], out Int16 val);
                             *ptr++ = val;
                             if (val > *pmax)
                             {
@@ -947,6 +951,29 @@ namespace ClassLibraryShared
             }
         }
 
+
+        /// <summary>
+        /// The line of a continuous block, found by its timestamp and channel: the text reader's
+        /// position is not a line's, so the line is searched forward from the last one read, then
+        /// once from the start.
+        /// </summary>
+        private string[] FindContinuousLine(ContinuousBlockInfo block)
+        {
+            for (int pass = 0; pass < 2; pass++)
+            {
+                string line;
+                while ((line = sr.ReadLine()) != null)
+                {
+                    string[] items = line.Split(',');
+                    if (items.Length > 3 && items[0] == "EEG/LFP" && long.TryParse(items[1], out long t) && t == block.TimestampInDaqSamples
+                        && short.TryParse(items[2], out short id) && id == block.ChannelID)
+                        return items;
+                }
+                sr.BaseStream.Seek(0, SeekOrigin.Begin);
+                sr.DiscardBufferedData();
+            }
+            throw new Exception("no continuous data at timestamp " + block.TimestampInDaqSamples + " for channel " + block.ChannelID);
+        }
 
         public override bool ReadSpikeChannelHeader(int chan)
         {
@@ -1324,14 +1351,14 @@ namespace ClassLibraryShared
 
                         if (name.StartsWith("Recording Date"))
                         {
-                            // Date fields are split on slashes as year/month/day; a missing or
-                            // non-numeric part falls back to 1900, 1 or 1.
+                            // Date fields are split on slashes as month/day/year; a missing or
+                            // non-numeric part falls back to 1, 1 or 1900.
                             string[] parts = val.Split('/');
                             if (parts.Length == 3)
                             {
-                                Year = GetInt(parts[0], 1900);
-                                Month = GetInt(parts[1], 1);
-                                Day = GetInt(parts[2], 1);
+                                Month = GetInt(parts[0], 1);
+                                Day = GetInt(parts[1], 1);
+                                Year = GetInt(parts[2], 1900);
                             }
 
                             continue;
@@ -1339,10 +1366,10 @@ namespace ClassLibraryShared
 
                         if (name.StartsWith("Recording Time"))
                         {
-                            // Time uses slashes too, as hour/minute/second with an optional fourth
-                            // part for milliseconds, which is cast to ushort without a range
+                            // Time is hour:minute:second with an optional fourth part for
+                            // milliseconds after a dot, which is cast to ushort without a range
                             // check.
-                            string[] parts = val.Split('/');
+                            string[] parts = val.Split(':', '.');
                             if (parts.Length >= 3)
                             {
                                 Hour = GetInt(parts[0]);

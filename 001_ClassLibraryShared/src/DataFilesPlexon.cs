@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.IO;
 using System.Runtime.InteropServices;    //For Marshall Class: to convert Bytes to Structures
 using System.Diagnostics;
-using Ookii.Dialogs.WinForms;
 using GalmevanLibrary;
 
 namespace ClassLibraryShared
@@ -14,7 +13,7 @@ namespace ClassLibraryShared
     {
         private int entries; //debugging technique
         private bool warningShown = false;
-        public DataFilesPlexon(RichTextBox rtbDataText)
+        public DataFilesPlexon(RichTextBox rtbDataText = null)
         {
             rtbData = rtbDataText;
             CurrentReadHeader = null;
@@ -523,8 +522,8 @@ namespace ClassLibraryShared
                                         // Max starts at the lowest short and min at the highest,
                                         // so the first sample sets both; a block with no samples
                                         // keeps these opposite limits.
-                                        double contMax = short.MinValue;
-                                        double contMin = short.MaxValue;
+                                        short contMax = short.MinValue;
+                                        short contMin = short.MaxValue;
                                         // print is always false at this point for continuous
                                         // blocks, so samples are kept only in the store-everything
                                         // mode.

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using ClassLibraryShared;
-using Ookii.Dialogs.WinForms;
 using Label = System.Windows.Forms.Label;
 
 // ReSharper disable InconsistentNaming

@@ -61,7 +61,7 @@ namespace ClassLibraryShared
 
 		protected readonly UndoRedoInfo undoRedoInfo = new UndoRedoInfo();
 
-		protected FileHeader mostRecentlyWrittenHeader;
+		public FileHeader mostRecentlyWrittenHeader;
 		protected FileFormats saveFormat;
 		protected Thread th;
 		protected long readFileLength;
@@ -612,9 +612,12 @@ namespace ClassLibraryShared
 			lock (this)
 			{
 				// Rewriting at offset 0 relies on the header being the same size as before. Binary
-				// headers have a fixed size for a given version.
+				// headers have a fixed size for a given version. Writing then goes on at the end.
+				long end = bw.BaseStream.Position, size = WriteFileSize;
 				bw.Seek(0, SeekOrigin.Begin);
 				WriteHeader(mostRecentlyWrittenHeader, saveMode);
+				bw.BaseStream.Position = end;
+				WriteFileSize = size;
 
 				if (closeAfterWriting)
 					CloseForWriting();
@@ -955,7 +958,7 @@ namespace ClassLibraryShared
 						{
 							WriteBinaryString(","); // start at the second element because of the above separation with \n
 
-							string s = (voltageValues[idx + i] * quantaPerVolt).ToString();
+							string s = Math.Round(Math.Max(Int16.MinValue, Math.Min(Int16.MaxValue, voltageValues[idx + i] * quantaPerVolt))).ToString();
 							WriteBinaryString(s);
 							WriteFileSize += 1 + s.Length;
 						}
@@ -2263,20 +2266,8 @@ namespace ClassLibraryShared
 				for (LinkedListNode<DataBlockHeader> node = blocks.First; node != null; node = node.Next)
 				{
 					DataBlockHeader block = node.Value;
-					WriteDataBlockHeader(block);
-
-					// In CSV format only the block header line is written for queued spikes. The
-					// waveform samples are not written.
-					if (saveFormat == FileFormats.PLX)
-					{
-						for (int i = 0; i < block.NumberOfWordsInWaveform; i++)
-							bw.Write(block.waveformData[i]);
-
-						// Passing -1 makes IncrementHeaderCounts take the timestamp from the block
-						// itself.
-						IncrementHeaderCounts(node.Value, -1);
-						WriteFileSize += 2 * block.NumberOfWordsInWaveform;
-					}
+					WriteSpikeData(0, block.ChannelID, GetTrodalnessFromType(block.Type), block.GetEntireTimestamp(), block.waveformData,
+						(short)block.NumberOfWordsInWaveform, block.Unit);
 				}
 			}
 

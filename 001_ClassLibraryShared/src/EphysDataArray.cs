@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
+using MiteVex;
 
 namespace ClassLibraryShared
 {
@@ -351,11 +352,11 @@ namespace ClassLibraryShared
                         pca[j] = new Accord.Statistics.Analysis.PrincipalComponentAnalysis(SingleWire.WaveformsForPCA);
 
                         if (showStatusDialog)
-                            WaitRecalculateForm.Show();
+                            WaitRecalculateForm?.Show();
                         System.Windows.Forms.Application.DoEvents();
                         pca[j].Compute();
                         
-                        WaitRecalculateForm.Hide();
+                        WaitRecalculateForm?.Hide();
                     }
 
                     if (DataStructuresBase.SortTypeDictionary[sortType1].Contains("ICA") ||
@@ -368,7 +369,7 @@ namespace ClassLibraryShared
                         }
 
                         if (showStatusDialog)
-                            WaitRecalculateForm.Show();
+                            WaitRecalculateForm?.Show();
                         System.Windows.Forms.Application.DoEvents();
                         ica[j] = new Accord.Statistics.Analysis.IndependentComponentAnalysis(SingleWire.WaveformsForPCA);
                         ica[j].Compute();
@@ -376,7 +377,7 @@ namespace ClassLibraryShared
                         for (int i = 0; i < numPointWaves; i++)
                             icaMetric[j] += ica[j].DemixingMatrix[i, 0] * ica[j].DemixingMatrix[i, 0];
                         icaMetric[j] = Math.Sqrt(icaMetric[j]);
-                        WaitRecalculateForm.Hide();
+                        WaitRecalculateForm?.Hide();
                     }
                 }
             }
@@ -438,11 +439,10 @@ namespace ClassLibraryShared
                     if (wireList[0].Spikes[i] == null)
                         break;
 
-                    fixed (short* dat = data1.RawWaveform, d2pt = data2.RawWaveform)
+                    fixed (short* dat = data1.RawWaveform, d2pt = data2.RawWaveform, d3pt = data3.RawWaveform, d4pt = data4.RawWaveform)
                     {
                         double* dp = fp;
-                        short* dt = dat;
-                        short* d2 = d2pt;
+                        short* dt = WaveformForSortType(sortType1, dat, d2pt, d3pt, d4pt);
                         switch (sortType1)
                         {
                             case DataStructuresBase.SortType.ICA1:
@@ -516,7 +516,7 @@ namespace ClassLibraryShared
                                 break;
                         }
                         dp = fp;
-                        dt = dat;
+                        dt = WaveformForSortType(sortType2, dat, d2pt, d3pt, d4pt);
                         switch (sortType2)
                         {
                             case DataStructuresBase.SortType.ICA1:
@@ -601,6 +601,20 @@ namespace ClassLibraryShared
             EventAggregator.UpdateProgressBar(0);
         }
 
+        /// <summary>
+        /// PCA of wire B, C or D projects that wire's waveform; every other sort type reads wire A's.
+        /// </summary>
+        private static unsafe short* WaveformForSortType(DataStructuresBase.SortType sortType, short* a, short* b, short* c, short* d)
+        {
+            switch (sortType)
+            {
+                case DataStructuresBase.SortType.PCA1B: case DataStructuresBase.SortType.PCA2B: return b;
+                case DataStructuresBase.SortType.PCA1C: case DataStructuresBase.SortType.PCA2C: return c;
+                case DataStructuresBase.SortType.PCA1D: case DataStructuresBase.SortType.PCA2D: return d;
+                default: return a;
+            }
+        }
+
         public void StoreEventTimestamp(int eventIndex, long timestamp)
         {
             if (eventIndex < 0 || eventIndex >= EventTimestampList.Length)
@@ -646,6 +660,15 @@ namespace ClassLibraryShared
 
 
         #region utility classes
+
+        /// <summary>
+        /// Sort unit numbers a file may hold: -1 invalidated, 0 unsorted, 1 to 7 sorted.
+        /// </summary>
+        public enum UnitID : short
+        {
+            MinAllowed = -1,
+            MaxAllowedForPLX = 7,
+        }
 
         public class SpikeChannel
         {
@@ -849,7 +872,8 @@ namespace ClassLibraryShared
 
 
 
-                ChannelRasterData.isiHistogram[sortUnit].AddTimestampMilliseconds(((double)spikeToModify.TimestampTicks) * 1000 / ADfrequency);
+                if (sortUnit >= 0)
+                    ChannelRasterData.isiHistogram[sortUnit].AddTimestampMilliseconds(((double)spikeToModify.TimestampTicks) * 1000 / ADfrequency);
                 AddSpikeForCrossCorr(index);
             }
 

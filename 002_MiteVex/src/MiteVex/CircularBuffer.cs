@@ -6,7 +6,7 @@ namespace MiteVex
     /// Circular queue for object of given type (queue of structures can't be null)
     /// </summary>
     /// <typeparam name="T"></typeparam>
-    internal class CircularBuffer<T>
+    public class CircularBuffer<T>
     {
         /// <summary>
         /// Only RemoveForPlot reads this; when set, an empty plot read returns default(T) instead

@@ -595,7 +595,7 @@ namespace MiteVex
             if (r.RunEnvironment.CreateDataFiles(
                 r.RunEnvironment.RecordEphys ? EventAggregatorPhys.daqManager.ChannelConfig : null,
                 recordRaw,
-                RunEnvironment.FileFormats.EphysOnly, startTime, trackVideo))
+                DataStructuresBase.FileFormats.PLX, startTime, trackVideo))
             {
                 r.RequestLoad();
                 return true;

@@ -67,8 +67,8 @@ namespace MiteVex
         readonly Dictionary<int, ClassLibraryShared.DataStructuresBase.FileFormats> fileFormatMenu =
                             new Dictionary<int, ClassLibraryShared.DataStructuresBase.FileFormats>()
         {
-            {0, ClassLibraryShared.DataStructuresBase.FileFormats.LabChartWriter},
-            {1, ClassLibraryShared.DataStructuresBase.FileFormats.CSVwriter1}
+            {0, ClassLibraryShared.DataStructuresBase.FileFormats.PLX},
+            {1, ClassLibraryShared.DataStructuresBase.FileFormats.CSV}
         };
 
         public FormSetupMultipleStations(DaqMap _globalMap, DaqDict devList)
@@ -511,7 +511,7 @@ namespace MiteVex
                 comboBoxFileformat.SelectedIndex = 0;
             }
 
-            if (fileFormatMenu[comboBoxFileformat.SelectedIndex] != ClassLibraryShared.DataStructuresBase.FileFormats.LabChartWriter)
+            if (fileFormatMenu[comboBoxFileformat.SelectedIndex] != ClassLibraryShared.DataStructuresBase.FileFormats.PLX)
             {
                 MessageBox.Show("Selected file format is not implemented yet. However, you can export to .CSV using the SpikeSorter program.");
             }

@@ -245,7 +245,7 @@ namespace MiteVex
             // Channel configuration is passed only when ephys recording was requested at load
             // time; otherwise null.
             if (!s.RunEnvironment.CreateDataFiles(s.RunEnvironment.RecordEphys ? EventAggregatorPhys.daqManager.ChannelConfig : null, 
-                                recordRaw, DataStructuresBase.FileFormats.Text, curDateTime))
+                                recordRaw, DataStructuresBase.FileFormats.PLX, curDateTime))
             {
                 return false;
             }

@@ -1,7 +1,7 @@
 using ClassLibraryShared;
 
 namespace MiteVex {
-    class RasterData {
+    public class RasterData {
         public class SpikeInfo : CopyableItem<SpikeInfo> {
             public long TimeInBoxTicks;
             public short SortIdOneBased;
@@ -52,7 +52,15 @@ namespace MiteVex {
         /// </summary>
         const int RANGE_PRE_SAMPLES = 3000, RANGE_POST_SAMPLES = 6000;    // num samples (at 30k/sec)
 
-        public ISIhistogram[] isiHistogram = new ISIhistogram[8];
+        /// <summary>
+        /// One histogram per unit: 0 unsorted, 1 to 8 the sort polygons.
+        /// </summary>
+        public ISIhistogram[] isiHistogram = new ISIhistogram[9];
+
+        /// <summary>
+        /// Cross-correlograms [first unit, second unit] over lags of 0 to 1000 ms, made when first used.
+        /// </summary>
+        public readonly ISIhistogram[,] crossCorrHistogram = new ISIhistogram[9, 9];
 
         /// <summary>
         /// Old spikes are discarded once 2000 are stored, so a long gap between stimulations can
@@ -76,6 +84,9 @@ namespace MiteVex {
         public void ClearAllHistograms() {
             for ( int i = 0; i < isiHistogram.Length; i++ ) {
                 this.isiHistogram[i].Clear();
+            }
+            foreach ( ISIhistogram h in crossCorrHistogram ) {
+                h?.Clear();
             }
         }
 
@@ -114,8 +125,18 @@ namespace MiteVex {
 
             // For example, 60000 ticks at 30000 samples per second gives 2000 ms.
             double timeMsec = timeInBoxTicks * 1000.0 / sampleRate;
-            // sortID indexes the histogram array directly, so it must be 0 to 7 or this throws.
             this.isiHistogram[sortID].AddTimestampMilliseconds( timeMsec );
+        }
+
+        /// <summary>
+        /// Counts a spike of unitB that follows one of unitA by lagMs.
+        /// </summary>
+        public void AddCrossCorr(short unitA, short unitB, double lagMs)
+        {
+            ISIhistogram h = crossCorrHistogram[unitA, unitB];
+            if (h == null)
+                h = crossCorrHistogram[unitA, unitB] = new ISIhistogram(1000, 1000.0);
+            h.AddInterval(lagMs);
         }
 
         public SingleRasterRow GetLatestRow() {

@@ -1366,10 +1366,10 @@ namespace MiteVex
 		        // and is rejected below.
 		        switch (EventAggregatorPhys.daqManager.DaqMapObject.saveFileFormat)
 		        {
-		            case DataStructuresBase.FileFormats.Plx:
+		            case DataStructuresBase.FileFormats.PLX:
 		                dataFileObject = new ClassLibraryShared.DataFilesPlexon();
 		                break;
-		            case DataStructuresBase.FileFormats.Neuralynx:
+		            case DataStructuresBase.FileFormats.NLX:
 		                System.Windows.Forms.MessageBox.Show("Saving to Neuralynx file format is not supported yet.");
 		                return false;
 		            default:
@@ -1758,7 +1758,7 @@ namespace MiteVex
 							(ushort)(theoreticalPeakVoltScaled / ((usingTrueRawEphysData) ? board.DevInfo.SaveFileOvervoltageRatio : 1)),
 							(ushort)board.GetPreampGain(ThisBoxIndex),
 							(byte)(board.DisplayScaleFactorBits[ThisBoxIndex] - board.DevInfo.SaveFileOvervoltageBits),
-							(byte)config.Trodalness[ThisBoxIndex], "", startTime), selectiveSaveParameters: null);
+							(byte)config.Trodalness[ThisBoxIndex], "", startTime), saveParameters: null);
 
 						for (int i = 0; i < HighestDefinedEventNumber; i++)
 						{

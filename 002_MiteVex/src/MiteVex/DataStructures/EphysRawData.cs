@@ -794,11 +794,12 @@ namespace MiteVex.DataStructures {
 
                                 // The header comment is stamped with local wall-clock time to the
                                 // millisecond, so file times can be matched to acquisition time.
-                                dat.CurrentReadHeader.Comment = headerPrefix;
-                                datRaw.CurrentReadHeader.Comment = headerPrefix;
-
-                                dat.ReWriteHeaderForCurrentlyOpenFile();
-                                datRaw.ReWriteHeaderForCurrentlyOpenFile();
+                                dat.mostRecentlyWrittenHeader.Comment = headerPrefix;
+                                dat.ReWriteHeaderForCurrentlyOpenFile(false);
+                                if (datRaw != null && datRaw.IsOpenForWriting()) {
+                                    datRaw.mostRecentlyWrittenHeader.Comment = headerPrefix;
+                                    datRaw.ReWriteHeaderForCurrentlyOpenFile(false);
+                                }
                             }
                         }
                     }

@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Windows.Forms;
+
+// Mono's Windows Forms is not safe with controls made on several threads at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MiteVex.Tests
+{
+    /// <summary>
+    /// Answers the modal dialogs that the code under test opens on this thread: each message box
+    /// is recorded and closed with its first button, and a file dialog is given FileName.
+    /// </summary>
+    internal sealed class Dialogs : IDisposable
+    {
+        public readonly List<string> Messages = new List<string>();
+        public string FileName;
+        private readonly Timer timer = new Timer { Interval = 50 };
+
+        public Dialogs()
+        {
+            timer.Tick += (s, e) => AnswerOpenDialogs();
+            timer.Start();
+        }
+
+        private void AnswerOpenDialogs()
+        {
+            foreach (Form form in new List<Form>(Application.OpenForms.Cast()))
+            {
+                Type type = form.GetType();
+                if (type.Name == "MessageBoxForm")
+                {
+                    Messages.Add((string)Field(type, "msgbox_text").GetValue(form));
+                    ((Button[])Field(type, "buttons").GetValue(form))[0].PerformClick();
+                }
+                else if (type.Name == "DialogForm" && FileName != null)
+                {
+                    object dialog = Field(type, "owner").GetValue(form);
+                    ((ComboBox)Field(typeof(FileDialog), "fileNameComboBox").GetValue(dialog)).Text = FileName;
+                    ((Button)Field(typeof(FileDialog), "openSaveButton").GetValue(dialog)).PerformClick();
+                }
+            }
+        }
+
+        /// <summary>
+        /// A text box with a window handle, so that the readers can post their output to it.
+        /// </summary>
+        public static RichTextBox TextBox()
+        {
+            var box = new RichTextBox();
+            IntPtr handle = box.Handle;
+            return box;
+        }
+
+        private static FieldInfo Field(Type type, string name) => type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+
+        public void Dispose()
+        {
+            timer.Dispose();
+        }
+    }
+
+    internal static class FormCollectionExtensions
+    {
+        public static IEnumerable<Form> Cast(this FormCollection forms)
+        {
+            foreach (Form f in forms)
+                yield return f;
+        }
+    }
+}
