@@ -8,8 +8,6 @@ using System.Windows.Forms;
 using GalmevanLibrary;
 using NAudio.Wave;
 using static MiteVex.EventAggregatorPhys;
-using static MiteVex.DataStructures.BasicExtensions;
-using WaveLib;
 
 namespace MiteVex
 {
@@ -1551,8 +1549,7 @@ namespace MiteVex
                 catch (Exception e)
                 {
                     Program.ModelessWarnings("Unable to start audio output: " + e.Message);
-                    // waveOut can still be null here if the WaveOut constructor threw.
-                    waveOut.Dispose();
+                    waveOut?.Dispose();
                     waveOut = null;
                     restartAudioMonitorFlag = false;
                     EventAggregatorPhys.OnAudioChanged(AudioEnabledState.Off);

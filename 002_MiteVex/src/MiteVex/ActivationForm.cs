@@ -84,6 +84,8 @@ namespace MiteVex
                 statusReporter("Contacting server at URL " + activationUrl +" to activate product ID " + validationProductId.ToString() + " for username " + userName, 0);
             }
             serverCommunicationDone = false;
+            // The handle must exist before the client's worker thread can Invoke onto this form.
+            CreateHandle();
             licensingClient.BeginAcquireLicense();
             this.ShowDialog();
         }

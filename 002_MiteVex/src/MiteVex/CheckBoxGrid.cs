@@ -197,7 +197,9 @@ namespace MiteVex
         {
             var columns = dgv.Columns;
             var column = columns[columns.Add(name, headerText)];
-            column.Width = width;
+            // A width below the column's minimum (the zero-width placeholders) is raised to that
+            // minimum, as Windows does; Mono would throw.
+            column.Width = Math.Max(width, column.MinimumWidth);
             column.ReadOnly = readOnly;
         }
 

@@ -191,6 +191,24 @@ namespace MiteVex
             }
         }
 
+        /// <summary>
+        /// Copies the next n unplotted elements of a buffer made with useFastArrayForDouble, oldest first, to the start
+        /// of dest and moves the plot cursor past them; n is cut to the number of unplotted elements.
+        /// </summary>
+        public void RemoveNForPlot(int n, ref double[] dest)
+        {
+            lock (this)
+            {
+                if (numUnplottedElements < n)
+                    n = numUnplottedElements;
+                int firstPart = Math.Min(n, maxCapacity - oldestUnplottedPtr);
+                Array.Copy(dataArrayForDouble, oldestUnplottedPtr, dest, 0, firstPart);
+                Array.Copy(dataArrayForDouble, 0, dest, firstPart, n - firstPart);
+                oldestUnplottedPtr = (oldestUnplottedPtr + n) % maxCapacity;
+                numUnplottedElements -= n;
+            }
+        }
+
         public void DiscardForPlot(int n)
         {
             lock (this)

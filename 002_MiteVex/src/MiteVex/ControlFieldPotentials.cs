@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using ClassLibrary;
 using MiteVex.DataStructures;
 using UserControl = System.Windows.Forms.UserControl;
 
@@ -240,7 +239,7 @@ namespace MiteVex
         private void checkBoxMute_CheckedChanged(object sender, EventArgs e)
         {
             EventAggregatorPhys.TriggerSetAudio(
-                checkBoxMute.Checked ? EventAggregatorPhys.AudioEnabledState.Muting : EventAggregatorPhys.AudioEnabledState.On);
+                checkBoxMute.Checked ? EventAggregatorPhys.AudioEnabledState.Off : EventAggregatorPhys.AudioEnabledState.On);
         }
 
         private void trackBarVolume_Scroll(object sender, EventArgs e)

@@ -693,8 +693,7 @@ namespace MiteVex
             {
                 if (totalCorrectedSamplesLostPreviousMinute[devSubunit] >= 0 && bufferConfig.RawAcquisitionSampleRate > 0)
                 {
-                    // The window is 30 s of samples, but this divides by 60.
-                    return totalCorrectedSamplesLostPreviousMinute[devSubunit] / bufferConfig.RawAcquisitionSampleRate / 60;
+                    return totalCorrectedSamplesLostPreviousMinute[devSubunit] / bufferConfig.RawAcquisitionSampleRate / 30;
                 }
                 return -1;
             }

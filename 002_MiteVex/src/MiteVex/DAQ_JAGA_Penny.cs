@@ -11,6 +11,8 @@ namespace MiteVex
         private double[] latestBuffer;
         public const double WIFI_DELAY_SECONDS = 0.0041;
         public const bool DISABLE_SKEW_ADJUST = false;
+        public const int PENNY_VENDOR_ID = 0x1915; // Nordic USB RF adapter, as in Program.SetupLibUsb
+        public const int PENNY_PRODUCT_ID = 0x007B;
 
         public delegate void JagaBufferHandler();
 
@@ -20,7 +22,7 @@ namespace MiteVex
         private readonly JagaPennyDescriptor jagaPennyDescriptor = new JagaPennyDescriptor();
 
         public DAQ_JAGA_Penny(EphysRawData rawData, ADBoardCollection.DeviceInfo devInfo, int deviceInstance, int startEphysBoxIndex)
-            : base(devInfo, rawData, deviceInstance, startEphysBoxIndex, enableDiagnosticTimingPulse: true, enableResyncByMarginateScanning: false)
+            : base(devInfo, rawData, deviceInstance, startEphysBoxIndex, true, false)
         {
             // Override sensible voltage range 
             SetVoltageRangeAll(0.0135 * DevInfo.DefaultPreampGain);
@@ -355,6 +357,30 @@ namespace MiteVex
         private LibUsbDotNet.Main.UsbTransferQueue NewQueue(LibUsbDotNet.UsbEndpointReader reader)
         {
             return new LibUsbDotNet.Main.UsbTransferQueue(reader, jagaPennyDescriptor.PENNY_MAX_OUTSTANDING_TRANSFER, (int)reader.EndpointInfo.Descriptor.MaxPacketSize, 100, (int)reader.EndpointInfo.Descriptor.MaxPacketSize);
+        }
+
+        /// <summary>
+        /// Opens the Penny's USB receiver, claims its interface and returns its data endpoint, or
+        /// null after a warning (only logged when suppressWarnings) when no receiver is found.
+        /// </summary>
+        private LibUsbDotNet.UsbEndpointReader GetReader(out LibUsbDotNet.UsbDevice usbDevice, out int interfaceID, bool suppressWarnings)
+        {
+            interfaceID = 0;
+            usbDevice = LibUsbDotNet.UsbDevice.OpenUsbDevice(new LibUsbDotNet.Main.UsbDeviceFinder(PENNY_VENDOR_ID, PENNY_PRODUCT_ID));
+            if (usbDevice == null)
+            {
+                string msg = "No JAGA Penny USB receiver found (or it is in use). Make sure it is plugged in and its driver is installed.";
+                if (suppressWarnings)
+                    Program.AppendDiagnosticLogTextTimestamp("Warning: " + msg);
+                else
+                    Program.ModelessWarnings(msg);
+                return null;
+            }
+            if (usbDevice is LibUsbDotNet.IUsbDevice wholeUsbDevice)
+            {
+                wholeUsbDevice.ClaimInterface(interfaceID);
+            }
+            return usbDevice.OpenEndpointReader(LibUsbDotNet.Main.ReadEndpointID.Ep01);
         }
 
         private void CloseDevice(ref LibUsbDotNet.UsbDevice MyUsbDevice, int interfaceID)

@@ -1377,7 +1377,7 @@ namespace MiteVex
         private void AnalogInCallback(IAsyncResult ar)
         {
             this.niDaqAr = ar;
-            BufferCallback(Preferences.Get(Preferences.PreferenceInteger.SkewCalculateMilliseconds));
+            BufferCallback(Preferences.Get(Preferences.PreferenceInteger.SkewCalculateMilliseconds), 0);
         }
 
         /// <summary>

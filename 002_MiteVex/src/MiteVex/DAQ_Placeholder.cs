@@ -1,7 +1,7 @@
 using System;
 
 using MiteVex.DataStructures;
-using MiteVex.DataStructures.DaqMap;
+using static MiteVex.DataStructures.DaqMap;
 
 namespace MiteVex
 {
@@ -164,7 +164,7 @@ namespace MiteVex
         public class DeviceInfoNIplaceholder : ADBoardCollection.DeviceInfo
         {
             public bool haveDriver;
-            public const string NOT_INSTALLED_ID = "NotInstalled";
+            public const string NOT_INSTALLED_ID = "NI placeholder";
             public DeviceInfoNIplaceholder(bool _haveDriver = false) : base("National Instruments DAQ board", _haveDriver ? "No NI-DAQ devices found on this machine" : "NI-DAQ drivers not installed - please download from NI.com", "", false)
             {
                 HardwareSelectableReference = true;
@@ -172,7 +172,7 @@ namespace MiteVex
             }
             public override string DeviceIdentifier
             {
-                get { return NOT_INSTALLED_ID; }
+                get { return haveDriver ? "niDev" : NOT_INSTALLED_ID; }
             }
 
             /// <summary>
@@ -188,7 +188,7 @@ namespace MiteVex
         {
             // Passing false selects the "drivers not installed" description.
             ADBoardCollection.DeviceInfo devInfo = new DeviceInfoNIplaceholder(false);
-            availableDevices.Add("NI placeholder", devInfo);
+            availableDevices.Add(DeviceInfoNIplaceholder.NOT_INSTALLED_ID, devInfo);
         }
 
         /// <summary>
@@ -200,5 +200,10 @@ namespace MiteVex
 
             return false;
         }
+
+        // Never connected (ConnectDAQ always fails), so there is no hardware count and no data.
+        public override long GetEstimatedHardwareSamplesSinceLastConnection(int deviceSubunit) { return -1; }
+        public override int GetData(int deviceSubunit) { return 0; }
+        public override bool DemuxAndFilterData(int numRawSamples, ChannelRange channelList, long bufferStartTimeVirtualTicks) { return false; }
     }
 }

@@ -80,7 +80,7 @@ namespace MiteVex
             bool visible = Program.AWSLicenseForm.HaveAllDaq || Program.AWSLicenseForm.IsFreeVersion;
             try
             {
-                DAQ_NI.AppendBoardInfo(ref daqDicts, visible || Program.AWSLicenseForm.HasFeature[FeatureE.NiDaq]);
+                DAQ_NI.AppendBoardInfo(ref daqDicts, visible || Program.AWSLicenseForm.HasFeature[LicenseChecker.FEATURE_NIDAQ]);
             }
             catch (Exception)
             {
@@ -88,7 +88,7 @@ namespace MiteVex
                 MissingNiDaqDriver = true;
             }
 
-            bool mirrorNiDAQ_HaveStuff = visible || Program.AWSLicenseForm.HasFeature[FeatureE.JHU];
+            bool mirrorNiDAQ_HaveStuff = visible || Program.AWSLicenseForm.HasFeature[LicenseChecker.FEATURE_JAGA];
             try
             {
                 DAQ_JAGA.AppendBoardInfo(ref daqDicts, mirrorNiDAQ_HaveStuff);
@@ -187,9 +187,9 @@ namespace MiteVex
                         if (!ShowBasicSetupForm(false))
                         {
                             MessageBox.Show("You did not choose any electrophysiology device. You can still run behavior-only sessions.");
-                            // On cancel, the default experiment type falls back to Calibration,
+                            // On cancel, the default experiment type falls back to None,
                             // and the method returns before the map is saved or resized.
-                            Preferences.Set(Preferences.PreferenceInteger.DefaultExperimentType, (int)Preferences.ExperimentType.Calibration);
+                            Preferences.Set(Preferences.PreferenceInteger.DefaultExperimentType, (int)Preferences.ExperimentType.None);
                             return false;
                         }
                     }
@@ -198,7 +198,7 @@ namespace MiteVex
                         if (!ShowAdvancedSetupForm(false, firstRun))
                         {
                             MessageBox.Show("You did not choose any electrophysiology devices. You can still run behavior-only sessions.");
-                            Preferences.Set(Preferences.PreferenceInteger.DefaultExperimentType, (int)Preferences.ExperimentType.Calibration);
+                            Preferences.Set(Preferences.PreferenceInteger.DefaultExperimentType, (int)Preferences.ExperimentType.None);
                             return false;
                         }
                     }

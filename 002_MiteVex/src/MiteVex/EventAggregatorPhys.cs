@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Forms;
-using GalmevanLibrary.Tools;
+using static GalmevanLibrary.Tools;
 using MiteVex;
 using MiteVex.DataStructures;
 
@@ -360,7 +360,7 @@ namespace MiteVex
         channel = EventAggregatorPhys.SelectedChannel[ephysBoxIndex];
       // Stimulation channel is set before listeners and audio hear of it, so they see the new
       // selection already applied.
-      EventAggregatorPhys.daqManager.EphysData.SelectChannelForStimulation(ephysBoxIndex, channel);
+      EventAggregatorPhys.daqManager.EphysData.SelectChannelForStimulation(ephysBoxIndex, channel, 0);
       if (EventAggregatorPhys.ChangedSelectedEphysChannel != null)
         EventAggregatorPhys.ChangedSelectedEphysChannel(ephysBoxIndex, channel);
       // NoChange keeps the current audio on/off state and only retargets it to the new box and
@@ -664,6 +664,12 @@ namespace MiteVex
       ParallelPortRising = 4,
       ParallelPortFalling = 5,
       BehavioralEvent = 6,
+      ManualTrigger = 7,
+      Session = 8,
+      DayPaste = 9,
+      MicroStimulation = 10,
+      ElectricalPulse = 11,
+      DigitalPulse = 12,
       /// <summary>
       /// Sentinel outside the real event types, kept apart from them at 255.
       /// </summary>

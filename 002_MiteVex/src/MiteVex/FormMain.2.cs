@@ -112,12 +112,12 @@ namespace MiteVex
                                 else
                                     usingUSVmode = false;
 
-                                // The session starts at once only in USV mode, and only when this
-                                // box has a board. Otherwise it is set up without starting, and
-                                // raw recording is off.
+                                // Ephys is recorded only in USV mode, and only when this box has a
+                                // board. Otherwise the session records TTL only, and raw recording
+                                // is off.
                                 StartNoScriptSession(
                                     box,
-                                    startNow: usingUSVmode,
+                                    useEphys: usingUSVmode,
                                     subjectNumber.ToString(),
                                     programName,
                                     ClassLibraryShared.LocalOrRemote.LOCAL_USING_MPC_IV_DLL,
@@ -135,12 +135,12 @@ namespace MiteVex
                             {
                                 // param is scaled by 0.01, so param = 50 passes 0.5. param2 goes
                                 // through unchanged.
-                                boards.StartTestWaveformImmediately(EventAggregatorPhys.TestWaveform.WhiteNoise, box, waitForFirstData: false, param2, 0.01 * param);
+                                boards.StartTestWaveformImmediately(EventAggregatorPhys.TestWaveform.WhiteNoise, box, inverted: false, param2, 0.01 * param);
                                 break;
                             }
                         case 2:     // TEST SINE WAVE
                             {
-                                boards.StartTestWaveformImmediately(EventAggregatorPhys.TestWaveform.Sinusoid, box, waitForFirstData: false, param2, 0.01 * param);
+                                boards.StartTestWaveformImmediately(EventAggregatorPhys.TestWaveform.Sinusoid, box, inverted: false, param2, 0.01 * param);
                                 break;
                             }
                     }
@@ -263,10 +263,10 @@ namespace MiteVex
                             // Commands 3 and 4 enable and disable the box's video-tracking
                             // checkbox. Commands 1, 2 and 5 change tracking colour settings.
                             // Unknown commands are ignored.
-                            checkboxGrid.SetEnableVideoTrackCheckbox(box, enable: true);
+                            checkboxGrid.SetEnableVideoTrackCheckbox(box, enabled: true);
                             break;
                         case 4:
-                            checkboxGrid.SetEnableVideoTrackCheckbox(box, enable: false);
+                            checkboxGrid.SetEnableVideoTrackCheckbox(box, enabled: false);
                             break;
                         case 5:
                             formPreferences.SetColorThresholdSettings(param3, param4);
@@ -303,7 +303,7 @@ namespace MiteVex
                             if (runner.RunEnvironment.StatementChanged) // Highlight current statement in the code editor.  
                             {
                                 if (tabControlMain.SelectedTab == tabPageCode && tabControlCodePages.SelectedIndex == box)
-                                    codeViewer.HighlightStatement(box, runner.ProgramTreeRef, forceHighlight: false);
+                                    codeViewer.HighlightStatement(box, runner.ProgramTreeRef, scrollToFirstState: false);
                                 runner.RunEnvironment.StatementChanged = false;
                             }
                             if (runner.RunEnvironment.VarChanged)

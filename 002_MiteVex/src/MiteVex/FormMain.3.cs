@@ -9,9 +9,7 @@ using MiteVex.Code_Editor;
 using Application = System.Windows.Forms.Application;
 using FTD2XX_NET;
 using MessageBox = System.Windows.Forms.MessageBox;
-using USBCommunications;
 using System.Diagnostics;
-using DeviceInfoLibrary;
 using System.ComponentModel;
 using System.Linq;
 using File = System.IO.File;
@@ -157,8 +155,10 @@ namespace MiteVex
 
             // Realtime priority applies to the whole process and the UI thread gets the highest
             // priority, so that sampling keeps up. Heavy UI work can therefore starve other
-            // programs on the machine.
-            Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.RealTime;
+            // programs on the machine. Where the user lacks the right to raise the process
+            // priority (a non-root user on Linux), the process keeps its normal priority.
+            try { Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.RealTime; }
+            catch (Win32Exception) { }
             Thread.CurrentThread.Priority = ThreadPriority.Highest;
 
             if (Preferences.Get(Preferences.PreferenceBoolean.VerboseDiagnosticMode))
@@ -303,7 +303,7 @@ namespace MiteVex
 
             // When preamp diagnostics are on, the time this whole check took is recorded for the
             // board of the selected station.
-            if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)BehaviorDiagnosticsForm.TestMode.TestPreamplifierDiagnostics)
+            if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.AmplifierCheckDuration)
             {
                 double stop = MasterClock.MillisecondsSinceLaunch();
                 ADBoard thisBoard = EventAggregatorPhys.daqManager.GetBoardFromBoxIndex(EventAggregatorPhys.SelectedEphysChamberIndex);
@@ -417,20 +417,24 @@ namespace MiteVex
                 }
 
                 // The script picker is modal, so the load below only happens after the user closes
-                // it. The name that was loaded becomes the prefix of the session's program name.
+                // it.
                 ChooseScript();
 
-                // Load but don't start ephys! By explicitly setting the source_type as ClassLibraryShared.LocalOrRemote.Remote!
-                formLoadStartStopPrograms.LoadOneBox(rowIndex, saveSessionName: false, out string loadedProgramName);
+                // Load but don't start ephys!
+                if (!formLoadStartStopPrograms.LoadOneBox(rowIndex, recordEphys: false, out string loadedProgramName))
+                    return;
 
-                // The order matters. The script is loaded and started, then the TTL-only session
-                // is created with ephys off, and only then is the start signal sent to the script.
-                formLoadStartStopPrograms.StartScriptSession(rowIndex, checkboxGrid.GetRawSelected(rowIndex));
+                // The order matters. The subject name and video tracking are set before the script
+                // session creates the data files, and only then is the start signal sent to the script.
+                ScriptRunner.Env env = EventAggregatorPhys.ScriptsRef[rowIndex].RunEnvironment;
+                env.SubjectName = subjectName;
+                env.RecordVideoTracking = checkboxGrid.GetVideoTracking(rowIndex);
+                if (env.RecordVideoTracking)
+                    env.videoTrack.Init(MasterClock.GetTargetSampleRateFromBoxIndex(rowIndex), 30.0);
+                if (!formLoadStartStopPrograms.StartScriptSession(rowIndex, false))
+                    return;
 
                 ShowRunTab();
-                StartNoScriptSession(rowIndex, false, subjectName, loadedProgramName + "TTL recording only", ClassLibraryShared.LocalOrRemote.Remote, false,
-                    checkboxGrid.GetVideoTracking(rowIndex), 0L);
-
                 EventAggregatorPhys.ScriptsRef[rowIndex].SendStartSignalToScript();
             }
             else if (e.ColumnIndex == CheckBoxGrid.COL_START_EPHYS)
@@ -701,7 +705,7 @@ namespace MiteVex
             // When a session ends, the output checkboxes are set to the final virtual output
             // states for that box, if a USB reference is still attached.
             if (!started && r.RunEnvironment.USB_ref != null) // if script just ended, update checkbox display to program's final state
-                checkboxGrid.SetCheckboxStates(CheckBoxGrid.Direction.Output, boxIndex, (int)TTL_Devices.StimulationOutputs.AllOff,
+                checkboxGrid.SetCheckboxStates(CheckBoxGrid.Direction.Output, boxIndex, 16,
                     r.RunEnvironment.USB_ref.VirtualOutputsForAllBoxes.GetBoolArray(boxIndex));
 
             UpdateGUIshowingRunState(boxIndex);

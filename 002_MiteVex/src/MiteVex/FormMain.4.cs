@@ -1,13 +1,4 @@
-using AirLibrary.Services;
-using MiteVex.Configuration;
 using MiteVex.DataStructures;
-using MiteVex.Forms;
-using MiteVex.Python;
-using MiteVex.USB;
-using MiteVex.Utility;
-using NiDaq;
-using PF;
-using PY;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -20,20 +11,11 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
-using static DC.USB647;
 using static GalmevanLibrary.Tools;
-using static MiteVex.AD_24414;
-using static MiteVex.AD_CONN;
-using static MiteVex.AD_CONN.VAL_LENGTH;
 using static MiteVex.Constants;
-using static MiteVex.DataFilesEntryClass;
-using static MiteVex.DataStructures.List_SPIKECONN;
-using static MiteVex.DataStructures.Time;
-using static MiteVex.DataStructures.Time.MasterClockSystem;
 using static System.Diagnostics.Process;
 using static System.Math;
 using static System.Runtime.InteropServices.Marshal;
-using Arduino = Arduino.Arduino;
 using SysTimer = System.Windows.Forms.Timer;
 
 namespace MiteVex
@@ -88,7 +70,7 @@ namespace MiteVex
                 boards = new ADBoardCollection();
             }
             if (Preferences.FirstRun)
-                EventAggregatorPhys.daqManager.ChannelConfig.SetAllChannelsDefaultConfiguration();
+                EventAggregatorPhys.daqManager.ChannelConfig.SetAllChannelsDefaultConfiguration(-1);
 
             MasterClock.ResetState();
 
@@ -153,7 +135,8 @@ namespace MiteVex
                         // See http://blogs.msdn.com/oldnewthing/archive/2006/08/01/685326.aspx,
                         // http://support.microsoft.com/kb/895980, and
                         // http://answers.google.com/answers/threadview/id/352857.html for details.
-                        SetThreadPriority((IntPtr)AppDomain.GetCurrentThreadId(), 31);
+                        try { SetThreadPriority((IntPtr)AppDomain.GetCurrentThreadId(), 31); }
+                        catch (TypeLoadException) { } // no kernel32 (Mono on Linux): priority unchanged
 
                 // -1 means no station is selected. The plot Init calls may change this; the
                 // selected station is refreshed after the splitters are sized, but only when it
@@ -208,7 +191,7 @@ namespace MiteVex
                 obj.Panel1MinSize = adjust;
 
                 if (EventAggregatorPhys.SelectedEphysChamberIndex >= 0)
-                    EventAggregatorPhys.OnChangedSelectedBoxOrChannel(EventAggregatorPhys.SelectedEphysChamberIndex);
+                    EventAggregatorPhys.OnChangedSelectedBoxOrChannel(EventAggregatorPhys.SelectedEphysChamberIndex, -1);
             }
             //-- configure the diagnostic / logging window
             FormDiagnosticLog diag = Program.DiagnosticLogWindow;
@@ -223,7 +206,7 @@ namespace MiteVex
 
             toolStripButtonStartAcq.Enabled = false;
             if (USB != null)
-                USB.ScanDevices(OnlySimulationDevices: false, suppressMessage: false);
+                USB.ScanDevices(triggerUpdateEvents: false, scanNI: false);
 
             formLoadStartStopPrograms.Init(Preferences.NumBoxes, this);
 
@@ -380,7 +363,7 @@ namespace MiteVex
             // at once and the flag is cleared, so the reset happens only once.
             if (Preferences.NeedResetChannelConfig)
             {
-                EventAggregatorPhys.daqManager.ChannelConfig.SetAllChannelsDefaultConfiguration();
+                EventAggregatorPhys.daqManager.ChannelConfig.SetAllChannelsDefaultConfiguration(-1);
                 EventAggregatorPhys.BoardObjectRef.SaveEphysConfigurationToPersistentConfigFileAndSuppressErrorMessages();
                 Preferences.NeedResetChannelConfig = false;
             }
@@ -430,7 +413,7 @@ namespace MiteVex
                 SelectDefaultTab();
             }
 
-            EventAggregatorPhys.TriggerRearrangePanels();
+            EventAggregatorPhys.TriggerRearrangePanels(-1, -1);
 
             // Acquisition starts by itself only with boards present and the preference set.
             // Otherwise listeners are told that input is stopped, so the controls show the stopped
@@ -439,7 +422,7 @@ namespace MiteVex
                 && Preferences.Get(Preferences.PreferenceBoolean.AutomaticallyStartEphys))
                 boards.StartAllAcquisition();
             else
-                EventAggregatorPhys.OnStartedStoppedDaqInput(false);
+                EventAggregatorPhys.OnStartedStoppedDaqInput(false, -1, -1);
 
             Visible = true;
 

@@ -9,19 +9,11 @@ using MiteVex;
 using MiteVex.Properties;
 using MiteVex.DataStructures;
 using GalmevanLibrary;
-using static ClassLibraryShared.Scripting;
-using static ClassLibraryShared.ResourceManager;
-using static ClassLibraryShared.ADBoard;
-using static ClassLibraryShared.ADDAboard;
-using static MiteVex.ADDAController;
 using static MiteVex.Program;
-using static GalmevanLibrary.Misc;
 using ClassLibraryShared;
-using MiteVex.USV;
 using static ClassLibraryShared.SortInformationGeneric;
 using System.IO;
 using System.Drawing;
-using static MiteVex.DAQDevice;
 
 namespace MiteVex
 {
@@ -364,10 +356,10 @@ internal partial class FormMain : Form
             return;
         }
 
-        EventAggregatorPhys.daqManager.ChannelConfig.SetAllChannelsDefaultConfiguration();
+        EventAggregatorPhys.daqManager.ChannelConfig.SetAllChannelsDefaultConfiguration(-1);
         boards.WriteReferenceAllBoxes();
 
-        EventAggregatorPhys.TriggerRefreshAllPlotsForOneChannelOrBox();
+        EventAggregatorPhys.TriggerRefreshAllPlotsForOneChannelOrBox(-1, -1);
     }
 
     /// <summary>
@@ -453,7 +445,7 @@ internal partial class FormMain : Form
             // are updated only after a read that succeeds.
             if (EventAggregatorPhys.daqManager.ChannelConfig.ReadChannelConfigXml(chosenFile))
             {
-                EventAggregatorPhys.TriggerRefreshAllPlotsForOneChannelOrBox();
+                EventAggregatorPhys.TriggerRefreshAllPlotsForOneChannelOrBox(-1, -1);
                 boards.WriteReferenceAllBoxes();
             }
         }
@@ -705,7 +697,7 @@ internal partial class FormMain : Form
             return;
 
         if (vChannel.UseSoftwareReference)
-            boards.AssignSoftwareReferenceSpike(vChannel.BoxIndex); // Set entire box to true ground
+            boards.AssignSoftwareReferenceSpike(vChannel.BoxIndex, -1, -1); // Set entire box to true ground
         else
             boards.ResetAllHardwareReferences(vChannel.BoxIndex);
 
@@ -771,7 +763,7 @@ internal partial class FormMain : Form
 
     private void advancedSetupToolStripMenuItem_Click(object sender, EventArgs e)
     {
-        EventAggregatorPhys.daqManager.ShowAdvancedSetupForm();
+        EventAggregatorPhys.daqManager.ShowAdvancedSetupForm(true, false);
     }
 
     private void licenseUsingLocalhostServerToolStripMenuItem_Click(object sender, EventArgs e)
@@ -797,7 +789,7 @@ internal partial class FormMain : Form
 
     private void basicSetupToolStripMenuItem1_Click(object sender, EventArgs e)
     {
-        EventAggregatorPhys.daqManager.ShowBasicSetupForm();
+        EventAggregatorPhys.daqManager.ShowBasicSetupForm(true);
     }
 
     private void buttonShowDataFolder_Click(object sender, EventArgs e)
@@ -851,7 +843,7 @@ internal partial class FormMain : Form
             return;
 
         if (vChannel.UseSoftwareReference)
-            boards.AssignSoftwareReferenceEEG(vChannel.BoxIndex); // Set entire box to software reference
+            boards.AssignSoftwareReferenceEEG(vChannel.BoxIndex, -1, -1); // Set entire box to true ground
         else
             boards.ResetAllHardwareReferences(vChannel.BoxIndex);
 

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using NAudio.Wave;
 using System.Resources;
 using ClassLibraryShared;
-using FtdAdapterNamespace;
 using MiteVex;
 
 namespace MiteVex
@@ -28,7 +27,7 @@ namespace MiteVex
             if (!PromptFile($"Station{idx + 1}.xml", out string sfdf, save: true))
                 return;
 
-            EventAggregatorPhys.daqManager.ChannelConfig.WriteChannelConfigOneStation(sfdf, idx, save: true);
+            EventAggregatorPhys.daqManager.ChannelConfig.WriteChannelConfigOneStation(sfdf, idx, showErrors: true);
         }
 
         private void toolStripMenuItemLoadOneStationConfig_Click(object sender, EventArgs e)

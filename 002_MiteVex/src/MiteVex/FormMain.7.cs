@@ -1,6 +1,3 @@
-using NationalInstruments.DAQmx;
-using NeuroLogModule;
-using NeuroRighter.DataStorage;
 using System.IO.Ports;
 using System.Management;
 using System.Windows.Forms;
@@ -47,16 +44,6 @@ internal partial class FormMain : Form
         }
     }
 
-    private enum IntervalType
-    {
-        Editor,
-        StatusText,
-        SlowGraphics,
-        FastGraphics,
-        SpikeErase,
-        DaqStatus
-    }
-
     private delegate void OutputClassicTextDelegate(int i, int col, string s, decimal val);
 
     public enum ViewStyle
@@ -65,8 +52,6 @@ internal partial class FormMain : Form
         Paneled,
         Floating
     }
-
-    private delegate void TimerSliceDelegate();
 
     private class PanelTabForm : Form
     {

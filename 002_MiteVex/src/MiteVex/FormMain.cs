@@ -19,12 +19,6 @@ namespace MiteVex
         private bool havePanelsBeenTiled;
 
         // MAIN TAB
-        public enum ViewStyle
-        {
-            Floating,
-            Tabbed,
-            Paneled
-        }
         public ViewStyle currentViewStyle;
 
         private PanelTabForm[] mainTabTileArray;
@@ -96,7 +90,6 @@ namespace MiteVex
         private double multimediaTimerStartTime = 0;
 
         //runtime code delegates
-        private delegate void OutputClassicTextDelegate(ScriptRunner scriptRef, string s);
         private OutputClassicTextDelegate outputClassicTextDelegate;
         private MiteVex.DataStructures.VirtualUnitInfo mostRecentNeuronClicked;
         private int whichSortBoxZeroBased = -1;

@@ -39,6 +39,11 @@ namespace MiteVex
         int[] HSV_settings = new int[6];
 
         /// <summary>
+        /// The six video-tracking colour thresholds, in the order of HSV_settings.
+        /// </summary>
+        enum HSV_threshold { hue_low, hue_high, sat_low, sat_high, val_low, val_high }
+
+        /// <summary>
         /// A list of all the checkboxes.
         /// </summary>
         readonly List<CheckBox> advancedPreferencesCheckboxes = new List<CheckBox>();
@@ -258,7 +263,7 @@ namespace MiteVex
             {
                 useWinApiCodePackFolderBrowser = false;
             }
-            if (Program.AWSLicenseForm.HasFeature[(int)(Program.FeatureLocation.BehaviorIO)])
+            if (Program.AWSLicenseForm.HasFeature[LicenseChecker.FEATURE_DISABLEBEHAVIOR])
             {
                 disableBehavior = true;
             }
@@ -267,7 +272,7 @@ namespace MiteVex
             
             foreach (Preferences.ProgramPreferenceCategory category in Enum.GetValues(typeof(Preferences.ProgramPreferenceCategory)))
             {
-                if (category == Preferences.ProgramPreferenceCategory.Invalid) { continue; }
+                if (category == Preferences.ProgramPreferenceCategory.None) { continue; }
                 if (disableBehavior && (category == Preferences.ProgramPreferenceCategory.Behavior || category == Preferences.ProgramPreferenceCategory.Editor))
                 {
                     // do not create tab page for disallowed categories

@@ -45,8 +45,9 @@ namespace MiteVex
         private void FormSearchReplace_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Only a user close is turned into a hide, so the same instance can be shown again.
-            // Other reasons, such as application exit, let the form really close.
-            if (e.CloseReason != CloseReason.UserClosing)
+            // Other reasons, such as application exit, let the form really close. A modal dialog
+            // is kept anyway, and under Mono a hidden one would leave its owner disabled.
+            if (e.CloseReason != CloseReason.UserClosing || Modal)
                 return;
 
             e.Cancel = true;

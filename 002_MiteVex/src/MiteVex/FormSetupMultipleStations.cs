@@ -293,7 +293,7 @@ namespace MiteVex
                     // board, so no gain is shown.
                     if (paramsForCurrentBox.GetDeviceInstanceIndex() >= 0)
                     {
-                        ChannelConfig.PhysicalChannelInfo testInfo =
+                        PhysicalUnitInfo testInfo =
                                       EventAggregatorPhys.daqManager.ChannelConfig.PhysicalChannelInfoArray[paramsForCurrentBox.GetDeviceInstanceIndex()][0];
                         foreach (ADBoard board in EventAggregatorPhys.boardList)
                         {

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Windows.Forms.Design;
-using FTDI_SPI;         
 using System.Threading;
 using MiteVex.Library;
 
@@ -492,7 +491,7 @@ namespace MiteVex
                     outString += ("Device Name: " + map.TTL_device_model
                         + "\tDevice Type: " + map.deviceType.ToString()
                         + "\tStation: " + map.DevBoxID.Value.ToString()
-                        + "\tCOM port: " + USB.Devices[(String)merged.Key].ComPort
+                        + "\tCOM port: " + USB.Devices[map.SubdeviceSerialList[0]].ComPort
                         + "\n");
                 }
             }

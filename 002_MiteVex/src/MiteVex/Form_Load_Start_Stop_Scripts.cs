@@ -8,7 +8,7 @@ using GalmevanLibrary;
 using MiteVex.Properties;
 using ClassLibraryShared;
 using NAudio.Wave;
-using ScriptRunner;
+using static MiteVex.ScriptRunner;
 
 
 
@@ -82,8 +82,9 @@ namespace MiteVex
         private void RunProgramForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Closing only hides the form unless the program is shutting down, so the same
-            // instance and its list survive and can be shown again.
-            if (Program.ShuttingDown) return;
+            // instance and its list survive and can be shown again. A modal dialog is kept
+            // anyway; Mono leaves its owner disabled when it is only hidden, so it is closed.
+            if (Program.ShuttingDown || Modal) return;
             e.Cancel = true;
             this.Hide();
         }
@@ -119,7 +120,8 @@ namespace MiteVex
             for (var boxIndex = 0; boxIndex < this.numBoxes; boxIndex++)
             {
                 totalBoxesSelected++;
-                this.LoadOneBox(boxIndex, false, out _);
+                if (this.LoadOneBox(boxIndex, false, out _))
+                    this.StartScriptSession(boxIndex, false);
             }
 
 
@@ -150,8 +152,8 @@ namespace MiteVex
 
             if (this.listBoxPrograms.SelectedIndex >= 0)
             {
-                // List entries have no extension, so ".MPC" is added back to get the file name.
-                progName = (string)this.listBoxPrograms.SelectedItem + ".MPC";
+                // List entries have no extension, so the file's own extension is found again.
+                progName = Path.GetFileName(Array.Find(Directory.GetFiles(Preferences.ScriptFolder), f => Path.GetFileNameWithoutExtension(f) == (string)this.listBoxPrograms.SelectedItem && Path.GetExtension(f).ToUpper() == ".MPC"));
                 shortProgName =
                     Path.GetFileNameWithoutExtension(progName);
             }
@@ -184,7 +186,7 @@ namespace MiteVex
             }
             else
             {
-                s.ParseProgramFile(progName);
+                s.ParseProgramFile(progName, null);
                 s.ScriptTypeLocalOrRemote = LocalOrRemote.RunningLocal;
 
                 this.mainForm.codeViewer.ShowTextAndErrors(boxIndex, s.ProgText,
@@ -222,7 +224,6 @@ namespace MiteVex
             s.RunEnvironment.SubjectName = "";
             s.RunEnvironment.ProgramName = shortProgName;
             s.RunEnvironment.RecordEphys = recordEphys;
-            s.ScriptTypeLocalOrRemote = LocalOrRemote.RunningLocal;
             return true;
         }
 
@@ -245,7 +246,7 @@ namespace MiteVex
             // Channel configuration is passed only when ephys recording was requested at load
             // time; otherwise null.
             if (!s.RunEnvironment.CreateDataFiles(s.RunEnvironment.RecordEphys ? EventAggregatorPhys.daqManager.ChannelConfig : null, 
-                                recordRaw, DataStructuresBase.FileFormats.PLX, curDateTime))
+                                recordRaw, DataStructuresBase.FileFormats.PLX, curDateTime, s.RunEnvironment.RecordVideoTracking))
             {
                 return false;
             }
@@ -278,7 +279,7 @@ namespace MiteVex
 
         private void buttonCancel_Click(object sender, EventArgs e)
         {
-            this.Hide();
+            this.Close();
         }
 
 
@@ -331,7 +332,7 @@ namespace MiteVex
             {
                 if (!startBoxErrors)
                     this.mainForm.ShowRunTab(); // but if we have errors, we need to stay with code tab.
-                this.Hide();
+                this.Close();
             }
 
             if (numBoxesSelected == 0)
@@ -382,7 +383,7 @@ namespace MiteVex
 
         private void buttonLoadSingleStation_Click(object sender, EventArgs e)
         {
-            this.Hide();
+            this.Close();
         }
 
         protected override void Dispose(bool disposing)

@@ -1,10 +1,9 @@
-using System.ComponentModel;
-using System.Runtime.InteropServices;
+using System.Diagnostics;
 
 namespace MiteVex
 {
     /// <summary>
-    /// Wraps the Windows performance counter. Divide a difference of CurrentTime values by
+    /// Wraps the system's high-resolution counter (Stopwatch's). Divide a difference of CurrentTime values by
     /// Frequency to get seconds: 30000 ticks at a frequency of 10,000,000 is 3 ms.
     /// </summary>
     internal static class HighPerformanceTimer
@@ -14,11 +13,7 @@ namespace MiteVex
         static HighPerformanceTimer()
         {
             // The frequency is read once, because it stays fixed while the system is running.
-            // Failure here makes any use of the class throw a type initialization error.
-            if (!QueryPerformanceFrequency(out freq))
-            {
-                throw new Win32Exception("High performance timer is not supported");
-            }
+            freq = Stopwatch.Frequency;
         }
 
         /// <summary>
@@ -28,8 +23,7 @@ namespace MiteVex
         {
             get
             {
-                QueryPerformanceCounter(out var tick);
-                return tick;
+                return Stopwatch.GetTimestamp();
             }
         }
 
@@ -40,12 +34,5 @@ namespace MiteVex
         {
             get { return freq; }
         }
-
-
-        [DllImport("kernel32.dll", EntryPoint = "QueryPerformanceCounter")]
-        private static extern bool QueryPerformanceCounter(out long lpPerformanceCount);
-
-        [DllImport("kernel32.dll", EntryPoint = "QueryPerformanceFrequency")]
-        private static extern bool QueryPerformanceFrequency(out long lpFrequency);
     }
 }

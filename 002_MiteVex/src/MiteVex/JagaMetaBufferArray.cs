@@ -417,8 +417,8 @@ namespace MiteVex
 
                     // Event codes differ for echelon index 0 and for every other index, so gaps
                     // from each device can be told apart in the event stream.
-                    EventAggregatorPhys.ScriptsRef[ephysBoxIndex].RunEnvironment.PlxWriteEvent(echelonIndex == 0 ? EVENTCODE_GAP_START_PRIMARY : EVENTCODE_GAP_START_SECONDARY, startTimeTicks);
-                    EventAggregatorPhys.ScriptsRef[ephysBoxIndex].RunEnvironment.PlxWriteEvent(echelonIndex == 0 ? EVENTCODE_GAP_END_PRIMARY : EVENTCODE_GAP_END_SECONDARY, endTimeTicks);
+                    EventAggregatorPhys.ScriptsRef[ephysBoxIndex].RunEnvironment.PlxWriteEvent((short)(echelonIndex == 0 ? EVENTCODE_GAP_START_PRIMARY : EVENTCODE_GAP_START_SECONDARY), startTimeTicks);
+                    EventAggregatorPhys.ScriptsRef[ephysBoxIndex].RunEnvironment.PlxWriteEvent((short)(echelonIndex == 0 ? EVENTCODE_GAP_END_PRIMARY : EVENTCODE_GAP_END_SECONDARY), endTimeTicks);
 
                     this.consecutiveDatagramsAcquired = 0;
                     this.consecutiveCorrectedDatagramsAcquired = 0;
@@ -743,7 +743,7 @@ namespace MiteVex
                                 // The rebuilt header is the cached header with only the USING_TTL
                                 // bit kept in its mode word and the new timestamp. This replaces
                                 // the XOR of the headers, which is not meaningful.
-                                this.cachedDatagram.mode_word &= DataGramHeader.GetModeWord(ModeBit.USING_TTL); // Get rid of every bit in mode word except for USING_TTL
+                                this.cachedDatagram.mode_word &= DataGramHeader.GetModeWord(DataGramHeader.ModeBit.TTL_RECORDING); // Get rid of every bit in mode word except for USING_TTL
                                 this.cachedDatagram.TimeStampSamples = timestamp;
                                 DataGramHeader.CopyDataGramHeader(this.buffers[missingIndex], this.cachedDatagram);
                                 double virtualElapsedTicks = totalRawSamplesAcquired - ((finalDatagramIndex + datagramsReconstructed) * this.cachedDatagram.NumSamplesPerPacket) - ((double)dg.samples_per_second) * TIMESTAMP_LAG_IN_S;

@@ -110,9 +110,9 @@ namespace MiteVex
         {
             lf.CheckClockManipulationAsynchronous();
         }
-        public void StartupCheck(bool b)
+        public void StartupCheck(bool DefaultFolder)
         {
-            lf.StartupCheck(b);
+            lf.StartupCheck(DefaultFolder);
         }
         public bool CheckFreeVersionExpired(TimeSpan ts)
         {

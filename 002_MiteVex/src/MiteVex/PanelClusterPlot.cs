@@ -178,9 +178,9 @@ namespace MiteVex
                     g.DrawRectangle(HaveFocus ? Pens.Red : Pens.Gray, rect);
                 g.DrawString((virtualChannelIndex + 1).ToString(), TextFont, WhiteTextBrush, 3, 2);
             }
-            // Drawing time is reported only for channel index 0 and only under the DC_recordings2
-            // diagnostic setting.
-            if (virtualChannelIndex == 0 && Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticTypeEnum.DC_recordings2)
+            // Drawing time is reported only for channel index 0 and only under the graphics
+            // duration diagnostic setting.
+            if (virtualChannelIndex == 0 && Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.GraphicsDurationChannelZero)
             {
                 double t1 = MasterClock.MillisecondsSinceLaunch();
                 ADBoard ad = EventAggregatorPhys.boardList[boxIndex];

@@ -12,11 +12,6 @@ namespace MiteVex {
   /// Base class for panels shown in SingleGrid.  This does some utility functions (like toggling zoom in/out).
   /// Each child class should have an overridable Plot() function that worries about showing the data iteslf 
   /// </summary>
-  
-  internal interface InterfacePanel
-  {
-    void TriggerErase();
-  }
   internal class PanelGenericPlot : SizeablePanel, InterfacePanel {
 
     public const int BORDER_THICKNESS = 3;

@@ -339,10 +339,10 @@ namespace MiteVex
                 lastGraphics = localGraphics;
             }
 
-            // Create new bitmap and graphics objects for this object
-            bufferedGraphics = BufferedGraphicsManager.Current.Allocate(base.CreateGraphics(), new Rectangle(0, 0, Width, Height));
+            // Create new bitmap and graphics objects for this object (at least 1x1: a minimised panel has size 0)
+            bufferedGraphics = BufferedGraphicsManager.Current.Allocate(base.CreateGraphics(), new Rectangle(0, 0, Math.Max(1, Width), Math.Max(1, Height)));
 
-            localBitmap = new Bitmap(Width, Height);
+            localBitmap = new Bitmap(Math.Max(1, Width), Math.Max(1, Height));
             localGraphics = Graphics.FromImage(localBitmap);
             base.OnResize(eventargs);
         }
@@ -779,9 +779,7 @@ namespace MiteVex
                 }
             }
 
-            // Sends statusTextBuilder to the grid, not the baseStatusText just built. The base
-            // text shows once StatusText copies it in on mouse activity.
-            UpdateStatusText(statusTextBuilder.ToString());
+            UpdateStatusText(baseStatusText.ToString());
         }
 
         /// <summary>

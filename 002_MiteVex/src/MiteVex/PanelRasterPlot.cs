@@ -172,7 +172,7 @@ namespace MiteVex
                     for (int i = 0; i < row.numEventTimes; i++)
                     {
                         int trodeId = row.eventTimes[i].SortIdOneBased;
-                        Pen pen = GetPen(unit, trodeId, trodalness);
+                        Pen pen = GetPen(unit, trodeId, trodalness, false);
                         // Spike times are drawn relative to the stimulation time, so zero falls on
                         // the axis at offsetFraction of the width.
                         plotPoint(g, pen, ticksPerWindow, row.eventTimes[i].TimeInBoxTicks - row.stimInfo.StimulationTimestamp);
@@ -213,7 +213,7 @@ namespace MiteVex
 
         public override void RefreshControlObject()
         {
-            ((ControlRasters)ControlObject).numericUpDownSoftGain.Value = GridInfoRef.xMagnificationIndex;
+            ((ControlRasters)ControlObject).numericUpDownSoftGain.Value = (decimal)GridInfoRef.xMagnificationIndex;
         }
 
         public override void StatusText(int x, int y)

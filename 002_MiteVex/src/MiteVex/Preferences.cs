@@ -200,9 +200,9 @@ namespace MiteVex
             // gives "C:\MED-PC\". The empty string for None makes callers build paths relative to
             // the current directory.
             if (medType == MedPC_Type.MedPC5)
-                return Path.GetPathRoot(Environment.SystemDirectory) + "MED-PC\\";
+                return Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) + "MED-PC\\";
             else if (medType == MedPC_Type.MedPC4)
-                return Path.GetPathRoot(Environment.SystemDirectory) + "MED-PC IV\\";
+                return Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) + "MED-PC IV\\";
             else
                 return "";
         }
@@ -729,7 +729,7 @@ namespace MiteVex
         /// </summary>
         public static void ChooseScriptFolder(bool firstRun)
         {
-            string startPath = Path.GetPathRoot(Environment.SystemDirectory);
+            string startPath = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar);
             if (!firstRun)
             {
                 DialogResult dr = MessageBox.Show("You have not specified a script folder where Med-State programs reside.  Would you like to select it now?", "", MessageBoxButtons.YesNo);

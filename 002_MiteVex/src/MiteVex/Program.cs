@@ -6,7 +6,7 @@ using System.IO;
 using NationalInstruments.DAQmx;
 using System.Drawing;
 using System.Runtime.CompilerServices;
-using GalmevanLibrary.Tools;
+using static GalmevanLibrary.Tools;
 using System.Linq;
 using System.Threading;
 using System.Text;
@@ -58,8 +58,8 @@ namespace MiteVex
         [STAThread]
         static void Main()
         {
-            // Set only after the library call is attempted, so the finally block clears the
-            // running status only if startup got past that point.
+            // Set only when the library call succeeded, so the finally block clears the running
+            // status only through a library that loaded.
             bool success = false;
             try
             {
@@ -83,14 +83,12 @@ namespace MiteVex
 
                         #region Load Library
                         // If the library cannot load, startup continues without third-party
-                        // communication; success is still set, so the finally call may throw again
-                        // on exit.
-                        try { DLL.SetRunningStatus(0, true); }
+                        // communication.
+                        try { DLL.SetRunningStatus(0, true); success = true; }
                         catch (Exception)
                         {
                             MessageBox.Show("Unable to load NS_Library.dll - communication with 3rd party programs will not be available.\r\n\r\nYou might need to reinstall NeuroPhys.");
                         }
-                        success = true;
                         #endregion
                         var version = Environment.Version;
                         #region Splash Screen
@@ -266,8 +264,6 @@ namespace MiteVex
             catch (Exception)
             {
             }
-
-            string CurVersionString = FileVersionInfo.GetVersionInfo(Directory.GetCurrentDirectory() + "\\NationalInstruments.DAQmx.dll").FileVersion;
 
             string instructions =
 @"NI-DAQmx drivers are not installed, or are outdated.

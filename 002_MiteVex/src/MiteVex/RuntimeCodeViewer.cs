@@ -211,7 +211,15 @@ namespace MiteVex
         }
 
         [DllImport("user32.dll", EntryPoint = "LockWindowUpdate", CharSet = CharSet.Auto, SetLastError = true)]
-        private static extern IntPtr LockWindow(IntPtr Handle);
+        private static extern IntPtr LockWindowUpdate(IntPtr Handle);
+
+        /// <summary>
+        /// Locks redraw on Windows only; Mono has no LockWindowUpdate, so there nothing is locked.
+        /// </summary>
+        private static void LockWindow(IntPtr handle)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) LockWindowUpdate(handle);
+        }
 
         /// <summary>
         /// Changes are marshalled to the UI thread with a blocking Invoke. The stored previous

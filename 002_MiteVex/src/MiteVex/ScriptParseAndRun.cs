@@ -250,14 +250,13 @@ namespace MiteVex {
 						default:
 							KeyType keyType = KeyDescriptionSyntaxDictionary.GetType( keyword );
 							switch (keyType) {
-								case KeyType.PreambleKeyword:
+								case KeyType.Preamble:
 									if (ParseExpressionList( KeyNameDictionary[keyword], KeyDescriptionSyntaxDictionary.GetSyntaxString( keyword ), ref expList )) {
 										ProgramTreeRef.AddPreambleCommand( new Command( keyword, expList, RunEnvironment.TextReferences.GetTextLocationFromEndPoints( startHighlightLocation, i ) ) );
 									}
 									break;
 								case KeyType.Command:
 								case KeyType.ExtendedCommand:
-								case KeyType.ConditionalCommand:
 									AppendError( startHighlightLocation, i, "Keyword \"" + KeyNameDictionary[keyword] + "\" is not allowed in preamble statements." );
 									break;
 							}
@@ -1184,7 +1183,7 @@ namespace MiteVex {
 							// In the default branch, continue keeps parsing further commands with
 							// no separator check. Each generic command is validated by its syntax
 							// string.
-							if (keyType == KeyType.PreambleKeyword) { AppendError( KeyNameDictionary[keyString] + " is only allowed during preamble, not as regular command." ); continue; }
+							if (keyType == KeyType.Preamble) { AppendError( KeyNameDictionary[keyString] + " is only allowed during preamble, not as regular command." ); continue; }
 							if (keyType == KeyType.ExtendedCommand && Preferences.Get( Preferences.PreferenceBoolean.AllowEnhancedCode ) == false) { AppendError( KeyNameDictionary[keyString] + " is an extended command - these have not been enabled in program options." ); continue; }
 							string st = KeyDescriptionSyntaxDictionary.GetSyntaxString( keyString );
 							if (ParseExpressionList( name, st, ref expList ) == false) { continue; }

@@ -2331,7 +2331,7 @@ namespace MiteVex
 						{
 							if (exprList.Count == 0)
 							{
-                                e.ErrorWarningList.Add(new ErrorOrWarning(textLocation, KeyNameDictionary[key] + " keyword is not followed by variable name."));
+                                e.AppendError(textLocation, KeyNameDictionary[key] + " keyword is not followed by variable name.");
 								return false;
 							}
 						    e.VarChanged = true;
@@ -2371,8 +2371,8 @@ namespace MiteVex
 								}
 								if (!e.ArrayDict.ContainsKey(expName))
 								{
-									e.ErrorWarningList.Add(new ErrorOrWarning(textLocation, "Array \"" + expName +
-									                                                        "\" was not defined using LIST or DIM"));
+									e.AppendError(textLocation, "Array \"" + expName +
+									                                                        "\" was not defined using LIST or DIM");
 									isExprOK = false;
 									if (!e.CheckCodeFlag)
 									{
@@ -2384,7 +2384,7 @@ namespace MiteVex
 								{
                                     if (!e.CheckCodeFlag || e.IsExprEvalReliable)
                                     {
-                                        e.ErrorWarningList.Add(new ErrorOrWarning(exprList[i].GetTextLocation(), "Subscript " + expSubscript + " for array \"" + expName.ToUpper() + "\" exceeds array maximum index " + (list.Count - 1)));
+                                        e.AppendError(exprList[i].GetTextLocation(), "Subscript " + expSubscript + " for array \"" + expName.ToUpper() + "\" exceeds array maximum index " + (list.Count - 1));
                                         isExprOK = false;
 									}
 									if (!e.CheckCodeFlag)
@@ -2414,7 +2414,7 @@ namespace MiteVex
 						{
 							if (exprList.Count == 0)
 							{
-								e.ErrorWarningList.Add(new ErrorOrWarning(textLocation, "SET command lacks arguments"));
+								e.AppendError(textLocation, "SET command lacks arguments");
 								return false;
 							}
 							e.VarChanged = true;
@@ -2435,7 +2435,7 @@ namespace MiteVex
 								}
 								if (i + 1 >= exprList.Count)
 								{
-									e.ErrorWarningList.Add(new ErrorOrWarning(textLocation, "SET variable lacks assignment"));
+									e.AppendError(textLocation, "SET variable lacks assignment");
 									return false;
 								}
 								decimal value;
@@ -2445,7 +2445,7 @@ namespace MiteVex
 								}
 								catch (Exception ex)
 								{
-									e.ErrorWarningList.Add(new ErrorOrWarning(exprList[i + 1].GetTextLocation(), ex.Message));
+									e.AppendError(exprList[i + 1].GetTextLocation(), ex.Message);
 									isExprOK = false;
 									if (!e.CheckCodeFlag)
 									{
@@ -2466,7 +2466,7 @@ namespace MiteVex
 								}
 								else if (!e.ArrayDict.ContainsKey(expName))
 								{
-									e.ErrorWarningList.Add(new ErrorOrWarning(textLocation, "Array " + expName + " was not defined using LIST or DIM"));
+									e.AppendError(textLocation, "Array " + expName + " was not defined using LIST or DIM");
 									isExprOK = false;
 									if (!e.CheckCodeFlag)
 									{
@@ -2557,11 +2557,11 @@ namespace MiteVex
 						        {
 						            if (!e.CheckCodeFlag || e.IsExprEvalReliable)
 						            {
-						                e.ErrorWarningList.Add(
-						                    new ErrorOrWarning(textLocation,
+						                e.AppendError(
+						                    textLocation,
 						                        "Z pulse command has value " + zArg +
 						                        " that is outside allowed range 1-" +
-						                        Preferences.MAX_ZK_FLAGS));
+						                        Preferences.MAX_ZK_FLAGS);
 						                isExprOK = false;
 						                if (!e.CheckCodeFlag)
 						                {
@@ -2914,7 +2914,7 @@ namespace MiteVex
 									flag = true; // at least one jump command found
 									if (!stateList.ContainsKey(newStateName) && !ScriptRunner.SpecialStatesReverseDictionary.ContainsKey(newStateName))
 									{
-										e.ErrorWarningList.Add(new ErrorOrWarning(current.textLocation, "Jump to undefined state " + newStateName, ErrorType.Error));
+										e.AppendError(current.textLocation, "Jump to undefined state " + newStateName);
 									}
 									// In check mode a jump does not end the statement, so the
 									// commands after it are still checked. The name is only
@@ -2962,7 +2962,7 @@ namespace MiteVex
 						loc = this.TextLocation; // empty statement
 					}
 					// In check mode, every statement must contain at least one jump.
-					e.ErrorWarningList.Add(new ErrorOrWarning(loc, "Error: statement didn't end with JUMP ---> to valid state"));
+					e.AppendError(loc, "Error: statement didn't end with JUMP ---> to valid state");
 				}
 				return true;
 			}

@@ -30,7 +30,10 @@ namespace MiteVex
             mutex = new Mutex(false, mutexId);
 
             // Grants every user full rights, so a copy started under another account can still
-            // open and wait on the same mutex.
+            // open and wait on the same mutex. Where mutexes have no access control (Mono), the
+            // mutex is used as it is.
+            try
+            {
             MutexAccessRule allowEveryoneRule =
     new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
     MutexRights.FullControl, AccessControlType.Allow);
@@ -38,6 +41,8 @@ namespace MiteVex
             MutexSecurity securitySettings = new MutexSecurity();
             securitySettings.AddAccessRule(allowEveryoneRule);
             mutex.SetAccessControl(securitySettings);
+            }
+            catch (PlatformNotSupportedException) { }
 
         }
 

@@ -8,11 +8,8 @@ using FTD2XX_NET;
 using System.Threading;
 using System.Data.SqlClient;
 using System.Xml.Serialization;
-using Slp.r4.XsBase;
 using System.Xml.Linq;
 using MiteVex.Library;
-using MiteVex.SLP_Legacy;
-using MiteVex.ScanSlotHelpers;
 
 //Singleton. One per session/PC
 namespace MiteVex

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Linq;
 using System.Timers;
 using System.Windows.Forms;
-using MiteVex.ProtocolSettingClasses;
 
 namespace MiteVex
 {
@@ -121,29 +120,31 @@ namespace MiteVex
 
         #region Commands for Setting Graph Information
 
+        // A grid that is its own side control (ControlRasters) has no control object to forward to.
+
         public void SetXLabelText(int boxIndex)
         {
-            controlObjectGraphics.SetXLabelText(boxIndex);
+            controlObjectGraphics?.SetXLabelText(boxIndex);
         }
 
         public void SetYLabelText(int boxIndex, MiteVex.DataStructures.VirtualUnitInfo vui)
         {
-            controlObjectGraphics.SetYLabelText(boxIndex, vui);
+            controlObjectGraphics?.SetYLabelText(boxIndex, vui);
         }
 
         public void UpdateStatusText(string s)
         {
-            controlObjectGraphics.UpdateStatusText(s);
+            controlObjectGraphics?.UpdateStatusText(s);
         }
 
         protected void SetZoomXButtonsEnabled()
         {
-            controlObjectGraphics.SetZoomXButtonsEnabled();
+            controlObjectGraphics?.SetZoomXButtonsEnabled();
         }
 
         protected void SetZoomYButtonsEnabled()
         {
-            controlObjectGraphics.SetZoomYButtonsEnabled();
+            controlObjectGraphics?.SetZoomYButtonsEnabled();
         }
 
         #endregion
@@ -180,7 +181,7 @@ namespace MiteVex
                 vr = 1;
             }
 
-            if (YZoomType == ZoomType.linear) // linear
+            if (YZoomType == ZoomType.base10friendly) // linear
             {
                 if (typeof(T) == typeof(PanelLfpPlot))
                 {
@@ -326,7 +327,7 @@ namespace MiteVex
         {
             switch (YZoomType)
             {
-            case ZoomType.linear:
+            case ZoomType.base10friendly:
                 // Clamps the index into the table range and writes it back to the caller. Example:
                 // 20 becomes 15 and gives 100000.
                 if (zoomIndex >= MagnificationValues.Length)
@@ -396,7 +397,7 @@ namespace MiteVex
         {
             switch (XZoomType)
             {
-            case ZoomType.linear:
+            case ZoomType.base10friendly:
                 if (zoomIndex >= MagnificationValues.Length)
                 {
                     zoomIndex = MagnificationValues.Length - 1;

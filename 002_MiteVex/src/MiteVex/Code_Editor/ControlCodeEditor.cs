@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 using System.Linq;
 using MiteVex.Code_Editor.NumberedTextBoxLib;
-using ScriptRunner;
+using static MiteVex.ScriptRunner;
 
 namespace MiteVex.Code_Editor
 {
@@ -399,7 +399,7 @@ namespace MiteVex.Code_Editor
             FileSystemWatcher fsw = (FileSystemWatcher)sender;
 
             // The filter holds the file name, so path plus filter is the watched file.
-            string path = fsw.Path + "\\" + fsw.Filter;
+            string path = Path.Combine(fsw.Path, fsw.Filter);
             DateTime lastWriteTime = File.GetLastWriteTime(path);
             // FileSystemWatcher often raises Changed several times for one save. An event whose
             // file write time is under 0.5 s after the last handled one is dropped. lastRead
@@ -846,6 +846,9 @@ namespace MiteVex.Code_Editor
             if (length <= 0) length = 1; // highlighting zero-length text causes no highlighting
             richTextBox.SelectionLength = length;
             richTextBox.avoidReparsing = true;
+            // Mono's RichTextBox throws when a selection of line ends only is formatted; such a
+            // selection shows nothing anyway.
+            if (richTextBox.SelectedText.Trim('\n').Length > 0)
             switch (type)
             {
                 case HighlightType.RemoveBackColor: richTextBox.SelectionBackColor = richTextBox.BackColor; break;
@@ -1100,9 +1103,12 @@ namespace MiteVex.Code_Editor
             richTextBox.avoidReparsing = true;
             // This replaces the whole font with the underlined standard font, so a bold range
             // loses its bold. Warnings keep their text colour.
-            richTextBox.SelectionFont = fontList.UnderlineFont;
-            if (errType == ScriptRunner.ErrorType.Error)
-                richTextBox.SelectionColor = Color.Red;
+            if (richTextBox.SelectedText.Trim('\n').Length > 0) // line ends only: see Highlight
+            {
+                richTextBox.SelectionFont = fontList.UnderlineFont;
+                if (errType == ScriptRunner.ErrorType.Error)
+                    richTextBox.SelectionColor = Color.Red;
+            }
             if (!useBackBuffer)
             {
                 richTextBox.SelectionStart = previousSelectionStart;

@@ -5,8 +5,7 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using ScriptParseAndRun;
-using ScriptRunner;
+using static MiteVex.ScriptRunner;
 using GalmevanLibrary;
 
 
@@ -121,12 +120,12 @@ namespace MiteVex.Code_Editor
 			// An empty script folder falls back to the root of the system drive.
 			if (initialFolder == "")
 			{
-				initialFolder = Path.GetPathRoot(Environment.SystemDirectory);
+				initialFolder = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar);
 			}
 			if (!Directory.Exists(initialFolder))
 			{
 				MessageBox.Show("Warning: default script folder \"" + Preferences.ScriptFolder + "\" does not exist. Please choose a valid default script folder in program Preferences");
-				initialFolder = Path.GetPathRoot(Environment.SystemDirectory);
+				initialFolder = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar);
 			}
 
 			try
@@ -1951,7 +1950,7 @@ namespace MiteVex.Code_Editor
 			refreshHighlightingToolStripMenuItem1.Name = "refreshHighlightingToolStripMenuItem1";
 			refreshHighlightingToolStripMenuItem1.Size = new System.Drawing.Size(267, 22);
 			refreshHighlightingToolStripMenuItem1.Text = "Refresh highlighting for all tabs";
-			refreshHighlightingToolStripMenuItem1.Click += RefreshCurrentTab;
+			refreshHighlightingToolStripMenuItem1.Click += refreshAllTabsToolStripMenuItem_Click;
 			// 
 			// refreshHighlightingForThisTabOnlyToolStripMenuItem
 			// 

@@ -1,4 +1,3 @@
-using MiteVex.Code_Editor.Properties;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -148,6 +147,15 @@ namespace MiteVex.Code_Editor
             //Release the device context handle obtained by a previous call
             e.Graphics.ReleaseHdc(hdc);
 
+            // Where EM_FORMATRANGE renders nothing (Mono returns 0), the page is drawn as plain text.
+            if (res == IntPtr.Zero && charFrom < charTo)
+            {
+                string rest = Text.Substring(charFrom, charTo - charFrom);
+                e.Graphics.MeasureString(rest, Font, e.MarginBounds.Size, StringFormat.GenericDefault, out int fitted, out _);
+                e.Graphics.DrawString(rest.Substring(0, fitted), Font, Brushes.Black, e.MarginBounds, StringFormat.GenericDefault);
+                return charFrom + Math.Max(fitted, 1);
+            }
+
             //Returns the number of characters printer thus far
             return res.ToInt32();
         }
@@ -267,8 +275,11 @@ namespace MiteVex.Code_Editor
                         return;
                     }
 
+                    // Mono's box inserts the line end only on the key press, which OnKeyPress
+                    // drops, so it is inserted here as well.
+                    SelectedText = "\n";
                     redoStack.Clear();
-                    base.OnKeyDown(e);
+                    e.Handled = true;
                     return;
                 }
                 else if (e.KeyCode == Keys.X && e.Control == true)

@@ -16,7 +16,7 @@ namespace MiteVex.DataStructures
         public CircularBuffer<double> RecentFilteredSamples;
 
         /// <summary>
-        /// Keep track of the timestamp of the first of the <see cref="SpikePlotBuffer.NumElementsPopulated"/> samples
+        /// Virtual tick just after the newest sample in <see cref="RecentFilteredSamples"/>, i.e. the start of the next buffer
         /// </summary>
         public long RecentFilteredSamplesTimestamp;
 

@@ -81,11 +81,11 @@ namespace MiteVex.DataStructures
 			return DaqBoxDescriptorArray[boxIndex];
 		}
 
-		public void SetDevice(int boxIndex, int numChannels, string uniqueID, int _internalID) {
+		public void SetDevice(int boxIndex, int numChannels, string uniqueID, int _internalID = -1) {
 			DaqBoxDescriptorArray[boxIndex] = new DaqBoxDescriptor(numChannels, uniqueID, _internalID);
 		}
 
-		public void SetDevice(int boxIndex, int bank, int numChannels, bool bankMode, string uniqueID, int _internalID) {
+		public void SetDevice(int boxIndex, int bank, int numChannels, bool bankMode, string uniqueID, int _internalID = -1) {
 			DaqBoxDescriptorArray[boxIndex] = new DaqBoxDescriptor(bank, numChannels, bankMode, uniqueID, _internalID);
 		}
 
@@ -174,7 +174,7 @@ namespace MiteVex.DataStructures
 				return new DaqBoxDescriptor(0, "", -1);
 			}
 
-			public DaqBoxDescriptor(int numChannelsAtAssignment, string uniqueID, int _internalDeviceIndex) {
+			public DaqBoxDescriptor(int numChannelsAtAssignment, string uniqueID, int _internalDeviceIndex = -1) {
 				NumChannels = numChannelsAtAssignment;
 				Bank = 0;
 
@@ -189,7 +189,7 @@ namespace MiteVex.DataStructures
 				}
 			}
 
-			public DaqBoxDescriptor(int bank, int numChannelsAtAssignment, bool bankMode, string uniqueID, int _internalID) {
+			public DaqBoxDescriptor(int bank, int numChannelsAtAssignment, bool bankMode, string uniqueID, int _internalID = -1) {
 				NumChannels = numChannelsAtAssignment;
 				Bank = bank;
 				BankMode = bankMode;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using ClassLibraryShared;
-using MiteVex.BehavioralDataCollection;
 
 namespace MiteVex.DataStructures {
     internal partial class EphysRawData {
@@ -126,11 +125,11 @@ namespace MiteVex.DataStructures {
             // The pre-event part that lies before the current buffer is written from the stored
             // history, oldest first. The start is then moved to the buffer start, so WriteDatafile
             // goes on from there. Example: start 40 ticks before RecentFilteredSamplesTimestamp
-            // writes PeekFromNewest(40) down to PeekFromNewest(1).
+            // writes PeekFromNewest(39) down to PeekFromNewest(0).
             if (chan.WaveformStartWrite < chan.RecentFilteredSamplesTimestamp) {
                 int numBounceSamples = (int)(chan.RecentFilteredSamplesTimestamp - chan.WaveformStartWrite);
                 for (int j = 0; j < numBounceSamples; j++)
-                    sr.RunEnvironment.TXTfile.Write($"\t{chan.RecentFilteredSamples.PeekFromNewest(numBounceSamples - j)}");       // send stored samples from before the current buffer
+                    sr.RunEnvironment.TXTfile.Write($"\t{chan.RecentFilteredSamples.PeekFromNewest(numBounceSamples - 1 - j)}");       // send stored samples from before the current buffer
                 chan.WaveformStartWrite = chan.RecentFilteredSamplesTimestamp;
             }
 
@@ -141,7 +140,7 @@ namespace MiteVex.DataStructures {
             globalConfigRef = config;
 
             EventAggregatorPhys.StartedStoppedDaqInput += EventAggregatorPhys_StartedStoppedDaq;    // when acq board starts and stops State=1 for start
-            InitFilter(config.AvailableDeviceInfoRef.Count, maxOperantChambers);
+            InitFilter(config.VirtualFromPhysicalArray.GetLength(0), maxOperantChambers);
         }
 
         private void EventAggregatorPhys_StartedStoppedDaq(bool state, int restartCount, int startBoxIndex, int endBoxIndex) {
@@ -310,7 +309,7 @@ namespace MiteVex.DataStructures {
                 try {
                     if (diagnosticFilePath == null) {
                         diagnosticFilePath = now.Year + "_" + now.Month.ToString("00") + "_" + now.Day.ToString("00") + "_" + now.Hour.ToString("00") + "-" + now.Minute.ToString("00") + "-" + now.Second.ToString("00") + "_DiagnosticGraphLog.txt";
-                        diagnosticFilePath = ClassLibraryShared.Preferences.GetAppDataFolderFullPath() + "\\" + diagnosticFilePath;
+                        diagnosticFilePath = Preferences.GetAppDataFolderFullPath() + "\\" + diagnosticFilePath;
                         sw = new StreamWriter(diagnosticFilePath);
                         sw.WriteLine(Preferences.DiagnosticTypeNames[(Preferences.DiagnosticType)Preferences.Get(Preferences.PreferenceInteger.DiagnosticType)]);      // one-time diagnostic file header
                         sw.WriteLine("\n");
@@ -388,7 +387,7 @@ namespace MiteVex.DataStructures {
             double timeStamp1 = MasterClock.MillisecondsSinceLaunch();
             DemuxAndOversample(waveform, waveformOffset, devInstance, destinationChannelList, numRawSamplesPerChannel, miniBufferStartTimeInVirtualTicks, multiChannelSource, voltsPerUnitScaling);
 
-            if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.PerBoardTiming) {
+            if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.OversampleCalculationDuration) {
                 double timeStamp2 = MasterClock.MillisecondsSinceLaunch();
                 StoreDiagnosticBoard(devInstance, timeStamp2 - timeStamp1, false);
             }
@@ -880,8 +879,8 @@ namespace MiteVex.DataStructures {
                             chan.WaveformStartWrite = chan.BufferStartTimeInVirtualBoardTicks;  // floor
 
                         // These are offsets into the current buffer. The written range is shifted
-                        // by PreSpikeSamples because Filtered holds carry-over samples ahead of
-                        // the buffer proper.
+                        // by SpikeWaveNumSamples because Filtered holds that many carry-over
+                        // samples ahead of the buffer proper.
                         int waveformStart = (int)(chan.WaveformStartWrite - chan.BufferStartTimeInVirtualBoardTicks);
                         int waveformEnd = (int)(chan.WaveformEndWrite - chan.BufferStartTimeInVirtualBoardTicks);
 
@@ -889,7 +888,7 @@ namespace MiteVex.DataStructures {
                             if (waveformEnd > currentBufferSize)
                                 waveformEnd = currentBufferSize;    // this buffer only, bounded by next event
 
-                            sr.RunEnvironment.TXTfile.WriteValueList((long)channelTimestamp, chan.Filtered, HSconfig.PreSpikeSamples + waveformStart, waveformEnd);
+                            sr.RunEnvironment.TXTfile.WriteValueList((long)channelTimestamp, chan.Filtered, HSconfig.SpikeWaveNumSamples + waveformStart, waveformEnd);
 
                             // Moving the start forward by the end offset makes the next buffer's
                             // offset begin at 0 or earlier, where it is floored to the buffer

@@ -1,6 +1,5 @@
 #region Using Directives
 
-using MiteVex.Globals;
 using System.Windows.Forms;
 
 #endregion // Using Directives
