@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Windows.Forms;
 
-// Mono's Windows Forms is not safe with controls made on several threads at once.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MiteVex.Tests
 {

@@ -119,6 +119,8 @@ namespace MiteVex
             Rectangle screen = Screen.PrimaryScreen.WorkingArea;
             ClientSize = new Size(Math.Min(size.Width + 30, screen.Width - 40),
                 Math.Min(size.Height + checkBoxAdvanced.Height + 50, screen.Height - 60));
+            Left = Math.Max(screen.Left, Math.Min(Left, screen.Right - Width));
+            Top = Math.Max(screen.Top, Math.Min(Top, screen.Bottom - Height));
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)

@@ -64,6 +64,16 @@ namespace MiteVex
             Hide();
         }
 
+        /// <summary>
+        /// Mono leaves a form disabled when it was shown modeless before and is shown with
+        /// ShowDialog later on.
+        /// </summary>
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            if (Visible) Enabled = true;
+            base.OnVisibleChanged(e);
+        }
+
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             if (e.CloseReason == CloseReason.UserClosing && !Modal)

@@ -768,8 +768,10 @@ namespace MiteVex
             ContextMenuStrip theSender = (ContextMenuStrip)sender;
             VirtualUnitInfo vui;
             // The clicked panel's unit is remembered so that the menu item handlers know which box
-            // and channel to act on.
-            this.mostRecentNeuronClicked = vui = ((PanelClusterPlot)theSender.SourceControl).VUI;
+            // and channel to act on. Mono leaves SourceControl unset when the panel opens the menu
+            // with Show(); the panel's mouse-down has just selected its channel, so the selected
+            // unit is the clicked one.
+            this.mostRecentNeuronClicked = vui = ((PanelClusterPlot)theSender.SourceControl)?.VUI ?? EventAggregatorPhys.GetSelectedVirtualUnit();
             if (vui != null)
             {
                 bool isVertical;
@@ -784,7 +786,7 @@ namespace MiteVex
         {
             ContextMenuStrip theSender = (ContextMenuStrip)sender;
             VirtualUnitInfo vui;
-            this.mostRecentNeuronClicked = vui = ((PanelSpikePlot)theSender.SourceControl).VUI;
+            this.mostRecentNeuronClicked = vui = ((PanelSpikePlot)theSender.SourceControl)?.VUI ?? EventAggregatorPhys.GetSelectedVirtualUnit();
             if (vui == null)
                 return;
             EnableChannelMenuItems(!vui.Exclude);
@@ -811,7 +813,7 @@ namespace MiteVex
         {
             ContextMenuStrip theSender = (ContextMenuStrip)sender;
             VirtualUnitInfo vui;
-            this.mostRecentNeuronClicked = vui = ((PanelLfpPlot)theSender.SourceControl).VUI;
+            this.mostRecentNeuronClicked = vui = ((PanelLfpPlot)theSender.SourceControl)?.VUI ?? EventAggregatorPhys.GetSelectedVirtualUnit();
             if (vui == null)
                 return;
 

@@ -503,6 +503,7 @@ internal partial class FormMain : Form
                     tabControlMain.ItemSize = new Size((int)strSize.Width + 12, (int)strSize.Height + 5);
             }
             adjustedOwnerDrawTabSize = true;
+            tabControlMain.Invalidate(); // tabs drawn before the resize are redrawn at the new size
         }
         r.Offset(1, padding);
         TextRenderer.DrawText(e.Graphics, tabPage.Text, tabOwnerDrawFont, r, tabPage.ForeColor);
@@ -716,7 +717,7 @@ internal partial class FormMain : Form
         int virtChan = clusterPlotGridArray[ephysBoxIndex].GridInfo.FocusedPanelIndex;
         if (virtChan < 0)
             return;
-        EventAggregatorPhys.daqManager.EphysData[ephysBoxIndex, virtChan].SortPointBuffer.Clear();
+        EventAggregatorPhys.daqManager.EphysData[ephysBoxIndex, virtChan]?.SortPointBuffer.Clear();
         clusterPlotGridArray[ephysBoxIndex].PanelArray[virtChan].InvalidateEraseRedraw();
     }
 

@@ -154,17 +154,11 @@ namespace MiteVex
             this.contextMenuStripSortBoxes.SuspendLayout();
             this.contextMenuStripLFP.SuspendLayout();
             this.SuspendLayout();
-            // 
-            // menuStrip1
-            // 
             this.menuStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.fileToolStripMenuItem,
             this.toolsToolStripMenuItem,
             this.aboutToolStripMenuItem});
             this.menuStrip1.Name = "menuStrip1";
-            // 
-            // fileToolStripMenuItem
-            // 
             this.fileToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.saveEphysConfigurationToolStripMenuItem,
             this.loadEphysConfigurationToolStripMenuItem,
@@ -197,9 +191,6 @@ namespace MiteVex
             this.exitToolStripMenuItem.Name = "exitToolStripMenuItem";
             this.exitToolStripMenuItem.Text = "E&xit";
             this.exitToolStripMenuItem.Click += new System.EventHandler(this.exitToolStripMenuItem_Click);
-            // 
-            // toolsToolStripMenuItem
-            // 
             this.toolsToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.optionsToolStripMenuItem,
             this.basicSetupToolStripMenuItem1,
@@ -224,9 +215,6 @@ namespace MiteVex
             this.showDiagnosticWindowToolStripMenuItem.Name = "showDiagnosticWindowToolStripMenuItem";
             this.showDiagnosticWindowToolStripMenuItem.Text = "Show diagnostic window";
             this.showDiagnosticWindowToolStripMenuItem.Click += new System.EventHandler(this.toolStripMenuItemShowDiagnosticWindow_Click);
-            // 
-            // aboutToolStripMenuItem
-            // 
             this.aboutToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.registerProductToolStripMenuItem,
             this.aboutNeuroPhysToolStripMenuItem,
@@ -237,22 +225,16 @@ namespace MiteVex
             this.registerProductToolStripMenuItem.Text = "Register product...";
             this.registerProductToolStripMenuItem.Click += new System.EventHandler(this.registerProductToolStripMenuItem_Click);
             this.aboutNeuroPhysToolStripMenuItem.Name = "aboutNeuroPhysToolStripMenuItem";
-            this.aboutNeuroPhysToolStripMenuItem.Text = "About...";
+            this.aboutNeuroPhysToolStripMenuItem.Text = "About NeuroPhys...";
             this.aboutNeuroPhysToolStripMenuItem.Click += new System.EventHandler(this.aboutNeuroPhysToolStripMenuItem_Click);
             this.licenseUsingLocalhostServerToolStripMenuItem.Name = "licenseUsingLocalhostServerToolStripMenuItem";
             this.licenseUsingLocalhostServerToolStripMenuItem.Text = "License using localhost server";
             this.licenseUsingLocalhostServerToolStripMenuItem.Click += new System.EventHandler(this.licenseUsingLocalhostServerToolStripMenuItem_Click);
-            // 
-            // panelTopBar
-            // 
             this.panelTopBar.Controls.Add(this.toolStrip1);
             this.panelTopBar.Controls.Add(this.panelTopRightButtons);
             this.panelTopBar.Dock = System.Windows.Forms.DockStyle.Top;
             this.panelTopBar.Name = "panelTopBar";
-            this.panelTopBar.Size = new System.Drawing.Size(1264, 35);
-            // 
-            // toolStrip1
-            // 
+            this.panelTopBar.Size = new System.Drawing.Size(1180, 35);
             this.toolStrip1.GripStyle = System.Windows.Forms.ToolStripGripStyle.Hidden;
             this.toolStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.toolStripButtonStartAcq,
@@ -293,9 +275,6 @@ namespace MiteVex
             this.toolStripButtonShowDataFolder.Name = "toolStripButtonShowDataFolder";
             this.toolStripButtonShowDataFolder.Text = "Data folder";
             this.toolStripButtonShowDataFolder.Click += new System.EventHandler(this.toolStripButtonShowDataFolder_Click);
-            // 
-            // panelTopRightButtons
-            // 
             this.panelTopRightButtons.Controls.Add(this.comboBoxViewStyle);
             this.panelTopRightButtons.Controls.Add(this.buttonResetTiles);
             this.panelTopRightButtons.Controls.Add(this.checkBoxKeepOnTop);
@@ -304,7 +283,7 @@ namespace MiteVex
             this.panelTopRightButtons.Controls.Add(this.buttonOpenConfigFolder);
             this.panelTopRightButtons.Dock = System.Windows.Forms.DockStyle.Right;
             this.panelTopRightButtons.Name = "panelTopRightButtons";
-            this.panelTopRightButtons.Size = new System.Drawing.Size(400, 35);
+            this.panelTopRightButtons.Size = new System.Drawing.Size(390, 35);
             this.comboBoxViewStyle.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.comboBoxViewStyle.Items.AddRange(new object[] {
             "Tabbed",
@@ -338,25 +317,16 @@ namespace MiteVex
             this.buttonOpenConfigFolder.Size = new System.Drawing.Size(90, 23);
             this.buttonOpenConfigFolder.Text = "Config folder";
             this.buttonOpenConfigFolder.Click += new System.EventHandler(this.buttonOpenConfigFolder_Click);
-            // 
-            // richTextBoxStatusLine
-            // 
             this.richTextBoxStatusLine.Dock = System.Windows.Forms.DockStyle.Bottom;
             this.richTextBoxStatusLine.Name = "richTextBoxStatusLine";
             this.richTextBoxStatusLine.ReadOnly = true;
-            this.richTextBoxStatusLine.Size = new System.Drawing.Size(1264, 36);
+            this.richTextBoxStatusLine.Size = new System.Drawing.Size(1180, 36);
             this.richTextBoxStatusLine.Text = "";
-            // 
-            // panelMainTabContainer
-            // 
             this.panelMainTabContainer.Controls.Add(this.tabControlMain);
             this.panelMainTabContainer.Dock = System.Windows.Forms.DockStyle.Fill;
             this.panelMainTabContainer.Name = "panelMainTabContainer";
-            this.panelMainTabContainer.Size = new System.Drawing.Size(1264, 666);
+            this.panelMainTabContainer.Size = new System.Drawing.Size(1180, 605);
             this.panelMainTabContainer.Resize += new System.EventHandler(this.panelMain_Resize);
-            // 
-            // tabControlMain
-            // 
             this.tabControlMain.Controls.Add(this.tabPageRunStatus);
             this.tabControlMain.Controls.Add(this.tabPageCode);
             this.tabControlMain.Controls.Add(this.tabPageSpikes);
@@ -368,29 +338,21 @@ namespace MiteVex
             this.tabControlMain.DrawMode = System.Windows.Forms.TabDrawMode.OwnerDrawFixed;
             this.tabControlMain.Name = "tabControlMain";
             this.tabControlMain.SelectedIndex = 0;
-            this.tabControlMain.Size = new System.Drawing.Size(1264, 666);
+            this.tabControlMain.SizeMode = System.Windows.Forms.TabSizeMode.Fixed;
+            this.tabControlMain.Size = new System.Drawing.Size(1180, 605);
             this.tabControlMain.DrawItem += new System.Windows.Forms.DrawItemEventHandler(this.tabControlMain_DrawItem);
             this.tabControlMain.SelectedIndexChanged += new System.EventHandler(this.TabControlMain_SelectedIndexChanged);
-            // 
-            // tabPageRunStatus
-            // 
             this.tabPageRunStatus.Controls.Add(this.splitContainerSessionStatus);
             this.tabPageRunStatus.Name = "tabPageRunStatus";
             this.tabPageRunStatus.Text = "Show run status";
-            // 
-            // splitContainerSessionStatus
-            // 
             this.splitContainerSessionStatus.Dock = System.Windows.Forms.DockStyle.Fill;
             this.splitContainerSessionStatus.Name = "splitContainerSessionStatus";
             this.splitContainerSessionStatus.Orientation = System.Windows.Forms.Orientation.Horizontal;
             this.splitContainerSessionStatus.Panel1.Controls.Add(this.tabControlInputsOutputs);
             this.splitContainerSessionStatus.Panel2.Controls.Add(this.tabControlTextOutput);
-            this.splitContainerSessionStatus.Size = new System.Drawing.Size(1256, 640);
+            this.splitContainerSessionStatus.Size = new System.Drawing.Size(1172, 579);
             this.splitContainerSessionStatus.SplitterDistance = 250;
             this.splitContainerSessionStatus.Resize += new System.EventHandler(this.splitContainerSessionStatus_Resize);
-            // 
-            // tabControlInputsOutputs
-            // 
             this.tabControlInputsOutputs.Controls.Add(this.tabPageHardwareInputs);
             this.tabControlInputsOutputs.Controls.Add(this.tabPageHardwareOutputs);
             this.tabControlInputsOutputs.Dock = System.Windows.Forms.DockStyle.Fill;
@@ -399,18 +361,12 @@ namespace MiteVex
             this.tabPageHardwareInputs.Text = "Sessions and TTL inputs";
             this.tabPageHardwareOutputs.Name = "tabPageHardwareOutputs";
             this.tabPageHardwareOutputs.Text = "TTL outputs";
-            // 
-            // tabControlTextOutput
-            // 
             this.tabControlTextOutput.Controls.Add(this.tabPageClassic);
             this.tabControlTextOutput.Dock = System.Windows.Forms.DockStyle.Fill;
             this.tabControlTextOutput.Name = "tabControlTextOutput";
             this.tabPageClassic.Controls.Add(this.dataGridViewClassicOutput);
             this.tabPageClassic.Name = "tabPageClassic";
             this.tabPageClassic.Text = "Classic view";
-            // 
-            // dataGridViewClassicOutput
-            // 
             this.dataGridViewClassicOutput.AllowUserToAddRows = false;
             this.dataGridViewClassicOutput.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] {
             this.Box});
@@ -419,17 +375,11 @@ namespace MiteVex
             this.dataGridViewClassicOutput.ReadOnly = true;
             this.Box.HeaderText = "Station ";
             this.Box.Name = "Box";
-            // 
-            // tabPageCode
-            // 
             this.tabPageCode.Controls.Add(this.tabControlCodePages);
             this.tabPageCode.Name = "tabPageCode";
             this.tabPageCode.Text = "Show code";
             this.tabControlCodePages.Dock = System.Windows.Forms.DockStyle.Fill;
             this.tabControlCodePages.Name = "tabControlCodePages";
-            // 
-            // tabPageSpikes
-            // 
             this.tabPageSpikes.Controls.Add(this.splitContainerSpikes);
             this.tabPageSpikes.Name = "tabPageSpikes";
             this.tabPageSpikes.Text = "Show Spikes";
@@ -439,9 +389,6 @@ namespace MiteVex
             this.splitContainerSpikes.Panel2.Controls.Add(this.tabControlNeuronsOrUSV);
             this.tabControlNeuronsOrUSV.Dock = System.Windows.Forms.DockStyle.Fill;
             this.tabControlNeuronsOrUSV.Name = "tabControlNeuronsOrUSV";
-            // 
-            // tabPageClusters
-            // 
             this.tabPageClusters.Controls.Add(this.splitContainerSorting);
             this.tabPageClusters.Name = "tabPageClusters";
             this.tabPageClusters.Text = "Show clusters";
@@ -454,9 +401,6 @@ namespace MiteVex
             this.controlClusters.Name = "controlClusters";
             this.tabControlClusters.Dock = System.Windows.Forms.DockStyle.Fill;
             this.tabControlClusters.Name = "tabControlClusters";
-            // 
-            // tabPageRasters
-            // 
             this.tabPageRasters.Controls.Add(this.splitContainerRasters);
             this.tabPageRasters.Name = "tabPageRasters";
             this.tabPageRasters.Text = "Show rasters";
@@ -469,9 +413,6 @@ namespace MiteVex
             this.controlRasters.Name = "controlRasters";
             this.tabControlRasters.Dock = System.Windows.Forms.DockStyle.Fill;
             this.tabControlRasters.Name = "tabControlRasters";
-            // 
-            // tabPageInterspike
-            // 
             this.tabPageInterspike.Controls.Add(this.splitContainerInterspike);
             this.tabPageInterspike.Name = "tabPageInterspike";
             this.tabPageInterspike.Text = "Show interspike intervals";
@@ -484,9 +425,6 @@ namespace MiteVex
             this.controlInterspikes.Name = "controlInterspikes";
             this.tabControlInterspike.Dock = System.Windows.Forms.DockStyle.Fill;
             this.tabControlInterspike.Name = "tabControlInterspike";
-            // 
-            // tabPageFieldPotentials
-            // 
             this.tabPageFieldPotentials.Controls.Add(this.splitContainerFields);
             this.tabPageFieldPotentials.Name = "tabPageFieldPotentials";
             this.tabPageFieldPotentials.Text = "Show field potentials";
@@ -499,9 +437,6 @@ namespace MiteVex
             this.controlFieldPotentials1.Name = "controlFieldPotentials1";
             this.tabControlFieldPotentials.Dock = System.Windows.Forms.DockStyle.Fill;
             this.tabControlFieldPotentials.Name = "tabControlFieldPotentials";
-            // 
-            // contextMenuStripNeurons
-            // 
             this.contextMenuStripNeurons.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.enableRecordingSpikesToolStripMenuItem,
             this.toolStripMenuItemRecordAllFilteredSamples,
@@ -544,9 +479,6 @@ namespace MiteVex
             this.disableAllToolStripMenuItem.Name = "disableAllToolStripMenuItem";
             this.disableAllToolStripMenuItem.Text = "Disable spike recording on all channels";
             this.disableAllToolStripMenuItem.Click += new System.EventHandler(this.disableAllToolStripMenuItem_Click);
-            // 
-            // contextMenuStripSortBoxes
-            // 
             this.contextMenuStripSortBoxes.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.removeThisSortBoxToolStripMenuItem,
             this.removeAllSortBoxesToolStripMenuItem,
@@ -576,9 +508,6 @@ namespace MiteVex
             this.toolStripMenuItemClearOnePanelClusterDots.Name = "toolStripMenuItemClearOnePanelClusterDots";
             this.toolStripMenuItemClearOnePanelClusterDots.Text = "Clear cluster dots on this panel";
             this.toolStripMenuItemClearOnePanelClusterDots.Click += new System.EventHandler(this.toolStripMenuItemClearOnePanelClusterDots_Click);
-            // 
-            // contextMenuStripLFP
-            // 
             this.contextMenuStripLFP.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.toolStripMenuItemLFP_EnableLFP,
             this.toolStripSeparator9,
@@ -595,19 +524,16 @@ namespace MiteVex
             this.toolStripMenuItemReferenceAllChannelsToGroundEEG.Name = "toolStripMenuItemReferenceAllChannelsToGroundEEG";
             this.toolStripMenuItemReferenceAllChannelsToGroundEEG.Text = "Reference all to ground";
             this.toolStripMenuItemReferenceAllChannelsToGroundEEG.Click += new System.EventHandler(this.toolStripMenuItemReferenceAllChannelsToGroundEEG_Click);
-            // 
-            // FormMain
-            // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.ClientSize = new System.Drawing.Size(1264, 761);
+            this.ClientSize = new System.Drawing.Size(1180, 700);
             this.Controls.Add(this.panelMainTabContainer);
             this.Controls.Add(this.richTextBoxStatusLine);
             this.Controls.Add(this.panelTopBar);
             this.Controls.Add(this.menuStrip1);
             this.MainMenuStrip = this.menuStrip1;
             this.Name = "FormMain";
-            this.Text = "MiteVex";
+            this.Text = "NeuroPhys";
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MainForm_FormClosing);
             this.menuStrip1.ResumeLayout(false);
             this.menuStrip1.PerformLayout();

@@ -587,7 +587,6 @@ namespace MiteVex
             this.buttonRestoreFirstRunStatus.TabIndex = 23;
             this.buttonRestoreFirstRunStatus.Text = "Delete configuration and restore first-run status";
             this.buttonRestoreFirstRunStatus.UseVisualStyleBackColor = true;
-            this.buttonRestoreFirstRunStatus.Visible = false;
             this.buttonRestoreFirstRunStatus.Click += new System.EventHandler(this.buttonRestoreFirstRunStatus_Click);
             // 
             // buttonBrowseTotalRecordFolder

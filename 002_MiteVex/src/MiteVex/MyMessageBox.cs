@@ -10,10 +10,12 @@ namespace MiteVex
     /// </summary>
     public class MyMessageBox : Form
     {
-        readonly FlowLayoutPanel panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(10) };
-        readonly Label labelText = new Label { AutoSize = true, MaximumSize = new Size(500, 0), Margin = new Padding(3, 8, 3, 8) };
-        readonly Label[] labelLines = { new Label { AutoSize = true }, new Label { AutoSize = true } };
-        readonly Button buttonOK = new Button { Text = "OK", Anchor = AnchorStyles.None };
+        const int MaxTextWidth = 500;
+        readonly Control picture;
+        readonly Label labelText = new Label();
+        readonly Label[] labelLines = { new Label(), new Label() };
+        readonly Button buttonOK = new Button { Text = "OK" };
+        bool showButton = true;
 
         /// <summary>
         /// Set when the user closes the box (for the splash screen: the user wants to quit).
@@ -26,15 +28,42 @@ namespace MiteVex
             MaximizeBox = MinimizeBox = false;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterScreen;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            this.picture = picture;
             if (picture != null)
-                panel.Controls.Add(picture);
-            panel.Controls.Add(labelText);
-            panel.Controls.AddRange(labelLines);
-            panel.Controls.Add(buttonOK);
-            Controls.Add(panel);
+                Controls.Add(picture);
+            Controls.Add(labelText);
+            Controls.AddRange(labelLines);
+            Controls.Add(buttonOK);
             buttonOK.Click += (s, e) => Close();
+        }
+
+        /// <summary>
+        /// Stacks the picture, the text, the status lines and the button, and sizes the box to
+        /// them.
+        /// </summary>
+        void Arrange()
+        {
+            int y = 10, width = 200;
+            if (picture != null)
+            {
+                picture.Location = new Point(10, y);
+                y += picture.Height + 10;
+                width = Math.Max(width, picture.Width);
+            }
+            foreach (Label label in new[] { labelText, labelLines[0], labelLines[1] })
+            {
+                label.Size = TextRenderer.MeasureText(label.Text, label.Font, new Size(MaxTextWidth, 0), TextFormatFlags.WordBreak);
+                label.Location = new Point(10, y);
+                y += label.Text.Length > 0 ? label.Height + 6 : 0;
+                width = Math.Max(width, label.Width);
+            }
+            buttonOK.Visible = showButton;
+            if (showButton)
+            {
+                buttonOK.Location = new Point(10 + (width - buttonOK.Width) / 2, y + 4);
+                y += buttonOK.Height + 8;
+            }
+            ClientSize = new Size(width + 20, y + 6);
         }
 
         public void ShowSplash(string text, string caption, string status)
@@ -42,7 +71,8 @@ namespace MiteVex
             Text = caption;
             labelText.Text = text;
             labelLines[0].Text = status;
-            buttonOK.Visible = false;
+            showButton = false;
+            Arrange();
             Show();
             Refresh();
         }
@@ -54,6 +84,7 @@ namespace MiteVex
         public void UpdateLabelText(string text, int line = 0)
         {
             labelLines[line].Text = text;
+            Arrange();
             Refresh();
             Application.DoEvents();
         }
@@ -61,7 +92,8 @@ namespace MiteVex
         public void ShowNoButton(string text)
         {
             labelText.Text = text;
-            buttonOK.Visible = false;
+            showButton = false;
+            Arrange();
             Show();
             Refresh();
         }
@@ -74,6 +106,7 @@ namespace MiteVex
         {
             var box = new MyMessageBox(null) { TopMost = true };
             box.labelText.Text = text;
+            box.Arrange();
             box.Show();
             if (timeoutMs <= 0)
                 return;

@@ -249,8 +249,12 @@ namespace MiteVex
             RichTextBox rtb = rtbPrograms[boxIndex];
             rtb.SelectionStart = start;
             rtb.SelectionLength = length;
-            rtb.SelectionFont = underlineFont;
-            rtb.SelectionColor = Color.Red;
+            // Mono's RichTextBox throws when line ends alone are formatted; they show nothing.
+            if (rtb.SelectedText.Trim('\n').Length > 0)
+            {
+                rtb.SelectionFont = underlineFont;
+                rtb.SelectionColor = Color.Red;
+            }
             return rtb.GetLineFromCharIndex(start);
         }
 

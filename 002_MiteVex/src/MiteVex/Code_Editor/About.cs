@@ -17,7 +17,7 @@ namespace MiteVex.Code_Editor
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(300, 110);
             Label label = new Label { Location = new Point(12, 12), Size = new Size(276, 50), Text = "Med-Edit script editor\r\n" + Application.ProductName + " version " + Application.ProductVersion };
-            Button ok = new Button { Text = "OK", Location = new Point(213, 75), DialogResult = DialogResult.OK };
+            Button ok = new Button { Text = "OK", Location = new Point(213, 75) };
             ok.Click += (s, e) => Hide();
             Controls.Add(label);
             Controls.Add(ok);

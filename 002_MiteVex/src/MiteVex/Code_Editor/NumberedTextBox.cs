@@ -81,6 +81,7 @@ namespace MiteVex.Code_Editor.NumberedTextBoxLib
                 RealEditBox.avoidReparsing = true;
                 CopyRtf(RealEditBox, rtf, text.Length);
                 RealEditBox.ResumePainting();
+                UpdateGutter();
             });
         }
 
