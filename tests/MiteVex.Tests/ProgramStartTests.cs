@@ -6,15 +6,21 @@ using Xunit;
 
 namespace MiteVex.Tests
 {
+    [Collection("Program")]
     public class ProgramStartTests
     {
-        [Fact]
-        public void FirstStartChoosesFreeVersionShowsMainWindowAndExitsCleanly()
+        private readonly RunningProgram program;
+
+        public ProgramStartTests(RunningProgram program)
         {
-            var program = new RunningProgram();
+            this.program = program;
+        }
+
+        [Fact]
+        public void FirstStartChoosesFreeVersionAndShowsMainWindow()
+        {
             Assert.Contains(program.Robot.Messages, m => m.StartsWith("Free version, fully functional FOREVER"));
             Assert.True(program.Run(() => program.Main.MainMenuStrip != null && program.Main.MainMenuStrip.Items.Count > 0));
-            Assert.Null(program.Exit());
         }
     }
 }

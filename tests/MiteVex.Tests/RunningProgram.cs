@@ -10,11 +10,18 @@ using Xunit;
 namespace MiteVex.Tests
 {
     /// <summary>
+    /// The tests that need the running program share one: Program.Main runs once per process.
+    /// </summary>
+    [CollectionDefinition("Program")]
+    public class ProgramCollection : ICollectionFixture<RunningProgram> { }
+
+    /// <summary>
     /// The program started as Program.Main starts it, on a thread of its own, from a first start
     /// (the tests' home is emptied): a robot answers the first start's dialogs as a user would,
-    /// choosing the free version, the simulated device and the TTL box's assignment.
+    /// choosing the free version, the simulated device and the TTL box's assignment. At the end
+    /// it is closed as the user closes it, and Program.Main must return without an exception.
     /// </summary>
-    internal sealed class RunningProgram : IDisposable
+    public sealed class RunningProgram : IDisposable
     {
         public readonly DialogRobot Robot = new DialogRobot();
         private readonly Thread thread;
@@ -40,7 +47,7 @@ namespace MiteVex.Tests
             Wait(() => Program.formMain != null && Program.formMain.IsHandleCreated && Program.formMain.Visible, 180);
         }
 
-        public FormMain Main => Program.formMain;
+        internal FormMain Main => Program.formMain;
 
         /// <summary>Runs f on the program's window thread.</summary>
         public T Run<T>(Func<T> f) => (T)Main.Invoke(f);
@@ -63,7 +70,7 @@ namespace MiteVex.Tests
         /// Closes the main window as the user does (the exit question answered OK) and waits for
         /// Program.Main to return; returns what it threw, if anything.
         /// </summary>
-        public Exception Exit()
+        private Exception Exit()
         {
             Robot.Answer("Really exit?", form => Robot.Click(form, "OK"));
             Main.BeginInvoke((MethodInvoker)(() => Main.Close()));
@@ -74,8 +81,9 @@ namespace MiteVex.Tests
 
         public void Dispose()
         {
-            if (thread.IsAlive)
-                Exit();
+            Exception e = thread.IsAlive ? Exit() : mainException;
+            if (e != null)
+                throw new Exception("Program.Main ended with an exception", e);
         }
     }
 
