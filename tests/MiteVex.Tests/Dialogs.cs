@@ -18,6 +18,8 @@ namespace MiteVex.Tests
 
         public Dialogs()
         {
+            // Mono's file dialogs open on the desktop folder, which a new home lacks.
+            System.IO.Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
             timer.Tick += (s, e) => AnswerOpenDialogs();
             timer.Start();
         }
@@ -27,16 +29,19 @@ namespace MiteVex.Tests
             foreach (Form form in new List<Form>(Application.OpenForms.Cast()))
             {
                 Type type = form.GetType();
+                if (form.InvokeRequired)
+                    continue; // the running program's
                 if (type.Name == "MessageBoxForm")
                 {
                     Messages.Add((string)Field(type, "msgbox_text").GetValue(form));
-                    ((Button[])Field(type, "buttons").GetValue(form))[0].PerformClick();
+                    form.BeginInvoke(new Action(((Button[])Field(type, "buttons").GetValue(form))[0].PerformClick));
                 }
                 else if (type.Name == "DialogForm" && FileName != null)
                 {
                     object dialog = Field(type, "owner").GetValue(form);
                     ((ComboBox)Field(typeof(FileDialog), "fileNameComboBox").GetValue(dialog)).Text = FileName;
-                    ((Button)Field(typeof(FileDialog), "openSaveButton").GetValue(dialog)).PerformClick();
+                    // Clicked from the message queue, so that a box the click opens is answered too.
+                    form.BeginInvoke(new Action(((Button)Field(typeof(FileDialog), "openSaveButton").GetValue(dialog)).PerformClick));
                 }
             }
         }

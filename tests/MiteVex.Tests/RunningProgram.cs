@@ -33,6 +33,7 @@ namespace MiteVex.Tests
             foreach (string folder in new[] { ".config", ".mono", "Documents" })
                 if (Directory.Exists(Path.Combine(home, folder)))
                     Directory.Delete(Path.Combine(home, folder), true);
+            Directory.CreateDirectory(Path.Combine(home, "Desktop")); // where Mono's file dialogs open
 
             Robot.Answer("Register", form => Robot.Click(form, "Run FREE version"));
             Robot.Answer("Basic setup", form => Robot.Click(form, "OK"));
@@ -138,6 +139,8 @@ namespace MiteVex.Tests
             Form[] forms;
             try { forms = Application.OpenForms.Cast<Form>().ToArray(); }
             catch (InvalidOperationException) { return; }
+            // The program reuses its dialogs: a hidden one is answered again when it comes back.
+            answered.RemoveWhere(f => !forms.Contains(f) || !f.Visible);
             foreach (Form form in forms)
             {
                 if (answered.Contains(form) || !form.Visible || !form.IsHandleCreated)
@@ -160,6 +163,8 @@ namespace MiteVex.Tests
                         Messages.Add(message);
                 form.BeginInvoke((MethodInvoker)(() =>
                 {
+                    if (!form.Visible)
+                        return;
                     if (answer != null)
                         answer(form);
                     else

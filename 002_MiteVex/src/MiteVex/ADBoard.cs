@@ -1549,7 +1549,7 @@ namespace MiteVex
                 catch (Exception e)
                 {
                     Program.ModelessWarnings("Unable to start audio output: " + e.Message);
-                    waveOut?.Dispose();
+                    try { waveOut?.Dispose(); } catch (Exception) { } // a device that failed to open can fail to close too
                     waveOut = null;
                     restartAudioMonitorFlag = false;
                     EventAggregatorPhys.OnAudioChanged(AudioEnabledState.Off);

@@ -394,6 +394,9 @@ namespace MiteVex {
             FormChannelManager.IgnoreCellChanges = true;
             DataGridViewObject.AllowUserToResizeRows = false;
             DataGridViewObject.SuspendLayout();
+            // Left while its column still exists: Mono's grid fails to leave a clicked cell once
+            // the columns are cleared.
+            DataGridViewObject.CurrentCell = null;
             DataGridViewObject.Columns.Clear();
             DataGridViewObject.Rows.Clear();
 
@@ -1305,7 +1308,9 @@ namespace MiteVex {
                         if (!DisableHardwareUpdating)
                             mostRecentRowClicked = e.RowIndex;
 
-                        break;
+                        // The update (if any) was sent above; going on to the final send would
+                        // send the unset UpdateInfo, which excludes the channel.
+                        return;
                     }
                 case DataGridColumnFunction.HardwareReferenceSelection: {
 

@@ -419,6 +419,9 @@ namespace MiteVex
                 // The script picker is modal, so the load below only happens after the user closes
                 // it.
                 ChooseScript();
+                // A station loaded from the dialog (Load All Stations) is already taken care of.
+                if (EventAggregatorPhys.ScriptsRef[rowIndex].RunEnvironment.LoadedAndNotStopped)
+                    return;
 
                 // Load but don't start ephys!
                 if (!formLoadStartStopPrograms.LoadOneBox(rowIndex, recordEphys: false, out string loadedProgramName))

@@ -798,7 +798,7 @@ internal partial class FormMain : Form
         try
         {
             string p = Preferences.Get(Preferences.PreferenceString.EphysDataFolder);
-            Process.Start("explorer", p);
+            Program.OpenFolder(p);
         }
         catch (Exception ex)
         {

@@ -63,7 +63,7 @@ namespace MiteVex
                 string appConfigFolder = Preferences.GetAppDataFolderFullPath();
                 // A missing folder or failed launch surfaces as a message box rather than an
                 // unhandled exception.
-                Process.Start("explorer", appConfigFolder);
+                Program.OpenFolder(appConfigFolder);
             }
             catch (Exception ex)
             {
@@ -76,7 +76,7 @@ namespace MiteVex
             try
             {
                 string dataFolder = Preferences.Get(Preferences.PreferenceString.EphysDataFolder);
-                Process.Start("explorer", dataFolder);
+                Program.OpenFolder(dataFolder);
             }
             catch (Exception ex)
             {

@@ -768,6 +768,13 @@ namespace MiteVex
             {
                 SetStartingState();
             }
+            else
+            {
+                // Mono keeps each message box shown over this reused dialog as an owned form; at
+                // exit their finalizers would lay the dialog out after its fonts are gone.
+                foreach (Form owned in OwnedForms)
+                    RemoveOwnedForm(owned);
+            }
         }
 
         public void SetSelection(int i)

@@ -242,6 +242,8 @@ namespace MiteVex
             var filename = "";
 
             var s = EventAggregatorPhys.ScriptsRef[boxIndex];
+            // The data file gets the TTL event channels, as a session without a script does.
+            s.RunEnvironment.EventNames.CreateLocalScriptEvents(s.ScriptTypeLocalOrRemote, s.RunEnvironment.RecordEphys);
             
             // Channel configuration is passed only when ephys recording was requested at load
             // time; otherwise null.

@@ -492,9 +492,10 @@ namespace MiteVex
             
             double lastX = x + (unplottedSamples * xStep);
 
-            // Clears the band the new samples will cover, starting one step back so the old reset
-            // line is wiped as well.
-            g.FillRectangle(BackgroundBrush, Convert.ToInt32(Math.Floor(x - xStep + 1)), 0, (float)(lastX - x), Height);
+            // Clears the band the new samples will cover, starting one step back and reaching two
+            // pixels further, so the old reset line just after x is wiped as well even when the new
+            // samples cover less than a pixel.
+            g.FillRectangle(BackgroundBrush, Convert.ToInt32(Math.Floor(x - xStep + 1)), 0, (float)(lastX - x) + 2, Height);
 
             // Draw zero line
             if (vui.RecordLfp)
@@ -813,7 +814,9 @@ namespace MiteVex
 
         protected override void OnMouseDown(MouseEventArgs e)
         {
-            if (e.Button != MouseButtons.Left)
+            // A right click selects the channel too: the context menu acts on the selected
+            // channel where it is not told its source panel (Mono).
+            if (e.Button != MouseButtons.Left && e.Button != MouseButtons.Right)
             {
                 return;
             }

@@ -369,7 +369,17 @@ Proceed to download?";
         public static void BrowseToLogFolder()
         {
             string folder = Path.GetDirectoryName(logFilePath[STANDARD_LOG]);
-            Process.Start("explorer", folder);
+            OpenFolder(folder);
+        }
+
+        /// <summary>
+        /// Shows a folder in the system's file browser: Explorer on Windows, elsewhere the desktop's
+        /// opener (xdg-open), given the path with the system's separators.
+        /// </summary>
+        public static void OpenFolder(string folder)
+        {
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT ? "explorer" : "xdg-open",
+                "\"" + folder.Replace('\\', Path.DirectorySeparatorChar) + "\"");
         }
 
         public static void AppendDiagnosticLogTextTimestamp(string text, int logFileNum = STANDARD_LOG)

@@ -154,7 +154,7 @@ namespace MiteVex
                 // Each error occupies exactly one line, so line k of this box maps to
                 // cachedErrors[k] when clicked; an error string containing a newline would break
                 // that mapping.
-                rtbErrors[boxIndex].AppendText("File: " + eow.SourceTextFilepath + "\tLine: " + lineNum.ToString() + "\t" + eow.ErrString + "\n");
+                rtbErrors[boxIndex].AppendText("File: " + eow.SourceTextFilepath + "\tLine: " + (lineNum + 1).ToString() + "\t" + eow.ErrString + "\n");
             }
             #region Highlight differences for diagnotics
             Int32 count = 0;
@@ -365,6 +365,10 @@ namespace MiteVex
                 ScriptRunner.TextLocation teStart = state.TextLocation;
 
                 HighlightLocation(boxIndex, teStart.ExpandedPosition, teStart.TextLength, Color.LightGreen);
+                // Mono's RichTextBox keeps a back colour but does not paint it, so there the
+                // state's text is coloured instead.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                    rtbPrograms[boxIndex].SelectionColor = Color.Green;
 
                 // The caret is at the first highlighted state, so only that state is scrolled into
                 // view, and only when asked.

@@ -680,8 +680,10 @@ namespace MiteVex {
 		bool ParseLibraryName( out string libName ) {
 			int iold = i;
 			if (ParseIdentifierLong( out libName )) {
+				int nameEnd = i;
 				if (MatchSkipSpaces( ".lib" )) {
-					libName = libName + ".lib";
+					// The file name keeps its case as written, for case-sensitive file systems.
+					libName = ProgText.Substring( iold, nameEnd - iold ) + ProgText.Substring( i - 4, 4 );
 					return true;
 				} else { i = iold; return false; }
 			} else { i = iold; return false; }

@@ -2199,10 +2199,10 @@ namespace MiteVex
 
 				if (!e.CheckCodeFlag)
 				{
-                    // These are output event codes: On writes 50 + output number and Off writes
-                    // 100 + output number. The cast to short is needed because Plexon event
-                    // channels are 16-bit.
-                    e.PlxWriteEvent((short)(outputNumber + (key == ScriptRunner.Keyword.On ? 50 : 100)), (long)curTime);
+                    // These are output event codes: On writes 50 + line index and Off writes
+                    // 100 + line index, as the event names and the input codes count them (output 1
+                    // is 50). The cast to short is needed because Plexon event channels are 16-bit.
+                    e.PlxWriteEvent((short)(outputNumber - 1 + (key == ScriptRunner.Keyword.On ? 50 : 100)), (long)curTime);
 				}
 			}
 

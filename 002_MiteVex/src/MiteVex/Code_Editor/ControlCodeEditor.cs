@@ -229,6 +229,9 @@ namespace MiteVex.Code_Editor
 
             Filepath = _filepath;
 
+            // Changes are handled on this control's thread: Mono does not serve message boxes
+            // opened on the watcher's threads.
+            fsw.SynchronizingObject = this;
             fsw.Changed += new FileSystemEventHandler(FswChanged);
             // Untitled files have nothing on disk to watch.
             if (!_filepath.StartsWith("untitled"))
@@ -443,8 +446,8 @@ namespace MiteVex.Code_Editor
                     return;
                 }
                 string filetext = File.ReadAllText(path);
-                // FileSystemWatcher raises events on a worker thread. The file is read here, and
-                // the control update is posted to the UI thread.
+                // The file is read here, and the control update is posted to run after this
+                // handler.
                 BeginInvoke(new Action(() =>
                 {
                     // RichTextBox keeps line breaks as a single '\n', so the loaded text is

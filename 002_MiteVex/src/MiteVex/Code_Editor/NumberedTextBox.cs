@@ -99,19 +99,22 @@ namespace MiteVex.Code_Editor.NumberedTextBoxLib
         }
 
         /// <summary>
-        /// Runs work on the control's thread. The calling task gives up waiting when a key is
-        /// pressed, since the UI thread then waits for the task.
+        /// Runs work on the editor window's thread. The calling task gives up waiting when a key is
+        /// pressed, since the UI thread then waits for the task. The window decides, not this
+        /// control: a box on a tab never shown has no handle yet, and Mono would then create it on
+        /// the calling thread.
         /// </summary>
         private bool RunOnUiThread(Action work)
         {
+            Control window = TopLevelControl ?? this;
             if (IsDisposed) { return false; }
-            if (!InvokeRequired) { work(); return true; }
-            IAsyncResult result = BeginInvoke(work);
+            if (!window.InvokeRequired) { work(); return true; }
+            IAsyncResult result = window.BeginInvoke(work);
             while (!result.AsyncWaitHandle.WaitOne(20))
             {
                 if (FormCodeEditor.KeyEventOccurred || IsDisposed) { return false; }
             }
-            EndInvoke(result);
+            window.EndInvoke(result);
             return true;
         }
     }
