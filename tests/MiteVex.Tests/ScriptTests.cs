@@ -272,7 +272,7 @@ namespace MiteVex.Tests
                 ((FormSearchReplace)form).SearchString = "S3";
                 program.Robot.Click(form, "Find");
             });
-            Assert.Equal("Found 2 occurrences of \"S3\"", program.Run(() => editor.Get<TabPage>("tabPageSearchResults").Text));
+            RunningProgram.Wait(() => program.Run(() => editor.Get<TabPage>("tabPageSearchResults").Text) == "Found 2 occurrences of \"S3\"");
 
             // Right-click on a macro reference, then Go to definition, shows the macro in its library.
             program.Run(() =>
