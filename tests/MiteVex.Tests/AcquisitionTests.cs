@@ -318,9 +318,13 @@ namespace MiteVex.Tests
         /// </summary>
         private void Menu(string item, string file = null)
         {
+            bool answered = false;
             if (file != null)
                 program.Robot.Answer("DialogForm", form =>
                 {
+                    if (answered)
+                        return; // a later file dialog is another test's
+                    answered = true;
                     object dialog = Get(form, "owner");
                     ((ComboBox)Get(dialog, "fileNameComboBox")).Text = file;
                     ((Button)Get(dialog, "openSaveButton")).PerformClick();
