@@ -350,12 +350,14 @@ namespace MiteVex.Tests
         {
             if (EventAggregatorPhys.boardList[0].DevInfo.DeviceShortNameWithSubType.StartsWith(name))
                 return;
-            Dialog("basicSetupToolStripMenuItem1", () => DaqManager.formBasicSelectDaq, form =>
+            // The robot's answer: its first-start answer would otherwise press OK first.
+            program.Robot.Answer("Basic setup", form =>
             {
                 ListBox list = DialogRobot.All(form).OfType<ListBox>().Single();
                 list.SelectedIndex = list.Items.Cast<string>().ToList().FindIndex(s => s.StartsWith(name));
                 program.Robot.Click(form, "OK");
             });
+            program.Main.BeginInvoke((MethodInvoker)(() => ((ToolStripMenuItem)Get(program.Main, "basicSetupToolStripMenuItem1")).PerformClick()));
             RunningProgram.Wait(() => program.Run(() => program.Main.Visible && EventAggregatorPhys.boardList[0] != null
                 && EventAggregatorPhys.boardList[0].DevInfo.DeviceShortNameWithSubType.StartsWith(name)), 120);
         }

@@ -458,12 +458,14 @@ namespace MiteVex.Tests
         {
             if (EventAggregatorPhys.boardList[0].DevInfo.DeviceShortNameWithSubType.StartsWith(name))
                 return;
-            Answering<FormSetupSingleStation>(form =>
+            // The robot's answer: its first-start answer would otherwise press OK first.
+            program.Robot.Answer("Basic setup", form =>
             {
                 ListBox list = DialogRobot.All(form).OfType<ListBox>().Single();
                 list.SelectedIndex = list.Items.Cast<string>().ToList().FindIndex(s => s.StartsWith(name));
                 program.Robot.Click(form, "OK");
-            }, () => Field<ToolStripMenuItem>(Main, "basicSetupToolStripMenuItem1").PerformClick());
+            });
+            Main.BeginInvoke((MethodInvoker)(() => Field<ToolStripMenuItem>(Main, "basicSetupToolStripMenuItem1").PerformClick()));
             RunningProgram.Wait(() => program.Run(() => Main.Visible && EventAggregatorPhys.boardList[0] != null
                 && EventAggregatorPhys.boardList[0].DevInfo.DeviceShortNameWithSubType.StartsWith(name)), 120);
         }
