@@ -9,6 +9,7 @@ using ClassLibraryShared;
 using MiteVex.DataStructures;
 using NAudio.Wave;
 using Xunit;
+using static MiteVex.Tests.Reflect;
 
 namespace MiteVex.Tests
 {
@@ -56,7 +57,7 @@ namespace MiteVex.Tests
         [Fact]
         public void NiStationOnStandInDriverAcquiresAndItsStimulationPulsesFillRasters()
         {
-            UseDevice("National Instruments");
+            program.UseDevice("National Instruments");
             try
             {
                 Connect();
@@ -71,14 +72,14 @@ namespace MiteVex.Tests
             }
             finally
             {
-                UseDevice("Simulated");
+                program.UseDevice("Simulated");
             }
         }
 
         [Fact]
         public void JagaStationReceivesTheSendersDatagramsAndRecordsTheNativeFile()
         {
-            UseDevice("JAGA16");
+            program.UseDevice("JAGA16");
             string exe = Path.Combine(Path.GetDirectoryName(typeof(AcquisitionTests).Assembly.Location), "../../../../../stubs/JagaSender/bin/Debug/net48/JagaSender.exe");
             Process sender = Process.Start(new ProcessStartInfo("mono", "\"" + Path.GetFullPath(exe) + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             try
@@ -105,14 +106,14 @@ namespace MiteVex.Tests
                     sender.Kill();
                 Preferences.Set(Preferences.PreferenceBoolean.AutoReconnect, false);
                 Disconnect();
-                UseDevice("Simulated");
+                program.UseDevice("Simulated");
             }
         }
 
         [Fact]
         public void PennyStationReceivesTheReceiversTransfers()
         {
-            UseDevice("JAGA Penny");
+            program.UseDevice("JAGA Penny");
             try
             {
                 Connect();
@@ -122,7 +123,7 @@ namespace MiteVex.Tests
             }
             finally
             {
-                UseDevice("Simulated");
+                program.UseDevice("Simulated");
             }
         }
 
@@ -205,7 +206,7 @@ namespace MiteVex.Tests
         [Fact]
         public void AudioReadHandsTheSelectedChannelResampled()
         {
-            UseDevice("JAGA Penny");
+            program.UseDevice("JAGA Penny");
             FieldInfo waveOut = typeof(ADBoard).GetField("waveOut", BindingFlags.Instance | BindingFlags.NonPublic);
             var controls = (ControlSpikes)Get(program.Main, "controlSpikes");
             ADBoard board = null;
@@ -265,7 +266,7 @@ namespace MiteVex.Tests
                     waveOut.SetValue(board, null);
                 program.Run(() => controls.trackBarVolume.Value = 30);
                 Disconnect();
-                UseDevice("Simulated");
+                program.UseDevice("Simulated");
             }
         }
 
@@ -286,17 +287,6 @@ namespace MiteVex.Tests
         }
 
         #region Helpers
-
-        private static object Get(object o, string field)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (f != null)
-                    return f.GetValue(o);
-            }
-            throw new MissingFieldException(o.GetType().Name, field);
-        }
 
         private static ChannelRawData Channel(int channel) => EventAggregatorPhys.daqManager.EphysData[0, channel];
 
@@ -341,25 +331,6 @@ namespace MiteVex.Tests
             program.Main.BeginInvoke((MethodInvoker)(() => ((ToolStripMenuItem)Get(program.Main, item)).PerformClick()));
             RunningProgram.Wait(() => program.Run(() => dialog() != null && dialog().Visible));
             program.Run(() => answer(dialog()));
-        }
-
-        /// <summary>
-        /// Chooses the station's device in Tools > Basic setup and waits for the relaunched interface.
-        /// </summary>
-        private void UseDevice(string name)
-        {
-            if (EventAggregatorPhys.boardList[0].DevInfo.DeviceShortNameWithSubType.StartsWith(name))
-                return;
-            // The robot's answer: its first-start answer would otherwise press OK first.
-            program.Robot.Answer("Basic setup", form =>
-            {
-                ListBox list = DialogRobot.All(form).OfType<ListBox>().Single();
-                list.SelectedIndex = list.Items.Cast<string>().ToList().FindIndex(s => s.StartsWith(name));
-                program.Robot.Click(form, "OK");
-            });
-            program.Main.BeginInvoke((MethodInvoker)(() => ((ToolStripMenuItem)Get(program.Main, "basicSetupToolStripMenuItem1")).PerformClick()));
-            RunningProgram.Wait(() => program.Run(() => program.Main.Visible && EventAggregatorPhys.boardList[0] != null
-                && EventAggregatorPhys.boardList[0].DevInfo.DeviceShortNameWithSubType.StartsWith(name)), 120);
         }
 
         /// <summary>

@@ -8,6 +8,7 @@ using System.Xml;
 using ClassLibraryShared;
 using MiteVex.DataStructures;
 using Xunit;
+using static MiteVex.Tests.Reflect;
 
 namespace MiteVex.Tests
 {
@@ -475,17 +476,6 @@ namespace MiteVex.Tests
         }
 
         #region Helpers
-
-        private static object Get(object o, string field)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (f != null)
-                    return f.GetValue(o);
-            }
-            throw new MissingFieldException(o.GetType().Name, field);
-        }
 
         private GridOfPanels<T> Grid<T>(string field) where T : PanelGenericPlot, InterfacePanel, new()
         {

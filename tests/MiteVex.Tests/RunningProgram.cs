@@ -55,6 +55,25 @@ namespace MiteVex.Tests
 
         public void Run(Action a) => Main.Invoke(a);
 
+        /// <summary>
+        /// Chooses the station's device in Tools > Basic setup and waits for the relaunched interface.
+        /// </summary>
+        public void UseDevice(string name)
+        {
+            if (EventAggregatorPhys.boardList[0].DevInfo.DeviceShortNameWithSubType.StartsWith(name))
+                return;
+            // The robot's answer: its first-start answer would otherwise press OK first.
+            Robot.Answer("Basic setup", form =>
+            {
+                ListBox list = DialogRobot.All(form).OfType<ListBox>().Single();
+                list.SelectedIndex = list.Items.Cast<string>().ToList().FindIndex(s => s.StartsWith(name));
+                Robot.Click(form, "OK");
+            });
+            Main.BeginInvoke((MethodInvoker)(() => Main.Get<ToolStripMenuItem>("basicSetupToolStripMenuItem1").PerformClick()));
+            Wait(() => Run(() => Main.Visible && EventAggregatorPhys.boardList[0] != null
+                && EventAggregatorPhys.boardList[0].DevInfo.DeviceShortNameWithSubType.StartsWith(name)), 120);
+        }
+
         /// <summary>Waits until condition holds (checked on the test's thread), failing after timeoutSeconds.</summary>
         public static void Wait(Func<bool> condition, double timeoutSeconds = 20)
         {

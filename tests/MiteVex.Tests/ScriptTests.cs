@@ -70,8 +70,19 @@ namespace MiteVex.Tests
 
     internal static class Reflect
     {
-        public static T Get<T>(this object o, string field) =>
-            (T)o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
+        public static T Get<T>(this object o, string field) => (T)Get(o, field);
+
+        /// <summary>A field of the object, declared by its class or a base class.</summary>
+        public static object Get(object o, string field)
+        {
+            for (Type t = o.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (f != null)
+                    return f.GetValue(o);
+            }
+            throw new MissingFieldException(o.GetType().Name, field);
+        }
 
         public static object Call(this object o, string method, params object[] args) =>
             o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, args);

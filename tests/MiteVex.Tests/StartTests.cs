@@ -321,7 +321,7 @@ namespace MiteVex.Tests
         [Fact]
         public void RawOptionsOfAJagaStationChooseItsNativeFile()
         {
-            UseDevice("JAGA Penny");
+            program.UseDevice("JAGA Penny");
             FormRawOptions options = FormMain.formRawOptions;
             try
             {
@@ -344,7 +344,7 @@ namespace MiteVex.Tests
             finally
             {
                 // The relaunch builds the station grid and the raw options anew.
-                UseDevice("Simulated");
+                program.UseDevice("Simulated");
             }
         }
 
@@ -449,25 +449,6 @@ namespace MiteVex.Tests
         {
             Click("toolStripButtonStopAcq");
             RunningProgram.Wait(() => !EventAggregatorPhys.IsDaqConnected(0), 30);
-        }
-
-        /// <summary>
-        /// Chooses the station's device in Tools > Basic setup and waits for the relaunched interface.
-        /// </summary>
-        private void UseDevice(string name)
-        {
-            if (EventAggregatorPhys.boardList[0].DevInfo.DeviceShortNameWithSubType.StartsWith(name))
-                return;
-            // The robot's answer: its first-start answer would otherwise press OK first.
-            program.Robot.Answer("Basic setup", form =>
-            {
-                ListBox list = DialogRobot.All(form).OfType<ListBox>().Single();
-                list.SelectedIndex = list.Items.Cast<string>().ToList().FindIndex(s => s.StartsWith(name));
-                program.Robot.Click(form, "OK");
-            });
-            Main.BeginInvoke((MethodInvoker)(() => Field<ToolStripMenuItem>(Main, "basicSetupToolStripMenuItem1").PerformClick()));
-            RunningProgram.Wait(() => program.Run(() => Main.Visible && EventAggregatorPhys.boardList[0] != null
-                && EventAggregatorPhys.boardList[0].DevInfo.DeviceShortNameWithSubType.StartsWith(name)), 120);
         }
 
         #endregion
