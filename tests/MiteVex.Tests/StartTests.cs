@@ -378,19 +378,9 @@ namespace MiteVex.Tests
 
         #region Helpers
 
-        private static T Field<T>(object o, string name)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (f != null)
-                    return (T)f.GetValue(o);
-            }
-            throw new MissingFieldException(o.GetType().Name, name);
-        }
+        private static T Field<T>(object o, string name) => (T)Reflect.Get(o, name);
 
-        private static object Call(object o, string method, params object[] args) =>
-            o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(o, args);
+        private static object Call(object o, string method, params object[] args) => Reflect.Call(o, method, args);
 
         /// <summary>Clicks a menu item or toolbar button of the main window.</summary>
         private void Click(string item) => program.Run(() => Field<ToolStripItem>(Main, item).PerformClick());
