@@ -21,6 +21,9 @@ namespace MiteVex.Tests
         {
             Assert.Contains(program.Robot.Messages, m => m.StartsWith("Free version, fully functional FOREVER"));
             Assert.True(program.Run(() => program.Main.MainMenuStrip != null && program.Main.MainMenuStrip.Items.Count > 0));
+            // NS_Library (the link to MED-PC) is found: neither of its messages, and the link is on.
+            Assert.DoesNotContain(program.Robot.Messages, m => m.Contains("NS_Library.dll"));
+            Assert.True(Program.HaveDLL);
         }
     }
 }
