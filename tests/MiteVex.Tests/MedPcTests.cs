@@ -98,8 +98,9 @@ namespace MiteVex.Tests
         }
 
         /// <summary>
-        /// Video commands 3 and 4 enable and disable the station's tracking check box; with it on,
-        /// command 0's positions are recorded as the VideoTrackX/Y channels of the session's file.
+        /// Video commands 3 and 4 enable and disable the station's tracking check box; with it
+        /// clicked on, command 0's positions are recorded as the VideoTrackX/Y channels of the
+        /// session's file.
         /// </summary>
         [Fact]
         public void VideoTrackerEnablesTrackingAndItsPositionsAreRecorded()
@@ -107,7 +108,12 @@ namespace MiteVex.Tests
             CheckBoxGrid grid = program.Main.Get<CheckBoxGrid>("checkboxGrid");
             Send("video 1 3 0 0");
             RunningProgram.Wait(() => program.Run(() => grid.GetCellEnabledStatus(0, CheckBoxGrid.COL_VIDEO_TRACK)));
-            program.Run(() => grid.dgvInput.Rows[0].Cells[CheckBoxGrid.COL_VIDEO_TRACK].Value = true);
+            // The user's click on the check box.
+            program.Run(() =>
+            {
+                grid.dgvInput.CurrentCell = grid.dgvInput.Rows[0].Cells[CheckBoxGrid.COL_VIDEO_TRACK];
+                grid.dgvInput.Call("OnCellContentClick", new DataGridViewCellEventArgs(CheckBoxGrid.COL_VIDEO_TRACK, 0));
+            });
 
             Send("program 1 Tracking", "task 1 10 0 0");
             RunningProgram.Wait(() => Script.RunEnvironment.LoadedAndNotStopped, 20);

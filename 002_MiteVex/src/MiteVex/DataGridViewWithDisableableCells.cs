@@ -15,6 +15,8 @@ namespace MiteVex
 				MultiSelect = true;
 				CellPainting += new DataGridViewCellPaintingEventHandler(DataGridViewDisableableCheckBoxes_CellPainting);
 				CurrentCellDirtyStateChanged += new EventHandler(dgvOutput_CurrentCellDirtyStateChanged);
+				// Mono's checkbox cells take a click without marking the cell dirty: it is committed here.
+				CellContentClick += (sender, e) => CommitEdit(DataGridViewDataErrorContexts.Commit);
 				CellValidating += new DataGridViewCellValidatingEventHandler(DataGridViewX_CellValidating);
 				DataError += new DataGridViewDataErrorEventHandler(DataGridViewX_DataError);
 				SelectionChanged += new EventHandler(DataGridViewDisableableCheckBoxes_SelectionChanged);
