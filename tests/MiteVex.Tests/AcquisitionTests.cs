@@ -147,10 +147,7 @@ namespace MiteVex.Tests
                 program.Run(() => { foreach (VirtualUnitInfo vui in channels) vui.RecordLfp = false; });
             }
 
-            var plx = new DataFilesPlexon(Dialogs.TextBox());
-            using (new Dialogs())
-                Assert.True(plx.ReadDisplayAllHeaders(null, new RichTextBox(), DataPath(env.EphysDataFilename), new FileBase.SelectiveLoadParameters()));
-            EphysDataArray data = plx.DataArray;
+            EphysDataArray data = Dialogs.ReadPlx(DataPath(env.EphysDataFilename)).DataArray;
             for (int c = 0; c < data.SingleWireArray.Length; c++)
             {
                 Assert.Equal(c < 4, data.SingleWireArray[c].NumTotalReadSpikes > 0);

@@ -62,6 +62,15 @@ namespace MiteVex.Tests
         {
             timer.Dispose();
         }
+
+        /// <summary>Reads a .plx file with the library's reader, its message boxes answered.</summary>
+        public static ClassLibraryShared.DataFilesPlexon ReadPlx(string path)
+        {
+            var reader = new ClassLibraryShared.DataFilesPlexon(TextBox());
+            using (new Dialogs())
+                Xunit.Assert.True(reader.ReadDisplayAllHeaders(null, new RichTextBox(), path, new ClassLibraryShared.FileBase.SelectiveLoadParameters()));
+            return reader;
+        }
     }
 
     internal static class FormCollectionExtensions

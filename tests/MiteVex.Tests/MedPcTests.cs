@@ -36,14 +36,6 @@ namespace MiteVex.Tests
                 }
         }
 
-        private static DataFilesPlexon ReadPlx(string plx)
-        {
-            var reader = new DataFilesPlexon(Dialogs.TextBox());
-            using (new Dialogs())
-                Assert.True(reader.ReadDisplayAllHeaders(null, new RichTextBox(), plx, new FileBase.SelectiveLoadParameters()));
-            return reader;
-        }
-
         /// <summary>The session's .plx file (a name already taken in that minute gets a "_").</summary>
         private static string DataFile() => Path.GetFullPath(Script.RunEnvironment.GetDatafileObject().Get<string>("currentWriteFilename"));
 
@@ -68,7 +60,7 @@ namespace MiteVex.Tests
             Send("task 1 9");
             RunningProgram.Wait(() => !Script.RunEnvironment.LoadedAndNotStopped, 20);
             Assert.Contains("Trial 1 done", File.ReadAllText(Path.ChangeExtension(plx, ".txt")));
-            DataFilesPlexon reader = ReadPlx(plx);
+            DataFilesPlexon reader = Dialogs.ReadPlx(plx);
             Assert.Equal(new[] { "Start", "Lever", "Pellet" }, reader.EventHeaderArray.Where(h => h.EventID < 3).OrderBy(h => h.EventID).Select(h => h.Name));
             int pellet = Array.FindIndex(reader.EventHeaderArray, h => h.EventID == 2);
             long stamp = reader.DataArray.EventTimestampList[pellet].Timestamps.Single();
@@ -127,7 +119,7 @@ namespace MiteVex.Tests
 
             Send("video 1 4 0 0");
             RunningProgram.Wait(() => program.Run(() => !grid.GetCellEnabledStatus(0, CheckBoxGrid.COL_VIDEO_TRACK) && !grid.GetVideoTracking(0)));
-            DataFilesPlexon reader = ReadPlx(plx);
+            DataFilesPlexon reader = Dialogs.ReadPlx(plx);
             int x = Array.FindIndex(reader.ContinuousHeaderArray, h => h.Name == "VideoTrackX");
             var block = reader.DataArray.ContinuousChanArray[x].blockArray[0];
             Assert.Equal(120, block.RawQuantizedValues[0]);

@@ -205,8 +205,7 @@ namespace MiteVex.Tests
         /// <summary>How many times an event is in the .plx file, as its reader gives them.</summary>
         private static int EventCount(string plx, Predicate<DataStructuresBase.EventHeader> which)
         {
-            var reader = new DataFilesPlexon(Dialogs.TextBox());
-            Assert.True(reader.ReadDisplayAllHeaders(null, new RichTextBox(), plx, new FileBase.SelectiveLoadParameters()));
+            DataFilesPlexon reader = Dialogs.ReadPlx(plx);
             return reader.DataArray.EventTimestampList[Array.FindIndex(reader.EventHeaderArray, which)].Timestamps.Count;
         }
 

@@ -49,9 +49,7 @@ namespace MiteVex.Tests
         [Fact]
         public void PcaSeparatesTwoShapesAndPolygonSortUndoesAndRedoes()
         {
-            var reader = new DataFilesPlexon(Dialogs.TextBox());
-            using (new Dialogs())
-                Assert.True(reader.ReadDisplayAllHeaders(null, new RichTextBox(), WriteTwoShapes(), new FileBase.SelectiveLoadParameters()));
+            DataFilesPlexon reader = Dialogs.ReadPlx(WriteTwoShapes());
             DataStructuresBase.SelectDictionary(1);
             var group = new EphysDataArray.TrodeGroupID(0);
             reader.DataArray.RecalculateClusters(group, true, DataStructuresBase.SortType.PCA1A, DataStructuresBase.SortType.PCA2A, true);

@@ -256,9 +256,7 @@ namespace MiteVex.Tests
                 program.Run(() => form.Hide());
             }
             string folder = Preferences.Get(Preferences.PreferenceString.EphysDataFolder).Replace('\\', '/');
-            var plx = new DataFilesPlexon(Dialogs.TextBox());
-            using (new Dialogs())
-                Assert.True(plx.ReadDisplayAllHeaders(null, new RichTextBox(), Path.Combine(folder, env.EphysDataFilename), new FileBase.SelectiveLoadParameters()));
+            DataFilesPlexon plx = Dialogs.ReadPlx(Path.Combine(folder, env.EphysDataFilename));
             Assert.Single(plx.DataArray.EventTimestampList.Single(e => e != null && e.EventID == 7).Timestamps);
             Assert.Contains(": note at tick ", File.ReadAllText(Path.Combine(folder, Path.GetFileNameWithoutExtension(env.EphysDataFilename) + ".txt")));
         }
