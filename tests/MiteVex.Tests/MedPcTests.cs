@@ -36,14 +36,27 @@ namespace MiteVex.Tests
                 }
         }
 
+        /// <summary>MED-PC's commands that start a session in station 1; returns once it runs.</summary>
+        private static void StartSession(params string[] commands)
+        {
+            Send(commands);
+            RunningProgram.Wait(() => Script.RunEnvironment.LoadedAndNotStopped, 20);
+        }
+
+        /// <summary>MED-PC's task 9 for station 1; returns once the session has ended.</summary>
+        private static void EndSession()
+        {
+            Send("task 1 9");
+            RunningProgram.Wait(() => !Script.RunEnvironment.LoadedAndNotStopped, 20);
+        }
+
         /// <summary>The session's .plx file (a name already taken in that minute gets a "_").</summary>
         private static string DataFile() => Path.GetFullPath(Script.RunEnvironment.GetDatafileObject().Get<string>("currentWriteFilename"));
 
         [Fact]
         public void MedPcStartsASessionNamedAfterItsProgramSendsTextAndEventsAndEndsIt()
         {
-            Send("subject 1 5", "program 1 LeverPress", "names 1 Start Lever Pellet", "task 1 10 0 0");
-            RunningProgram.Wait(() => Script.RunEnvironment.LoadedAndNotStopped, 20);
+            StartSession("subject 1 5", "program 1 LeverPress", "names 1 Start Lever Pellet", "task 1 10 0 0");
             Assert.Equal("LeverPress", Script.RunEnvironment.ProgramName);
             Assert.Equal("5", Script.RunEnvironment.SubjectName);
             Assert.True(Script.RunEnvironment.RecordEphys);
@@ -57,8 +70,7 @@ namespace MiteVex.Tests
             Thread.Sleep(500);
             Assert.True(Script.RunEnvironment.LoadedAndNotStopped);
 
-            Send("task 1 9");
-            RunningProgram.Wait(() => !Script.RunEnvironment.LoadedAndNotStopped, 20);
+            EndSession();
             Assert.Contains("Trial 1 done", File.ReadAllText(Path.ChangeExtension(plx, ".txt")));
             DataFilesPlexon reader = Dialogs.ReadPlx(plx);
             Assert.Equal(new[] { "Start", "Lever", "Pellet" }, reader.EventHeaderArray.Where(h => h.EventID < 3).OrderBy(h => h.EventID).Select(h => h.Name));
@@ -74,19 +86,15 @@ namespace MiteVex.Tests
         [Fact]
         public void MedPcTasks21And1StartTheirSessionsAsTheGridAndUsvModeSay()
         {
-            Send("program 1 Remote", "task 1 21 0 0");
-            RunningProgram.Wait(() => Script.RunEnvironment.LoadedAndNotStopped, 20);
+            StartSession("program 1 Remote", "task 1 21 0 0");
             Assert.True(Script.RunEnvironment.RecordEphys);
             Assert.Equal("", Script.RunEnvironment.EphysData_raw_filename);
-            Send("task 1 9");
-            RunningProgram.Wait(() => !Script.RunEnvironment.LoadedAndNotStopped, 20);
+            EndSession();
 
-            Send("program 1 Remote", "task 1 1 0 0");
-            RunningProgram.Wait(() => Script.RunEnvironment.LoadedAndNotStopped, 20);
+            StartSession("program 1 Remote", "task 1 1 0 0");
             Assert.False(Script.RunEnvironment.RecordEphys);
             Assert.Equal("Remote", Script.RunEnvironment.ProgramName);
-            Send("task 1 9");
-            RunningProgram.Wait(() => !Script.RunEnvironment.LoadedAndNotStopped, 20);
+            EndSession();
         }
 
         /// <summary>
@@ -107,15 +115,13 @@ namespace MiteVex.Tests
                 grid.dgvInput.Call("OnCellContentClick", new DataGridViewCellEventArgs(CheckBoxGrid.COL_VIDEO_TRACK, 0));
             });
 
-            Send("program 1 Tracking", "task 1 10 0 0");
-            RunningProgram.Wait(() => Script.RunEnvironment.LoadedAndNotStopped, 20);
+            StartSession("program 1 Tracking", "task 1 10 0 0");
             string plx = DataFile();
             Send("video 1 0 120 80");
             Thread.Sleep(1500);
             Send("video 1 0 130 90");
             Thread.Sleep(500);
-            Send("task 1 9");
-            RunningProgram.Wait(() => !Script.RunEnvironment.LoadedAndNotStopped, 20);
+            EndSession();
 
             Send("video 1 4 0 0");
             RunningProgram.Wait(() => program.Run(() => !grid.GetCellEnabledStatus(0, CheckBoxGrid.COL_VIDEO_TRACK) && !grid.GetVideoTracking(0)));
