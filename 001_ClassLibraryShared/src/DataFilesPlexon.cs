@@ -352,7 +352,7 @@ namespace ClassLibraryShared
                                         index1 = CurrentReadHeader.getIndexFromSpikeChannelID[chan1];
                                     else
                                         index1 = -1;
-                                    wantWaveformData = scanMode == ScanMode.StoreEverythingAllowedBySelectiveLoadParameters ||
+                                    wantWaveformData = (scanMode == ScanMode.StoreEverythingAllowedBySelectiveLoadParameters && !discardWaveforms) ||
                                                         (scanMode == ScanMode.StoreTrodalGroup && DataArray.TrodeArray[group.TrodalGroupIndex].ContainsWireID(chan1)) ||
                                                         (scanMode == ScanMode.StoreSingleChannelSpikes && DataArray.SingleWireArray[((EphysDataArray.WireID)group).GetWireIndex()].ChannelID == chan1) ||
                                                         scanMode == ScanMode.StoreUnstoredSpikeChannels;
@@ -527,7 +527,7 @@ namespace ClassLibraryShared
                                         // print is always false at this point for continuous
                                         // blocks, so samples are kept only in the store-everything
                                         // mode.
-                                        wantWaveformData = (printText & print) || scanMode == ScanMode.StoreEverythingAllowedBySelectiveLoadParameters;
+                                        wantWaveformData = (printText & print) || (scanMode == ScanMode.StoreEverythingAllowedBySelectiveLoadParameters && !discardContinuous);
                                         if (numDataBlockChannels > 0)
                                         {
                                             try
