@@ -808,9 +808,12 @@ namespace ClassLibraryShared
                         }
 
 
-                        // Skips the waveform body so the next loop reads the next packet header; a
-                        // CRC or TTL packet in this region would misalign the reads.
+                        // Skips the waveform body and any trailing digital-line bytes so the next
+                        // loop reads the next packet header; a CRC packet in this region would
+                        // misalign the reads.
                         br.ReadBytes(NumContinuousChannels*numSamplesMostRecentDataBlock*2);
+                        if (tmpDataGram.AcquiringTTL)
+                            br.ReadBytes((int)((((double)numSamplesMostRecentDataBlock) / (double)8) + 1.0));
                     }
                     PreAmpGain = 1000; 
 
