@@ -291,7 +291,7 @@ namespace ClassLibraryShared
                     largestAnalyzedChannelIndex = i;
             }
 
-            return (largestAnalyzedChannelIndex + 1) / fhRef.Trodalness;
+            return (largestAnalyzedChannelIndex + 1) / Trodalness;
         }
 
         /// <summary>
@@ -928,7 +928,7 @@ namespace ClassLibraryShared
                 {
                     Spike currentSpike = Spikes[i];
 
-                    if (currentSpike.SortUnitID <= 0 || i <= 0) //SORTIND
+                    if (currentSpike == null || currentSpike.SortUnitID <= 0 || i <= 0) //SORTIND
                         continue; //only orphaned events will cause this next code to execute
 
                     int j = i - 1;
@@ -937,7 +937,7 @@ namespace ClassLibraryShared
                         Spike nextSpike = Spikes[j];
 
                         //if we hit orphaned events (sortedInd[i]), just skip these, but don't break
-                        if (nextSpike.SortUnitID <= 0)
+                        if (nextSpike == null || nextSpike.SortUnitID <= 0)
                         {
                             j--;
                             continue;
@@ -1287,7 +1287,7 @@ namespace ClassLibraryShared
                 {
                     if (WireList[i].Spikes != null)
                     {
-                        if (index < WireList[i].Spikes.Length)
+                        if (index < WireList[i].Spikes.Length && WireList[i].Spikes[index] != null)
                         {
                             Spike spik = WireList[i].Spikes[index];
                             short subind = spik.SortUnitID;
