@@ -201,9 +201,10 @@ namespace MiteVex {
                 case DataGridColumnFunction.LfpHighCutFreq:
                     var valueCell = (DataGridViewTextBoxCell)DataGridViewObject.Rows[e.RowIndex].Cells[e.ColumnIndex];
                     double cutoffFreq;
-                    if (!isValidFreqCutoff(valueCell.Value, isSpike, out cutoffFreq)) {
-                        DataGridViewObject.EndEdit();
+                    if (!isValidFreqCutoff(e.FormattedValue, isSpike, out cutoffFreq)) {
+                        DataGridViewObject.CancelEdit();
                         valueCell.Value = oldCellVal;
+                        e.Cancel = true;
                     }
                     break;
                 case DataGridColumnFunction.UseSpikeHighCutFilter: break;
@@ -1383,7 +1384,9 @@ namespace MiteVex {
                                     // This event is called when changing cell contents, which may not be committed fully. 
                                     // In that case the situation arises where FindIndex above returns the items index, and upon returning from this function
                                     // the menu is reset back to index 0 (Gnd)
-                                    int previousIndex = previousReferenceChannelIndex[ChannelFromRow(e.RowIndex)];
+                                    int prevBankSize = EventAggregatorPhys.boardList[ephysBoxIndex].DevInfo.MaxChannelsPerBank;
+                                    int prevRefChannel = configRef.GetVirtualRefChannelFromCrosspoint(ephysBoxIndex, (short)(channel / prevBankSize), vuiArrayRef[channel].CrosspointReference);
+                                    int previousIndex = prevRefChannel < 0 ? 0 : (prevRefChannel % prevBankSize) + referenceMenuPreambleEntries;
 
                                     // previousIndex is -1 only if it was never set; the array
                                     // starts at zero, so the guard normally passes.
@@ -1531,19 +1534,19 @@ namespace MiteVex {
                                 break;
                             case DataGridColumnFunction.UseSpikeLowCutFilter:
                                 //We always send over the frequency value for low and high cut even if it's disabled 
-                                if (!ParseFilterFrequencyAndStatus(e.RowIndex, ui, true, true))
+                                if (!ParseFilterFrequencyAndStatus(i, ui, true, true))
                                     continue;
                                 break;
                             case DataGridColumnFunction.UseSpikeHighCutFilter:
-                                if (!ParseFilterFrequencyAndStatus(e.RowIndex, ui, true, false))
+                                if (!ParseFilterFrequencyAndStatus(i, ui, true, false))
                                     continue;
                                 break;
                             case DataGridColumnFunction.UseLfpLowCutFilter:
-                                if (!ParseFilterFrequencyAndStatus(e.RowIndex, ui, false, true))
+                                if (!ParseFilterFrequencyAndStatus(i, ui, false, true))
                                     continue;
                                 break;
                             case DataGridColumnFunction.UseLfpHighCutFilter:
-                                if (!ParseFilterFrequencyAndStatus(e.RowIndex, ui, false, false))
+                                if (!ParseFilterFrequencyAndStatus(i, ui, false, false))
                                     continue;
                                 break;
                         }
