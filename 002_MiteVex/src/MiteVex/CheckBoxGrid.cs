@@ -251,8 +251,8 @@ namespace MiteVex
 
         public enum Direction { Input, Output };
         /// <summary>
-        /// Nothing is written unless numItems is strictly less than values.Length, so a full-length
-        /// array is rejected as a whole.
+        /// Nothing is written if numItems is greater than values.Length, so a full-length
+        /// array is accepted.
         /// </summary>
         public void SetCheckboxStates(Direction direction, int boxIndex, int numItems, bool[] values)
         {
@@ -271,7 +271,7 @@ namespace MiteVex
 
             int firstIndex = direction == Direction.Input ? COL_FIRST_TTL_CHECKBOX_INPUT
                                                           : COL_FIRST_TTL_CHECKBOX_OUTPUT;
-            if (firstIndex + numItems > row.Cells.Count || numItems >= values.Length)
+            if (firstIndex + numItems > row.Cells.Count || numItems > values.Length)
             {
                 return;
             }
@@ -385,9 +385,9 @@ namespace MiteVex
             // Assumes an output row exists; without USB TTL devices the output grid has no rows.
             row = dgvOutput.Rows[boxIndex];
             numCols = row.Cells.Count;
-            // The output cells are updated only when numOutputs is less than the number of TTL
-            // columns, so asking for all of them or more leaves their enabled states as they were.
-            if (numOutputs < numCols - COL_FIRST_TTL_CHECKBOX_OUTPUT)
+            // The output cells are updated whenever there are TTL columns, so asking for all of
+            // them or more enables every one of them.
+            if (numCols > COL_FIRST_TTL_CHECKBOX_OUTPUT)
             {
                 for (int i = COL_FIRST_TTL_CHECKBOX_OUTPUT; i < numCols; i++)
                 {
