@@ -64,8 +64,10 @@ namespace MiteVex.Code_Editor
 
 		private void FormCodeEditor_FormClosing(object sender, FormClosingEventArgs e)
 		{
-			// If the application is shutting down, allow it the close down immediately
-			if (e.CloseReason == CloseReason.ApplicationExitCall)
+			// If the application, Windows or Task Manager is shutting it down, allow it the close down immediately
+			if (e.CloseReason == CloseReason.ApplicationExitCall
+				|| e.CloseReason == CloseReason.WindowsShutDown
+				|| e.CloseReason == CloseReason.TaskManagerClosing)
 			{
 				return;
 			}
@@ -1262,7 +1264,7 @@ namespace MiteVex.Code_Editor
 			TabPage originalSelection = tabControlCodeEditor.SelectedTab;
 			foreach (TabPage tp in tabControlCodeEditor.TabPages)
 			{
-				ReparseTab(tp);
+				if (tp != originalSelection) ReparseTab(tp);
 			}
 			ReparseTab(originalSelection);
 			ShowErrorList();
