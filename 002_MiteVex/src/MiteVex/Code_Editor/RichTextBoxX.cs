@@ -256,7 +256,7 @@ namespace MiteVex.Code_Editor
                         undoStack.Push(new UndoInfo(SelectionStart, SelectionLength, SelectionStart, SelectedText, ChangeType.Delete));
                     }
 
-                    PushInsertion("\n");
+                    undoStack.Push(new UndoInfo(SelectionStart, 0, SelectionStart, "\n", ChangeType.Insert));
 
                     int currentLine = GetLineFromCharIndex(SelectionStart);
                     // The indent is taken from the current line up to the caret; for example, "
@@ -264,7 +264,7 @@ namespace MiteVex.Code_Editor
                     int numLeadingSpaces = NumberOfLeadingSpaces(GetFirstCharIndexFromLine(currentLine), SelectionStart);
                     if (numLeadingSpaces > 0)
                     {
-                        PushInsertion(new string(' ', numLeadingSpaces));
+                        undoStack.Push(new UndoInfo(SelectionStart, 0, SelectionStart, new string(' ', numLeadingSpaces), ChangeType.Insert));
 
                         // e.Handled stops the base control so the newline is inserted only once,
                         // here together with the indent.
@@ -293,6 +293,7 @@ namespace MiteVex.Code_Editor
                     // SuspendPainting.
                     if (suspended)
                     {
+                        ResumePainting();
                         selStart = _SuspendIndex;
                         selLength = _SuspendLength;
                         selText = Text.Substring(selStart, selLength);
