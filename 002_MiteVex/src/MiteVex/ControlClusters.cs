@@ -60,6 +60,7 @@ namespace MiteVex
             // Clear events can arrive before Init has built the grids.
             if (gridArrayRef is null) return;
 
+            if (gridArrayRef[boxIndex] is null) return;
             gridArrayRef[boxIndex].PanelArray[channel].InvalidateEraseRedraw();
         }
         private void buttonClearAllDots_Click(object sender, EventArgs e)
@@ -91,6 +92,7 @@ namespace MiteVex
             if (activeBox < 0) return;
 
             GridOfPanels<PanelClusterPlot> gridToZoom = gridArrayRef[activeBox];
+            if (gridToZoom is null) return;
             int defaultMagIndex = gridToZoom.GridInfo.DefaultZoomIndex;
             // Both axes get the same increment and bounds. With a default zoom index of 3, the
             // bounds passed are -2 and 4 + 3 = 7.
