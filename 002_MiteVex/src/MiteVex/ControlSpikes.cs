@@ -537,7 +537,7 @@ namespace MiteVex
       originalButtonColor = buttonAutoThreshold.ForeColor;
       buttonAutoThreshold.ForeColor = Color.Red;
       // Redraw is forced only when the x magnification is below 1.
-      if (gridArrayRef[EventAggregatorPhys.SelectedEphysChamberIndex].GridInfo.xMagnificationValue < 1) // we need to poke redraw routine when user button is released since the release would normally not trigger a redraw, if while buffering; a bit hackish!
+      if ((gridArrayRef != null) && (gridArrayRef[EventAggregatorPhys.SelectedEphysChamberIndex].GridInfo.xMagnificationValue < 1)) // we need to poke redraw routine when user button is released since the release would normally not trigger a redraw, if while buffering; a bit hackish!
         gridArrayRef[EventAggregatorPhys.SelectedEphysChamberIndex].InvalidateEraseRedrawAll();
     }
 
@@ -574,7 +574,7 @@ namespace MiteVex
       }
 
       // if in time-locked to spikes mode, will need to redraw time-locked window, else it might remain displayed as "inactive"
-      if (gridArrayRef[EventAggregatorPhys.SelectedEphysChamberIndex].GridInfo.xMagnificationValue < 1)
+      if ((gridArrayRef != null) && (gridArrayRef[EventAggregatorPhys.SelectedEphysChamberIndex].GridInfo.xMagnificationValue < 1))
         gridArrayRef[EventAggregatorPhys.SelectedEphysChamberIndex].InvalidateEraseRedrawAll();
 
 
