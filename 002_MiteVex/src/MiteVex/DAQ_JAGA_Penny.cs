@@ -140,6 +140,7 @@ namespace MiteVex
                     if (timer.ElapsedMilliseconds > 5000)
                     {
                         Program.ModelessError("No header obtained from JAGA Penny device. Make sure battery is connected, and device is in range.\r\n");
+                        qt.Free();
                         return false;
                     }
 
@@ -151,6 +152,7 @@ namespace MiteVex
                     if (error != LibUsbDotNet.Main.ErrorCode.None || result.Transferred == 0)
                     {
                         Program.ModelessError("No data obtained from JAGA Penny device. Make sure battery is connected, and device is in range.\r\n");
+                        qt.Free();
                         return false;
                     }
 
@@ -474,8 +476,10 @@ namespace MiteVex
                             throw new System.Exception("No data received from JAGA Penny device for over 5 seconds.\r\n");
                         }
 
-                        // On each failed transfer the device is closed and opened again with a new
-                        // queue; the old queue is replaced without being freed here.
+                        // On each failed transfer the old queue is freed, and the device is closed and
+                        // opened again with a new queue.
+                        qt.Free();
+                        qt = null;
                         CloseDevice(ref usbDevice, interfaceID);
                         reader = GetReader(out usbDevice, out interfaceID, false);
                         // If the device cannot be reopened, the thread ends and the finally block
