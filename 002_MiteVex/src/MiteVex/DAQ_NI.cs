@@ -685,11 +685,11 @@ namespace MiteVex
 
             
             int i;
-            // The comparison is against samplesSingle rather than numSamplesThis, so the buffers
-            // are usually reallocated. In the reuse branch only the lead-in samples are cleared,
+            // The buffers are reallocated whenever their length differs from numSamplesThis.
+            // In the reuse branch only the lead-in samples are cleared,
             // and the later loops overwrite the rest.
             if (pulseValues == null
-                || pulseValues.Length != samplesSingle)
+                || pulseValues.Length != numSamplesThis)
             {
                 pulseValues = new int[numSamplesThis];
                 digitalWaveform = new DigitalWaveform(numSamplesThis, signals);
@@ -2262,7 +2262,7 @@ namespace MiteVex
                         for (int xIndex = 0; xIndex < 16; xIndex++)
                         {
                             if (!forceGround)
-                                vui = configRef.GetVirtualFromPhysical(boardIndex, xIndex + boardBankIndexBase * DevInfo.MaxChannelsPerBank);
+                                vui = configRef.GetVirtualFromPhysical(boardIndex, xIndex + (boardBankIndexBase + bankWithinChamber) * DevInfo.MaxChannelsPerBank);
                             // A column is rewritten when it has no mapped channel, when its
                             // crosspoint change flag is set, or when the update is forced. The
                             // flag check sits inside the condition, so it runs for every mapped
