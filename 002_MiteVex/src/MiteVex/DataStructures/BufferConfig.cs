@@ -144,9 +144,9 @@ namespace MiteVex.DataStructures
             // In case acquiring less than maximum, we need to update the ExcludeChannel configuration for the new channels that were added or removed.
             int maxPossibleChannelCount = EventAggregatorPhys.daqManager.ChannelConfig.VirtualFromPhysicalArray.GetLength(1);
 
-            // Walks every possible physical slot from the old count upward. Slots at or beyond the
+            // Walks every possible physical slot from the lower of the old and new counts upward. Slots at or beyond the
             // new count are excluded, and those below it are included.
-            for (int physIndex = previousChannelCount; physIndex < maxPossibleChannelCount; physIndex++) // there are parts of code that rely on weird physical index mappings
+            for (int physIndex = Math.Min(previousChannelCount, channelCount); physIndex < maxPossibleChannelCount; physIndex++) // there are parts of code that rely on weird physical index mappings
             {
                 VirtualUnitInfo virtChan = EventAggregatorPhys.daqManager.ChannelConfig.GetVirtualFromPhysical(deviceInstance, physIndex);
                 if (virtChan == null)
