@@ -619,7 +619,7 @@ namespace MiteVex.DataStructures
                     return false;
                 VirtualUnitInfo[][] vuiArray = result.VuiArray;
                 PhysicalUnitInfo[][][] referenceArray = result.ReferenceArray;
-                if (this.ReferenceElectrodeArray != null)
+                if (this.ReferenceElectrodeArray != null && referenceArray != null)
                 {
                     for (int ephysBoxIndex = 0; ephysBoxIndex < this.ReferenceElectrodeArray.array.Length && ephysBoxIndex < referenceArray.Length; ++ephysBoxIndex)
                     {
@@ -701,7 +701,7 @@ namespace MiteVex.DataStructures
                 if (length1 != length2)
                     Program.ModelessWarnings("Warning: loaded a configuration file with " + length1.ToString() + " channels, but this chamber has " + length2.ToString() + " channels");
                 PhysicalUnitInfo[][] referenceArray = result.ReferenceArray;
-                if (this.ReferenceElectrodeArray != null)
+                if (this.ReferenceElectrodeArray != null && referenceArray != null)
                 {
                     ADBoard boardFromBoxIndex = EventAggregatorPhys.daqManager.GetBoardFromBoxIndex(boxIndex);
                     int num = (int)boardFromBoxIndex.StartingBoxIndex;
