@@ -89,6 +89,11 @@ namespace MiteVex
                         // directly as the row index, so rows and items must stay in the same
                         // order.
                         DataTable source = (DataTable)this.DataSource;
+                        if (e.Index < 0)
+                        {
+                            base.OnDrawItem(e);
+                            return;
+                        }
 
                         // Holds at most the current index, so it only acts as a flag for whether
                         // this row is disabled.
@@ -140,7 +145,7 @@ namespace MiteVex
                     // drawn instead.
                     if (this.Items.Count > 0)
                     {
-                        string moto = this.Items[e.Index].ToString();
+                        string moto = this.GetItemText(this.Items[e.Index]);
                         bool disabled = moto.StartsWith(prefix);
                         if (disabled)
                         {
