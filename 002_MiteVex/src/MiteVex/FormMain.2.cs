@@ -203,7 +203,7 @@ namespace MiteVex
                     {
                         double boxTicks = MasterClock.GetBoxTicksFromHighPerfTime(box, event_time);
 
-                        Scripts[box].RunEnvironment.PlxWriteEvent(event_num, (long)boxTicks);
+                        Scripts[box]?.RunEnvironment.PlxWriteEvent(event_num, (long)boxTicks);
                     }
                     else
                     {
@@ -215,7 +215,7 @@ namespace MiteVex
                         // 0.5 s elapsed at 10000 Hz is 5000 box ticks subtracted from the current
                         // box tick count.
                         double virtualBoxTickDifference = (elapsedHighPerfTicks) * sampleFreq / HighPerformanceTimer.Frequency;
-                        Scripts[box].RunEnvironment.PlxWriteEvent(event_num, (long)(MasterClock.GetBoxTicks(box) - virtualBoxTickDifference));
+                        Scripts[box]?.RunEnvironment.PlxWriteEvent(event_num, (long)(MasterClock.GetBoxTicks(box) - virtualBoxTickDifference));
                     }
                 }
 
@@ -234,9 +234,9 @@ namespace MiteVex
                         continue;
                     }
 
-                    // Unlike the event loop above, this does not check boardList for null before
-                    // indexing it.
-                    ADBoard? board = EventAggregatorPhys.boardList[box];
+                    // As in the event loop above, a null boardList is treated as no board for
+                    // this box.
+                    ADBoard? board = (EventAggregatorPhys.boardList == null) ? null : EventAggregatorPhys.boardList[box];
 
                     double sampleFreq = (board == null) ? 10000 : board.VirtualAcquisitionSampleRate;   // Decision for event times where no ephys is attached whatsoever = use 10000 Hz. 
                     long elapsedHighPerfTicks = HighPerformanceTimer.CurrentTime - tick_time;
@@ -250,7 +250,7 @@ namespace MiteVex
                         case 0:
                             // param3 and param4 are written as 16-bit values and truncated if
                             // larger.
-                            Scripts[box].RunEnvironment.WriteVideoTracking(localTickTime, (short)param3, (short)param4);
+                            Scripts[box]?.RunEnvironment.WriteVideoTracking(localTickTime, (short)param3, (short)param4);
                             break;
                         case 1:
                             formPreferences.SetColor(param3, param4);
@@ -543,7 +543,7 @@ namespace MiteVex
                         firstMove = false;
 
                         // Try to avoid repainting when not necessary.  
-                        if (spikePlotGridArray[scanEphysBoxIndex] == null || scanChanInBox >= spikePlotGridArray[scanEphysBoxIndex].PanelArray.Length)
+                        if (scanEphysBoxIndex < spikePlotGridArray.Length && (spikePlotGridArray[scanEphysBoxIndex] == null || scanChanInBox >= spikePlotGridArray[scanEphysBoxIndex].PanelArray.Length))
                         {   // Reset scan for boxes that are disabled.
                             scanChanInBox = -1;
                             // Moving to the next box sets the channel to -1, so the next pass
