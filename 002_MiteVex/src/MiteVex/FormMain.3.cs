@@ -329,7 +329,7 @@ namespace MiteVex
             // While a TTL checkbox cell is being dragged it is made read-only, and it is made
             // editable again on mouse-up. Header hits return a negative index, which fails this
             // comparison.
-            if (hti.ColumnIndex >= CheckBoxGrid.COL_FIRST_TTL_CHECKBOX_INPUT)
+            if (hti.ColumnIndex >= CheckBoxGrid.COL_FIRST_TTL_CHECKBOX_INPUT && hti.RowIndex >= 0)
             {
                 checkboxGrid.dgvInput.Rows[hti.RowIndex].Cells[hti.ColumnIndex].ReadOnly = true;
                 menuStrip1.Focus(); // Move keyboard focus away from DGV. It has its own autonmous navigation system that conflicts with my hotkeys. 
@@ -340,7 +340,7 @@ namespace MiteVex
         {
 
             DataGridView.HitTestInfo hti = checkboxGrid.dgvInput.HitTest(e.X, e.Y);
-            if (hti.ColumnIndex >= CheckBoxGrid.COL_FIRST_TTL_CHECKBOX_INPUT)
+            if (hti.ColumnIndex >= CheckBoxGrid.COL_FIRST_TTL_CHECKBOX_INPUT && hti.RowIndex >= 0)
             {
                 checkboxGrid.dgvInput.Rows[hti.RowIndex].Cells[hti.ColumnIndex].ReadOnly = false;
                 checkBoxPauseScreen.Focus();
@@ -350,9 +350,9 @@ namespace MiteVex
             {
 
                 // With a right click, RowIndex can be negative (a header hit) and the boardList
-                // lookup below would then be out of range. A left click needs RowIndex to be 0 or
+                // lookup below would then be out of range. Any click needs RowIndex to be 0 or
                 // more.
-                if (e.Button == MouseButtons.Right || hti.RowIndex >= 0)
+                if (hti.RowIndex >= 0)
                 {
                     int boxIndex = hti.RowIndex;
                     ADBoard b = EventAggregatorPhys.boardList[boxIndex];
