@@ -289,13 +289,13 @@ namespace MiteVex
                     string colName = nCol.ToString();
                     int iCol = dataGridViewClassicOutput.Columns.Add(
                         "ColumnOutput" + colName, colName);
-                    using (var medPcOutputColumn = dataGridViewClassicOutput.Columns[iCol])
+                    var medPcOutputColumn = dataGridViewClassicOutput.Columns[iCol];
                     {
                         medPcOutputColumn.SortMode = DataGridViewColumnSortMode.NotSortable;
                         medPcOutputColumn.Width = 70;
                     }
                     iCol = dataGridViewClassicOutput.Columns.Add("ColumnValue" + colName, " ");
-                    using (var medPcValueColumn = dataGridViewClassicOutput.Columns[iCol])
+                    var medPcValueColumn = dataGridViewClassicOutput.Columns[iCol];
                     { 
                         medPcValueColumn.SortMode = DataGridViewColumnSortMode.NotSortable;
                         medPcValueColumn.Width = 50;
@@ -303,7 +303,8 @@ namespace MiteVex
                     }
                 }
             }
-            USB.UpdateCheckboxArray();
+            if (USB != null)
+                USB.UpdateCheckboxArray();
 
             // Removes every text output page from index showClassicViewTab onward. With an offset
             // of 0 all pages go; with 1 the classic view page at index 0 is kept. The station
