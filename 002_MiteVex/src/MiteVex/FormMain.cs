@@ -622,7 +622,10 @@ namespace MiteVex
             }
             finally
             {
-                timerSliceInstances--;
+                lock (this)
+                {
+                    timerSliceInstances--;
+                }
             }
         }
 
@@ -648,7 +651,7 @@ namespace MiteVex
             else if (nowMilliseconds - lastUsbCheck > 250)
             {
                 lastUsbCheck = nowMilliseconds;
-                if (USB.FindNewDevices(newDeviceList, null) > 0)
+                if (USB != null && USB.FindNewDevices(newDeviceList, null) > 0)
                 {
                     int numNew = newDeviceList.Count;
                     USB.AddNewDevices(ref newDeviceList);
