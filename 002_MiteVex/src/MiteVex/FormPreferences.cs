@@ -852,7 +852,7 @@ namespace MiteVex
             int dss = Preferences.GetPending(Preferences.PreferenceInteger.DurationSpikeMicroseconds);
             int dpss = Preferences.GetPending(Preferences.PreferenceInteger.DurationPreSpikeMicroseconds);
             // Spike duration must not be negative; a negative value is replaced by 800.
-            if (dss < 0) { MessageBox.Show("Error: Spike duration (" + dss.ToString() + ") can't be negative. Will revert to 800ms default."); Preferences.Set(Preferences.PreferenceInteger.DurationSpikeMicroseconds, 800); changedPreferences = true; }
+            if (dss < 0) { MessageBox.Show("Error: Spike duration (" + dss.ToString() + ") can't be negative. Will revert to 800ms default."); Preferences.Set(Preferences.PreferenceInteger.DurationSpikeMicroseconds, 800); dss = 800; changedPreferences = true; }
             // The pre-threshold part must be non-negative and shorter than the total. Otherwise it
             // becomes a quarter of the total, so a total of 800 gives 200.
             if (dss <= dpss || dpss < 0) { MessageBox.Show("Error: pre-threshold spike duration (" + dpss.ToString() + ") can't be negative, nor greater than total spike duration (" + dss.ToString() + "). Will revert to 25% of total spike duration."); Preferences.Set(Preferences.PreferenceInteger.DurationPreSpikeMicroseconds, dss / 4); changedPreferences = true; }
