@@ -50,6 +50,8 @@ namespace MiteVex
             // Clamp first so the label names a valid box.
             CheckBoxRange();
             textBoxInfoString.Text = "Raw recording options for box " + Preferences.GetBoxIDFromIndex(boxIndex);
+            if (boxIndex >= 0 && boxIndex < useNativeFormat.Length)
+                checkBoxUseNative.Checked = useNativeFormat[boxIndex];
 
         }
         public void SetEnableStatus(int boxIndex, bool enabled)
@@ -81,8 +83,9 @@ namespace MiteVex
 
         private void FormRawOptions_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Cancels every close, even on application exit, so the instance and its flags stay
-            // usable.
+            // Cancels a user close so the instance and its flags stay usable; other closes proceed.
+            if (e.CloseReason != CloseReason.UserClosing)
+                return;
             e.Cancel = true;
             Hide();
         }
