@@ -49,9 +49,11 @@ namespace MiteVex
         }
         private void FormSelectDaqDevices_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Lets Application.Exit close the form; any other close only hides it, keeping the
-            // selection.
-            if (e.CloseReason == CloseReason.ApplicationExitCall)
+            // Lets Application.Exit, Windows shutdown and Task Manager close the form; any other
+            // close only hides it, keeping the selection.
+            if (e.CloseReason == CloseReason.ApplicationExitCall
+                || e.CloseReason == CloseReason.WindowsShutDown
+                || e.CloseReason == CloseReason.TaskManagerClosing)
             {
                 return;
             }
