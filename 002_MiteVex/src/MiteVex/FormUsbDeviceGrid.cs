@@ -308,7 +308,7 @@ namespace MiteVex
                     TTL_Devices.DeviceMap oldMap = mergedDeviceMapDictionary[serial];
 
                     // Fetch information that has already been corrected
-                    BoxID newStation = new BoxID(int.Parse(cellCollection[0].Value.ToString()));
+                    BoxID newStation = cellCollection[0].Value == null ? null : new BoxID(int.Parse(cellCollection[0].Value.ToString()));
                     String stringDeviceType = (String)cellCollection[2].Value;
                     // The combo holds descriptions, so the text is mapped back to the enum value
                     // here.
@@ -448,6 +448,7 @@ namespace MiteVex
                             }
 
                             map.DevBoxID = new BoxID(freeBoxIndex);
+                            assignedDeviceDictionary[freeBoxIndex] = map;
 
                             if (!silent)
                             {
