@@ -294,7 +294,8 @@ namespace MiteVex
             var numBoxesSelected = 0;
             for (var boxIndex = 0; boxIndex < this.numBoxes; boxIndex++)
             {
-                if (EventAggregatorPhys.ScriptsRef[boxIndex].ScriptTypeLocalOrRemote != LocalOrRemote.RunningLocal)
+                if (EventAggregatorPhys.ScriptsRef[boxIndex] == null ||
+                    EventAggregatorPhys.ScriptsRef[boxIndex].ScriptTypeLocalOrRemote != LocalOrRemote.RunningLocal)
                     continue;
 
                 numBoxesSelected++;
