@@ -294,13 +294,17 @@ namespace MiteVex
                     // Edges are computed from integer products so that neighbouring cells share a
                     // boundary and the full width is covered. For example, a width of 100 in 3
                     // columns gives lefts 0, 33 and 66 and widths 33, 33 and 34.
-                    p.BeginInvoke((Action)(() =>
+                    Action layout = () =>
                     {
                         p.Left = ((col * totalWidth) / numberOfGridColumns);
                         p.Width = (((col + 1) * totalWidth) / numberOfGridColumns) - ((col * totalWidth) / numberOfGridColumns);
                         p.Top = (row * totalHeight) / numRows;
                         p.Height = (((row + 1) * totalHeight) / numRows) - ((row * totalHeight) / numRows);
-                    }));
+                    };
+                    if (p.InvokeRequired)
+                        p.BeginInvoke(layout);
+                    else
+                        layout();
 
                     panelsToShow++;
                 }
