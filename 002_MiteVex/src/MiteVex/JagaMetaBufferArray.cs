@@ -65,6 +65,8 @@ namespace MiteVex
         {
             get
             {
+                if (this.crcBuffers == null)
+                    return 0;
                 return this.crcBuffers.crcPeriod;
             }
         }
