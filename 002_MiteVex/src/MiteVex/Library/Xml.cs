@@ -136,6 +136,7 @@ namespace MiteVex.Library
 				return true;
 			}
 			catch (Exception ex) {
+				Directory.SetCurrentDirectory(originalDirectory);
 				MessageBox.Show("Error " + ex.Message + " writing 1D array to XML file " + fileName);
 				return false;
 			}
@@ -163,8 +164,8 @@ namespace MiteVex.Library
 
 		public static bool WriteXmlArray2D<T>(T[][] arrayToWrite2D, string folder, string fileName)  // writes the 2D array to the XML file with filename "fileName"
 		{
+			string originalDirectory = Directory.GetCurrentDirectory();
 			try {
-				string originalDirectory = Directory.GetCurrentDirectory();
 				Directory.SetCurrentDirectory(folder);
 				Stream stream = File.Create(fileName);
 				Directory.SetCurrentDirectory(originalDirectory);
@@ -174,6 +175,7 @@ namespace MiteVex.Library
 				return true;
 			}
 			catch (Exception ex) {
+				Directory.SetCurrentDirectory(originalDirectory);
 				MessageBox.Show("Error " + ex.Message + " writing 2D array to XML file " + fileName);
 				return false;
 			}
