@@ -537,10 +537,10 @@ namespace MiteVex {
       }
 
       int k = 0;
-      int pixelWidth = Width + 1;
+      int pixelWidth = useStaircasePlot ? 2 * (Width + 1) : Width + 1;
       if (GridInfoRef.UseWin32Graphics) {
         // The Win32 point buffer only grows and is reused between calls. A staircase plot adds two
-        // points per sample, so it relies on the break at x >= Width to keep k within bounds.
+        // points per sample, so the buffer then holds two points per pixel column.
         if (win32SpikesPointArray == null || win32SpikesPointArray.Length < pixelWidth) {
           win32SpikesPointArray = new GDI.POINT[pixelWidth];
         }
