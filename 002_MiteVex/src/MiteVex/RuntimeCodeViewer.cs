@@ -108,8 +108,8 @@ namespace MiteVex
 
         /// <summary>
         /// Replaces the program text and lists each parse error, underlining its span in the
-        /// program text. The error text box is appended to and never cleared here, so repeated
-        /// calls accumulate messages.
+        /// program text. The error text box is cleared first, so each call shows only its own
+        /// messages.
         /// </summary>
         public void ShowTextAndErrors(int boxIndex, string text, ScriptRunner.ParseErrorWarningList parseErrors)
         {
@@ -123,6 +123,7 @@ namespace MiteVex
             // for the new script.
             dgvVars[boxIndex].Rows.Clear();
             prevNumVariables[boxIndex] = 0;
+            rtbErrors[boxIndex].Clear();
 
             rtbPrograms[boxIndex].Text = text;
             if (text == null)
@@ -310,6 +311,7 @@ namespace MiteVex
                         {
                             dgv.Rows.Add();
                             dgv.Rows[row].Cells[0].Value = item.Key + "(" + i + ")";
+                            dgv.Rows[row].Cells[1].Value = array[i].val;
                         }));
                     }
 
@@ -401,7 +403,7 @@ namespace MiteVex
             UnhighlightPreviousSelection(box);
             // Clicks below the last error line find no entry and change nothing except clearing
             // the previous highlight.
-            ScriptRunner.ErrorOrWarning selectedItem = (line < cachedErrors.Count) ? cachedErrors[line] : null;
+            ScriptRunner.ErrorOrWarning selectedItem = (cachedErrors != null && line < cachedErrors.Count) ? cachedErrors[line] : null;
             if (selectedItem != null)
             {
                 HighlightLocation(box, selectedItem.ExpandedPosition, selectedItem.TextLength, Color.LightBlue);
