@@ -711,14 +711,14 @@ namespace MiteVex {
 			tmpStr.Clear();
 			if (i >= ProgText.Length) { ident = ""; return false; }
 			SkipSpacesCommentsAndNewLines(); if (i >= ProgText.Length) { ident = ""; return false; }
-			// Quoted strings use an apostrophe as the delimiter. ParseString switches to this
-			// method on '"', then fails here unless the next non-space character is an apostrophe.
-			if (ProgText[i] == '\'') { i++; } else { ident = ""; return false; }
+			// Quoted strings use an apostrophe or a double quote as the delimiter, and end at the
+			// same character that opened them.
+			char quote = ProgText[i];
+			if (quote == '\'' || quote == '"') { i++; } else { ident = ""; return false; }
 			while (true) {
 				if (i >= ProgText.Length) { ident = tmpStr.ToString(); return ident.Length > 0; }
 				char c = ProgText[i];
-				switch (c) {
-					case '\'': i++;
+				if (c == quote) { i++;
 						// Escape sequences are replaced only after the closing quote is found.
 						// That is why \' is not treated as a terminator when scanning.
 						tmpStr.Replace( "\\n", Environment.NewLine ); tmpStr.Replace( "\\t", "\t" ); tmpStr.Replace( "\\r", "\r" ); tmpStr.Replace( "\\'", "'" ); ident = tmpStr.ToString(); return ident.Length > 0;
@@ -825,6 +825,7 @@ namespace MiteVex {
 			if (FileList.Count > 1) { FileList.RemoveRange( 1, FileList.Count - 1 ); }
 			while (i < ProgText.Length) {
 				if (RunEnvironment.StopParseFlag) { return false; }
+				Application.DoEvents();
 				SkipSpacesCommentsAndNewLines( false );
 				int istart = i;
 				if (MatchWithoutSpaces( "library" )) {
@@ -908,9 +909,11 @@ namespace MiteVex {
 						RunEnvironment.highlightList.Add( textLoc, HighlightType.MacroReference, "Macro - this text will be replaced by macro definition from file \"" + macroText.Filename + "\"", macroText );
 					}
 				} else {
-					// Lines that are not library, macro definition or macro reference are skipped
-					// whole. A directive can be recognized only at the start of a line.
-					SkipToNextLine();
+					// Other text is skipped up to a later reference to a defined macro, a comment or
+					// the end of the line, so a '%' in other text stays text. Library and macro
+					// definitions are recognized only at the start of a line.
+					while (i < ProgText.Length && ProgText[i] != '\n' && ProgText[i] != '\\' && !AtMacroReference()) { i++; }
+					if (i < ProgText.Length && ProgText[i] != '%') { SkipToNextLine(); }
 				}
 
 			ContinueLoop:
@@ -920,6 +923,7 @@ namespace MiteVex {
 			return found == false;
 		}
 
+		bool AtMacroReference() { int iold = i++; bool found = ProgText[iold] == '%' && ParseUntil( '%', out string name, false ) && macroList.ContainsKey( name ); i = iold; return found; }
 		bool ParseUntil( string target, out string s ) {
 			if (i >= ProgText.Length) { s = ""; return false; }
 			// This string overload leaves case unchanged, unlike the char overload below. The two
@@ -1334,7 +1338,7 @@ namespace MiteVex {
 						// i is advanced before the compare, even on a mismatch. iold2 restores it
 						// for the next alternative. After a total failure, i is left partway into
 						// the text.
-						int k = 0; while (k < s.Length) { if (char.ToUpper( ProgText[i++] ) != s[k++]) { break; } if (k == s.Length) { foundOne = true; } }
+						int k = 0; while (k < s.Length) { if (i >= ProgText.Length || char.ToUpper( ProgText[i++] ) != s[k++]) { break; } if (k == s.Length) { foundOne = true; } }
 						if (foundOne) { break; }
 					}
 					if (foundOne == false) {
@@ -1458,10 +1462,10 @@ namespace MiteVex {
 				int iopstart = i;
 				if (MatchAny( operDictionary, out Oper op ) == false) { break; }
 				RunEnvironment.highlightList.Add( RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iopstart, i ), HighlightType.Operator, "Arithmetic or boolean operator \"" + operDictionary[op] + "\"" );
-				// MatchAny has already consumed the operator before this check. Breaking here
-				// leaves i past an operator that binds too weakly, and the caller at the lower
-				// level continues from that position.
-				if (OperPriorityDictionary[op] < minPrecedence) { break; }
+				// MatchAny has already consumed the operator before this check. An operator that
+				// binds too weakly is put back, so the caller at the lower level reads it from
+				// that position.
+				if (OperPriorityDictionary[op] < minPrecedence) { i = iopstart; break; }
 				Expr rhs = CompileUnaryExpression( ref exprStatus );
 				if (rhs == null) { exprStatus.AddError( "Operator '" + operDictionary[op] + "' was not followed by expression" ); return null; }
 				while (true) {
