@@ -3473,7 +3473,7 @@ namespace MiteVex
 
 		public class DictionaryWithUsageCount<K, V> : Dictionary<K, V>
 		{
-            private readonly Dictionary<K, int> usageCount = new Dictionary<K, int>();
+            private readonly Dictionary<K, int> usageCount;
 
 			/// <summary>
 			/// Dictionary based on provided comparer method.
@@ -3482,7 +3482,7 @@ namespace MiteVex
 			public DictionaryWithUsageCount(IEqualityComparer<K> sc)
                 : base(sc)
 			{
-
+				usageCount = new Dictionary<K, int>(sc);
 			}
 
 			/// <summary>
