@@ -488,7 +488,7 @@ namespace MiteVex
                 case DeviceType.SuperPortInput:
                     return virtualSuperPortInputToHardwareOutputs;
                 case DeviceType.SuperPortOutput:
-                    return none;
+                    return virtualSuperPortInputToHardwareInputs;
                 case DeviceType.SmartCtrlMini:
                     return virtualSmartCtrlMiniMapToHardwareOutputs;
                 case DeviceType.SmartCtrl:
