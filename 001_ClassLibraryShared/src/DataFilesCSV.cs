@@ -498,7 +498,7 @@ namespace ClassLibraryShared
                                                 tmpReadDataBlockHeader.ChannelID];
                                     }
 
-                                    storeData = true;
+                                    storeData = !skipSpikeData;
                                     // A channel whose waveforms are already stored is not stored
                                     // again, so a rescan keeps the first copy.
                                     if (storeData && dataArrayIndex >= 0 && dataArrayIndex < arrayLength)
