@@ -317,7 +317,7 @@ namespace ClassLibraryShared
             Stopwatch watch = new Stopwatch();
             watch.Start();
 
-            long lostSamplesALDEBARANissue = 0;
+            long lostSamples = 0;
             var reasonForStop = ReasonForStop.NotStopped;
 
             try
@@ -426,7 +426,7 @@ namespace ClassLibraryShared
                             DataArray.StoreEventTimestamp(1, currTime);
                             // The lost count is the distance from the previous block's end, e.g.
                             // end 500 with a next block at 600 counts 100.
-                            lostSamplesALDEBARANissue += currTime - timeOfLastWaveformEnd;
+                            lostSamples += currTime - timeOfLastWaveformEnd;
                         }
 
                         int waveformSamples = tmpReadDataBlockHeader.NumberOfWaveforms;
@@ -469,20 +469,20 @@ namespace ClassLibraryShared
                         Int16 waveformChannel = tmpReadDataBlockHeader.ChannelID;
 
 
-                        short allommc;
+                        short channelIndex;
                         DataType blockType = tmpReadDataBlockHeader.Type;
                         if (blockType == DataType.ContinuousWaveform)
                         {
                             long waveformStartPosn = br.BaseStream.Position;
 
-                            for (allommc = 0;
-                                 allommc < numChansMostRecentDataBlock;
-                                 allommc++)
+                            for (channelIndex = 0;
+                                 channelIndex < numChansMostRecentDataBlock;
+                                 channelIndex++)
                             {
                                 // Block counts are kept only for channel indices below 1024.
-                                if (allommc >= 0 && allommc < 1024)
+                                if (channelIndex >= 0 && channelIndex < 1024)
                                 {
-                                    DataArray.EventAndContinuousCounts.AddContinuousBlockCount(allommc, samplesPerChannel);
+                                    DataArray.EventAndContinuousCounts.AddContinuousBlockCount(channelIndex, samplesPerChannel);
                                 }
                             }
 
@@ -606,7 +606,7 @@ namespace ClassLibraryShared
                             }
 
                             noPrintComplete = true;
-                            allommc = 0;
+                            channelIndex = 0;
                         }
 
 
@@ -691,12 +691,12 @@ namespace ClassLibraryShared
 
                 if (str.Length > 0 & printText) rtbData.BeginInvoke(new Action<string>(rtbData.AppendText), str.ToString());
                 if (rtbData != null)    rtbData.BeginInvoke((MethodInvoker) (() => { rtbData.Refresh(); }));
-                CurrentReadHeader.LostSamples = lostSamplesALDEBARANissue;
-                if (lostSamplesALDEBARANissue > 0)
+                CurrentReadHeader.LostSamples = lostSamples;
+                if (lostSamples > 0)
                 {
                     // Reports the share of lost samples out of the total span, e.g. 100 lost over
                     // 10000 samples prints 1.000%.
-                    MessageBox.Show("There are some data gaps corresonding to " + ((double) lostSamplesALDEBARANissue/(double) timeOfLastWaveformEnd*100).ToString(".000") + "% of all samples.");
+                    MessageBox.Show("There are some data gaps corresonding to " + ((double) lostSamples/(double) timeOfLastWaveformEnd*100).ToString(".000") + "% of all samples.");
                 }
 
                 StopReadFlag = false;

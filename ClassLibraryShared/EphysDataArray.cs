@@ -1249,8 +1249,8 @@ namespace ClassLibraryShared
                 {
                     if (WireList[i].Spikes != null)
                     {
-                        int mypr = WireList[i].Spikes.Length;
-                        if (mypr > mx) mx = mypr;
+                        int spikeCount = WireList[i].Spikes.Length;
+                        if (spikeCount > mx) mx = spikeCount;
                     }
                 }
 

@@ -437,18 +437,18 @@ namespace MiteVex
                     }
 
                     //GENERIC SCRIPT CALLBACK
-                    var ersUT = EventAggregatorPhys.ScriptsRef[StartingBoxIndex];
+                    var theScript = EventAggregatorPhys.ScriptsRef[StartingBoxIndex];
 
-                    if (ersUT.RunEnvironment.binaryFileNative != null)
+                    if (theScript.RunEnvironment.binaryFileNative != null)
                     {
                         // The time is written as seconds since 1970 in UTC, as an 8-byte double,
                         // in front of each raw packet.
                         TimeSpan t = DateTime.UtcNow - new DateTime(1970, 1, 1);
 
-                        if (ersUT.RunEnvironment.binaryFileNative[state_ID].allowDataWriting)
+                        if (theScript.RunEnvironment.binaryFileNative[state_ID].allowDataWriting)
                         {
-                            ersUT.RunEnvironment.binaryFileNative[state_ID].WriteBinary(BitConverter.GetBytes(t.TotalSeconds));
-                            ersUT.RunEnvironment.binaryFileNative[state_ID].WriteBinary(received);
+                            theScript.RunEnvironment.binaryFileNative[state_ID].WriteBinary(BitConverter.GetBytes(t.TotalSeconds));
+                            theScript.RunEnvironment.binaryFileNative[state_ID].WriteBinary(received);
                         }
                     }
 

@@ -145,19 +145,19 @@ namespace MiteVex
                     // drawn instead.
                     if (this.Items.Count > 0)
                     {
-                        string moto = this.GetItemText(this.Items[e.Index]);
-                        bool disabled = moto.StartsWith(prefix);
+                        string itemText = this.GetItemText(this.Items[e.Index]);
+                        bool disabled = itemText.StartsWith(prefix);
                         if (disabled)
                         {
                             // Removes the marker before drawing. For example "$$Ch 3" is shown as
                             // "Ch 3" when Prefix is "$$".
-                            moto = moto.Remove(0, prefix.Length);
+                            itemText = itemText.Remove(0, prefix.Length);
                             myBrush = Brushes.Gray;
                         }
 
                         if (!disabled)
                             e.DrawBackground();
-                        e.Graphics.DrawString(moto, e.Font, myBrush, e.Bounds, StringFormat.GenericDefault);
+                        e.Graphics.DrawString(itemText, e.Font, myBrush, e.Bounds, StringFormat.GenericDefault);
                         if ((e.State & DrawItemState.Selected) == DrawItemState.Selected && disabled)
                         {
                             // Same rule as the data-source path: a disabled item cannot stay
@@ -168,7 +168,7 @@ namespace MiteVex
                         else if ((e.State & DrawItemState.Selected) == DrawItemState.Selected)
                         {
                             myBrush = Brushes.White;
-                            e.Graphics.DrawString(moto, e.Font, myBrush, e.Bounds, StringFormat.GenericDefault);
+                            e.Graphics.DrawString(itemText, e.Font, myBrush, e.Bounds, StringFormat.GenericDefault);
                             e.DrawFocusRectangle();
                         }
                         else if (!disabled)

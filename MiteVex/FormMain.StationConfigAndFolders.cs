@@ -24,10 +24,10 @@ namespace MiteVex
 
             sfd.InitialDirectory = Preferences.Get(Preferences.PreferenceString.EphysDataFolder);
             // The suggested file name is one-based, so station index 0 is offered as Station1.xml.
-            if (!PromptFile($"Station{idx + 1}.xml", out string sfdf, save: true))
+            if (!PromptFile($"Station{idx + 1}.xml", out string file, save: true))
                 return;
 
-            EventAggregatorPhys.daqManager.ChannelConfig.WriteChannelConfigOneStation(sfdf, idx, showErrors: true);
+            EventAggregatorPhys.daqManager.ChannelConfig.WriteChannelConfigOneStation(file, idx, showErrors: true);
         }
 
         private void toolStripMenuItemLoadOneStationConfig_Click(object sender, EventArgs e)

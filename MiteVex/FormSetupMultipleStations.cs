@@ -249,7 +249,7 @@ namespace MiteVex
             SetButtonEnabledStates();
         }
         
-        public void SetRow2(int boxIndex, DaqMap map)
+        public void SetRow(int boxIndex, DaqMap map)
         {
             DataGridViewRow row = dataGridViewChamberMap.Rows[boxIndex];
             DaqMap.DaqBoxDescriptor paramsForCurrentBox = null;
@@ -419,7 +419,7 @@ namespace MiteVex
                 // Station numbers shown are FirstBoxID plus the row offset, so they may not start
                 // at 0.
                 dataGridViewChamberMap.Rows[boxIndex].Cells[0].Value = Preferences.FirstBoxID.AddOffset(boxIndex).Value;
-                SetRow2(boxIndex, map);
+                SetRow(boxIndex, map);
             }
         }
 

@@ -110,10 +110,10 @@ namespace MiteVex
                         Application.DoEvents();
                         #endregion
 
-                        string allstartupargs = Assembly.GetEntryAssembly().Location;
+                        string exePath = Assembly.GetEntryAssembly().Location;
 
                         AppendDiagnosticLogText("\r\n\r\n\r\n==============================================================================\n");
-                        AppendDiagnosticLogTextTimestamp("Program \"" + Path.GetFileName(allstartupargs) + "\" has started\n");
+                        AppendDiagnosticLogTextTimestamp("Program \"" + Path.GetFileName(exePath) + "\" has started\n");
                         AppendDiagnosticLogText("==============================================================================\n\n");
                         DateTime now = DateTime.Now;
                         // Log files roll over monthly, e.g. March 2024 gives
@@ -174,7 +174,7 @@ namespace MiteVex
                         Application.Run(formMain);
 
                         AppendDiagnosticLogText("\n\n==============================================================================");
-                        AppendDiagnosticLogTextTimestamp("Program \"" + Path.GetFileName(allstartupargs) + "\" is terminating");
+                        AppendDiagnosticLogTextTimestamp("Program \"" + Path.GetFileName(exePath) + "\" is terminating");
                         AppendDiagnosticLogText("==============================================================================\n\n\n");
                         // Flushes happen only if the log window still exists; otherwise buffered
                         // text since the last flush is not written.

@@ -1807,19 +1807,19 @@ namespace MiteVex
 
 					if (useNativeFile)
 					{
-						bool canOpenROriginalData = true;
+						bool allNativeFilesOpened = true;
 						for (int n = 0; n < binaryFileNative.Length; n++)
 						{
 							// All native files must open. If any one fails, all of them are closed
 							// and native recording is skipped for the session.
 							if (!binaryFileNative[n].OpenForWriting(EphysData_native_filename[n], true, true))
 							{
-								canOpenROriginalData = false;
+								allNativeFilesOpened = false;
 								break;
 							}
 						}
 
-						if (!canOpenROriginalData)
+						if (!allNativeFilesOpened)
 						{
 							foreach (FileBase f in binaryFileNative)
 							{
@@ -4995,13 +4995,13 @@ namespace MiteVex
 
 			public override string ToString()
 			{
-				string clonedProgramTreeRef = "";
+				string text = "";
 				foreach (ScriptRunner.StateSet ss in this.StateSets)
 				{
-					clonedProgramTreeRef += ss.ToString();
+					text += ss.ToString();
 				}
 				
-				return clonedProgramTreeRef;
+				return text;
 			}
 		}
 

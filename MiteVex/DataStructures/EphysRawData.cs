@@ -657,12 +657,12 @@ namespace MiteVex.DataStructures {
                                 }
 
                                 int digOffset = numSpikeSamples - prespikeSamples;
-                                long falserx = (long)MasterClock.GetBoxTicksFromVirtualElapsedTicks(vuiTmp.BoxIndex, i + bufferStartTimeAdjustedRealTicks);
+                                long spikeTimestamp = (long)MasterClock.GetBoxTicksFromVirtualElapsedTicks(vuiTmp.BoxIndex, i + bufferStartTimeAdjustedRealTicks);
 
                                 // A negative board time means the master clock has no valid
                                 // mapping for this sample yet. The MaxTmpSpikes check keeps the
                                 // shared per-buffer spike arrays from overflowing.
-                                if (falserx < 0 || spikeTmpIndex >= ChannelRawData.MaxTmpSpikes) {
+                                if (spikeTimestamp < 0 || spikeTmpIndex >= ChannelRawData.MaxTmpSpikes) {
                                     continue;
                                 }
 
@@ -672,28 +672,28 @@ namespace MiteVex.DataStructures {
                                 for (int k2 = chanOffset1; k2 < chanOffset1 + trodalness; k2++)                 // compute all the channels of the trode at once
                                 {
                                     VirtualUnitInfo vui2 = globalConfigRef.VirtualFromPhysicalArray[id, k2];
-                                    ChannelRawData chTmpdims = ChanRawArray[vui2.BoxIndex][vui2.VirtualChannelIndex];
-                                    chTmpdims.SpikeTimestampsTmp[spikeTmpIndex] = falserx;
+                                    ChannelRawData trodeChannelData = ChanRawArray[vui2.BoxIndex][vui2.VirtualChannelIndex];
+                                    trodeChannelData.SpikeTimestampsTmp[spikeTmpIndex] = spikeTimestamp;
 
                                     // for plots
-                                    if (chTmpdims.NumNewPlotSpikes < 150) {
-                                        chTmpdims.SpikeTimestampsForPlots[chTmpdims.NumNewPlotSpikes] = falserx;
+                                    if (trodeChannelData.NumNewPlotSpikes < 150) {
+                                        trodeChannelData.SpikeTimestampsForPlots[trodeChannelData.NumNewPlotSpikes] = spikeTimestamp;
                                     }
 
-                                    chTmpdims.MostRecentAnySpike = falserx;
+                                    trodeChannelData.MostRecentAnySpike = spikeTimestamp;
 
                                     short sortID = -1;
-                                    bool boolMakePlotSpikes = chTmpdims.NumNewPlotSpikes < 150;
+                                    bool boolMakePlotSpikes = trodeChannelData.NumNewPlotSpikes < 150;
 
                                     int waveL = (int)numSpikeSamples;
 
                                     for (int k = 0; k < waveL; k++) {
                                         int posPadjusted = i + k + digOffset;  // wave 2 points behind thr
-                                        double wave = chTmpdims.Filtered[posPadjusted];
-                                        chTmpdims.SpikeWaveformVoltagesTmp[spikeTmpIndex][k] = wave;     // waveform
+                                        double wave = trodeChannelData.Filtered[posPadjusted];
+                                        trodeChannelData.SpikeWaveformVoltagesTmp[spikeTmpIndex][k] = wave;     // waveform
 
                                         if (boolMakePlotSpikes) {
-                                            chTmpdims.SpikeWaveformsForPlots[chTmpdims.NumNewPlotSpikes][k] = wave;    // make available to live plot
+                                            trodeChannelData.SpikeWaveformsForPlots[trodeChannelData.NumNewPlotSpikes][k] = wave;    // make available to live plot
                                         }
                                     }
 
@@ -703,16 +703,16 @@ namespace MiteVex.DataStructures {
                                     // changed.
                                     for (int x = 0; x < vui2.TimeCursor.Length; x++)                            // keep time cursors inside the filtered buffer
                                     {
-                                        if (i + numSpikeSamples + vui2.TimeCursor[x] >= chTmpdims.Filtered.Length) {
-                                            vui2.TimeCursor[x] = chTmpdims.Filtered.Length - i - numSpikeSamples - 1;
+                                        if (i + numSpikeSamples + vui2.TimeCursor[x] >= trodeChannelData.Filtered.Length) {
+                                            vui2.TimeCursor[x] = trodeChannelData.Filtered.Length - i - numSpikeSamples - 1;
                                         }
                                         if (i + numSpikeSamples + vui2.TimeCursor[x] < 0) {
                                             vui2.TimeCursor[x] = -i - numSpikeSamples;
                                         }
                                     }
 
-                                    double tc = chTmpdims.Filtered[i + numSpikeSamples + vui2.TimeCursor[0]];
-                                    double tc2 = chTmpdims.Filtered[i + numSpikeSamples + vui2.TimeCursor[1]];
+                                    double tc = trodeChannelData.Filtered[i + numSpikeSamples + vui2.TimeCursor[0]];
+                                    double tc2 = trodeChannelData.Filtered[i + numSpikeSamples + vui2.TimeCursor[1]];
 
                                     // Polygons are read from the lock-free cache filled at the top
                                     // of this method, so sorting never waits on the unit's lock.
@@ -726,21 +726,21 @@ namespace MiteVex.DataStructures {
 
                                     // Sort IDs are stored one-based, so 0 means the spike matched
                                     // no polygon and k means it matched polygon k-1.
-                                    chTmpdims.SortPointBuffer.Add(new ChannelRawData.SortPoint(tc, tc2, (short)(sortID + 1)));
-                                    chTmpdims.SpikeSortedUnitIdentityTmp[spikeTmpIndex] = (short)(sortID + 1);
+                                    trodeChannelData.SortPointBuffer.Add(new ChannelRawData.SortPoint(tc, tc2, (short)(sortID + 1)));
+                                    trodeChannelData.SpikeSortedUnitIdentityTmp[spikeTmpIndex] = (short)(sortID + 1);
 
-                                    if (chTmpdims.NumNewPlotSpikes < 150) {
-                                        chTmpdims.SpikeSortedUnitIdentityForPlots[chTmpdims.NumNewPlotSpikes] = (short)(sortID + 1);
+                                    if (trodeChannelData.NumNewPlotSpikes < 150) {
+                                        trodeChannelData.SpikeSortedUnitIdentityForPlots[trodeChannelData.NumNewPlotSpikes] = (short)(sortID + 1);
                                     }
 
                                     if (sortID >= 0)
                                     {
-                                        chTmpdims.MostRecentSortedTimestamp = falserx;
+                                        trodeChannelData.MostRecentSortedTimestamp = spikeTimestamp;
                                     }
-                                    chTmpdims.RasterDataForChannel.AddSpike(falserx, chTmpdims.SpikeSortedUnitIdentityTmp[spikeTmpIndex], adb.VirtualAcquisitionSampleRate);
+                                    trodeChannelData.RasterDataForChannel.AddSpike(spikeTimestamp, trodeChannelData.SpikeSortedUnitIdentityTmp[spikeTmpIndex], adb.VirtualAcquisitionSampleRate);
 
-                                    if (chTmpdims.NumNewPlotSpikes < 150) {
-                                        chTmpdims.NumNewPlotSpikes++;
+                                    if (trodeChannelData.NumNewPlotSpikes < 150) {
+                                        trodeChannelData.NumNewPlotSpikes++;
                                     }
                                 }
 
@@ -838,12 +838,12 @@ namespace MiteVex.DataStructures {
                 DataStructuresBase dat = sr.RunEnvironment.GetDatafileObject();
                 DataStructuresBase datRaw = sr.RunEnvironment.GetDatafileRawObject();
 
-                double bitsPerMicron = adb.Get16_bitQuantaPerVolts(currentBoxIndex) * vuiTmp.DaqGain;
+                double quantaPerVolt = adb.Get16_bitQuantaPerVolts(currentBoxIndex) * vuiTmp.DaqGain;
                 // Spike and wideband writes scale by the overvoltage ratio. LFP keeps the plain
                 // scale unless NI boards are set to discard the top bits.
-                double bitsPerMicronAdjustedForOverovervoltage = bitsPerMicron * overvoltageRatio;
+                double quantaPerVoltAdjustedForOvervoltage = quantaPerVolt * overvoltageRatio;
                 if (adb.IsNiDAQ() && Preferences.Get(Preferences.PreferenceBoolean.DiscardTopBitsForLFP)) {
-                    bitsPerMicron *= overvoltageRatio;
+                    quantaPerVolt *= overvoltageRatio;
                 }
 
                 ChannelRawData chan = ChanRawArray[currentBoxIndex][vuiTmp.VirtualChannelIndex];
@@ -852,7 +852,7 @@ namespace MiteVex.DataStructures {
                     if (globalConfigRef.IsRecordingSpikesForCurrentTrode(vuiTmp) && !globalConfigRef.IsSpikeReference(vuiTmp))                  // we already know if we're supposed to record by now
                     {
                         for (int i = 0; i < chan.NumNewTmpSpikes; i++) {
-                            dat.QueueSpikeVoltages((short)(vuiTmp.VirtualChannelIndex + 1), globalConfigRef.Trodalness[currentBoxIndex], chan.SpikeTimestampsTmp[i], chan.SpikeWaveformVoltagesTmp[i], (short)HSconfig.SpikeWaveNumSamples, chan.SpikeSortedUnitIdentityTmp[i], bitsPerMicronAdjustedForOverovervoltage);
+                            dat.QueueSpikeVoltages((short)(vuiTmp.VirtualChannelIndex + 1), globalConfigRef.Trodalness[currentBoxIndex], chan.SpikeTimestampsTmp[i], chan.SpikeWaveformVoltagesTmp[i], (short)HSconfig.SpikeWaveNumSamples, chan.SpikeSortedUnitIdentityTmp[i], quantaPerVoltAdjustedForOvervoltage);
                         }
                     }
 
@@ -862,7 +862,7 @@ namespace MiteVex.DataStructures {
                         // board time. The filled flag is cleared either way, so a block that maps
                         // to a negative time is dropped, not retried.
                         if (MasterClock.GetBoxTicksFromVirtualElapsedTicks(currentBoxIndex, chan.LfpBufferEndTimeInBoardTicks) >= 0) {
-                            dat.WriteContinuousVoltages((short)(vuiTmp.VirtualChannelIndex + 1), (long)channelTimestamp, chan.LfpDownSampledStableValues, (short)256, 0, bitsPerMicron, chan.CachedLfpDownsampleFactor);
+                            dat.WriteContinuousVoltages((short)(vuiTmp.VirtualChannelIndex + 1), (long)channelTimestamp, chan.LfpDownSampledStableValues, (short)256, 0, quantaPerVolt, chan.CachedLfpDownsampleFactor);
                         }
                         chan.LfpBufferFilled = false;
                     }
@@ -927,13 +927,13 @@ namespace MiteVex.DataStructures {
                             // VirtualChannelIndex + activated channels + 1, so it does not collide
                             // with the LFP and spike channels, which are numbered
                             // VirtualChannelIndex + 1.
-                            dat.WriteContinuousVoltages((short)(vuiTmp.VirtualChannelIndex + adb.GetNumActivatedChannelsInStation + 1), (long)XchannelTimestamp, chan.PlxFilteredValues, (short)HSconfig.BufferNumSamples, 0, bitsPerMicronAdjustedForOverovervoltage, 1);
+                            dat.WriteContinuousVoltages((short)(vuiTmp.VirtualChannelIndex + adb.GetNumActivatedChannelsInStation + 1), (long)XchannelTimestamp, chan.PlxFilteredValues, (short)HSconfig.BufferNumSamples, 0, quantaPerVoltAdjustedForOvervoltage, 1);
                         }
                     }
 
                     if (datRaw != null && datRaw.IsOpenForWriting() && chan.PlxBufferIndex == 0)
                     {
-                        datRaw.WriteContinuousVoltages((short)(vuiTmp.VirtualChannelIndex + 1), (long)XchannelTimestamp, chan.PlxUnfilteredValues, (short)HSconfig.BufferNumSamples, 0, bitsPerMicronAdjustedForOverovervoltage, 1);
+                        datRaw.WriteContinuousVoltages((short)(vuiTmp.VirtualChannelIndex + 1), (long)XchannelTimestamp, chan.PlxUnfilteredValues, (short)HSconfig.BufferNumSamples, 0, quantaPerVoltAdjustedForOvervoltage, 1);
                     }
                 }
             }
