@@ -76,7 +76,7 @@ namespace MiteVex
             YGain = System.Math.Pow(2, (double)numericUpDownYGain.Value);
         }
 
-        private void numericUpDownGain_ValueChanged(object sender, EventArgs e)
+        private void numericUpDownYGain_ValueChanged(object sender, EventArgs e)
         {
             YGain = System.Math.Pow(2, (double)numericUpDownYGain.Value);
             if (latencyGraphPanel != null)
@@ -104,7 +104,7 @@ namespace MiteVex
                 latencyGraphPanel.InvalidateEraseRedraw();
         }
 
-        private void numericUpDown1_ValueChanged(object sender, EventArgs e)
+        private void numericUpDownXGain_ValueChanged(object sender, EventArgs e)
         {
             XGain = System.Math.Pow(2, (double)numericUpDownXGain.Value);
             if (latencyGraphPanel != null)
@@ -193,7 +193,7 @@ namespace MiteVex
             numericUpDownYGain.TabIndex = 1;
             numericUpDownYGain.TextAlign = HorizontalAlignment.Right;
             numericUpDownYGain.Value = new decimal(new int[] { 5, 0, 0, 0 });
-            numericUpDownYGain.ValueChanged += new EventHandler(numericUpDownGain_ValueChanged);
+            numericUpDownYGain.ValueChanged += new EventHandler(numericUpDownYGain_ValueChanged);
 
             labelYmag.AutoSize = true;
             labelYmag.Location = new Point(63, 50);
@@ -243,7 +243,7 @@ namespace MiteVex
             numericUpDownXGain.Size = new Size(53, 20);
             numericUpDownXGain.TabIndex = 11;
             numericUpDownXGain.TextAlign = HorizontalAlignment.Right;
-            numericUpDownXGain.ValueChanged += new EventHandler(numericUpDown1_ValueChanged);
+            numericUpDownXGain.ValueChanged += new EventHandler(numericUpDownXGain_ValueChanged);
 
             comboBoxDiagnosticType.FormattingEnabled = true;
             comboBoxDiagnosticType.Location = new Point(4, 19);

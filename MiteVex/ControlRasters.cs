@@ -174,7 +174,7 @@ namespace MiteVex
             CalculateSetZoomX((float)numericUpDownSoftGain.Value);
         }
 
-        private void numericUpDownBuffersBetweenPulses_ValueChanged(object sender, EventArgs e)
+        private void numericUpDownMillisecondsBetweenPulses_ValueChanged(object sender, EventArgs e)
         {
             int pulseUs = Preferences.Get(Preferences.PreferenceInteger.AntidromicPulseDurationMicroseconds);
             // Integer arithmetic truncates. With 2000 µs, 3000/1000 = 3, so the interval must
@@ -433,7 +433,7 @@ namespace MiteVex
             numericUpDownMillisecondsBetweenPulses.Name = "numericUpDownMillisecondsBetweenPulses";
             numericUpDownMillisecondsBetweenPulses.Size = new System.Drawing.Size(83, 22);
             numericUpDownMillisecondsBetweenPulses.TabIndex = 17;
-            numericUpDownMillisecondsBetweenPulses.ValueChanged += numericUpDownBuffersBetweenPulses_ValueChanged;
+            numericUpDownMillisecondsBetweenPulses.ValueChanged += numericUpDownMillisecondsBetweenPulses_ValueChanged;
             // 
             // label2
             // 

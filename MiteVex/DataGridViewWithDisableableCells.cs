@@ -14,7 +14,7 @@ namespace MiteVex
 				SelectionMode = DataGridViewSelectionMode.CellSelect;
 				MultiSelect = true;
 				CellPainting += new DataGridViewCellPaintingEventHandler(DataGridViewDisableableCheckBoxes_CellPainting);
-				CurrentCellDirtyStateChanged += new EventHandler(dgvOutput_CurrentCellDirtyStateChanged);
+				CurrentCellDirtyStateChanged += new EventHandler(DataGridViewWithDisableableCells_CurrentCellDirtyStateChanged);
 				// Mono's checkbox cells take a click without marking the cell dirty: it is committed here.
 				CellContentClick += (sender, e) => CommitEdit(DataGridViewDataErrorContexts.Commit);
 				CellValidating += new DataGridViewCellValidatingEventHandler(DataGridViewX_CellValidating);
@@ -91,7 +91,7 @@ namespace MiteVex
 			if (e.RowIndex < 0 || e.ColumnIndex < 0)
 				return;
 		}
-		private void dgvOutput_CurrentCellDirtyStateChanged(object sender, EventArgs e)
+		private void DataGridViewWithDisableableCells_CurrentCellDirtyStateChanged(object sender, EventArgs e)
 		{
 			// allow user to change combo box selection without clicking on the arrow
 			if (IsCurrentCellDirty)

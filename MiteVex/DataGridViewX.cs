@@ -19,7 +19,7 @@ namespace MiteVex
             boxIndex = _boxIndex;
             SelectionMode = DataGridViewSelectionMode.CellSelect;
             MultiSelect = true;
-            CurrentCellDirtyStateChanged += new EventHandler(dgvOutput_CurrentCellDirtyStateChanged);
+            CurrentCellDirtyStateChanged += new EventHandler(DataGridViewX_CurrentCellDirtyStateChanged);
             CellValidating += new DataGridViewCellValidatingEventHandler(DataGridViewX_CellValidating);
             DataError += new DataGridViewDataErrorEventHandler(DataGridViewX_DataError);
         }
@@ -174,7 +174,7 @@ namespace MiteVex
         /// Committing on dirty makes checkbox changes count at once, not only when the cell loses
         /// focus.
         /// </summary>
-        private void dgvOutput_CurrentCellDirtyStateChanged(object sender, EventArgs e)
+        private void DataGridViewX_CurrentCellDirtyStateChanged(object sender, EventArgs e)
         {
             // Commit the checkbox changes immediately
             if (IsCurrentCellDirty)

@@ -76,7 +76,7 @@ namespace MiteVex
             diagnosticControl.XGain = 1;
         }
 
-        private void checkBoxSuppressSliceLatency_CheckedChanged(object sender, EventArgs e)
+        private void checkBoxReportHighSliceLatency_CheckedChanged(object sender, EventArgs e)
         {
             Preferences.Set(Preferences.PreferenceBoolean.VerboseDiagnosticMode, checkBoxReportHighSliceLatency.Checked);
         }
@@ -221,7 +221,7 @@ namespace MiteVex
             checkBoxReportHighSliceLatency.TabIndex = 4;
             checkBoxReportHighSliceLatency.Text = "Verbose log";
             checkBoxReportHighSliceLatency.UseVisualStyleBackColor = true;
-            checkBoxReportHighSliceLatency.CheckedChanged += new EventHandler(checkBoxSuppressSliceLatency_CheckedChanged);
+            checkBoxReportHighSliceLatency.CheckedChanged += new EventHandler(checkBoxReportHighSliceLatency_CheckedChanged);
 
             buttonQuery.Location = new Point(309, 5);
             buttonQuery.Name = "buttonQuery";

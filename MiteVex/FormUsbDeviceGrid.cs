@@ -587,7 +587,7 @@ namespace MiteVex
 
         }
 
-        private void checkBoxShowOnlyCurrentDevices_CheckedChanged(object sender, EventArgs e)
+        private void checkBoxShowUninstalledDevices_CheckedChanged(object sender, EventArgs e)
         {
             PopulateGrid();
         }
@@ -613,7 +613,7 @@ namespace MiteVex
         {
         }
 
-        private void checkBoxShowNonBehavioralDevices_CheckedChanged(object sender, EventArgs e)
+        private void checkBoxShowComPort_CheckedChanged(object sender, EventArgs e)
         {
             PopulateGrid();
         }
@@ -706,7 +706,7 @@ namespace MiteVex
             this.checkBoxShowUninstalledDevices.TabIndex = 3;
             this.checkBoxShowUninstalledDevices.Text = "Show Remembered Devices (even if not present)";
             this.checkBoxShowUninstalledDevices.UseVisualStyleBackColor = true;
-            this.checkBoxShowUninstalledDevices.CheckedChanged += new EventHandler(this.checkBoxShowOnlyCurrentDevices_CheckedChanged);
+            this.checkBoxShowUninstalledDevices.CheckedChanged += new EventHandler(this.checkBoxShowUninstalledDevices_CheckedChanged);
             // 
             // checkBoxAutoDetect
             // 
@@ -743,7 +743,7 @@ namespace MiteVex
             this.checkBoxShowComPort.Text = "Show Com Port";
             this.checkBoxShowComPort.UseVisualStyleBackColor = true;
             this.checkBoxShowComPort.Visible = false;
-            this.checkBoxShowComPort.CheckedChanged += new EventHandler(this.checkBoxShowNonBehavioralDevices_CheckedChanged);
+            this.checkBoxShowComPort.CheckedChanged += new EventHandler(this.checkBoxShowComPort_CheckedChanged);
             // 
             // BoxNumber
             // 
