@@ -250,7 +250,7 @@ namespace ClassLibraryShared
                     maxFoundTimestamp = 0;
 
                     int numDisplayedBlocks = 0;
-                    int numDataBlockChannels;
+                    int numberOfValues;
                     int numSingleWires;
                     if (DataArray.SingleWireArray == null)
                         numSingleWires = 0;
@@ -285,7 +285,7 @@ namespace ClassLibraryShared
                                 foundTimestamp += tmpReadDataBlockHeader.NumberOfWaveforms * tmpReadDataBlockHeader.NumberOfWordsInWaveform - 1;
                             if (maxFoundTimestamp < foundTimestamp)
                                 maxFoundTimestamp = foundTimestamp;
-                            numDataBlockChannels = tmpReadDataBlockHeader.NumberOfWaveforms * tmpReadDataBlockHeader.NumberOfWordsInWaveform;
+                            numberOfValues = tmpReadDataBlockHeader.NumberOfWaveforms * tmpReadDataBlockHeader.NumberOfWordsInWaveform;
                             // Text is pushed to the box in batches so the UI thread is not
                             // flooded; the short sleep gives it time to catch up.
                             if (numDisplayedBlocks % 5000 == 0 & printText)
@@ -337,15 +337,15 @@ namespace ClassLibraryShared
                                     if (tmpReadDataBlockHeader.NumberOfWaveforms == 0 && tmpReadDataBlockHeader.NumberOfWordsInWaveform > 0) //if only one waveform per block
                                     {
                                         tmpReadDataBlockHeader.NumberOfWaveforms = 1;
-                                        numDataBlockChannels = tmpReadDataBlockHeader.NumberOfWaveforms * tmpReadDataBlockHeader.NumberOfWordsInWaveform;
+                                        numberOfValues = tmpReadDataBlockHeader.NumberOfWaveforms * tmpReadDataBlockHeader.NumberOfWordsInWaveform;
                                     }
                                     // With no spike channels in the header the payload is still
                                     // skipped, so the next block header is read from the right
                                     // offset.
                                     if (CurrentReadHeader.NumSpikeChannels == 0)
                                     {
-                                        if (numDataBlockChannels > 0)
-                                            br.ReadBytes(numDataBlockChannels * 2);
+                                        if (numberOfValues > 0)
+                                            br.ReadBytes(numberOfValues * 2);
                                         break;
                                     }
                                     if (chan1 >= 0 && chan1 < CurrentReadHeader.getIndexFromSpikeChannelID.Length)
@@ -363,7 +363,7 @@ namespace ClassLibraryShared
                                         wantWaveformData = false;
 
 
-                                    if (numDataBlockChannels > 0)
+                                    if (numberOfValues > 0)
                                     {
                                         try
                                         {
@@ -372,14 +372,14 @@ namespace ClassLibraryShared
                                             {
                                                 // The buffer grows only when a block is longer than
                                                 // it, and it is reused across blocks; only the first
-                                                // numDataBlockChannels entries are valid.
-                                                if (numDataBlockChannels >= waveform.Length)
-                                                    waveform = new short[numDataBlockChannels];
-                                                for (int i = 0; i < numDataBlockChannels; i++)
+                                                // numberOfValues entries are valid.
+                                                if (numberOfValues >= waveform.Length)
+                                                    waveform = new short[numberOfValues];
+                                                for (int i = 0; i < numberOfValues; i++)
                                                     waveform[i] = br.ReadInt16();
                                             }
                                             else
-                                                br.ReadBytes(2 * numDataBlockChannels);
+                                                br.ReadBytes(2 * numberOfValues);
                                         }
                                         catch (IOException ex)
                                         {
@@ -417,10 +417,10 @@ namespace ClassLibraryShared
                                                     spikeChannel.Trodalness = GetTrodalnessFromType(tmpReadDataBlockHeader.Type);
                                                 if (spikeChannel.Spikes == null)
                                                     spikeChannel.Spikes = new EphysDataArray.Spike[CurrentReadHeader.GetTotalSpikeCount(chan1)];
-                                                spikeChannel.StoreSpikeTimestamp(tmpReadDataBlockHeader.Unit, tmpReadDataBlockHeader.GetEntireTimestamp(), numDataBlockChannels > 0);
+                                                spikeChannel.StoreSpikeTimestamp(tmpReadDataBlockHeader.Unit, tmpReadDataBlockHeader.GetEntireTimestamp(), numberOfValues > 0);
                                             }
                                             if (wantWaveformData)
-                                                spikeChannel.StoreSpikeWaveform(tmpReadDataBlockHeader.Unit, waveform, numDataBlockChannels);
+                                                spikeChannel.StoreSpikeWaveform(tmpReadDataBlockHeader.Unit, waveform, numberOfValues);
 
                                         }
                                         else if (!warningShownUnitOutOfBound)
@@ -435,8 +435,8 @@ namespace ClassLibraryShared
                                 case DataType.Event:
                                     if (CurrentReadHeader.NumEventChannels == 0)
                                     {
-                                        if (numDataBlockChannels > 0)
-                                            br.ReadBytes(numDataBlockChannels * 2);
+                                        if (numberOfValues > 0)
+                                            br.ReadBytes(numberOfValues * 2);
                                         break;
                                     }
                                     if (chan1 >= 0 && chan1 < CurrentReadHeader.getIndexFromEventChannelID.Length)
@@ -472,8 +472,8 @@ namespace ClassLibraryShared
                                         index1 = -1;
                                     try
                                     {
-                                        if (numDataBlockChannels > 0)
-                                            br.ReadBytes(numDataBlockChannels * 2);
+                                        if (numberOfValues > 0)
+                                            br.ReadBytes(numberOfValues * 2);
                                     }
                                     catch (IOException ex)
                                     {
@@ -484,11 +484,11 @@ namespace ClassLibraryShared
                                 case DataType.ContinuousWaveform:
                                     if (CurrentReadHeader.NumContinuousChannels == 0)
                                     {
-                                        if (numDataBlockChannels > 0)
+                                        if (numberOfValues > 0)
                                         {
                                             try
                                             {
-                                                br.ReadBytes(numDataBlockChannels * 2);
+                                                br.ReadBytes(numberOfValues * 2);
                                             }
                                             catch (IOException ex)
                                             {
@@ -518,7 +518,7 @@ namespace ClassLibraryShared
                                     }
                                     else
                                     {
-                                        DataArray.EventAndContinuousCounts.AddContinuousBlockCount(index1, numDataBlockChannels);
+                                        DataArray.EventAndContinuousCounts.AddContinuousBlockCount(index1, numberOfValues);
                                         // Max starts at the lowest short and min at the highest,
                                         // so the first sample sets both; a block with no samples
                                         // keeps these opposite limits.
@@ -528,7 +528,7 @@ namespace ClassLibraryShared
                                         // blocks, so samples are kept only in the store-everything
                                         // mode.
                                         wantWaveformData = (printText & print) || (scanMode == ScanMode.StoreEverythingAllowedBySelectiveLoadParameters && !discardContinuous);
-                                        if (numDataBlockChannels > 0)
+                                        if (numberOfValues > 0)
                                         {
                                             try
                                             {
@@ -538,9 +538,9 @@ namespace ClassLibraryShared
                                                     // A new array is made for each block because
                                                     // StoreContinuousBlock may keep the reference;
                                                     // reusing one buffer would overwrite stored blocks.
-                                                    waveformContinuous = new short[numDataBlockChannels];
+                                                    waveformContinuous = new short[numberOfValues];
                                                     fixed (short* pwc = waveformContinuous)
-                                                        for (short* dataSamples = pwc; dataSamples < pwc + numDataBlockChannels; dataSamples++)
+                                                        for (short* dataSamples = pwc; dataSamples < pwc + numberOfValues; dataSamples++)
                                                         {
                                                             short data = br.ReadInt16();
                                                             *dataSamples = data;
@@ -549,7 +549,7 @@ namespace ClassLibraryShared
                                                         }
                                                 }
                                                 else
-                                                    br.ReadBytes(2 * numDataBlockChannels);
+                                                    br.ReadBytes(2 * numberOfValues);
                                             }
                                             catch (IOException ex)
                                             {

@@ -1031,10 +1031,10 @@ namespace ClassLibraryShared
 				if (bw == null)
 					return false;
 
-				bool skipInvalidated = false;
+				bool skipUnsorted = false;
 
 				if (saveParameters != null)
-					skipInvalidated = saveParameters.SkipUnsorted;
+					skipUnsorted = saveParameters.SkipUnsorted;
 
 				mostRecentlyWrittenHeader = fh;
 
@@ -1075,9 +1075,8 @@ namespace ClassLibraryShared
 				{
 					for (int unit = 0; unit < fh.TSCounts.GetLength(1); unit++)
 					{
-						// Despite the name, this skips unit 0, the unsorted unit, when unsorted
-						// spikes are skipped.
-						if (skipInvalidated && unit == 0)
+						// Skips unit 0, the unsorted unit, when unsorted spikes are skipped.
+						if (skipUnsorted && unit == 0)
 							continue;
 
 						if (fh.TSCounts[chan, unit] > 0)
@@ -1107,11 +1106,11 @@ namespace ClassLibraryShared
 				if (bw == null)
 					return false;
 
-				bool skipInvalidated = false;
+				bool skipUnsorted = false;
 				bool countEvents = true;
 
 				if (saveParameters != null)
-					skipInvalidated = saveParameters.SkipUnsorted;
+					skipUnsorted = saveParameters.SkipUnsorted;
 
 				// retain this in a field for later modification for when the user changes names, removes specific channels, etc.
 				mostRecentlyWrittenHeader = fh;
@@ -1194,7 +1193,7 @@ namespace ClassLibraryShared
 							for (int j = 0; j < PlxGlobals.PLX_MaxUnitTypesInTSCountArray; j++)
 							{
 								// add zeros into count for unsorted units
-								if ((j == 0) && (skipInvalidated))
+								if ((j == 0) && (skipUnsorted))
 									bw.Write((int)0);
 								else
 									bw.Write(fh.TSCounts[i, j]);
@@ -1734,15 +1733,15 @@ namespace ClassLibraryShared
 				StopReadFlag = false;
 				long fileLength = br.BaseStream.Length; // in bytes, not in records
 
-				double[] eventsPerChannel = new double[CurrentReadHeader.NumContinuousChannels];
+				double[] samplesPerChannel = new double[CurrentReadHeader.NumContinuousChannels];
 				int currentChannelIndex = -1;
 
 				br.BaseStream.Position = dataStart;
-				bool failOnMissingChannel = false;
+				bool warnedMissingChannel = false;
 
 				sw.WriteLine("Channel\tTimestamp\tVoltage");
 
-				bool haveLoopBeenWarned = false;
+				bool warnedMultipleChannels = false;
 				int blocksRead = 0;
 
 				double micro_volts_per_AD_value = 0;
@@ -1815,12 +1814,12 @@ namespace ClassLibraryShared
 						if (channelIndex < 0)
 						{
 							// The warning is shown only once, for the first unknown channel.
-							if (!failOnMissingChannel)
+							if (!warnedMissingChannel)
 							{
 								MessageBox.Show("Warning: Found slow data block with channel ID " + slowChannelNumber.ToString() + ", which is not named in header.");
 							}
 
-							failOnMissingChannel = true;
+							warnedMissingChannel = true;
 						}
 						else
 							gotChanIndex = true;
@@ -1841,10 +1840,10 @@ namespace ClassLibraryShared
 						}
 						else if (channelIndex != currentChannelIndex)
 						{
-							if (!haveLoopBeenWarned)
+							if (!warnedMultipleChannels)
 							{
 								MessageBox.Show("You have selected more than one LFP channel to export.  Will only export channel index " + currentChannelIndex.ToString() + ", and will ignore all others");
-								haveLoopBeenWarned = true;
+								warnedMultipleChannels = true;
 							}
 						}
 
@@ -1858,7 +1857,7 @@ namespace ClassLibraryShared
 								// rounded sample rate.
 								sw.WriteLine("{0}\t{1:0.#####}\t{2}",
 									channelIndex,
-									eventsPerChannel[channelIndex]++ / ContinuousHeaderArray[channelIndex].AdSampleRateApproximate, // the current sample number divided by the sample rate
+									samplesPerChannel[channelIndex]++ / ContinuousHeaderArray[channelIndex].AdSampleRateApproximate, // the current sample number divided by the sample rate
 									wf[i] * micro_volts_per_AD_value);
 							}
 						}
@@ -2988,9 +2987,9 @@ namespace ClassLibraryShared
 				int tmpLen = TSCounts.GetLength(0);
 				if (tmpLen > 0)
 				{
-					for (int iTetrode = 0; iTetrode < NumSpikeChannels; iTetrode++)
+					for (int wireIndex = 0; wireIndex < NumSpikeChannels; wireIndex++)
 					{
-						EphysDataArray.SpikeChannel e = dataArray.SingleWireArray[iTetrode];
+						EphysDataArray.SpikeChannel e = dataArray.SingleWireArray[wireIndex];
 						if (e == null)
 							break; // don't check channels beyond the currently valid number
 

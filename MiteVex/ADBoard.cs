@@ -1221,8 +1221,8 @@ namespace MiteVex
             }
             if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == 14)
             {
-                double CallbacktEndTicks = MasterClock.MillisecondsSinceLaunch();
-                ephysData.StoreDiagnosticBoard(deviceInstance, CallbacktEndTicks - callbackState[deviceSubunit].CallbackEntryTimeMilliseconds);
+                double callbackEndMilliseconds = MasterClock.MillisecondsSinceLaunch();
+                ephysData.StoreDiagnosticBoard(deviceInstance, callbackEndMilliseconds - callbackState[deviceSubunit].CallbackEntryTimeMilliseconds);
             }
         }   // BufferCallback()
         #endregion avoid deadlock in ni stopping daq		

@@ -853,14 +853,14 @@ namespace MiteVex {
             bool isEvenRow = channel % 2 == 0;
 
             Color headerCol = MakeColor(isEvenRow, IsAnyGroundChannel(channel));
-            Color handoverColor = Darken(headerCol, EXCLUDE_DARKEN_FACTOR);
+            Color readOnlyColor = Darken(headerCol, EXCLUDE_DARKEN_FACTOR);
             for (int i = 0; i < DataGridViewObject.Columns.Count; i++) {
                 DataGridViewCell cell = DataGridViewObject.Rows[RowFromChannel(channel)].Cells[i];
                 if (columns[i].ColumnFunction == DataGridColumnFunction.Exclude) {
                     cell.Style.BackColor = headerCol;
                 } else {
                     bool readOnly = RecommendReadOnly(i, channel);
-                    cell.Style.BackColor = readOnly ? handoverColor : headerCol;
+                    cell.Style.BackColor = readOnly ? readOnlyColor : headerCol;
                 }
             }
             // The channel's row is channel+1, and its header is drawn darker than its cells.
@@ -1447,10 +1447,10 @@ namespace MiteVex {
                             ValidateCrosspointReferences(ephysBoxIndex);
                         }
 
-                        int newValue = previousReferenceChannelIndex[ChannelFromRow(e.RowIndex)];
-                        if (virtualCrosspointReferenceChannelIndex != newValue) {
+                        int previousRefChannel = previousReferenceChannelIndex[ChannelFromRow(e.RowIndex)];
+                        if (virtualCrosspointReferenceChannelIndex != previousRefChannel) {
                             SetRowBackgroundColor(virtualCrosspointReferenceChannelIndex);
-                            SetRowBackgroundColor(newValue);
+                            SetRowBackgroundColor(previousRefChannel);
                             previousReferenceChannelIndex[ChannelFromRow(e.RowIndex)] = virtualCrosspointReferenceChannelIndex;
                         }
                         if (!DisableHardwareUpdating) {
@@ -1497,12 +1497,12 @@ namespace MiteVex {
                     if (mostRecentRowClicked < 0)
                         mostRecentRowClicked = e.RowIndex;
 
-                    int otherEndOfCols = e.RowIndex;
+                    int otherEndRow = e.RowIndex;
                     if ((Control.ModifierKeys & Keys.Shift) != 0) // shift key down
-                        otherEndOfCols = mostRecentRowClicked;
+                        otherEndRow = mostRecentRowClicked;
 
-                    int firstGroupSel = Math.Min(e.RowIndex, otherEndOfCols);
-                    int lastGroupSel = Math.Max(e.RowIndex, otherEndOfCols);
+                    int firstGroupSel = Math.Min(e.RowIndex, otherEndRow);
+                    int lastGroupSel = Math.Max(e.RowIndex, otherEndRow);
 
                     for (int i = firstGroupSel; i <= lastGroupSel; i++) {
                         //Direct edits: Fill all the selected cells

@@ -405,7 +405,7 @@ namespace MiteVex
 
             UdpClient client = state.client;
             int state_ID = state.ID;
-            bool continueReception = false;
+            bool disconnectRequested = false;
             try
             {
                 int numNewMetabuffers = 0; //To be returned by StoreSingleDatagram()
@@ -422,9 +422,9 @@ namespace MiteVex
                 {
                     if (connectionState.FlagRequestDisconnectInput)
                     {
-                        // When a disconnect is requested, continueReception makes the finally
+                        // When a disconnect is requested, disconnectRequested makes the finally
                         // block close the diagnostic file and dispose the sockets.
-                        continueReception = true;
+                        disconnectRequested = true;
                         return;
                     }
                     var received = client.EndReceive(result, ref state.endPoint);
@@ -527,7 +527,7 @@ namespace MiteVex
                 {
                     if (connectionState.FlagRequestDisconnectInput)
                     {
-                        continueReception = true;
+                        disconnectRequested = true;
                         return;
                     }
                     state.client.BeginReceive(new AsyncCallback(UDP_AcquireCallback), state);
@@ -594,7 +594,7 @@ namespace MiteVex
             }
             finally
             {
-                if (continueReception)
+                if (disconnectRequested)
                 {
                     ADBoard.CloseDiagnosticFile();
                     DisposeAnalogInputTasks();

@@ -10,7 +10,7 @@ namespace MiteVex
         private JagaPennyMetaBufferArray jagaPennyMetaBufferArray;
         private double[] latestBuffer;
         public const double WIFI_DELAY_SECONDS = 0.0041;
-        public const bool DISABLE_SKEW_ADJUST = false;
+        public const bool ADJUST_SKEW_DURING_CALLBACK = false;
         public const int PENNY_VENDOR_ID = 0x1915; // Nordic USB RF adapter, as in Program.SetupLibUsb
         public const int PENNY_PRODUCT_ID = 0x007B;
 
@@ -654,7 +654,7 @@ namespace MiteVex
                 NumMaxAvailableAnalogInputChannels = 16;
                 ExtraInfo = "Possible sample rate (per channel). Specific hardware may vary.\t: " + GuessSampleRate;
                 AllowMultipleInstances = true;
-                AdjustSkewDuringCallback = DISABLE_SKEW_ADJUST;
+                AdjustSkewDuringCallback = ADJUST_SKEW_DURING_CALLBACK;
             }
 
             public override string DeviceIdentifier

@@ -1035,10 +1035,10 @@ namespace MiteVex
 
                 double engineeringGain = 1;
                 int prevBoxIndex = -1;
-                bool ignore32rdChannel = Preferences.Get(Preferences.PreferenceBoolean.USVmode);
+                bool isUSVmode = Preferences.Get(Preferences.PreferenceBoolean.USVmode);
                 for (int i = 0; i < DevInfoNI.NumMaxAvailableAnalogInputChannels; i++)
                 {
-                    if (ignore32rdChannel && (i >= 4))
+                    if (isUSVmode && (i >= 4))
                         break;
                     if (this.ignoreLastAIChannel && (i > 30))
                     {
@@ -1114,7 +1114,7 @@ namespace MiteVex
                 // Raw rate is halved until it is at most 31250 Hz, except in USV mode. For
                 // example, a 250 kHz board with 4 channels gives 62500, which is halved to 31250.
                 while ((virtualRawAcquisitionSampleRate > 31250)
-                    && !ignore32rdChannel)
+                    && !isUSVmode)
                     virtualRawAcquisitionSampleRate /= 2;
 
                 dac.Timing.ConfigureSampleClock("", virtualRawAcquisitionSampleRate,

@@ -732,8 +732,8 @@ namespace MiteVex
                     // Numbering uses a counter of non-null boards, not the station index. Empty
                     // stations therefore shift later stations' labels, and a shared bank board is
                     // listed once per station.
-                    var firstChannel = Preferences.FirstBoxID.AddOffset(daqIndexer);
-                    devicelist += "Station : " + firstChannel + "\t";
+                    var stationID = Preferences.FirstBoxID.AddOffset(daqIndexer);
+                    devicelist += "Station : " + stationID + "\t";
                     devicelist += daqBoard.DevInfo.DeviceIdentifier + "\t" + daqBoard.DevInfo.DevSubTypeName + "\r\n";
                     daqIndexer++;
                 }

@@ -187,14 +187,14 @@ namespace MiteVex
 
     public static bool IsDaqInputOutputRunning(int operantBoxIndex)
     {
-      ADBoard daqInstances = EventAggregatorPhys.daqManager.DaqInstancesInUse[operantBoxIndex];
-      return daqInstances != null && daqInstances.IsInputOrOutputConnected;
+      ADBoard board = EventAggregatorPhys.daqManager.DaqInstancesInUse[operantBoxIndex];
+      return board != null && board.IsInputOrOutputConnected;
     }
 
     public static bool IsDaqConnected(int operantBoxIndex)
     {
-      ADBoard daqInstances = EventAggregatorPhys.daqManager.DaqInstancesInUse[operantBoxIndex];
-      return daqInstances != null && daqInstances.IsInputConnected;
+      ADBoard board = EventAggregatorPhys.daqManager.DaqInstancesInUse[operantBoxIndex];
+      return board != null && board.IsInputConnected;
     }
 
     public static event EventAggregatorPhys.RestartInterfaceHandler RelaunchInterface;

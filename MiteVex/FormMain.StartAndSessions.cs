@@ -658,11 +658,11 @@ namespace MiteVex
 
             TabControl.TabPageCollection tabPages = tabControlTextOutput.TabPages;
             ScriptRunner r = Scripts[boxIndex];
-            bool runningChanged = r.RunEnvironment.LoadedAndNotStopped;
+            bool isRunning = r.RunEnvironment.LoadedAndNotStopped;
 
             string s;
 
-            if (runningChanged)
+            if (isRunning)
             {
                 s = r.RunEnvironment.ProgramName;
                 if (s == null || s == "")
@@ -679,7 +679,7 @@ namespace MiteVex
                 s = @"--- No session ongoing ---";
             }
 
-            checkboxGrid.SetEnableStopButtonStatus(boxIndex, runningChanged);
+            checkboxGrid.SetEnableStopButtonStatus(boxIndex, isRunning);
 
             // The station tabs come after showClassicViewTab leading tabs, so box N uses tab N
             // plus that offset. For example, with the offset at 1, box 0 uses tab 1.
@@ -689,7 +689,7 @@ namespace MiteVex
                 return;
             }
 
-            string stationID = Preferences.FirstBoxID.AddOffset(boxIndex).ToString() + (runningChanged ? " - Running" : "");
+            string stationID = Preferences.FirstBoxID.AddOffset(boxIndex).ToString() + (isRunning ? " - Running" : "");
 
             tabPages[boxIndex + showClassicViewTab].Text = @"Station  " + stationID;
 

@@ -668,7 +668,7 @@ namespace MiteVex
             bool behFolderExists = true;
             bool ephysFolderExists = true;
             bool scriptFolderExists = true;
-            bool ephysFolderExists2 = true;
+            bool rawFolderExists = true;
             bool checkAllBoxes = (textBoxToCheck == null);
             Color db = SystemColors.Window;
             Color de = ControlPaint.Light(Color.Red);
@@ -689,12 +689,12 @@ namespace MiteVex
             }
             if ((textBoxToCheck == this.textBoxTotalRecordFolder) | checkAllBoxes)
             {
-                ephysFolderExists2 = System.IO.Directory.Exists(this.textBoxTotalRecordFolder.Text);
-                textBoxTotalRecordFolder.BackColor = (ephysFolderExists2 ? db : de);
+                rawFolderExists = System.IO.Directory.Exists(this.textBoxTotalRecordFolder.Text);
+                textBoxTotalRecordFolder.BackColor = (rawFolderExists ? db : de);
             }
             // Flags for boxes that were not checked stay true, so only the checked ones can raise
             // a message.
-            if (behFolderExists & ephysFolderExists & scriptFolderExists & ephysFolderExists2)
+            if (behFolderExists & ephysFolderExists & scriptFolderExists & rawFolderExists)
             {
                 return;
             }
@@ -865,9 +865,9 @@ namespace MiteVex
 
             {
                 // The value stored here is the first station ID.
-                int currNumBoxes = (int)numericUpDownFirstBoxID.Value;
-                Preferences.FirstBoxID = new BoxID(currNumBoxes);
-                if (currNumBoxes != prevFirstBoxID) { changedNonEssential = true; }                
+                int currFirstBoxID = (int)numericUpDownFirstBoxID.Value;
+                Preferences.FirstBoxID = new BoxID(currFirstBoxID);
+                if (currFirstBoxID != prevFirstBoxID) { changedNonEssential = true; }                
             }
             {
                 int currNumOutputs = (int)numericUpDownNumOutputs.Value;

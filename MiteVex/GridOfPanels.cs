@@ -494,7 +494,7 @@ namespace MiteVex
         {
             if (GridInfo.FocusedPanelIndex >= 0)
             {
-                var isWASD = false;
+                var isOtherKey = false;
                 var newPanelSelected = GridInfo.FocusedPanelIndex;
                 switch (keyData)
                 {
@@ -511,10 +511,10 @@ namespace MiteVex
                         newPanelSelected += numberOfGridColumns;
                         break;
                     default:
-                        isWASD = true;
+                        isOtherKey = true;
                         break;
                 }
-                if (!isWASD)
+                if (!isOtherKey)
                 {
                     // Note: Trip zone, recursion. If using keyboard to select channel, arrows will trigger 'ChangedBoxOrChannel' event,  
                     // which will in turn trigger arranging panels, claiming focus, and triggering the event again.

@@ -315,7 +315,7 @@ namespace MiteVex
                         this.consecutiveDatagramsAcquired = 0;
                     }
 
-                    int numValuesWritten = 0;
+                    int numBuffersWritten = 0;
                     while (this.crcBuffers.HaveRetrievableDatagram)
                     {
 
@@ -329,10 +329,10 @@ namespace MiteVex
                             // from currentDataGram. A reconstructed buffer carries the artificial
                             // timestamp written by the reconstructor.
                             this.currentDataGram.ReadDataGramHeader(buf); //We need to read this in earlier to figure out the
-                        numValuesWritten += StoreSingleDatagram2(buf, this.currentDataGram.TimeStampSamples, boxIndex, boardRef, OversampleRate, true); //we are going to trust that this function acquires the current data gram correctly off the buffer, if it was allocated
+                        numBuffersWritten += StoreSingleDatagram2(buf, this.currentDataGram.TimeStampSamples, boxIndex, boardRef, OversampleRate, true); //we are going to trust that this function acquires the current data gram correctly off the buffer, if it was allocated
                     }
 
-                    return numValuesWritten;
+                    return numBuffersWritten;
                 }
                 else
                 {
@@ -363,7 +363,7 @@ namespace MiteVex
             // sum is done in long so it cannot overflow.
             if (startIndex < 0 || (long)startIndex + 2L * this.samplesPerChannelPerDatagram * this.numChannelsPerSubDevice > buf.Length)
                 return 0;
-            int numValuesWritten = 0;
+            int numBuffersWritten = 0;
 
             #region checkForGapAndFillItWithDummyValuesIfNeeded
 
@@ -392,7 +392,7 @@ namespace MiteVex
 
                     // The gap must be written before this datagram's samples so the metabuffer
                     // stream stays in timestamp order. It starts at the first missing timestamp.
-                    numValuesWritten += this.WriteGapValues(gapSamples, this.lastCorrectedDatagramTimestamp + this.samplesPerChannelPerDatagram);
+                    numBuffersWritten += this.WriteGapValues(gapSamples, this.lastCorrectedDatagramTimestamp + this.samplesPerChannelPerDatagram);
 
 
                     #region diagnostic
@@ -465,7 +465,7 @@ namespace MiteVex
                         Program.AppendDiagnosticLogTextTimestamp("Finished metabuffer. Timestamp is " + (timeStampSamples - this.samplesPerChannelPerDatagram + (i / this.numChannelsPerSubDevice)));
                     }
                     this.incrementWriteBuffer();
-                    ++numValuesWritten;
+                    ++numBuffersWritten;
                 }
             }
 
@@ -479,7 +479,7 @@ namespace MiteVex
                 throw new System.Exception("Timestamp has gone backwards. Something is seriously wrong.");
             this.lastCorrectedDatagramTimestamp = timeStampSamples;
 
-            return numValuesWritten;
+            return numBuffersWritten;
 
         }
 
@@ -510,7 +510,7 @@ namespace MiteVex
 
         private int WriteGapValues(int numSamples, long timestampSamples)
         {
-            int numValuesWritten = 0;
+            int numBuffersWritten = 0;
             for (int i = 0; i < numSamples; ++i)
             {
                 for (int j = 0; j < numChannelsPerSubDevice; j++)
@@ -528,11 +528,11 @@ namespace MiteVex
                         // at timestampSamples + i + 1 minus its length.
                         this.metaBufferInfo[this.jagaWriteBufferIndex].StartTimestamp = timestampSamples + (i) + 1 - this.MetabufferNumSamplesPerChannel;
                         this.incrementWriteBuffer();
-                    ++numValuesWritten;
+                    ++numBuffersWritten;
                 }
                 
             }
-            return numValuesWritten;
+            return numBuffersWritten;
         }
         
         /// <summary>
@@ -655,10 +655,10 @@ namespace MiteVex
                         this.addDatagram(true, buf);
                         return false;
                     }
-                    int numMissingDatagrams = (int)(currentDatagramNum - this.lastDatagramNum);
+                    int datagramNumStep = (int)(currentDatagramNum - this.lastDatagramNum);
                     this.lastDatagramNum = currentDatagramNum;
                     // No missing datagram, so nothing to do
-                    if (numMissingDatagrams == 1)
+                    if (datagramNumStep == 1)
                     {
                         this.addDatagram(true, buf);
                         if (this.numDatagramsStored > this.crcPeriod)
@@ -674,7 +674,7 @@ namespace MiteVex
                         return false;
                     }
                     // A missing datagram, but we can account for it
-                    else if (numMissingDatagrams == 2)
+                    else if (datagramNumStep == 2)
                     {
                         // Add a null datagram
                         this.addDatagram(false, null);
@@ -710,10 +710,10 @@ namespace MiteVex
                         return false;
                     }
                     long currentDatagramNum = dg.TimeStampSamples / this.cachedDatagram.NumSamplesPerPacket;
-                    int numMissingDatagrams = (int)(currentDatagramNum - this.lastDatagramNum);
+                    int datagramNumStep = (int)(currentDatagramNum - this.lastDatagramNum);
                     this.lastDatagramNum = currentDatagramNum;
                     // This is the CRC packet
-                    if (numMissingDatagrams == 1)
+                    if (datagramNumStep == 1)
                     {
                         // The CRC packet takes a slot with no data, so the next period's slots
                         // start after it. GetDatagram skips slots that have no data.
@@ -721,7 +721,7 @@ namespace MiteVex
                     }
                     //  We missed more datagrams than either the CRC period or the number of datagrams we
                     // have stored in the buffer.  This indicates an error
-                    else if (numMissingDatagrams > 1)
+                    else if (datagramNumStep > 1)
                     {
                         // Missing packets before the CRC packet make repair impossible, so
                         // everything held is released.

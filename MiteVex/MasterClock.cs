@@ -158,19 +158,19 @@ namespace MiteVex
 		{
 			var elapsed = TimeSpan.FromSeconds(GetBoxSecondsUsingSystemClock(boxIndex));
 
-			string sElapsedMillis;
+			string daysPrefix;
 			if (elapsed.Days >= 1)
 			{
-				sElapsedMillis = string.Format("{0:D} day(s), ", elapsed.Days);
+				daysPrefix = string.Format("{0:D} day(s), ", elapsed.Days);
 			} else
 			{
-				sElapsedMillis = "";
+				daysPrefix = "";
 			}
 
 			if (showTenths)
-				return sElapsedMillis + string.Format("{0:D2}:{1:D2}:{2:00}.{3:000}", elapsed.Hours, elapsed.Minutes, elapsed.Seconds, elapsed.Milliseconds);
+				return daysPrefix + string.Format("{0:D2}:{1:D2}:{2:00}.{3:000}", elapsed.Hours, elapsed.Minutes, elapsed.Seconds, elapsed.Milliseconds);
 
-			return sElapsedMillis + string.Format("{0:D2}:{1:D2}:{2:00}", elapsed.Hours, elapsed.Minutes, elapsed.Seconds);
+			return daysPrefix + string.Format("{0:D2}:{1:D2}:{2:00}", elapsed.Hours, elapsed.Minutes, elapsed.Seconds);
 		}
 
 		public static string GetDiagnosticInfo(int boxIndex)
@@ -230,27 +230,27 @@ namespace MiteVex
 
 					// Keeps the three lowest skews of the first half in ascending order; the third
 					// lowest is used so a few low outliers are ignored.
-					var max1 = double.MaxValue;
-					var max2 = double.MaxValue;
-					var max3 = double.MaxValue;
+					var firstHalfMin1 = double.MaxValue;
+					var firstHalfMin2 = double.MaxValue;
+					var firstHalfMin3 = double.MaxValue;
 					for (var i = 0; i < adj.NUM_SKEWS_IN_HALF_BLOCK; i++)
 					{
 						var val=adj.skewHistory[i];
-						if (val < max1)
+						if (val < firstHalfMin1)
 						{
-							max3 = max2;
-							max2 = max1;
-							max1 = val;
+							firstHalfMin3 = firstHalfMin2;
+							firstHalfMin2 = firstHalfMin1;
+							firstHalfMin1 = val;
 						}
-						else if (val < max2)
+						else if (val < firstHalfMin2)
 						{
-							max3 = max2;
-							max2 = val;
+							firstHalfMin3 = firstHalfMin2;
+							firstHalfMin2 = val;
 
 						}
-						else if (val < max3)
+						else if (val < firstHalfMin3)
 						{
-							max3 = val;
+							firstHalfMin3 = val;
 
 						}
 					}
@@ -300,8 +300,8 @@ namespace MiteVex
 
 						// We compensate when system-clock-derived times are converted to DAQ ticks.
 						// We don't need to hijack the DAQ board and fix IT.
-						if (min3 > max3)
-							newAdjust = min3 - max3 + min3;
+						if (min3 > firstHalfMin3)
+							newAdjust = min3 - firstHalfMin3 + min3;
 						else
 							newAdjust = min3;
 						// Converts DAQ ticks into base timer ticks before adding them to the
@@ -312,10 +312,10 @@ namespace MiteVex
 					{
 						// Extrapolates the trend between the halves one more half ahead of the
 						// second half's low value.
-						if (min3 > max3)
-							newAdjust = (min3-max3)*2 + min3;
+						if (min3 > firstHalfMin3)
+							newAdjust = (min3-firstHalfMin3)*2 + min3;
 						else
-							newAdjust = min3 - max3 + min3;
+							newAdjust = min3 - firstHalfMin3 + min3;
 
 						// Because newAdjust is positive if the DAQ has advanced MORE than the stopwatch,
 						// we must SUBTRACT that from the timebase used to determine "system" time,

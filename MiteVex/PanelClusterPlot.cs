@@ -116,7 +116,7 @@ namespace MiteVex
                     rawData.SortPointBuffer.MarkAllItemsUnplotted();
                     numPointsShowing = 0;
                 }
-                double yCenterAtHeadstage = vui.VoltageRangeAtHeadstage;
+                double voltageRangeAtHeadstage = vui.VoltageRangeAtHeadstage;
 
                 while (rawData.SortPointBuffer.NumUnplottedElements > 0)
                 {
@@ -124,8 +124,8 @@ namespace MiteVex
                     // A null point ends the loop even if the unplotted count is still above zero.
                     if (sortPoint == null)
                         break;
-                    float pointX = (float)((Width / 2) + Convert2Pixels(Width, yCenterAtHeadstage, GridInfoRef.xMagnificationValue) * sortPoint.Sort1);
-                    float pointY = (float)((Height / 2) - Convert2Pixels(Height, yCenterAtHeadstage, GridInfoRef.yMagnificationValue) * sortPoint.Sort2);
+                    float pointX = (float)((Width / 2) + Convert2Pixels(Width, voltageRangeAtHeadstage, GridInfoRef.xMagnificationValue) * sortPoint.Sort1);
+                    float pointY = (float)((Height / 2) - Convert2Pixels(Height, voltageRangeAtHeadstage, GridInfoRef.yMagnificationValue) * sortPoint.Sort2);
                     // it would be a loss of detail to use the rounded versions of these numbers, so we do NOT do this, even though they are consistent across 
                     //   the prior 3D graph (panel) right above us, based on an examination of the rounding functions (see AddDetectionToRawData)
                     g.DrawLine(p, pointX, pointY, pointX,  pointY + 1);
@@ -149,10 +149,10 @@ namespace MiteVex
                     {
                         if (lastVertex != null)
                         {
-                            int x1 = Clipped((int)((Width / 2) + lastVertex.X * Convert2Pixels(Width, yCenterAtHeadstage, GridInfoRef.xMagnificationValue)), Width);
-                            int x2 = Clipped((int)((Width / 2) + v.X * Convert2Pixels(Width, yCenterAtHeadstage, GridInfoRef.xMagnificationValue)), Width);
-                            int y1 = Clipped((int)((Height / 2) - lastVertex.Y * Convert2Pixels(Height, yCenterAtHeadstage, GridInfoRef.yMagnificationValue)), Height);
-                            int y2 = Clipped((int)((Height / 2) - v.Y * Convert2Pixels(Height, yCenterAtHeadstage, GridInfoRef.yMagnificationValue)), Height);
+                            int x1 = Clipped((int)((Width / 2) + lastVertex.X * Convert2Pixels(Width, voltageRangeAtHeadstage, GridInfoRef.xMagnificationValue)), Width);
+                            int x2 = Clipped((int)((Width / 2) + v.X * Convert2Pixels(Width, voltageRangeAtHeadstage, GridInfoRef.xMagnificationValue)), Width);
+                            int y1 = Clipped((int)((Height / 2) - lastVertex.Y * Convert2Pixels(Height, voltageRangeAtHeadstage, GridInfoRef.yMagnificationValue)), Height);
+                            int y2 = Clipped((int)((Height / 2) - v.Y * Convert2Pixels(Height, voltageRangeAtHeadstage, GridInfoRef.yMagnificationValue)), Height);
                             // Nudging an endpoint by one pixel keeps a purely horizontal or
                             // vertical segment from having zero length in that axis.
                             if (x1 == x2)
@@ -220,7 +220,7 @@ namespace MiteVex
             whichVertexIsNearby = -1;
             whichSortBoxIsNearbyZeroBased = -1;
             isJustOutsideVertex = false;
-            double yCenterAtHeadstage = vui.VoltageRangeAtHeadstage;
+            double voltageRangeAtHeadstage = vui.VoltageRangeAtHeadstage;
 
             // inspect each valid box for its proximity (or interior) to the cursor specified
             for (int j = 0; j < vui.NumValidSortPolygons; j++) // we don't want to loop over .SortPolygonList.Count here because that might include an extra open one at the end of a list
@@ -232,9 +232,9 @@ namespace MiteVex
                 // x and y magnification the vertical reach of a vertex differs from CAPTURE_ZONE
                 // pixels.
                 if (vui.SortPolygonList[j].IsNearVertex(
-                    ConvertFromPixels(Width, yCenterAtHeadstage, GridInfoRef.xMagnificationValue) * (x - Width / 2),
-                    ConvertFromPixels(Height, yCenterAtHeadstage, GridInfoRef.yMagnificationValue) * (Height / 2 - y),
-                    ConvertFromPixels(Width, yCenterAtHeadstage, GridInfoRef.xMagnificationValue) * CAPTURE_ZONE,
+                    ConvertFromPixels(Width, voltageRangeAtHeadstage, GridInfoRef.xMagnificationValue) * (x - Width / 2),
+                    ConvertFromPixels(Height, voltageRangeAtHeadstage, GridInfoRef.yMagnificationValue) * (Height / 2 - y),
+                    ConvertFromPixels(Width, voltageRangeAtHeadstage, GridInfoRef.xMagnificationValue) * CAPTURE_ZONE,
                     out nearVertex, out justOutside))
                 {
                     whichSortBoxIsNearbyZeroBased = j;
@@ -248,8 +248,8 @@ namespace MiteVex
                     break;
                 }
                 if (vui.SortPolygonList[j].IsInsidePolygon(
-                    ConvertFromPixels(Width, yCenterAtHeadstage, GridInfoRef.xMagnificationValue) * (x - Width / 2),
-                    ConvertFromPixels(Height, yCenterAtHeadstage, GridInfoRef.yMagnificationValue) * (Height / 2 - y)))
+                    ConvertFromPixels(Width, voltageRangeAtHeadstage, GridInfoRef.xMagnificationValue) * (x - Width / 2),
+                    ConvertFromPixels(Height, voltageRangeAtHeadstage, GridInfoRef.yMagnificationValue) * (Height / 2 - y)))
                 {
                     whichSortBoxIsNearbyZeroBased = j;
                     break;
@@ -307,20 +307,20 @@ namespace MiteVex
 
             if (!isDefiningPolygon && !pendingPolygonDefinition)
             {
-                bool nearCenterOfPolygon;
+                bool isJustOutsideVertex;
                 // A press near a polygon chooses rotate (just outside a vertex), pan (inside, with
                 // no vertex grabbed) or vertex drag (grabbedVertexIndex at 0 or above). The vertex
                 // drag itself is handled in OnMouseMove.
-                if (IsNearBox(e.X, e.Y, out grabbedVertexIndex, out whichSortBoxIsNearbyZeroBased, out nearCenterOfPolygon))
+                if (IsNearBox(e.X, e.Y, out grabbedVertexIndex, out whichSortBoxIsNearbyZeroBased, out isJustOutsideVertex))
                 {
-                    if (nearCenterOfPolygon)
+                    if (isJustOutsideVertex)
                     {
-                        double yCenterAtHeadstage = vui.VoltageRangeAtHeadstage;
+                        double voltageRangeAtHeadstage = vui.VoltageRangeAtHeadstage;
                         isPanningPolygon = false;
                         rotatingPolygonFlag = true;
                         vui.SetPanningRotatingOrigin(whichSortBoxIsNearbyZeroBased);
-                        mouseDownAngle = vui.SortPolygonList[whichSortBoxIsNearbyZeroBased].CalculateAngleFromCentroid((e.X - Width / 2) * ConvertFromPixels(Width, yCenterAtHeadstage, GridInfoRef.xMagnificationValue),
-                            (Height / 2 - e.Y) * ConvertFromPixels(Height, yCenterAtHeadstage, GridInfoRef.yMagnificationValue));
+                        mouseDownAngle = vui.SortPolygonList[whichSortBoxIsNearbyZeroBased].CalculateAngleFromCentroid((e.X - Width / 2) * ConvertFromPixels(Width, voltageRangeAtHeadstage, GridInfoRef.xMagnificationValue),
+                            (Height / 2 - e.Y) * ConvertFromPixels(Height, voltageRangeAtHeadstage, GridInfoRef.yMagnificationValue));
                     }
                     else if (whichSortBoxIsNearbyZeroBased >= 0 && grabbedVertexIndex < 0)
                     {
@@ -354,12 +354,12 @@ namespace MiteVex
 
             if (isDefiningPolygon)
             {
-                double yCenterAtHeadstage = vui.VoltageRangeAtHeadstage;
+                double voltageRangeAtHeadstage = vui.VoltageRangeAtHeadstage;
                 // The first MouseClick after the drag is the release of the press that started the
                 // polygon. Its vertex already exists, so only later clicks add vertices.
                 if (releasedFirstVertex) // don't start adding at the point where the cursor is as the button is pressed -- wait until it is released
-                    vui.AddVertexToSortPolygon(ConvertFromPixels(Width, yCenterAtHeadstage, GridInfoRef.xMagnificationValue) * (e.X - Width / 2),
-                        ConvertFromPixels(Height, yCenterAtHeadstage, GridInfoRef.yMagnificationValue) * (Height / 2 - e.Y));
+                    vui.AddVertexToSortPolygon(ConvertFromPixels(Width, voltageRangeAtHeadstage, GridInfoRef.xMagnificationValue) * (e.X - Width / 2),
+                        ConvertFromPixels(Height, voltageRangeAtHeadstage, GridInfoRef.yMagnificationValue) * (Height / 2 - e.Y));
                 releasedFirstVertex = true;
                 tip.SetToolTip((Control)this, "Click adds next vertex, double-click adds last vertex, right-click cancels");
             }
@@ -372,7 +372,7 @@ namespace MiteVex
             latestCursorX = e.X; // simply record cursor location
             latestCursorY = e.Y;
 
-            double yCenterAtHeadstage = vui.VoltageRangeAtHeadstage;
+            double voltageRangeAtHeadstage = vui.VoltageRangeAtHeadstage;
             int deltaX;
             int deltaY;
             double voltsPerPixelX;
@@ -385,8 +385,8 @@ namespace MiteVex
                 // polygon does not drift as move events add up.
                 deltaX = e.X - mouseDownLocation.X;
                 deltaY = e.Y - mouseDownLocation.Y;
-                voltsPerPixelX = ConvertFromPixels(Width, yCenterAtHeadstage, GridInfoRef.xMagnificationValue);
-                voltsPerPixelY = ConvertFromPixels(Height, yCenterAtHeadstage, GridInfoRef.yMagnificationValue);
+                voltsPerPixelX = ConvertFromPixels(Width, voltageRangeAtHeadstage, GridInfoRef.xMagnificationValue);
+                voltsPerPixelY = ConvertFromPixels(Height, voltageRangeAtHeadstage, GridInfoRef.yMagnificationValue);
                 // Screen y grows downward while data y grows upward, so the vertical delta is
                 // negated.
                 vui.PanSortPolygon(deltaX * voltsPerPixelX, -deltaY * voltsPerPixelY);
@@ -396,8 +396,8 @@ namespace MiteVex
             }
             else if (rotatingPolygonFlag)
             {
-                voltsPerPixelX = ConvertFromPixels(Width, yCenterAtHeadstage, GridInfoRef.xMagnificationValue);
-                voltsPerPixelY = ConvertFromPixels(Height, yCenterAtHeadstage, GridInfoRef.yMagnificationValue);
+                voltsPerPixelX = ConvertFromPixels(Width, voltageRangeAtHeadstage, GridInfoRef.xMagnificationValue);
+                voltsPerPixelY = ConvertFromPixels(Height, voltageRangeAtHeadstage, GridInfoRef.yMagnificationValue);
                 double now = vui.SortPolygonList[whichSortBoxIsNearbyZeroBased].CalculateAngleFromCentroid(voltsPerPixelX * (e.X - Width / 2),
                     voltsPerPixelY * (Height / 2 - e.Y));
                 // The angle passed is the total turn since the press, measured about the centroid.
@@ -408,8 +408,8 @@ namespace MiteVex
             }
             else if (isDefiningPolygon)
             {
-                voltsPerPixelX = ConvertFromPixels(Width, yCenterAtHeadstage, GridInfoRef.xMagnificationValue);
-                voltsPerPixelY = ConvertFromPixels(Height, yCenterAtHeadstage, GridInfoRef.yMagnificationValue);
+                voltsPerPixelX = ConvertFromPixels(Width, voltageRangeAtHeadstage, GridInfoRef.xMagnificationValue);
+                voltsPerPixelY = ConvertFromPixels(Height, voltageRangeAtHeadstage, GridInfoRef.yMagnificationValue);
                 vui.MoveMostRecentlyAddedVertex(voltsPerPixelX * (e.X - Width / 2), voltsPerPixelY * (Height / 2 - e.Y));
                 InvalidateEraseRedraw();
                 return;
@@ -427,8 +427,8 @@ namespace MiteVex
                 // before StartSortPolygon appends it. This keeps the status text naming the
                 // polygon being drawn.
                 whichSortBoxIsNearbyZeroBased = vui.NumValidSortPolygons;
-                voltsPerPixelX = ConvertFromPixels(Width, yCenterAtHeadstage, GridInfoRef.xMagnificationValue);
-                voltsPerPixelY = ConvertFromPixels(Height, yCenterAtHeadstage, GridInfoRef.yMagnificationValue);
+                voltsPerPixelX = ConvertFromPixels(Width, voltageRangeAtHeadstage, GridInfoRef.xMagnificationValue);
+                voltsPerPixelY = ConvertFromPixels(Height, voltageRangeAtHeadstage, GridInfoRef.yMagnificationValue);
                 // The first vertex is the press location, not the current cursor. The trailing
                 // vertex then follows the cursor through MoveMostRecentlyAddedVertex.
                 vui.StartSortPolygon(
@@ -444,8 +444,8 @@ namespace MiteVex
             }
             else if (grabbedVertexIndex >= 0 && whichSortBoxIsNearbyZeroBased >= 0)
             {
-                voltsPerPixelX = ConvertFromPixels(Width, yCenterAtHeadstage, GridInfoRef.xMagnificationValue);
-                voltsPerPixelY = ConvertFromPixels(Height, yCenterAtHeadstage, GridInfoRef.yMagnificationValue);
+                voltsPerPixelX = ConvertFromPixels(Width, voltageRangeAtHeadstage, GridInfoRef.xMagnificationValue);
+                voltsPerPixelY = ConvertFromPixels(Height, voltageRangeAtHeadstage, GridInfoRef.yMagnificationValue);
                 vui.SortPolygonList[whichSortBoxIsNearbyZeroBased].ChangeVertex(grabbedVertexIndex, voltsPerPixelX * (e.X - Width / 2), voltsPerPixelY * (Height / 2 - e.Y));
                 InvalidateEraseRedraw();
             }

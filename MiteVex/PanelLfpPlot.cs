@@ -187,7 +187,7 @@ namespace MiteVex
 
             ChannelRawData e = EventAggregatorPhys.daqManager.EphysData[vui.BoxIndex, vui.VirtualChannelIndex];
 
-            long numSamplesMeeting;
+            long numSamplesPlotted;
             if (clear)
             {
                 #region Clear Out Data
@@ -196,7 +196,7 @@ namespace MiteVex
                     e.LfpPlotBuffer.Clear();
                 }
 
-                numSamplesMeeting = 0;
+                numSamplesPlotted = 0;
 
                 x = oldx = 0;
                 oldy = 0;
@@ -218,9 +218,9 @@ namespace MiteVex
                 }
 
                 // Samples already plotted, which fix where the next sample lands on the sweep.
-                numSamplesMeeting = e.LfpPlotBuffer.NumSamplesEverAdded - e.LfpPlotBuffer.NumUnplottedElements;
+                numSamplesPlotted = e.LfpPlotBuffer.NumSamplesEverAdded - e.LfpPlotBuffer.NumUnplottedElements;
 
-                x = (float)SamplesToXCoordinate(numSamplesMeeting);
+                x = (float)SamplesToXCoordinate(numSamplesPlotted);
                 oldx = (int)x;
                 oldy = 0;
                 #endregion
@@ -475,8 +475,8 @@ namespace MiteVex
 
             #region Synchonize plot with buffer contents
             int unplottedSamples = data.NumUnplottedElements;
-            long numSamplesMeeting = data.NumSamplesEverAdded - data.NumUnplottedElements;
-            double xFirstSample = SamplesToXCoordinate(numSamplesMeeting);
+            long numSamplesPlotted = data.NumSamplesEverAdded - data.NumUnplottedElements;
+            double xFirstSample = SamplesToXCoordinate(numSamplesPlotted);
             if (x >= Width)
             {
                 x -= Width;
@@ -520,7 +520,7 @@ namespace MiteVex
             bool drawClip = false;
 
             // Show zero line
-            if (unplottedSamples == 0 && numSamplesMeeting == 0)
+            if (unplottedSamples == 0 && numSamplesPlotted == 0)
             {
                 g.DrawLine(pen, 0, yOffset, Width - 1, yOffset);
             }
@@ -696,8 +696,8 @@ namespace MiteVex
             if (!Visible) return;
             statusTextBuilder.Clear();
             ChannelRawData e = EventAggregatorPhys.daqManager.EphysData[vui.BoxIndex, vui.VirtualChannelIndex];
-            long numSamplesMeeting = e.LfpPlotBuffer.NumSamplesEverAdded - e.LfpPlotBuffer.NumUnplottedElements;
-            double xFirstSample = SamplesToXCoordinate(numSamplesMeeting);
+            long numSamplesPlotted = e.LfpPlotBuffer.NumSamplesEverAdded - e.LfpPlotBuffer.NumUnplottedElements;
+            double xFirstSample = SamplesToXCoordinate(numSamplesPlotted);
             statusTextBuilder.Append((x - xFirstSample).ToString() + "\r\n");
             statusTextBuilder.Append(xStep.ToString() + "\r\n");
             statusTextBuilder.Append(SamplesToXCoordinate(1).ToString());

@@ -210,15 +210,15 @@ namespace MiteVex {
 
 			// This is the pixel spacing of the vertical grid lines. Worked numbers: 0.1 s grid,
 			// Width 500 and a 1 s window give 50 px.
-			float yGridScreenSeconds = gridXseconds * Width / totalTimeScreenRange;
-			float xTickSpacingPixels = (float)(gridYvoltage * Height / screenVoltageRange);
+			float xGridSpacingPixels = gridXseconds * Width / totalTimeScreenRange;
+			float yGridSpacingPixels = (float)(gridYvoltage * Height / screenVoltageRange);
 
 			// In thresholded view the grid is shifted by the pre-spike time, so a vertical line
 			// falls on the spike's time zero.
 			float totalTimeScreenOffset = ShowingThresholded() ? (float)(-GetWindowStartTime() * Convert2Pixels(Width, totalTimeScreenRange, 1)) : 0F;
 
 			if (!greyOut) {
-				Gridlines.DrawGridLines(Height, 0, Width, g, Gridlines.GridPen, yGridScreenSeconds, xTickSpacingPixels, totalTimeScreenOffset, yoffset);
+				Gridlines.DrawGridLines(Height, 0, Width, g, Gridlines.GridPen, xGridSpacingPixels, yGridSpacingPixels, totalTimeScreenOffset, yoffset);
 			}
 			Gridlines.DrawTicks(Height, 0, Width, g, Pens.DimGray, xSubTickSpacing * Width / totalTimeScreenRange, yTickSpacing * Height / screenVoltageRange, totalTimeScreenOffset, yoffset);
 		}
@@ -714,13 +714,13 @@ namespace MiteVex {
 					if (x >= 0) {
 						// Mouse height is measured from the center line: above center is a
 						// positive voltage.
-						double scaledVoltageRange = (vCenter - y) * ConvertFromPixels(Height, v, GridInfoRef.yMagnificationValue);
+						double cursorVoltage = (vCenter - y) * ConvertFromPixels(Height, v, GridInfoRef.yMagnificationValue);
 						// Worked numbers: Width 500, a 1 s window and x 250 give 0.5 s plus the
 						// window start, which is negative in thresholded view.
 						double xValue = x * GetWindowTimeRange() / Width + GetWindowStartTime();
 						statusTextBuilder.Append("Mouse cursor position:\r\n"
 							+ "X = " + Program.FormatValue(xValue, 2) + "s\r\n"
-							+ "Y = " + Program.FormatValue(scaledVoltageRange, 2) + "V\r\n\r\n");
+							+ "Y = " + Program.FormatValue(cursorVoltage, 2) + "V\r\n\r\n");
 					}
 
 					ADBoard board = EventAggregatorPhys.boardList[boxIndex];
@@ -789,8 +789,8 @@ namespace MiteVex {
 				if (e.X != oldCursorX || e.Y != oldCursorY) {
 					// The TimeCursor sample count is divided by the sample rate, so the value
 					// shown is in seconds.
-					double ms = vui.TimeCursor[0] / board.VirtualAcquisitionSampleRate;
-					toolTip.Show("Cursor 1, " + Program.FormatValue(ms, 3) + "s", this, e.X + 10, e.Y - 10, 1000);
+					double seconds = vui.TimeCursor[0] / board.VirtualAcquisitionSampleRate;
+					toolTip.Show("Cursor 1, " + Program.FormatValue(seconds, 3) + "s", this, e.X + 10, e.Y - 10, 1000);
 					oldCursorX = e.X;
 					oldCursorY = e.Y;
 				}
@@ -802,8 +802,8 @@ namespace MiteVex {
 				vui.TimeCursor[1] = (int)(ConvertFromPixels(Width, board.bufferConfig.SpikeWaveNumSamples, 1) * e.X - board.bufferConfig.PreSpikeSamples);
 
 				if (e.X != oldCursorX || e.Y != oldCursorY) {
-					double ms = vui.TimeCursor[1] / board.VirtualAcquisitionSampleRate;
-					toolTip.Show("Cursor 2, " + Program.FormatValue(ms, 3) + "s", this, e.X + 10, e.Y - 10, 1000);
+					double seconds = vui.TimeCursor[1] / board.VirtualAcquisitionSampleRate;
+					toolTip.Show("Cursor 2, " + Program.FormatValue(seconds, 3) + "s", this, e.X + 10, e.Y - 10, 1000);
 					oldCursorX = e.X;
 					oldCursorY = e.Y;
 				}
@@ -818,9 +818,9 @@ namespace MiteVex {
 			} else if (IsNearTimeThreshold(vui, e.X, out int whichTimeCursor)) {
 
 				this.Cursor = Cursors.VSplit;
-				double ms = vui.TimeCursor[whichTimeCursor] / board.VirtualAcquisitionSampleRate;
+				double seconds = vui.TimeCursor[whichTimeCursor] / board.VirtualAcquisitionSampleRate;
 				if (string.IsNullOrEmpty(toolTip.GetToolTip(this))) {
-					toolTip.Show("Cursor " + (whichTimeCursor + 1).ToString() + ", " + Program.FormatValue(ms, 3) + "s", this, e.X + 10, e.Y - 10);
+					toolTip.Show("Cursor " + (whichTimeCursor + 1).ToString() + ", " + Program.FormatValue(seconds, 3) + "s", this, e.X + 10, e.Y - 10);
 				}
 
 			} else {

@@ -99,9 +99,9 @@ namespace MiteVex {
             // The row is built for the previous stimulation, not the one just added, so spikes in
             // its post window have had time to arrive; the newest stimulation only gets a row when
             // the next one comes in.
-            StimInfo newestStimInfo = this.stimTimes.PeekFromNewest( 1 );       // once two stims are available we can process one (the last one)
-            double lastStimTime = newestStimInfo.StimulationTimestamp;
-            SingleRasterRow theNewRow = new SingleRasterRow( newestStimInfo );
+            StimInfo previousStimInfo = this.stimTimes.PeekFromNewest( 1 );       // once two stims are available we can process one (the last one)
+            double lastStimTime = previousStimInfo.StimulationTimestamp;
+            SingleRasterRow theNewRow = new SingleRasterRow( previousStimInfo );
             int numSpikeEvents = this.spikeTimes.NumStoredElements;
             for (int i = 0; i < numSpikeEvents; i++)
             {

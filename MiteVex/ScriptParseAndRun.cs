@@ -1006,15 +1006,15 @@ namespace MiteVex {
 				// below whether a separator is required or the parser resyncs to the next
 				// instruction.
 				RunEnvironment.ErrorWarningList.NoErrorsOrWarnings = true;
-				if (MatchAny( KeyNameDictionary, out Keyword keyString )) {
-					string name = KeyNameDictionary[keyString].ToUpper();
-					RunEnvironment.highlightList.Add( RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i ), HighlightType.Keyword, name.ToUpper() + " " + KeyDescriptionSyntaxDictionary[keyString] );
+				if (MatchAny( KeyNameDictionary, out Keyword keyword )) {
+					string name = KeyNameDictionary[keyword].ToUpper();
+					RunEnvironment.highlightList.Add( RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i ), HighlightType.Keyword, name.ToUpper() + " " + KeyDescriptionSyntaxDictionary[keyword] );
 					TextLocation textLoc = RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i );
 					List<Expr> expList = new List<Expr>();
-					switch (keyString) {
+					switch (keyword) {
 						case Keyword.Alerton:
 						case Keyword.Alertoff:
-							ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyString, RunEnvironment.TextReferences.GetTextLocation( iinitial, name.Length ) ) );
+							ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyword, RunEnvironment.TextReferences.GetTextLocation( iinitial, name.Length ) ) );
 							break;
 
 						case Keyword.Add:
@@ -1025,7 +1025,7 @@ namespace MiteVex {
 							} while (MatchSkipSpaces( "," ));
 							if (numParsed > 0) {
 								TextLocation textLoc2 = RunEnvironment.TextReferences.GetTextLocation( iinitial, i - iinitial );
-								ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyString, expList, textLoc2 ) );
+								ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyword, expList, textLoc2 ) );
 							}
 							break;
 
@@ -1037,7 +1037,7 @@ namespace MiteVex {
 							TextLocation textLoc3 = RunEnvironment.TextReferences.GetTextLocation( iinitial, i - iinitial );
 							// Only the keyword and location go into the CLEAR command. The two
 							// parsed arguments are collected in expList but not passed on.
-							ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyString, textLoc3 ) );
+							ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyword, textLoc3 ) );
 							break;
 
 						case Keyword.Goto:
@@ -1052,7 +1052,7 @@ namespace MiteVex {
 							// one parsed. An Else position is appended later if an ELSE branch
 							// follows.
 							expList.Add( new Expr( ifNestDepth, RunEnvironment.TextReferences.GetTextLocation( i ) ) ); if (boolExp != null) { expList.Add( boolExp ); }
-							Command ifCommand = new Command( keyString, expList, RunEnvironment.TextReferences.GetTextLocation( iinitial, i - iinitial ) );
+							Command ifCommand = new Command( keyword, expList, RunEnvironment.TextReferences.GetTextLocation( iinitial, i - iinitial ) );
 							ProgramTreeRef.AddCommandWithoutErrorCheck( ifCommand );
 							if (MatchSkipSpaces( "[" )) {
 								// '[@' marks the label form [@a, @b]. The labels are skipped, and
@@ -1067,7 +1067,7 @@ namespace MiteVex {
 								// is consumed here, and the shared goto handling below reads the
 								// target.
 								if (MatchSkipSpaces( KeyNameDictionary[Keyword.Goto] ) == false) { AppendError( iold3, i, "IF statement lacks ---> transition statement" ); return false; }
-								else { keyString = Keyword.Goto; }
+								else { keyword = Keyword.Goto; }
 								break;
 							} else {
 								if (Preferences.Get( Preferences.PreferenceBoolean.AllowEnhancedCode ) == false) { AppendError( i, i, "IF statements needs [@label1, @label2] here.  Clause is either missing or misplaced." ); }
@@ -1102,28 +1102,28 @@ namespace MiteVex {
 							if (MatchSkipSpaces( "=" ) == false) { AppendError( name + " expected equals sign after variable name here" ); }
 							// LIST used as a command always ends up as ListCommand, whichever
 							// dictionary entry matched.
-							if (keyString == Keyword.ListPreamble) { keyString = Keyword.ListCommand; }
-							if (keyString == Keyword.ListCommand) {
+							if (keyword == Keyword.ListPreamble) { keyword = Keyword.ListCommand; }
+							if (keyword == Keyword.ListCommand) {
 								if (CompileLValue( out Expr arrSubj ) == false) { AppendError( name + " command requires array variable here" ); break; }
 								if (arrSubj.IsArray() == false) { AppendError( name + " command requires array variable here" ); }
 								expList.Add( arrSubj );
-								ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyString, expList, RunEnvironment.TextReferences.GetTextLocation( i ) ) );
+								ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyword, expList, RunEnvironment.TextReferences.GetTextLocation( i ) ) );
 							} else {
 								if (CompileLValue( out Expr helperLval ) == false) { AppendError( name + " expected array variable name here" ); break; }
 								// RANDD/RANDI take a whole array as the source, so a subscripted
 								// element is an error.
 								if (helperLval.IsVariable() == false) { AppendError( "Array name \"" + helperLval.GetName() + "\" used in " + name + " command must not contain subscript" ); }
 								expList.Add( helperLval );
-								ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyString, expList, RunEnvironment.TextReferences.GetTextLocation( i ) ) );
+								ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyword, expList, RunEnvironment.TextReferences.GetTextLocation( i ) ) );
 							}
 							break;
 
 						case Keyword.Withpi: case Keyword.On: case Keyword.Off:
-							if (keyString == Keyword.Withpi) {
+							if (keyword == Keyword.Withpi) {
 								if (MatchSkipSpaces( "=" ) == false) { AppendError( "WITHPI must be followed by '='" ); }
 								if (CompileArithmeticExpression( out Expr teststate, out errString, true ) == false) { AppendError( "\"WITHPI =\" must be followed by an arithmetic expression evaluating to 0-10000" ); FindAny( new char[] { '[', '@', '\r', '\n' }, false ); }
 								if (teststate != null) { expList.Add( teststate ); }
-								ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyString, expList, RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i ) ) );
+								ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyword, expList, RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i ) ) );
 								// An optional [@label, @label] after WITHPI is skipped. The
 								// '@label:' branches that follow are required.
 								if (MatchSkipSpaces( "[@" ) == true) { ParseUntil( ']', out string dummy, true ); }
@@ -1145,8 +1145,8 @@ namespace MiteVex {
 									expList.Add( arg3 );
 									if (MatchSkipSpaces( "," ) == false) { break; }
 								}
-								if (expList.Count == 0) { AppendError( KeyNameDictionary[keyString].ToUpper() + " command not followed by output numbers" ); break; }
-								ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyString, expList, RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i ) ) );
+								if (expList.Count == 0) { AppendError( KeyNameDictionary[keyword].ToUpper() + " command not followed by output numbers" ); break; }
+								ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyword, expList, RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i ) ) );
 								break;
 							}
 
@@ -1159,7 +1159,7 @@ namespace MiteVex {
 								if (MatchSkipSpaces( "," ) == false) { break; }
 							}
 							if (expList.Count == 0) { RunEnvironment.AppendError( textLoc, "SET statement was not followed by any variable assignments" ); }
-							else { ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyString, expList, RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i ) ) ); }
+							else { ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyword, expList, RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i ) ) ); }
 							break;
 
 						case Keyword.Show:
@@ -1181,23 +1181,23 @@ namespace MiteVex {
 
 						case Keyword.K:
 						case Keyword.Z:
-							if (CompileArithmeticExpression( out Expr comm, out errString, true ) == true) { ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyString, comm, RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i ) ) ); break; }
-							AppendError( KeyNameDictionary[keyString] + " lack valid numerical expression: " + errString ); break;
+							if (CompileArithmeticExpression( out Expr comm, out errString, true ) == true) { ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyword, comm, RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i ) ) ); break; }
+							AppendError( KeyNameDictionary[keyword] + " lack valid numerical expression: " + errString ); break;
 
 						default:
-							KeyType keyType = KeyDescriptionSyntaxDictionary.GetType( keyString );
+							KeyType keyType = KeyDescriptionSyntaxDictionary.GetType( keyword );
 							// In the default branch, continue keeps parsing further commands with
 							// no separator check. Each generic command is validated by its syntax
 							// string.
-							if (keyType == KeyType.Preamble) { AppendError( KeyNameDictionary[keyString] + " is only allowed during preamble, not as regular command." ); continue; }
-							if (keyType == KeyType.ExtendedCommand && Preferences.Get( Preferences.PreferenceBoolean.AllowEnhancedCode ) == false) { AppendError( KeyNameDictionary[keyString] + " is an extended command - these have not been enabled in program options." ); continue; }
-							string st = KeyDescriptionSyntaxDictionary.GetSyntaxString( keyString );
+							if (keyType == KeyType.Preamble) { AppendError( KeyNameDictionary[keyword] + " is only allowed during preamble, not as regular command." ); continue; }
+							if (keyType == KeyType.ExtendedCommand && Preferences.Get( Preferences.PreferenceBoolean.AllowEnhancedCode ) == false) { AppendError( KeyNameDictionary[keyword] + " is an extended command - these have not been enabled in program options." ); continue; }
+							string st = KeyDescriptionSyntaxDictionary.GetSyntaxString( keyword );
 							if (ParseExpressionList( name, st, ref expList ) == false) { continue; }
-							ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyString, expList, RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i ) ) );
+							ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyword, expList, RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i ) ) );
 							continue;
 					}
 
-					if (keyString == Keyword.Goto) {
+					if (keyword == Keyword.Goto) {
 						SkipSpaces( ref i );
 						int iold5 = i;
 						SkipSpacesCommentsAndNewLines();
@@ -1218,7 +1218,7 @@ namespace MiteVex {
 							} else {
 								RunEnvironment.highlightList.Add( RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iold4, i ), HighlightType.StateName, "Jump to state " + gotoLabel );
 							}
-							ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyString, gotoLabel, RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i ) ) );
+							ProgramTreeRef.AddCommandWithoutErrorCheck( new Command( keyword, gotoLabel, RunEnvironment.TextReferences.GetTextLocationFromEndPoints( iinitial, i ) ) );
 						} else { AppendError( iinitial, iold5, "---> must be followed by statement name" ); }
 						SkipSpacesCommentsAndNewLines();
 						//this gives people who have professors who write code with --->label1 --->label2 on same line a chance to maintain their sanity

@@ -52,23 +52,23 @@ namespace MiteVex
         {
             // Returned order pairs with the numSubDevices value: one-port names for 1, four-port
             // names for 4, empty list for any other count.
-            List<string> well = new List<string>();
+            List<string> deviceTypeNames = new List<string>();
             switch (numSubDevices)
             {
                 case 1:
-                    well.Add(DeviceType.SmartCtrlMini.ToDescription());    //Must match up to following 'case 1'
-                    well.Add(DeviceType.JingaHi.ToDescription());
-                    well.Add(DeviceType.UM232H.ToDescription());
+                    deviceTypeNames.Add(DeviceType.SmartCtrlMini.ToDescription());    //Must match up to following 'case 1'
+                    deviceTypeNames.Add(DeviceType.JingaHi.ToDescription());
+                    deviceTypeNames.Add(DeviceType.UM232H.ToDescription());
                     break;
                 case 4:
-                    well.Add(DeviceType.SuperPortInput.ToDescription());   //Must match up to 'case 4'
-                    well.Add(DeviceType.SuperPortOutput.ToDescription());
-                    well.Add(DeviceType.SmartCtrl.ToDescription());
+                    deviceTypeNames.Add(DeviceType.SuperPortInput.ToDescription());   //Must match up to 'case 4'
+                    deviceTypeNames.Add(DeviceType.SuperPortOutput.ToDescription());
+                    deviceTypeNames.Add(DeviceType.SmartCtrl.ToDescription());
                     break;
                 default:
                     break;
             }
-            return well;
+            return deviceTypeNames;
         }
 
         public enum DeviceType
@@ -511,7 +511,7 @@ namespace MiteVex
         // UM232H since all devices use a common schematic, the domain can be rendered equal-length and standardized
         public bool CacheAndMapHardwareInputs()
         {
-            bool well = false;//pessimistic
+            bool readFailed = false;//pessimistic
             lock (scanDevicesLockObject)
             {
                 // Null means no scan has run since start-up, so there is nothing to read.
@@ -531,7 +531,7 @@ namespace MiteVex
                     if (TTL_dev != null)
                     {
                         bool fInvert = true; //start with inverted channels(Superport, Smartctrl)
-                        int[] maxInV = GetInputMap(TTL_dev.deviceType);
+                        int[] inputMap = GetInputMap(TTL_dev.deviceType);
                         if (TTL_dev.deviceType != DeviceType.Ignored)
                         {
                             bool ErrorDetected = false;
@@ -563,7 +563,7 @@ namespace MiteVex
                                         // A read failure still lets other boxes be processed, but
                                         // makes the method return false; the failing device is
                                         // dropped from the detected list and its ports are closed.
-                                        well = true;//error condition, but want to continue other devices
+                                        readFailed = true;//error condition, but want to continue other devices
                                         ErrorDetected = true;
                                         DeviceDictionaryForm.DetectedDeviceDictionary.Remove(TTL_dev.SerialMain);
                                         break;//skip other serial numbers from this device
@@ -617,7 +617,7 @@ namespace MiteVex
 
                                     // Maps longer than 16 would lose lines silently in the loop
                                     // below, so they are treated as a fatal setup error.
-                                    if (maxInV.Length > MAX_TTL_INPUT_COUNT)
+                                    if (inputMap.Length > MAX_TTL_INPUT_COUNT)
                                     {
                                         throw (new Exception("Please update MAX_TTL_INPUT_COUNT"));
                                     }
@@ -625,13 +625,13 @@ namespace MiteVex
                                     // forced false so stale values do not linger.
                                     for (int virtI = 0; virtI < MAX_TTL_INPUT_COUNT; virtI++)
                                     {
-                                        if (virtI >= maxInV.Length)
+                                        if (virtI >= inputMap.Length)
                                         {
                                             //make the indexes safe if the map gets longer for other reasons
                                             VirtualInputsForAllBoxes.SetState(virtB, virtI + 1, false);
                                             continue;
                                         }
-                                        int hwI = maxInV[virtI];//hw index
+                                        int hwI = inputMap[virtI];//hw index
                                         int sbd, bitI;//subDevice iteration
                                         if (TTL_dev.deviceType != DeviceType.NI_Board)
                                         {
@@ -671,7 +671,7 @@ namespace MiteVex
                         }
                     }
                 }
-                return (!well);
+                return (!readFailed);
             }
         }
 
@@ -681,7 +681,7 @@ namespace MiteVex
         {
             for (int vBoxIndex = 0; vBoxIndex < Preferences.NumBoxes; vBoxIndex++)
             {
-                int[] maxOutV = null;
+                int[] outputMap = null;
                 // Consumes the change flag, so a box with no changed line since the last call is
                 // not written at all.
                 if (VirtualOutputsForAllBoxes.AnyUncommittedChanges(vBoxIndex))
@@ -692,16 +692,16 @@ namespace MiteVex
                         // Only ports that received at least one mapped bit are written, so a port
                         // holding only inputs is not touched.
                         bool[] needBumpThisSubDevice = new bool[TTL_dev.NumSubDevices];
-                        maxOutV = GetOutputMap(TTL_dev.deviceType);
-                        if (maxOutV != null)
+                        outputMap = GetOutputMap(TTL_dev.deviceType);
+                        if (outputMap != null)
                         {//0 = not applicable, such as SuperPortInput
                             // An empty map (input-only types) means nothing is written for this
                             // box.
-                            if (maxOutV.Length > 0)
+                            if (outputMap.Length > 0)
                             {
-                                for (int vOutBit = 0; vOutBit < maxOutV.Length; vOutBit++)
+                                for (int vOutBit = 0; vOutBit < outputMap.Length; vOutBit++)
                                 {
-                                    int state = maxOutV[vOutBit];
+                                    int state = outputMap[vOutBit];
                                     int subB, mBit;
                                     if (TTL_dev.IsNI)//NI Devices, lump off and back
                                     {

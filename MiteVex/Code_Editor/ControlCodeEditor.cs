@@ -788,16 +788,16 @@ namespace MiteVex.Code_Editor
         public HighlightInfo GetInfoAtCurrentMouseLocation()
         {
             int textIndex = GetTextIndexFromMouseXY(lastMouseX, lastMouseY);
-            ControlCodeEditor ControlCodeEditor = SourceCodeObject;
+            ControlCodeEditor sourceControl = SourceCodeObject;
 
-            if (ControlCodeEditor == null)
+            if (sourceControl == null)
             {
                 MessageBox.Show("Could not determine main source file for library file. Please contact developer.");
                 return null;
             }
 
             // Looks up this editor's file path in the source editor's list.
-            return ControlCodeEditor.scriptObject.RunEnvironment.highlightList.GetHighlightInfoFromLocation(scriptObject.Filepath, textIndex);
+            return sourceControl.scriptObject.RunEnvironment.highlightList.GetHighlightInfoFromLocation(scriptObject.Filepath, textIndex);
         }
 
         public bool GetHighlightInfoFromTextIndex(out HighlightInfo info, HighlightList highlightList, int textIndex)

@@ -633,7 +633,7 @@ namespace MiteVex.DataStructures
                         }
                     }
                 }
-                bool boolean = Preferences.Get(Preferences.PreferenceBoolean.USVmode);
+                bool usvMode = Preferences.Get(Preferences.PreferenceBoolean.USVmode);
                 for (int ephysBoxIndex = 0; ephysBoxIndex < this.VirtualUnitInfoArray.Length && ephysBoxIndex < vuiArray.Length; ++ephysBoxIndex)
                 {
                     if (vuiArray[ephysBoxIndex] != null && this.VirtualUnitInfoArray[ephysBoxIndex] != null)
@@ -645,7 +645,7 @@ namespace MiteVex.DataStructures
                                 this.VirtualUnitInfoArray[ephysBoxIndex][index].CopyFrom(vuiArray[ephysBoxIndex][index]);
                                 // In USV mode, every loaded channel is forced to animal ground,
                                 // whatever the file says.
-                                if (boolean)
+                                if (usvMode)
                                     this.VirtualUnitInfoArray[ephysBoxIndex][index].CrosspointReference = ReferenceID.AnimalGround;
                             }
                         }
@@ -724,7 +724,7 @@ namespace MiteVex.DataStructures
                         }
                     }
                 }
-                bool boolean = Preferences.Get(Preferences.PreferenceBoolean.USVmode);
+                bool usvMode = Preferences.Get(Preferences.PreferenceBoolean.USVmode);
                 if (vuiArray != null && this.VirtualUnitInfoArray[boxIndex] != null)
                 {
                     for (int index = 0; index < this.VirtualUnitInfoArray[boxIndex].Length && index < vuiArray.Length; ++index)
@@ -732,7 +732,7 @@ namespace MiteVex.DataStructures
                         if (this.VirtualUnitInfoArray[boxIndex][index] != null && vuiArray[index] != null)
                         {
                             this.VirtualUnitInfoArray[boxIndex][index].CopyFrom(vuiArray[index]);
-                            if (boolean)
+                            if (usvMode)
                                 this.VirtualUnitInfoArray[boxIndex][index].CrosspointReference = ReferenceID.AnimalGround;
                         }
                     }
