@@ -756,7 +756,7 @@ namespace ClassLibraryShared
                                                             continuousValues = new short[numberOfValues];
                                                             for (int k = 0; k < numberOfValues; k++)
                                                             {
-                                                                continuousValues[k] = (short)temp[k];
+                                                                continuousValues[k] = temp[k];
                                                             }
                                                             break;   // break out of items[] loop
                                                         }
@@ -1043,7 +1043,7 @@ namespace ClassLibraryShared
                                     " has non-integer reference ID \"" + items[5] + "\"");
             }
 
-            dsp.ChannelSpecificGain = (int)1; // no equipment gain in these files
+            dsp.ChannelSpecificGain = 1; // no equipment gain in these files
 
             if (!Int32.TryParse(items[7], out dsp.Threshold))
             {

@@ -850,9 +850,9 @@ namespace ClassLibraryShared
 					tmpWriteBlockHeader.Type = DataType.ContinuousWaveform;
 					tmpWriteBlockHeader.ChannelID = channelID;
 					tmpWriteBlockHeader.NumberOfWaveforms = 1;
-					tmpWriteBlockHeader.NumberOfWordsInWaveform = (int)numWordsInThisBlock;
+					tmpWriteBlockHeader.NumberOfWordsInWaveform = numWordsInThisBlock;
 					tmpWriteBlockHeader.SetTimestamp(timeStampTicks);
-					tmpWriteBlockHeader.Unit = (short)unit;
+					tmpWriteBlockHeader.Unit = unit;
 					WriteDataBlockHeader(tmpWriteBlockHeader);
 
 
@@ -948,7 +948,7 @@ namespace ClassLibraryShared
 					tmpWriteBlockHeader.NumberOfWaveforms = 1;
 					tmpWriteBlockHeader.NumberOfWordsInWaveform = numWordsInThisBlock;
 					tmpWriteBlockHeader.SetTimestamp(timeStampTicks);
-					tmpWriteBlockHeader.Unit = (short)unit;
+					tmpWriteBlockHeader.Unit = unit;
 					WriteDataBlockHeader(tmpWriteBlockHeader);
 
 
@@ -1227,8 +1227,7 @@ namespace ClassLibraryShared
 								bw.Write(countOfSamples);
 							else
 							{
-								int v = 0;
-								bw.Write(v);
+								bw.Write(0);
 							}
 						}
 
@@ -2335,7 +2334,7 @@ namespace ClassLibraryShared
 					if (hdr == null)
 						break;
 
-					int chanID = (int)hdr.ChannelID;
+					int chanID = hdr.ChannelID;
 
 					rtb.AppendText(i.ToString() + "\t" + chanID.ToString()
 						+ "\t" + hdr.Name

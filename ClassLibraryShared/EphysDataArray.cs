@@ -188,8 +188,7 @@ namespace ClassLibraryShared
                     if ((continuousHeaderArray == null) || continuousHeaderArray[i] == null)
                         break;
 
-                    double adfreq = continuousHeaderArray[i].ExactAdFrequency;
-                    this.ContinuousChanArray[i] = new ContinuousChannel(adfreq);
+                    this.ContinuousChanArray[i] = new ContinuousChannel(continuousHeaderArray[i].ExactAdFrequency);
                     int chanID = continuousHeaderArray[i].ChannelID;
                     this.ContinuousChanArray[i].ChannelID = chanID;
 
@@ -1459,8 +1458,7 @@ namespace ClassLibraryShared
 
             public int GetHighestSortUnit()
             {
-                int maxv = WireList[0].GetHighestSortUnit();
-                return maxv;
+                return WireList[0].GetHighestSortUnit();
             }
             #endregion player/interface
 

@@ -685,8 +685,7 @@ namespace MiteVex
             TriggerSetAudio(AudioEnabledState.Off, -1, -1, -1);
             // The volume is scaled to 16-bit full scale for sound card playback.
             GenerateTestWaveformSamples(waveformType, ref sr, inverted, volume * 32768);
-            bool OK = Tools.PlayBufferToSpeakers(testWaveformLeft, sr, true, audioDoneProc);
-            if (OK)
+            if (Tools.PlayBufferToSpeakers(testWaveformLeft, sr, true, audioDoneProc))
             {
                 connectionState.isOutputConnected = true;
                 UsingSoundCardTestWaveform = true;

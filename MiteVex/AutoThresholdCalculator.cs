@@ -39,7 +39,7 @@ namespace MiteVex
             if (numItems <= 1000)
             {
                 double oldWeight = (double)(numItems - 1) / (double)numItems;
-                double itemWeight = (double)1.0 / (double)numItems;
+                double itemWeight = 1.0 / (double)numItems;
                 runningAverage = runningAverage * oldWeight + item * itemWeight;
                 double diff = item - runningAverage;
                 double diffSquared = diff * diff;

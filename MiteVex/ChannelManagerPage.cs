@@ -68,7 +68,7 @@ namespace MiteVex {
                             // Clear reference back to default "Not connected"
                             UpdateInfo ui = new UpdateInfo();
                             ui.MakeReferenceAssignment(ephysBoxIndex,
-                                (short)curBank,
+                                curBank,
                                 (DataStructures.ReferenceID)colOnChip,
                                 -1);
                             SafelyCallUpdateHandler(ref ui, boardRef);

@@ -284,7 +284,7 @@ namespace MiteVex
                 DataGridViewCell cell = row.Cells[itemNum + firstIndex];
                 // Only changed cells are invalidated, which keeps repaints down when states are
                 // polled often.
-                bool changed = (cell.Value is null || ((bool)cell.Value != (bool)values[itemNum]));
+                bool changed = (cell.Value is null || ((bool)cell.Value != values[itemNum]));
                 cell.Value = values[itemNum];
                 if (direction == Direction.Input && changed) dgvInput.InvalidateCell(cell);
                 if (direction == Direction.Output && changed) dgvOutput.InvalidateCell(cell);

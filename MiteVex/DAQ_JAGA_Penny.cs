@@ -316,8 +316,7 @@ namespace MiteVex
                     // wait on the pipeline; JAGA_BufferDone takes lockObject to serialize them.
                     for (int i = 0; i < bufferCount; i++)
                     { // BG thread allows keeping BONSAI's gui thread away from GetData()andDemux()filter.
-                        JagaBufferHandler jagaBufferDoneCallback = JAGA_BufferDone;
-                        IAsyncResult result = jagaBufferDoneCallback.BeginInvoke(null, null);
+                        new JagaBufferHandler(JAGA_BufferDone).BeginInvoke(null, null);
                     }
                 }
                 return true;

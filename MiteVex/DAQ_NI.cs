@@ -1749,7 +1749,7 @@ namespace MiteVex
                         EventAggregatorPhys.ScriptsRef[ephysBoxIndex].RunEnvironment.SendTextToScreenAndBehFileBuffers(
                             "Laser stimulation delivered\t" + (MasterClock.GetBoxSecondsFromTicks(ephysBoxIndex)).ToString("F6") + "\t", false);
                         EventAggregatorPhys.ScriptsRef[ephysBoxIndex].RunEnvironment.SendTextToScreenAndBehFileBuffers(
-                            "Target latency\t" + (((double)(1.0 * this.currentStimDelaySeconds))).ToString("F6") + "\t", false);
+                            "Target latency\t" + this.currentStimDelaySeconds.ToString("F6") + "\t", false);
                         EventAggregatorPhys.ScriptsRef[ephysBoxIndex].RunEnvironment.SendTextToScreenAndBehFileBuffers(
                             "Actual spike-to-laser latency\t" + stimOnsetLatencySeconds.ToString("F6") + "\n", false);
 
@@ -2217,13 +2217,10 @@ namespace MiteVex
                     DeviceInfoNI.DigitalTasksPerBank taskBank;
                     int y;
 
-                    DeviceInfoNI dif = (DeviceInfoNI)this.DevInfo;
-
-
-                    if ((pui.BankNum + bankWithinChamber) >= dif.DIO_TaskArray.Length)
+                    if ((pui.BankNum + bankWithinChamber) >= DevInfoNI.DIO_TaskArray.Length)
                         return false;
     
-                    taskBank = ((DeviceInfoNI)this.DevInfo).DIO_TaskArray[boardBankIndexBase + bankWithinChamber];
+                    taskBank = DevInfoNI.DIO_TaskArray[boardBankIndexBase + bankWithinChamber];
   
                     if ((taskBank == null) || (taskBank.DigitalReferenceWriter == null))
                     {

@@ -44,8 +44,7 @@ namespace MiteVex
         {
             get
             {
-                string s = itemList[i];
-                return base[s];
+                return base[itemList[i]];
             }
         }
 

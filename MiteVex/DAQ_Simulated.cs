@@ -89,13 +89,12 @@ namespace MiteVex
 
             EventAggregatorPhys.daqManager.channelManager.UpdateOneStation(StartingBoxIndex);
 
-            const double multiplierAdjust = BUFFER_RATE_AS_FRACTION_OF_SPIKE_DISPLAY_BUFFER;
             // The period is one read buffer's length in ms. For example, 4410 virtual samples at
             // 44100 Hz gives 100 ms.
             demoBoardTimer = new Multimedia.Timer()
             {
                 Mode = Multimedia.TimerMode.Periodic,
-                Period = (int)Math.Round(1000.0 * multiplierAdjust * bufferConfig.CurrentReadBufferVirtualSamples / VirtualAcquisitionSampleRate * 1.0), // In milliseconds
+                Period = (int)Math.Round(1000.0 * BUFFER_RATE_AS_FRACTION_OF_SPIKE_DISPLAY_BUFFER * bufferConfig.CurrentReadBufferVirtualSamples / VirtualAcquisitionSampleRate * 1.0), // In milliseconds
                 Resolution = 1 // In milliseconds
             };
             demoBoardTimer.Tick += new EventHandler(dummyBoard_Callback);

@@ -472,8 +472,7 @@ namespace MiteVex
       // The counter only advances when someone is subscribed; each notification carries a fresh
       // count so handlers can tell one start or stop from the next.
       ++EventAggregatorPhys.restartDaqCount;
-      int restartDaqCount = EventAggregatorPhys.restartDaqCount;
-      EventAggregatorPhys.StartedStoppedDaqInput(state, restartDaqCount, startBoxIndex, endBoxIndex);
+      EventAggregatorPhys.StartedStoppedDaqInput(state, EventAggregatorPhys.restartDaqCount, startBoxIndex, endBoxIndex);
       // The box range is inclusive; channel -1 asks for every plot in each box to be refreshed.
       for (int ephysBoxIndex = startBoxIndex; ephysBoxIndex <= endBoxIndex; ++ephysBoxIndex)
         EventAggregatorPhys.TriggerRefreshAllPlotsForOneChannelOrBox(ephysBoxIndex, -1);

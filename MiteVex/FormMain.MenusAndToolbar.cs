@@ -797,8 +797,7 @@ internal partial class FormMain : Form
     {
         try
         {
-            string p = Preferences.Get(Preferences.PreferenceString.EphysDataFolder);
-            Program.OpenFolder(p);
+            Program.OpenFolder(Preferences.Get(Preferences.PreferenceString.EphysDataFolder));
         }
         catch (Exception ex)
         {

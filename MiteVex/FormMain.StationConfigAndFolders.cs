@@ -60,10 +60,9 @@ namespace MiteVex
         {
             try
             {
-                string appConfigFolder = Preferences.GetAppDataFolderFullPath();
                 // A missing folder or failed launch surfaces as a message box rather than an
                 // unhandled exception.
-                Program.OpenFolder(appConfigFolder);
+                Program.OpenFolder(Preferences.GetAppDataFolderFullPath());
             }
             catch (Exception ex)
             {
@@ -75,8 +74,7 @@ namespace MiteVex
         {
             try
             {
-                string dataFolder = Preferences.Get(Preferences.PreferenceString.EphysDataFolder);
-                Program.OpenFolder(dataFolder);
+                Program.OpenFolder(Preferences.Get(Preferences.PreferenceString.EphysDataFolder));
             }
             catch (Exception ex)
             {

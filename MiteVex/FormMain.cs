@@ -268,8 +268,8 @@ namespace MiteVex
 
         private void MoveSingleControl(PanelTabForm panel, ViewStyle view)
         {
-            var ctrl = (Control)panel.thisControl;
-            var tabPage = (TabPage)panel.HomeTabPage;
+            var ctrl = panel.thisControl;
+            var tabPage = panel.HomeTabPage;
             switch (view)
             {
                 case ViewStyle.Floating:
@@ -384,8 +384,7 @@ namespace MiteVex
 
         private void comboBoxViewStyle_SelectedIndexChanged(object sender, System.EventArgs e)
         {
-            int i = comboBoxViewStyle.SelectedIndex;
-            this.SetViewStyle((ViewStyle)i);
+            this.SetViewStyle((ViewStyle)comboBoxViewStyle.SelectedIndex);
         }
 
         private void setFullScreenState(PanelGenericPlot.FullTabState s)
@@ -653,7 +652,6 @@ namespace MiteVex
                 lastUsbCheck = nowMilliseconds;
                 if (USB != null && USB.FindNewDevices(newDeviceList, null) > 0)
                 {
-                    int numNew = newDeviceList.Count;
                     USB.AddNewDevices(ref newDeviceList);
                     EventAggregatorPhys.OnTTL_DevicesChanged();
                 }

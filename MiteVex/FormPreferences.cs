@@ -881,15 +881,15 @@ namespace MiteVex
 
             if (radioButtonStartupConfigUsePrevious.Checked)
             {
-                Preferences.Set(Preferences.PreferenceInteger.StartupConfigSource, (int)0);
+                Preferences.Set(Preferences.PreferenceInteger.StartupConfigSource, 0);
             }
             else if (radioButtonStartupConfigUseDefault.Checked)
             {
-                Preferences.Set(Preferences.PreferenceInteger.StartupConfigSource, (int)1); 
+                Preferences.Set(Preferences.PreferenceInteger.StartupConfigSource, 1); 
             }
             else if (radioButtonStartupConfigUseFile.Checked)
             {
-                Preferences.Set(Preferences.PreferenceInteger.StartupConfigSource, (int)2);
+                Preferences.Set(Preferences.PreferenceInteger.StartupConfigSource, 2);
             }
             Preferences.Set(Preferences.PreferenceString.StartupConfigFile, textBoxConfigFile.Text);
             Preferences.Set(Preferences.PreferenceBoolean.GetNumBoxesFromMedPC, this.checkBoxUseMpcNumBoxes.Checked);

@@ -325,8 +325,7 @@ namespace MiteVex
             for (var boxIndex = 0; boxIndex < this.numBoxes; boxIndex++)
             {
                 numBoxesSelected++;
-                var succeed = this.StartOneLoadedBox(boxIndex);
-                if (succeed)
+                if (this.StartOneLoadedBox(boxIndex))
                     numBoxesStarted++;
             }
                 

@@ -409,8 +409,8 @@ namespace MiteVex
             }
             // Wide or full-screen panels use 1 instead of 0.5 as the spacing argument.
             bool force = GridInfoRef.ShowingFullScreenGroupPanels || r.Width > 600;
-            double vTick = (float)Gridlines.GetTickSpacing((decimal)voltageAxisRange, force ? 1 : 0.5m);
-            double timeTickX = (float)Gridlines.GetTickSpacing((decimal)timeAxisRange, force ? 1 : 0.5m) * r.Width / timeAxisRange;
+            double vTick = Gridlines.GetTickSpacing((decimal)voltageAxisRange, force ? 1 : 0.5m);
+            double timeTickX = Gridlines.GetTickSpacing((decimal)timeAxisRange, force ? 1 : 0.5m) * r.Width / timeAxisRange;
             double vTickY = (float)(vTick * r.Height / voltageAxisRange);
             Gridlines.DrawTicks(r.Height, r.X, r.X + r.Width, localGraphics, Pens.DimGray, timeTickX, vTickY, 0,
                                           r.Height / 2);
@@ -753,7 +753,7 @@ namespace MiteVex
                         {
                             // Reference IDs after the tertiary one are shown as the enum value two
                             // higher, followed by "th".
-                            baseStatusText.Append("Reference: " + ((ReferenceID)(referenceID + 2)) + "th ");
+                            baseStatusText.Append("Reference: " + (referenceID + 2) + "th ");
                         }
 
                         if (p == null)

@@ -180,7 +180,7 @@ namespace MiteVex {
 			// samples per buffer, minElementsToPlot is 2000. If PlotBufferCount is 3, the sweep is
 			// at position 1000, so 3000 unplotted samples are needed before a repaint is worth
 			// doing.
-			int curPlotBufPosition = ((int)ed.PlotBufferCount % magnificationBufIntervals) * adb.bufferConfig.BufferNumSamples;
+			int curPlotBufPosition = (ed.PlotBufferCount % magnificationBufIntervals) * adb.bufferConfig.BufferNumSamples;
 			int plottableElements = plotBuffer.NumUnplottedElements;
 
 			return plottableElements >= (minElementsToPlot + curPlotBufPosition);
@@ -285,7 +285,7 @@ namespace MiteVex {
 				// Worked number: xMagnification 0.5 gives Round(2.0) = 2 buffer intervals across
 				// one screen width.
 				int magnificationBufIntervals = (int)Math.Round(1.0 / GridInfoRef.xMagnificationValue); //1 for 1x, 2 for 1/2x, opposite of the magnification
-				bufCount = (int)ed.PlotBufferCount % magnificationBufIntervals;
+				bufCount = ed.PlotBufferCount % magnificationBufIntervals;
 				int curPlotBufPosition = bufCount * adb.bufferConfig.BufferNumSamples;
 				// This is the right edge, in pixels, of the slice the current buffer fills. Worked
 				// numbers: Width 800 with 2 intervals gives 400 for bufCount 0 and 800 for

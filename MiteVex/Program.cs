@@ -368,8 +368,7 @@ Proceed to download?";
 
         public static void BrowseToLogFolder()
         {
-            string folder = Path.GetDirectoryName(logFilePath[STANDARD_LOG]);
-            OpenFolder(folder);
+            OpenFolder(Path.GetDirectoryName(logFilePath[STANDARD_LOG]));
         }
 
         /// <summary>

@@ -3917,7 +3917,7 @@ namespace MiteVex
                 // Buffers are reallocated on every Init, so data still unread from a previous run
                 // is discarded.
                 Allocate();
-                ActualSampleRate = (double) _virtualTickRate/downsampleRatio;
+                ActualSampleRate = _virtualTickRate/downsampleRatio;
                 currentWriteBuffer = 0;
                 currentReadBuffer = 0;
                 currentPointer = 0;

@@ -555,9 +555,8 @@ namespace MiteVex.Code_Editor
 			{
 				try
 				{
-					string cceText = File.ReadAllText(filepath);
 					// CRLF pairs become a single \n. For example, "a\r\nb" loads as 3 characters.
-					cce.Text = cceText.Replace("\r\n", "\n");
+					cce.Text = File.ReadAllText(filepath).Replace("\r\n", "\n");
 					errString = "";
 					// Get the file name as it's treated by the operating system
 					string fileNameProper = GalmevanLibrary.Tools.GetProperFilePathCapitalization(filepath);
@@ -861,7 +860,7 @@ namespace MiteVex.Code_Editor
 			}
 			string filepath = searchResultList[lineNum].SourceFilepathOriginalCase;
 
-			TabPage tabPage = (TabPage)tabControlCodeEditor.TabPages[filepath];
+			TabPage tabPage = tabControlCodeEditor.TabPages[filepath];
 			if (tabPage is null)
 			{
 				MessageBox.Show("Can't find tab page named " + filepath);
@@ -1115,9 +1114,8 @@ namespace MiteVex.Code_Editor
 		// Parse and update highlighting
 		//********************************************************************
 
-		private void ParseAndUpdateHighlighting(string text, ControlCodeEditor obj)
+		private void ParseAndUpdateHighlighting(string text, ControlCodeEditor cce)
 		{
-			var cce = obj;
 			cce.parseExistingText(text, out ParseErrorWarningList? parseErrors, this);
 
 			// Highlighting and the error list are updated only if this parse was not stopped.
@@ -1284,14 +1282,12 @@ namespace MiteVex.Code_Editor
 
 		private void richTextBoxAllErrors_MouseDown(object sender, MouseEventArgs e)
 		{
-			int index = richTextBoxAllErrorsWarnings.GetCharIndexFromPosition(e.Location);
-			HighlightSelectedError(index);
+			HighlightSelectedError(richTextBoxAllErrorsWarnings.GetCharIndexFromPosition(e.Location));
 		}
 
 		private void richTextBoxSearchResults_MouseDown(object sender, MouseEventArgs e)
 		{
-			int index = richTextBoxSearchResults.GetCharIndexFromPosition(e.Location);
-			highlightSelectedSearchResult(index);
+			highlightSelectedSearchResult(richTextBoxSearchResults.GetCharIndexFromPosition(e.Location));
 		}
 
 		private void richTextBox_KeyDown_AcceptOnlyCursorKeys(object sender, KeyEventArgs e)

@@ -475,8 +475,7 @@ namespace MiteVex.Code_Editor
                     if (lineNumber > 0 && SelectionStart == currentLineStart)
                     {
                         int previousLineStartIndex = GetFirstCharIndexFromLine(lineNumber - 1);
-                        int numLeadingSpaces = NumberOfLeadingSpaces(previousLineStartIndex, currentLineStart);
-                        preferedIndent = numLeadingSpaces;
+                        preferedIndent = NumberOfLeadingSpaces(previousLineStartIndex, currentLineStart);
                     }
 
                     if (preferedIndent == 0)
@@ -736,7 +735,7 @@ namespace MiteVex.Code_Editor
 
         public void SuspendPainting(bool skipLockAcquisition = false)
         {
-            lock (skipLockAcquisition ? dummy : (object)FormCodeEditor.TextUpdateLockObject)
+            lock (skipLockAcquisition ? dummy : FormCodeEditor.TextUpdateLockObject)
             {
                 // The flag makes repeated suspends harmless: the first saved selection and scroll
                 // position are kept, and one resume undoes them all.
@@ -781,7 +780,7 @@ namespace MiteVex.Code_Editor
         }
         public void ResumePainting(bool skipLockAcquisition = false)
         {
-            lock (skipLockAcquisition ? dummy : (object)FormCodeEditor.TextUpdateLockObject)
+            lock (skipLockAcquisition ? dummy : FormCodeEditor.TextUpdateLockObject)
             {
                 if (suspended == true)
                 {

@@ -118,7 +118,7 @@ namespace MiteVex.DataStructures
         public bool ValidateReferencesForSingleBox(int ephysBox, ADBoard boardRef)
         {
             bool flag = false;
-            for (short bankWithinBox = 0; (int)bankWithinBox < (int)boardRef.BanksPerChamber; ++bankWithinBox)
+            for (short bankWithinBox = 0; (int)bankWithinBox < boardRef.BanksPerChamber; ++bankWithinBox)
             {
                 foreach (ReferenceID enumValue in Enum.GetValues(typeof(ReferenceID)))
                 {
@@ -223,8 +223,7 @@ namespace MiteVex.DataStructures
             // one box.
             if (Preferences.NumBoxes == 0)
             {
-                int numBoxes = 1;
-                Preferences.NumBoxes = numBoxes;
+                Preferences.NumBoxes = 1;
                 Preferences.CachePreferences();
             }
             int length = daqMap.DaqBoxDescriptorArray.Length;
@@ -263,11 +262,11 @@ namespace MiteVex.DataStructures
                         // onward.
                         if (ephysBoxIndex >= EventAggregatorPhys.boardList.Length || ephysBoxIndex >= Preferences.NumBoxes)
                             break;
-                        int numChannels = (int)daqBoxDescriptor.NumChannels;
+                        int numChannels = daqBoxDescriptor.NumChannels;
                         ADBoard adBoard = EventAggregatorPhys.boardList[ephysBoxIndex];
                         if (adBoard != null)
                         {
-                            int maxChannelsPerBank = (int)adBoard.DevInfo.MaxChannelsPerBank;
+                            int maxChannelsPerBank = adBoard.DevInfo.MaxChannelsPerBank;
                             // The physical position is the start of the box's bank plus an offset
                             // inside that bank. With 32 per bank, Bank 1 and 64 channels, virtual
                             // 0..31 go to inputs 32..63 and virtual 32..63 go to 64..95, if the
@@ -280,15 +279,15 @@ namespace MiteVex.DataStructures
                             {
                                 if (this.VirtualUnitInfoArray[ephysBoxIndex][defaultSlotNumber] != null)
                                 {
-                                    PhysicalUnitInfo[] infoArray = this.PhysicalChannelInfoArray[(int)daqBoxDescriptor.GetDeviceInstanceIndex()];
+                                    PhysicalUnitInfo[] infoArray = this.PhysicalChannelInfoArray[daqBoxDescriptor.GetDeviceInstanceIndex()];
                                     if (infoArray == null)
                                     {
-                                        int num4 = (int)MessageBox.Show("No physical channels found for device " + Preferences.FirstBoxID.AddOffset(ephysBoxIndex).ToString() + ". Did you change an installed device? Please re-run basic setup");
+                                        MessageBox.Show("No physical channels found for device " + Preferences.FirstBoxID.AddOffset(ephysBoxIndex).ToString() + ". Did you change an installed device? Please re-run basic setup");
                                         break;
                                     }
                                     if (infoArray.Length <= num1 + num2)
                                     {
-                                        int num4 = (int)MessageBox.Show("Number of physical channels for station " + Preferences.FirstBoxID.AddOffset(ephysBoxIndex).ToString() + " is lower than expected: " + infoArray.Length.ToString() + " instead of " + (num1 + numChannels).ToString() + ". Did you change an installed device? Please re-run basic setup");
+                                        MessageBox.Show("Number of physical channels for station " + Preferences.FirstBoxID.AddOffset(ephysBoxIndex).ToString() + " is lower than expected: " + infoArray.Length.ToString() + " instead of " + (num1 + numChannels).ToString() + ". Did you change an installed device? Please re-run basic setup");
                                         break;
                                     }
                                     PhysicalUnitInfo physicalUnitInfo = infoArray[num1 + num2];
@@ -304,19 +303,19 @@ namespace MiteVex.DataStructures
                                     ++num3;
                                     // Mapping stops once the device's banks run out, and any
                                     // channels left over stay unmapped.
-                                    if (num3 >= (int)deviceInfo.BanksPerDevice)
+                                    if (num3 >= deviceInfo.BanksPerDevice)
                                         break;
                                     num1 += maxChannelsPerBank;
                                     // Running past the device's inputs is only an error when
                                     // channels remain to be placed.
-                                    if (num1 >= (int)deviceInfo.NumMaxAvailableAnalogInputChannels && defaultSlotNumber < numChannels - 1)
+                                    if (num1 >= deviceInfo.NumMaxAvailableAnalogInputChannels && defaultSlotNumber < numChannels - 1)
                                     {
-                                        int num4 = (int)MessageBox.Show("Number of physical channels for station " + Preferences.FirstBoxID.AddOffset(ephysBoxIndex).ToString() + " is lower than expected: " + deviceInfo.NumMaxAvailableAnalogInputChannels.ToString() + " instead of " + numChannels.ToString() + ". Did you change an installed device? Please re-run basic setup");
+                                        MessageBox.Show("Number of physical channels for station " + Preferences.FirstBoxID.AddOffset(ephysBoxIndex).ToString() + " is lower than expected: " + deviceInfo.NumMaxAvailableAnalogInputChannels.ToString() + " instead of " + numChannels.ToString() + ". Did you change an installed device? Please re-run basic setup");
                                         break;
                                     }
                                 }
                             }
-                            for (short bankWithinBox = 0; (int)bankWithinBox < (int)adBoard.BanksPerChamber; ++bankWithinBox)
+                            for (short bankWithinBox = 0; (int)bankWithinBox < adBoard.BanksPerChamber; ++bankWithinBox)
                             {
                                 for (int refIndex = 0; refIndex < this.ReferenceElectrodeArray.array[ephysBoxIndex][(int)bankWithinBox].Length; ++refIndex)
                                     this.ReferenceElectrodeArray.Deassign(ephysBoxIndex, bankWithinBox, (ReferenceID)refIndex);
@@ -394,8 +393,7 @@ namespace MiteVex.DataStructures
         {
             if (ephysBoxIndex >= this.VirtualUnitInfoArray.Length || this.VirtualUnitInfoArray[ephysBoxIndex] == null || channel >= this.VirtualUnitInfoArray[ephysBoxIndex].Length)
                 return (PhysicalUnitInfo)null;
-            VirtualUnitInfo physical = this.VirtualUnitInfoArray[ephysBoxIndex][channel];
-            return this.GetPhysicalFromVirtual(physical);
+            return this.GetPhysicalFromVirtual(this.VirtualUnitInfoArray[ephysBoxIndex][channel]);
         }
 
         public int GetVirtualRefChannelSpike(VirtualUnitInfo vui)
@@ -487,7 +485,7 @@ namespace MiteVex.DataStructures
             if (this.PhysicalChannelInfoArray.Length <= deviceIndex || this.PhysicalChannelInfoArray[deviceIndex] == null)
                 return (ADBoard)null;
             VirtualUnitInfo virtualFromPhysical = this.GetVirtualFromPhysical(this.PhysicalChannelInfoArray[deviceIndex][0]);
-            return virtualFromPhysical == null ? (ADBoard)null : EventAggregatorPhys.daqManager.DaqInstancesInUse[(int)virtualFromPhysical.BoxIndex];
+            return virtualFromPhysical == null ? (ADBoard)null : EventAggregatorPhys.daqManager.DaqInstancesInUse[virtualFromPhysical.BoxIndex];
         }
 
         public int EphysBoxIndexToDaqDeviceIndex(int ephysBoxIndex)
@@ -673,7 +671,7 @@ namespace MiteVex.DataStructures
             }
             catch (Exception ex)
             {
-                int num = (int)MessageBox.Show("Error reading configuration file: \"" + ex.Message + "\"");
+                MessageBox.Show("Error reading configuration file: \"" + ex.Message + "\"");
                 return false;
             }
             finally
@@ -754,7 +752,7 @@ namespace MiteVex.DataStructures
             }
             catch (Exception ex)
             {
-                int num = (int)MessageBox.Show("Error reading configuration file: \"" + ex.Message + "\"");
+                MessageBox.Show("Error reading configuration file: \"" + ex.Message + "\"");
                 return false;
             }
             finally

@@ -108,7 +108,7 @@ namespace MiteVex.DataStructures {
             // WriteDatafile moves the start forward buffer by buffer until the window is used up.
             chan.WaveformStartWrite = referenceDaqTime - numPriorSamplesToWrite;
             chan.WaveformEndWrite = referenceDaqTime + numPostSamplesToWrite;
-            long virtualChannelTimeInBoardTicks = (long)MasterClock.GetBoxTicksFromVirtualElapsedTicks(boxStim, (long)chan.WaveformStartWrite);
+            long virtualChannelTimeInBoardTicks = (long)MasterClock.GetBoxTicksFromVirtualElapsedTicks(boxStim, chan.WaveformStartWrite);
 
             // Fails only when the needed pre-event start is older than anything left in the
             // circular history, i.e. the history ends after WaveformStartWrite.
@@ -685,9 +685,7 @@ namespace MiteVex.DataStructures {
                                     short sortID = -1;
                                     bool boolMakePlotSpikes = trodeChannelData.NumNewPlotSpikes < 150;
 
-                                    int waveL = (int)numSpikeSamples;
-
-                                    for (int k = 0; k < waveL; k++) {
+                                    for (int k = 0; k < numSpikeSamples; k++) {
                                         int posPadjusted = i + k + digOffset;  // wave 2 points behind thr
                                         double wave = trodeChannelData.Filtered[posPadjusted];
                                         trodeChannelData.SpikeWaveformVoltagesTmp[spikeTmpIndex][k] = wave;     // waveform
