@@ -709,7 +709,7 @@ namespace ClassLibraryShared
                                     dataArrayIndex =
                                         CurrentReadHeader.getIndexFromSlowChannelID[
                                             tmpReadDataBlockHeader.ChannelID];
-                                    if (dataArrayIndex < 0 || dataArrayIndex >= 1024)
+                                    if (dataArrayIndex < 0 || dataArrayIndex >= MAX_CHANNELS_IN_OFFLINE_DATA)
                                     {
                                         // it's a channel we didn't list in the header due to selectiveLoad constraints
                                         if (!haveBadID)

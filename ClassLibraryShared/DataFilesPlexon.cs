@@ -507,10 +507,10 @@ namespace ClassLibraryShared
                                         index1 = CurrentReadHeader.getIndexFromSlowChannelID[chan1];
                                     else
                                         index1 = -1;
-                                    // Indexes at or above 1024 or beyond the continuous header
+                                    // Indexes at or above MAX_CHANNELS_IN_OFFLINE_DATA or beyond the continuous header
                                     // array are ignored, so AddContinuousBlockCount and the header
                                     // lookup stay in range.
-                                    if (index1 < 0 || index1 >= 1024 || index1 >= ContinuousHeaderArray.Length)
+                                    if (index1 < 0 || index1 >= EphysDataArray.MAX_CHANNELS_IN_OFFLINE_DATA || index1 >= ContinuousHeaderArray.Length)
                                     {
                                         if (!warningShownChanIDNotListed)
                                             MessageBox.Show("Warning: Found slow data block with channel ID " + chan1 + " not listed in header.  Will not be displayed.");
@@ -687,13 +687,13 @@ namespace ClassLibraryShared
 
             // Templates and boxes are read in full for every channel, even when unused, to keep
             // the fixed record layout.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < PlxGlobals.PLX_MaxUnitTypesInTSCountArray; i++)
                 for (int j = 0; j < 64; j++)
                     ch.PLX_Template[i, j] = br.ReadInt16();
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < PlxGlobals.PLX_MaxUnitTypesInTSCountArray; i++)
                 ch.PLX_Fit[i] = br.ReadInt32();
             ch.SortWidth = br.ReadInt32();
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < PlxGlobals.PLX_MaxUnitTypesInTSCountArray; i++)
                 for (int j = 0; j < 2; j++)
                     for (int k = 0; k < 4; k++)
                         ch.PLX_Boxes[i, j, k] = br.ReadInt16();
@@ -898,10 +898,10 @@ namespace ClassLibraryShared
                                 ReadString(br, 46);
                             }
                             for (int i = 0; i < TSCounts.GetLength(0); i++)
-                                for (int j = 0; j < 5; j++)
+                                for (int j = 0; j < PlxGlobals.PLX_MaxUnitTypesInTSCountArray; j++)
                                     this.TSCounts[i, j] = br.ReadInt32();
                             for (int i = 0; i < WFCounts.GetLength(0); i++)
-                                for (int j = 0; j < 5; j++)
+                                for (int j = 0; j < PlxGlobals.PLX_MaxUnitTypesInTSCountArray; j++)
                                     this.WFCounts[i, j] = br.ReadInt32();
                             // The event count array also carries the continuous counts: entries 0
                             // to 299 are event counts and the rest go to ContinuousCounts.

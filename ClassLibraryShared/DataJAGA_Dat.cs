@@ -99,7 +99,7 @@ namespace ClassLibraryShared
                 if (dgh.IsCRCpacket)
                 {
                     // Format 2 CRC packets have two extra bytes to skip.
-                    br.ReadBytes(numChansMostRecentDataBlock * numSamplesMostRecentDataBlock * 2 + ((format == 2) ? 2 : 0));
+                    br.ReadBytes(numChansMostRecentDataBlock * numSamplesMostRecentDataBlock * 2 + ((format == JAGA_FORMAT_CRC_EXTENDED) ? 2 : 0));
                     return true;
                 }
 
@@ -118,7 +118,7 @@ namespace ClassLibraryShared
                 int elapsed_seconds = (a[17] << 8) + a[16];
                 int seq_num = (a[19] << 8) + a[18];
 
-                if (format == 2)
+                if (format == JAGA_FORMAT_CRC_EXTENDED)
                 {
                     br.ReadInt16(); // read diagnostic value
                 }
@@ -479,8 +479,8 @@ namespace ClassLibraryShared
                                  channelIndex < numChansMostRecentDataBlock;
                                  channelIndex++)
                             {
-                                // Block counts are kept only for channel indices below 1024.
-                                if (channelIndex >= 0 && channelIndex < 1024)
+                                // Block counts are kept only for channel indices below MAX_CHANNELS_IN_OFFLINE_DATA.
+                                if (channelIndex >= 0 && channelIndex < EphysDataArray.MAX_CHANNELS_IN_OFFLINE_DATA)
                                 {
                                     DataArray.EventAndContinuousCounts.AddContinuousBlockCount(channelIndex, samplesPerChannel);
                                 }
@@ -891,7 +891,7 @@ namespace ClassLibraryShared
             {
                 get
                 {
-                    if (format == 0)
+                    if (format == JAGA_FORMAT_STANDARD)
                     {
                         return (UInt16)(mode_word & 0xff);
                     }
@@ -909,11 +909,11 @@ namespace ClassLibraryShared
                 {
                     if (HaveBacklogCount)
                     {
-                        if (format == 1)
+                        if (format == JAGA_FORMAT_CRC)
                         {
                             return ((mode_word & 0xff) * NumSamplesPerPacket);
                         }
-                        else if (format == 2)
+                        else if (format == JAGA_FORMAT_CRC_EXTENDED)
                             return diagnostic * NumSamplesPerPacket;
                         else if (format == 3)
                             return diagnostic;
@@ -1004,7 +1004,7 @@ namespace ClassLibraryShared
                 samples_per_second = GetUShort(buf, 6);
                 elapsed_seconds = GetUShort(buf, 8);
                 sequence_number = GetUShort(buf, 10);
-                if (format == 2)
+                if (format == JAGA_FORMAT_CRC_EXTENDED)
                 {
                     diagnostic = GetUShort(buf, 12);
                     // Format 2 has a 2-byte diagnostic word, which makes the header 14 bytes;

@@ -245,7 +245,7 @@ namespace MiteVex
         public bool IsHardwareFault { get { return connectionState.hardwareFault; } set { connectionState.hardwareFault = value; } }
         public int StartingBoxIndex { get; protected set; }
         public int EndBoxIndex { get; protected set; } // Matters primarily for DAQ_Bank.
-        protected double[] PreampGain = new double[64];
+        protected double[] PreampGain = new double[Constants.MAX_STATIONS];
         public virtual int NoDataWarningTimeoutMilliseconds => 5000;
         /// <summary>
         /// Returns 0 for any station outside this board's range, so callers must not divide by the
@@ -299,8 +299,8 @@ namespace MiteVex
         public double GetPeriodicBufferDurationInDaqSampleUnits() { return Preferences.PeriodicNoiseMilliseconds() * VirtualAcquisitionSampleRate / 1000; }
         public int GetPeriodicBufferNumElements() { return (int)Math.Floor(GetPeriodicBufferDurationInDaqSampleUnits()); }
 
-        public byte[] DisplayScaleFactorBits { get; private set; } = new byte[64];
-        public double[] MaxDigitizationVoltageRangeAssumingUnityDaqGain = new double[64];
+        public byte[] DisplayScaleFactorBits { get; private set; } = new byte[Constants.MAX_STATIONS];
+        public double[] MaxDigitizationVoltageRangeAssumingUnityDaqGain = new double[Constants.MAX_STATIONS];
 
         protected long[] totalCorrectedSamplesLostPreviousMinute = new long[2];
         #endregion
@@ -970,7 +970,7 @@ namespace MiteVex
             // next unprocessed sample, converted to seconds.
             bcs.CallbackStartLatency = bcs.CallbackEntryVirtualTicks - (bcs.VirtualTicksAtLastDaqConnection + bcs.VirtualSamplesProcessedSinceConnecting);
             bcs.CallbackStartLatency /= VirtualAcquisitionSampleRate;
-            if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == 1)
+            if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.BufferArrivalLatency)
                 ephysData.StoreDiagnosticBoard(deviceInstance, bcs.CallbackStartLatency * 1000, true);
         }
 
@@ -1218,7 +1218,7 @@ namespace MiteVex
             {
                 CalculateClockSkewDiagnostics();
             }
-            if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == 14)
+            if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.CallbackDuration)
             {
                 double callbackEndMilliseconds = MasterClock.MillisecondsSinceLaunch();
                 ephysData.StoreDiagnosticBoard(deviceInstance, callbackEndMilliseconds - callbackState[deviceSubunit].CallbackEntryTimeMilliseconds);
@@ -1590,7 +1590,7 @@ namespace MiteVex
             {
                 restartAudioMonitorFlag = false;
                 double fracArrayFull = (double)circularBuffer.NumStoredElements / circularBuffer.MaxCapacity;
-                if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == 4)
+                if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.AudioBufferPercentFilled)
                     ephysData.StoreDiagnosticBoard(deviceInstance, fracArrayFull * 100);   // Using diagnostics.
                 bool clipping = false;
                 while (!circularBuffer.IsEmpty && count < sampleCount)
@@ -1619,7 +1619,7 @@ namespace MiteVex
                 EventAggregatorPhys.OnAudioClipped(clipping);
 
                 for (int j = count; j < sampleCount; j++) buffer[sample++] = 0; // Zero fill if needed. Probably buffer is empty and/or we just restarted.
-                if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == 4)
+                if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.AudioBufferPercentFilled)
                 {
                     fracArrayFull = (double)circularBuffer.NumStoredElements / circularBuffer.MaxCapacity;
                     ephysData.StoreDiagnosticBoard(deviceInstance, fracArrayFull * 100);   // Using diagnostics.
@@ -1648,7 +1648,7 @@ namespace MiteVex
             if (!restartAudioMonitorFlag)
             {
                 double fracArrayFull = (double)circularBuffer.NumStoredElements / circularBuffer.MaxCapacity;
-                if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == 4)
+                if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.AudioBufferPercentFilled)
                     ephysData.StoreDiagnosticBoard(deviceInstance, fracArrayFull * 100);   // Using diagnostics.
                 double fracArrayFullForHypotheticalNextStep = fracArrayFull + numSamples * waveToEphysSampleRatio / circularBuffer.MaxCapacity;
                 // Drops a whole buffer rather than overflow. Near 90% full, the rate is slowed by
@@ -1694,7 +1694,7 @@ namespace MiteVex
                         CopySamplesFromEphys(ratio, numSamples, ephysSamples, disabled, justRestarted, bufferConfig.SpikeWaveNumSamples);
                 }
             }
-            if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == 4)
+            if (Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.AudioBufferPercentFilled)
             {
                 double fracArrayFull = (double)circularBuffer.NumStoredElements / circularBuffer.MaxCapacity;
                 ephysData.StoreDiagnosticBoard(deviceInstance, fracArrayFull * 100);   // Using diagnostics.        

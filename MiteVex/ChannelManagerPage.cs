@@ -34,7 +34,7 @@ namespace MiteVex {
                 return;
 
             for (short curBank = 0; curBank < EventAggregatorPhys.boardList[boxIndex].BanksPerChamber; curBank++) {
-                for (int colOnChip = 0; colOnChip < 6; colOnChip++) {
+                for (int colOnChip = 0; colOnChip < DataStructures.ReferenceConstants.NumUserConfigurableHardwareReferences; colOnChip++) {
                     int assignedRowIndex = configRef.GetVirtualRefChannelFromCrosspoint(ephysBoxIndex,
                         curBank,
                         (DataStructures.ReferenceID)colOnChip);
@@ -93,7 +93,7 @@ namespace MiteVex {
             int freeChannelFound = -1;
             int virtualChannelsPerBank = EventAggregatorPhys.boardList[ephysBoxIndex].DevInfo.MaxChannelsPerBank;
             short bankWithinBox = (short)(channelIndex / virtualChannelsPerBank);
-            for (int i = 0; i < 6; i++) {
+            for (int i = 0; i < DataStructures.ReferenceConstants.NumUserConfigurableHardwareReferences; i++) {
                 int futureRefChannelVCI = configRef.GetVirtualRefChannelFromCrosspoint(ephysBoxIndex,
                     bankWithinBox,
                     (DataStructures.ReferenceID)i);
@@ -602,9 +602,9 @@ namespace MiteVex {
                 // First checks to make sure the virtual reference channels haven't been changed by
                 //  someone else.
                 if (vuiArrayRef[channel].SoftwareReferenceVirtualChannelIndexSpike >= count)
-                    vuiArrayRef[channel].SoftwareReferenceVirtualChannelIndexSpike = -1;
+                    vuiArrayRef[channel].SoftwareReferenceVirtualChannelIndexSpike = DataStructures.ReferenceConstants.GROUND;
                 if (vuiArrayRef[channel].SoftwareReferenceVirtualChannelIndexEEG >= count)
-                    vuiArrayRef[channel].SoftwareReferenceVirtualChannelIndexEEG = -1;
+                    vuiArrayRef[channel].SoftwareReferenceVirtualChannelIndexEEG = DataStructures.ReferenceConstants.GROUND;
 
                 UpdateGridForSingleChannel(channel, vuiArrayRef[channel]);
             }
@@ -672,9 +672,9 @@ namespace MiteVex {
                         var refCellSpike = (DataGridViewComboBoxCell)row.Cells[column];
                         int softwareRefChannelIndexSpike = vui.SoftwareReferenceVirtualChannelIndexSpike;
 
-                        if (softwareRefChannelIndexSpike == -1)
+                        if (softwareRefChannelIndexSpike == DataStructures.ReferenceConstants.GROUND)
                             refCellSpike.Value = refCellSpike.Items[0];
-                        else if (softwareRefChannelIndexSpike == -2)
+                        else if (softwareRefChannelIndexSpike == DataStructures.ReferenceConstants.AVERAGE)
                             refCellSpike.Value = refCellSpike.Items[1];
                         else if (softwareRefChannelIndexSpike >= 0)
                             refCellSpike.Value = refCellSpike.Items[softwareRefChannelIndexSpike + softwareReferenceMenuPreambleEntries];
@@ -683,9 +683,9 @@ namespace MiteVex {
                         var refCellEEG = (DataGridViewComboBoxCell)row.Cells[column];
                         int softwareRefChannelIndexEEG = vui.SoftwareReferenceVirtualChannelIndexEEG;
 
-                        if (softwareRefChannelIndexEEG == -1)
+                        if (softwareRefChannelIndexEEG == DataStructures.ReferenceConstants.GROUND)
                             refCellEEG.Value = refCellEEG.Items[0];
-                        else if (softwareRefChannelIndexEEG == -2)
+                        else if (softwareRefChannelIndexEEG == DataStructures.ReferenceConstants.AVERAGE)
                             refCellEEG.Value = refCellEEG.Items[1];
                         else if (softwareRefChannelIndexEEG >= 0)
                             refCellEEG.Value = refCellEEG.Items[softwareRefChannelIndexEEG + softwareReferenceMenuPreambleEntries];
@@ -1282,9 +1282,9 @@ namespace MiteVex {
                             softwareRefChannelIndex = softwareReferenceValue - softwareReferenceMenuPreambleEntries;
                         }
                         else if (softwareReferenceValue == 0)
-                            softwareRefChannelIndex = -1; // special value for ground
+                            softwareRefChannelIndex = DataStructures.ReferenceConstants.GROUND;
                         else if (softwareReferenceValue == 1)
-                            softwareRefChannelIndex = -2; // special value for average
+                            softwareRefChannelIndex = DataStructures.ReferenceConstants.AVERAGE;
 
                         if (!DisableHardwareUpdating) {
                             ui = new UpdateInfo();

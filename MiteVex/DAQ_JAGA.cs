@@ -789,7 +789,7 @@ namespace MiteVex
         {
             get
             {
-                if (format == 0)
+                if (format == DAQ_JAGA.JAGA_FORMAT_STANDARD)
                 {
                     return (ushort)(mode_word & 255);
                 }
@@ -964,7 +964,7 @@ namespace MiteVex
             sequence_number = GetUShort(buf, 10); //BsInChunk
 
 
-            if (format == 2)
+            if (format == DAQ_JAGA.JAGA_FORMAT_CRC_EXTENDED)
             {
                 // Format 2 adds a 16-bit diagnostic after the standard fields, which makes the
                 // header 14 bytes.

@@ -7,6 +7,7 @@ using System.Threading;
 using System.IO;
 using System.Collections.Concurrent;
 using MiteVex.DataStructures;
+using ClassLibraryShared;
 using BoxIndex = System.Int32;
 
 namespace MiteVex
@@ -597,7 +598,7 @@ namespace MiteVex
             pulseTask.Start();
 
             ScriptParseAndRun[] scriptsRef = EventAggregatorPhys.ScriptsRef;
-            scriptsRef[boxIndex].RunEnvironment.PlxWriteEvent(250, ticksPulseStart);
+            scriptsRef[boxIndex].RunEnvironment.PlxWriteEvent((short)EventNameListClass.DefaultEvents.PRESTIM, ticksPulseStart);
 
             laserPulseTimeInOperantBoxTicks = MasterClock.GetBoxTicks(boxIndex);
             double pulseDurationTicks = (double)(Preferences.Get(Preferences.PreferenceInteger.AntidromicPulseDurationMicroseconds))
@@ -614,33 +615,32 @@ namespace MiteVex
             switch (stimType)
             {
                 case EventAggregatorPhys.RasterEventTypeEnum.PeriodicStimulation:
-                    eventId = 251;
+                    eventId = (short)EventNameListClass.DefaultEvents.STIM_ONSET;
                     break;
                 case EventAggregatorPhys.RasterEventTypeEnum.PeriodicPairedPulse:
-                    eventId = 254;
+                    eventId = (short)EventNameListClass.DefaultEvents.FIRST_STIM_OF_PAIR;
                     break;
                 case EventAggregatorPhys.RasterEventTypeEnum.AntidromicStimulation:
-                    eventId = 252;
+                    eventId = (short)EventNameListClass.DefaultEvents.ANTIDROMIC_DELAY_ONSET;
                     break;
             }
-            ScriptParseAndRun[] scriptsRef2 = EventAggregatorPhys.ScriptsRef;
-            scriptsRef2[boxIndex].RunEnvironment.PlxWriteEvent(eventId, (long)laserPulseTimeInOperantBoxTicks);
+            scriptsRef[boxIndex].RunEnvironment.PlxWriteEvent(eventId, (long)laserPulseTimeInOperantBoxTicks);
 
-            scriptsRef2[boxIndex].RunEnvironment.PlxWriteEvent(256, (long)(laserPulseTimeInOperantBoxTicks + pulseDurationTicks));
+            scriptsRef[boxIndex].RunEnvironment.PlxWriteEvent((short)EventNameListClass.DefaultEvents.STIM_OFFSET, (long)(laserPulseTimeInOperantBoxTicks + pulseDurationTicks));
 
             if (stimType == EventAggregatorPhys.RasterEventTypeEnum.PeriodicPairedPulse)
             {
                 double pulse2Onset = laserPulseTimeInOperantBoxTicks
                     + Preferences.Get(Preferences.PreferenceInteger.AntidromicPairedPulseIntervalMilliseconds)
                     * this.VirtualAcquisitionSampleRate / 1000.0;
-                scriptsRef2[boxIndex].RunEnvironment.PlxWriteEvent(255,
+                scriptsRef[boxIndex].RunEnvironment.PlxWriteEvent((short)EventNameListClass.DefaultEvents.SECOND_STIM_OF_PAIR,
                     (long)pulse2Onset);
-                scriptsRef2[boxIndex].RunEnvironment.PlxWriteEvent(256,
+                scriptsRef[boxIndex].RunEnvironment.PlxWriteEvent((short)EventNameListClass.DefaultEvents.STIM_OFFSET,
                     (long)(pulse2Onset + pulseDurationTicks));
             }
 
             if (laserOnsetTimeRecordedScriptTicks >= 0)
-                scriptsRef2[boxIndex].RunEnvironment.PlxWriteEvent(253,
+                scriptsRef[boxIndex].RunEnvironment.PlxWriteEvent((short)EventNameListClass.DefaultEvents.ANTIDROMIC_STIM_ONSET,
                     (long)laserOnsetTimeRecordedScriptTicks);
         }
 
@@ -2136,7 +2136,7 @@ namespace MiteVex
             {
                 int bit;
                 if (isGround || vui == null)
-                    bit = (yIndex == 6) ? 1 : 0;
+                    bit = (yIndex == (int)DataStructures.ReferenceID.AnimalGround) ? 1 : 0;
                 else
                     bit = ((int)vui.CrosspointReference == yIndex) ? 1 : 0;
                 LatchBits(d, (int)DualCrossPointLine.CS0, xIndex, yIndex, bit);
@@ -2246,9 +2246,8 @@ namespace MiteVex
 
                         taskBank.WriteLines(0);
 
-                        // Raises CS0 (0x100) on the port before the decoder latches.
-                        int bitsToWrite = 256;
-                        taskBank.WriteLines(bitsToWrite);
+                        // Raises CS0 on the port before the decoder latches.
+                        taskBank.WriteLines((int)DualCrossPointLine.CS0);
 
                         MiteVex.DataStructures.VirtualUnitInfo vui = null;
 

@@ -139,16 +139,16 @@ namespace MiteVex
         public int ParseReference(DataGridViewCell cc)
         {
             if (cc.GetType() != typeof(DataGridViewComboBoxCell))
-                return -3;
+                return DataStructures.ReferenceConstants.ERROR;
 
             string sel = ((string)cc.Value).ToLower();
             sel = GetFirstFromSplit(sel);
             if (sel.StartsWith("g")) //grounded
-                return -1;
+                return DataStructures.ReferenceConstants.GROUND;
             if (sel.StartsWith("a")) //arbitrary reference (to all channels common)
-                return -2;
+                return DataStructures.ReferenceConstants.AVERAGE;
             if (!int.TryParse(sel, out int chanRef))
-                return -3;
+                return DataStructures.ReferenceConstants.ERROR;
             return chanRef - 1;
         }
         /// <summary>

@@ -23,7 +23,7 @@ namespace MiteVex
     /// <summary>
     /// Selected channel per chamber, one slot for each of up to 64 chambers.
     /// </summary>
-    public static int[] SelectedChannel = new int[64];
+    public static int[] SelectedChannel = new int[Constants.MAX_STATIONS];
     public static bool ScreenPaused = false;
     public static bool AutoThresholdEnabled = false;
     public static int AudioInterpolationFactor = 1;
@@ -314,7 +314,7 @@ namespace MiteVex
       Preferences.CachePreferences();
       // Selection resets to chamber 0 with all channels 0, and auto threshold is switched off for
       // the new interface.
-      EventAggregatorPhys.SelectedChannel = new int[64];
+      EventAggregatorPhys.SelectedChannel = new int[Constants.MAX_STATIONS];
       EventAggregatorPhys.SelectedEphysChamberIndex = 0;
       EventAggregatorPhys.AutoThresholdEnabled = false;
       if (EventAggregatorPhys.RelaunchInterface == null || EventAggregatorPhys.mainFormRef == null)
@@ -343,7 +343,7 @@ namespace MiteVex
       ++EventAggregatorPhys.OnChangedEphysChannelEntries;
       // Indices at or above 64 boxes or 256 channels are ignored; the counter is restored first so
       // later calls are not blocked.
-      if (ephysBoxIndex >= 64 || channel >= 256)
+      if (ephysBoxIndex >= Constants.MAX_STATIONS || channel >= Constants.MAX_CHANNELS_PER_STATION)
       {
         --EventAggregatorPhys.OnChangedEphysChannelEntries;
         return;

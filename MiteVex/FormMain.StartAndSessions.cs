@@ -162,7 +162,7 @@ namespace MiteVex
             Thread.CurrentThread.Priority = ThreadPriority.Highest;
 
             if (Preferences.Get(Preferences.PreferenceBoolean.VerboseDiagnosticMode))
-                Program.AppendDiagnosticLogTextTimestamp(@"Logging slice gaps > " + 20.ToString() + " ms" + "\n");
+                Program.AppendDiagnosticLogTextTimestamp(@"Logging slice gaps > " + Constants.SLICE_GAP_WARNING_MILLISECONDS.ToString() + " ms" + "\n");
 
             // This is assigned only once, so a handle that is re-created does not replace a
             // delegate that is already in use.
@@ -230,12 +230,12 @@ namespace MiteVex
 
         private readonly Dictionary<IntervalType, UpdateIntervalChecker> intervalCheckerArray = new Dictionary<IntervalType, UpdateIntervalChecker>
         {
-            { IntervalType.Editor, new UpdateIntervalChecker(5.0) },
-            { IntervalType.StatusText, new UpdateIntervalChecker(500.0) }, // text status info for console tabs
-            { IntervalType.SlowGraphics, new UpdateIntervalChecker(500.0) }, // stim window, LED, response table
+            { IntervalType.Editor, new UpdateIntervalChecker(Constants.EDITOR_UPDATE_INTERVAL_MS) },
+            { IntervalType.StatusText, new UpdateIntervalChecker(Constants.STATUS_TEXT_UPDATE_INTERVAL_MS) }, // text status info for console tabs
+            { IntervalType.SlowGraphics, new UpdateIntervalChecker(Constants.INTERVAL_SLOW_GRAPHICS_MS) }, // stim window, LED, response table
             { IntervalType.FastGraphics, new UpdateIntervalChecker(2.0) }, // eye camera player
             { IntervalType.SpikeErase, new UpdateIntervalChecker(Preferences.Get(Preferences.PreferenceInteger.IntervalSpikeErase)) },
-            { IntervalType.DaqStatus,  new UpdateIntervalChecker(100.0) }
+            { IntervalType.DaqStatus,  new UpdateIntervalChecker(Constants.DAQ_STATUS_UPDATE_INTERVAL_MS) }
         };
 
         private readonly StringBuilder statusTextStringBuilder = new StringBuilder();
@@ -243,7 +243,7 @@ namespace MiteVex
 
         private readonly ControlUSV controlUSV = new ControlUSV();
 
-        private readonly int[] reconnectionTime = new int[64];
+        private readonly int[] reconnectionTime = new int[Constants.MAX_STATIONS];
 
         private bool CheckAllPreamplifiers(int intervalMilliseconds)
         {
@@ -433,7 +433,7 @@ namespace MiteVex
                 env.SubjectName = subjectName;
                 env.RecordVideoTracking = checkboxGrid.GetVideoTracking(rowIndex);
                 if (env.RecordVideoTracking)
-                    env.videoTrack.Init(MasterClock.GetTargetSampleRateFromBoxIndex(rowIndex), 30.0);
+                    env.videoTrack.Init(MasterClock.GetTargetSampleRateFromBoxIndex(rowIndex), Constants.VIDEO_TRACKING_TARGET_FRAME_RATE);
                 if (!formLoadStartStopPrograms.StartScriptSession(rowIndex, false))
                     return;
 
@@ -592,7 +592,7 @@ namespace MiteVex
                 EventAggregatorPhys.daqManager.EphysData.ResetBufferContentsAllChannelsInBox(boxIndex);
 
             if (trackVideo)
-                r.RunEnvironment.videoTrack.Init(MasterClock.GetTargetSampleRateFromBoxIndex(boxIndex), 30.0);
+                r.RunEnvironment.videoTrack.Init(MasterClock.GetTargetSampleRateFromBoxIndex(boxIndex), Constants.VIDEO_TRACKING_TARGET_FRAME_RATE);
 
             r.RunEnvironment.RecordVideoTracking = trackVideo;
 

@@ -190,9 +190,9 @@ namespace MiteVex
                         Program.AppendDiagnosticLogTextTimestamp("Warning: received event " + event_num + " from station " + Preferences.FirstBoxID.AddOffset(box)?.ToString() + " that is out of range " + Preferences.FirstBoxID?.ToString() + " to " + Preferences.LastBoxID?.ToString());
                         continue;
                     }
-                    else if (event_num > 249)
+                    else if (event_num > ClassLibraryShared.EventNameListClass.MAX_USER_EVENT)
                     {
-                        Program.AppendDiagnosticLogTextTimestamp("Warning: received event " + event_num + " from station " + Preferences.FirstBoxID.AddOffset(box)?.ToString() + " that is out of range 0 to " + 249);
+                        Program.AppendDiagnosticLogTextTimestamp("Warning: received event " + event_num + " from station " + Preferences.FirstBoxID.AddOffset(box)?.ToString() + " that is out of range 0 to " + ClassLibraryShared.EventNameListClass.MAX_USER_EVENT);
                         continue;
                     }
 
@@ -210,7 +210,7 @@ namespace MiteVex
                         ADBoard? board = (EventAggregatorPhys.boardList == null) ? null : EventAggregatorPhys.boardList[box];
                         // With no board for this box, 10000 Hz is used as the tick rate so events
                         // can still be timestamped.
-                        double sampleFreq = (board == null) ? 10000 : board.VirtualAcquisitionSampleRate;   // Decision for event times where no ephys is attached whatsoever = use 10000 Hz. 
+                        double sampleFreq = (board == null) ? MasterClock.DEFAULT_TICK_RATE : board.VirtualAcquisitionSampleRate;   // Decision for event times where no ephys is attached whatsoever = use 10000 Hz. 
                         // Elapsed timer ticks are converted to acquisition samples. For example,
                         // 0.5 s elapsed at 10000 Hz is 5000 box ticks subtracted from the current
                         // box tick count.
@@ -238,7 +238,7 @@ namespace MiteVex
                     // this box.
                     ADBoard? board = (EventAggregatorPhys.boardList == null) ? null : EventAggregatorPhys.boardList[box];
 
-                    double sampleFreq = (board == null) ? 10000 : board.VirtualAcquisitionSampleRate;   // Decision for event times where no ephys is attached whatsoever = use 10000 Hz. 
+                    double sampleFreq = (board == null) ? MasterClock.DEFAULT_TICK_RATE : board.VirtualAcquisitionSampleRate;   // Decision for event times where no ephys is attached whatsoever = use 10000 Hz. 
                     long elapsedHighPerfTicks = HighPerformanceTimer.CurrentTime - tick_time;
                     double virtualBoxTickDifference = elapsedHighPerfTicks * sampleFreq / HighPerformanceTimer.Frequency;
                     // The video event is back-dated the same way as behaviour events, to the box's
@@ -450,10 +450,10 @@ namespace MiteVex
                 if (!EventAggregatorPhys.ScreenPaused && intervalCheckerArray[IntervalType.SlowGraphics].CheckTime(timeElapsedMilliseconds))
                 {
                     // The slow graphics interval is 2500 ms for view style 2 and 500 ms otherwise.
-                    if (comboBoxViewStyle.SelectedIndex == 2)
-                        intervalCheckerArray[IntervalType.SlowGraphics].SetLimit(2500);
+                    if (comboBoxViewStyle.SelectedIndex == (int)ViewStyle.Floating)
+                        intervalCheckerArray[IntervalType.SlowGraphics].SetLimit(Constants.INTERVAL_SLOW_GRAPHICS_FLOATING_WINDOWS_MS);
                     else
-                        intervalCheckerArray[IntervalType.SlowGraphics].SetLimit(500);
+                        intervalCheckerArray[IntervalType.SlowGraphics].SetLimit(Constants.INTERVAL_SLOW_GRAPHICS_MS);
 
                     // Separation of cluster spikes into erase vs palette redraws, so as to have independent erase and redraw rates
                     intervalCheckerArray[IntervalType.SpikeErase].SetLimit(Preferences.Get(Preferences.PreferenceInteger.IntervalSpikeErase));

@@ -548,7 +548,7 @@ namespace MiteVex
                         prevTimerTickStartMilliseconds = sliceTimerStartMilliseconds;
                         if (sliceGap > timerMaxTickGap)
                             timerMaxTickGap = sliceGap;
-                        if (sliceGap > 20 && Preferences.Get(Preferences.PreferenceBoolean.VerboseDiagnosticMode))
+                        if (sliceGap > Constants.SLICE_GAP_WARNING_MILLISECONDS && Preferences.Get(Preferences.PreferenceBoolean.VerboseDiagnosticMode))
                             Program.AppendDiagnosticLogTextTimestamp("Slice gap " + sliceGap.ToString("F3") + "\n");
                     }
 
@@ -579,7 +579,7 @@ namespace MiteVex
                         // only its GUI part is posted to the UI thread after it.
                         TimerBehaviorSliceSynchronous();
 
-                        if (boards != null && Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == 6)
+                        if (boards != null && Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.TimerSliceDuration)
                         {
                             sliceDuration = MasterClock.MillisecondsSinceLaunch() - sliceTimerStartMilliseconds;
                             if (b != null)

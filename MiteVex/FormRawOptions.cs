@@ -16,9 +16,9 @@ namespace MiteVex
 
         int boxIndex = -1;
         /// <summary>
-        /// One flag per box index, so indices must stay below 64.
+        /// One flag per box index, so indices must stay below MAX_STATIONS.
         /// </summary>
-        readonly bool[] useNativeFormat = new bool[64];
+        readonly bool[] useNativeFormat = new bool[Constants.MAX_STATIONS];
         public FormRawOptions()
         {
             InitializeComponent();

@@ -11,7 +11,7 @@ namespace MiteVex
     internal class FormTimestampNotes : Form
     {
         public NumericUpDown numericUpDownBoxNum = new NumericUpDown { Location = new Point(100, 10), Width = 70 };
-        readonly NumericUpDown numericUpDownEvent = new NumericUpDown { Location = new Point(100, 40), Width = 70, Maximum = 249 };
+        readonly NumericUpDown numericUpDownEvent = new NumericUpDown { Location = new Point(100, 40), Width = 70, Maximum = ClassLibraryShared.EventNameListClass.MAX_USER_EVENT };
         readonly TextBox textBoxNote = new TextBox { Location = new Point(100, 70), Width = 260 };
         ScriptRunner[] scripts;
 

@@ -54,7 +54,7 @@ namespace MiteVex
             InitializeComponent();
 
             dataGridViewDeviceList.DataError += dataGridViewDeviceList_DataError;
-            dataGridViewDeviceList.Columns[0].ValueType = typeof(int);
+            dataGridViewDeviceList.Columns[COL_BOXNUM].ValueType = typeof(int);
 
             EventAggregatorPhys.USBDevicesChanged += EventAggregatorPhys_USBDevicesChanged;
 
@@ -91,7 +91,7 @@ namespace MiteVex
             SendDevicesToGrid(checkBoxShowUninstalledDevices.Checked, true);
 
             // Rows are added in dictionary order, so they are sorted by station here.
-            dataGridViewDeviceList.Sort(dataGridViewDeviceList.Columns[0], ListSortDirection.Ascending);
+            dataGridViewDeviceList.Sort(dataGridViewDeviceList.Columns[COL_BOXNUM], ListSortDirection.Ascending);
           
             TopMost = true;
             dataGridViewDeviceList.ClearSelection();
@@ -301,15 +301,15 @@ namespace MiteVex
                 DataGridViewCellCollection cellCollection = dataGridViewDeviceList.Rows[rowCount].Cells;
 
                 // Get the key for device map information, the serial number
-                string serial = (String)cellCollection[3].Value;
+                string serial = (String)cellCollection[COL_SERIAL].Value;
 
                 if (mergedDeviceMapDictionary.ContainsKey(serial))
                 {
                     TTL_Devices.DeviceMap oldMap = mergedDeviceMapDictionary[serial];
 
                     // Fetch information that has already been corrected
-                    BoxID newStation = cellCollection[0].Value == null ? null : new BoxID(int.Parse(cellCollection[0].Value.ToString()));
-                    String stringDeviceType = (String)cellCollection[2].Value;
+                    BoxID newStation = cellCollection[COL_BOXNUM].Value == null ? null : new BoxID(int.Parse(cellCollection[COL_BOXNUM].Value.ToString()));
+                    String stringDeviceType = (String)cellCollection[COL_DEVICE_TYPE].Value;
                     // The combo holds descriptions, so the text is mapped back to the enum value
                     // here.
                     TTL_Devices.DeviceType newDeviceType = stringDeviceType.GetValueFromDescription<TTL_Devices.DeviceType>();
@@ -337,7 +337,7 @@ namespace MiteVex
             // A line for every device in the table
             for (int rowCount = 0; rowCount < numRows; rowCount++) {
           
-                string serial = (String)dataGridViewDeviceList.Rows[rowCount].Cells[3].Value;
+                string serial = (String)dataGridViewDeviceList.Rows[rowCount].Cells[COL_SERIAL].Value;
 
                 if (mergedDeviceMapDictionary.ContainsKey(serial))
                 {

@@ -9,12 +9,12 @@ namespace MiteVex
         private const int DATAGRAM_LENGTH_IN_BYTES = 1400;
         private const double TIMESTAMP_LAG_IN_S = 0.0041;
 
-        private const int EVENTCODE_GAP_START_PRIMARY = 257;
-        private const int EVENTCODE_GAP_END_PRIMARY = 258;
-        private const int EVENTCODE_CRC_RECONSTRUCTION_START = 259;
-        private const int EVENTCODE_CRC_RECONSTRUCTION_END = 260;
-        private const int EVENTCODE_GAP_START_SECONDARY = 261;
-        private const int EVENTCODE_GAP_END_SECONDARY = 262;
+        private const int EVENTCODE_GAP_START_PRIMARY = (int)ClassLibraryShared.EventNameListClass.DefaultEvents.DATA_GAP_START;
+        private const int EVENTCODE_GAP_END_PRIMARY = (int)ClassLibraryShared.EventNameListClass.DefaultEvents.DATA_GAP_END;
+        private const int EVENTCODE_CRC_RECONSTRUCTION_START = (int)ClassLibraryShared.EventNameListClass.DefaultEvents.DATA_RECONSTRUCTED_START;
+        private const int EVENTCODE_CRC_RECONSTRUCTION_END = (int)ClassLibraryShared.EventNameListClass.DefaultEvents.DATA_RECONSTRUCTED_END;
+        private const int EVENTCODE_GAP_START_SECONDARY = (int)ClassLibraryShared.EventNameListClass.DefaultEvents.DATA_GAP_START_ECHELON_SLAVE;
+        private const int EVENTCODE_GAP_END_SECONDARY = (int)ClassLibraryShared.EventNameListClass.DefaultEvents.DATA_GAP_END_ECHELON_SLAVE;
 
         private readonly int numChannelsPerSubDevice;
         public readonly int samplesPerChannelPerDatagram;

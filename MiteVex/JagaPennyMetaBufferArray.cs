@@ -14,8 +14,8 @@ namespace MiteVex
     {
         private const int NUM_METABUFFERS = 400; //capacity in terms of metabuffers
         private const int HEADER_SIZE = 16;
-        private const short EVENTCODE_GAP_START = 257;
-        private const short EVENTCODE_GAP_END = 258;
+        private const short EVENTCODE_GAP_START = (short)ClassLibraryShared.EventNameListClass.DefaultEvents.DATA_GAP_START;
+        private const short EVENTCODE_GAP_END = (short)ClassLibraryShared.EventNameListClass.DefaultEvents.DATA_GAP_END;
 
         public readonly int numChannels;
         private readonly int samplesPerChanPerBuffer;

@@ -141,7 +141,7 @@ namespace MiteVex
 
 			// Sized 64 here; ResetState later resizes it to Preferences.NumBoxes, so box indexes
 			// must stay below that.
-			boxResetInfo = new ResetInfo[64];
+			boxResetInfo = new ResetInfo[Constants.MAX_STATIONS];
 
 			Program.AppendDiagnosticLogTextTimestamp("System clock has tickrate " + BaseTickRate().ToString()+" Hz", 0);
 		}

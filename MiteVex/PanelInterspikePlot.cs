@@ -94,7 +94,7 @@ namespace MiteVex
             }
             // Draw timing is stored only once per pass (channel 0) and only when diagnostic type 3
             // is selected.
-            if (virtualChannelIndex == 0 && Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == 3)
+            if (virtualChannelIndex == 0 && Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.GraphicsDurationChannelZero)
             {
                 double t1 = MasterClock.MillisecondsSinceLaunch();
                 EventAggregatorPhys.daqManager.EphysData.StoreDiagnosticBoard(EventAggregatorPhys.boardList[boxIndex].deviceInstance, t1 - t0, false);

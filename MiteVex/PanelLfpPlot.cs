@@ -652,7 +652,7 @@ namespace MiteVex
             int lineX = (int)x + 1;
             g.DrawLine(Pens.White, lineX, 0, lineX, Height);
             // Records how long this plot took for the first channel when diagnostic type 3 is set.
-            if (virtualChannelIndex == 0 && Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == 3)
+            if (virtualChannelIndex == 0 && Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.GraphicsDurationChannelZero)
             {
                 double d2 = MasterClock.MillisecondsSinceLaunch();
                 if (board != null)

@@ -97,7 +97,7 @@ namespace MiteVex
             }
 
             // Recording diagnostic
-            if (unit == 0 && Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == 3)
+            if (unit == 0 && Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.GraphicsDurationChannelZero)
             {
                 double t1 = MasterClock.MillisecondsSinceLaunch();
                 ADBoard board = EventAggregatorPhys.boardList[boxIndex];

@@ -111,7 +111,7 @@ namespace MiteVex {
 			bool showingGrids = usvMode ? ((UsvGraphGrid)ControlObject).ShowGrid() : ((SpikeGraphGrid)ControlObject).ShowGrid();
 			// Windows of 0.24 s or longer are drawn as a rolling sweep. Shorter ones are redrawn
 			// from the left on each paint.
-			sweep = GetWindowTimeRange() >= 0.24;
+			sweep = GetWindowTimeRange() >= ControlSpikes.ThresholdSweepMode;
 
 			bool haveDataToPlot;
 			// If this is a DacQ reference channel, always erase
@@ -155,7 +155,7 @@ namespace MiteVex {
 			}
 
 			// Send diagnostics
-			if (vui.VirtualChannelIndex == 0 && Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == 3) {
+			if (vui.VirtualChannelIndex == 0 && Preferences.Get(Preferences.PreferenceInteger.DiagnosticType) == (int)Preferences.DiagnosticType.GraphicsDurationChannelZero) {
 				double s1 = MasterClock.MillisecondsSinceLaunch();
 				EventAggregatorPhys.daqManager.EphysData.StoreDiagnosticBoard(board.deviceInstance, s1 - s0, false);
 			}
@@ -166,7 +166,7 @@ namespace MiteVex {
 			double windowTime = GetWindowTimeRange();
 			// Spike-window views (0.24 s or more) are always repainted so that overlays survive
 			// canvas resizes.
-			if (windowTime >= 0.24) { return true; }
+			if (windowTime >= ControlSpikes.ThresholdSweepMode) { return true; }
 
 			int thisChannelIndex = vui.VirtualChannelIndex;
 
@@ -753,7 +753,7 @@ namespace MiteVex {
 			if (vui.Exclude) { StatusText(e.X, e.Y); return; } // Grab no mouse if excluded
 
 			// Spike-window panels are not brought forward on click; only short-window panels are.
-			if (GetWindowTimeRange() < 0.24) { BringToFront(); }
+			if (GetWindowTimeRange() < ControlSpikes.ThresholdSweepMode) { BringToFront(); }
 
 			if (IsNearVoltageThreshold(vui, e.Y)) {
 				this.isDraggingVoltageThreshold = true;

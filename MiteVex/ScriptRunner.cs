@@ -1159,11 +1159,11 @@ namespace MiteVex
 						// These are input event codes: 150 + line index for a toggle on and 200 +
 						// line index for a toggle off. The line index is 0-based, while the toggle
 						// query is 1-based, hence i+1.
-						PlxWriteEvent((short) (150 + i), (long)MasterClock.GetBoxTicks(boxIndex));
+						PlxWriteEvent((short) (EventNameListClass.PLX_INPUT_ON_EVENTS + i), (long)MasterClock.GetBoxTicks(boxIndex));
 					}
 					else if (USB_ref.VirtualInputsForAllBoxes.GetToggleOff(boxIndex, i+1))
 					{
-						PlxWriteEvent((short)(200 + i), (long)MasterClock.GetBoxTicks(boxIndex));
+						PlxWriteEvent((short)(EventNameListClass.PLX_INPUT_OFF_EVENTS + i), (long)MasterClock.GetBoxTicks(boxIndex));
 					}
 				}
 			}
@@ -2202,7 +2202,7 @@ namespace MiteVex
                     // These are output event codes: On writes 50 + line index and Off writes
                     // 100 + line index, as the event names and the input codes count them (output 1
                     // is 50). The cast to short is needed because Plexon event channels are 16-bit.
-                    e.PlxWriteEvent((short)(outputNumber - 1 + (key == ScriptRunner.Keyword.On ? 50 : 100)), (long)curTime);
+                    e.PlxWriteEvent((short)(outputNumber - 1 + (key == ScriptRunner.Keyword.On ? EventNameListClass.PLX_OUTPUT_ON_EVENTS : EventNameListClass.PLX_OUTPUT_OFF_EVENTS)), (long)curTime);
 				}
 			}
 

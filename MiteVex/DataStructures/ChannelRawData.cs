@@ -232,15 +232,15 @@ namespace MiteVex.DataStructures
             SpikeWaveformVoltagesTmp = new double[MaxTmpSpikes][];
             SpikeSortedUnitIdentityTmp = new short[MaxTmpSpikes];
             // The fixed 150 matches the NumDrawableSpikes cap and the plot arrays below.
-            SpikeWaveformsForPlots = new double[150][];
-            SpikeSortedUnitIdentityForPlots = new short[150];
+            SpikeWaveformsForPlots = new double[Constants.MAX_PLOT_SPIKES][];
+            SpikeSortedUnitIdentityForPlots = new short[Constants.MAX_PLOT_SPIKES];
             SortPointBuffer = new CircularBuffer<SortPoint>(10000, false) { AutomaticallyDiscardOldestElements = true, };
             for (int ii = 0; ii < SpikeWaveformVoltagesTmp.Length; ++ii)
                 SpikeWaveformVoltagesTmp[ii] = new double[spikeWaveNumSamples];
             for (int ii = 0; ii < SpikeWaveformsForPlots.Length; ++ii)
                 SpikeWaveformsForPlots[ii] = new double[spikeWaveNumSamples];
             SpikeTimestampsTmp = new long[MaxTmpSpikes];
-            SpikeTimestampsForPlots = new long[150];
+            SpikeTimestampsForPlots = new long[Constants.MAX_PLOT_SPIKES];
 
             RecentFilteredSamples = new CircularBuffer<double>(4 * 1000, false) { AutomaticallyDiscardOldestElements = true, };
         }

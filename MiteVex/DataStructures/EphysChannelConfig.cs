@@ -200,7 +200,7 @@ namespace MiteVex.DataStructures
         /// Fixed limits: up to 64 boxes by 256 virtual channels, and up to 16 devices by 256
         /// physical channels. Larger indexes throw IndexOutOfRangeException.
         /// </summary>
-        public PhysicalUnitInfo[,] PhysicalFromVirtualArray = new PhysicalUnitInfo[64, 256];
+        public PhysicalUnitInfo[,] PhysicalFromVirtualArray = new PhysicalUnitInfo[Constants.MAX_STATIONS, Constants.MAX_CHANNELS_PER_STATION];
         public VirtualUnitInfo[,] VirtualFromPhysicalArray = new VirtualUnitInfo[16, 256];
 
         /// <summary>
@@ -325,8 +325,8 @@ namespace MiteVex.DataStructures
                 }
             }
             // After a full pass this clears the rows for indexes past the configured boxes, up to
-            // the 64-row limit.
-            for (; ephysBoxIndex < 64; ++ephysBoxIndex)
+            // the MAX_STATIONS-row limit.
+            for (; ephysBoxIndex < Constants.MAX_STATIONS; ++ephysBoxIndex)
             {
                 for (int virtualChanneltIndex = 0; virtualChanneltIndex < PhysicalFromVirtualArray.GetLength(1); ++virtualChanneltIndex)
                     this.PhysicalFromVirtualArray[ephysBoxIndex, virtualChanneltIndex] = (PhysicalUnitInfo)null;

@@ -444,7 +444,7 @@ namespace MiteVex.DataStructures {
             _zH = new double[maxDeviceCount, numChansPerBoard, 4];
             _zLFP_L = new double[maxDeviceCount, numChansPerBoard, 4];
             _zLFP_H = new double[maxDeviceCount, numChansPerBoard, 4];
-            this.transientTimeLimit = new double[64];
+            this.transientTimeLimit = new double[Constants.MAX_STATIONS];
         }
 
         public void ReportTransient(int boxIndex) {
@@ -676,14 +676,14 @@ namespace MiteVex.DataStructures {
                                     trodeChannelData.SpikeTimestampsTmp[spikeTmpIndex] = spikeTimestamp;
 
                                     // for plots
-                                    if (trodeChannelData.NumNewPlotSpikes < 150) {
+                                    if (trodeChannelData.NumNewPlotSpikes < Constants.MAX_PLOT_SPIKES) {
                                         trodeChannelData.SpikeTimestampsForPlots[trodeChannelData.NumNewPlotSpikes] = spikeTimestamp;
                                     }
 
                                     trodeChannelData.MostRecentAnySpike = spikeTimestamp;
 
                                     short sortID = -1;
-                                    bool boolMakePlotSpikes = trodeChannelData.NumNewPlotSpikes < 150;
+                                    bool boolMakePlotSpikes = trodeChannelData.NumNewPlotSpikes < Constants.MAX_PLOT_SPIKES;
 
                                     for (int k = 0; k < numSpikeSamples; k++) {
                                         int posPadjusted = i + k + digOffset;  // wave 2 points behind thr
@@ -727,7 +727,7 @@ namespace MiteVex.DataStructures {
                                     trodeChannelData.SortPointBuffer.Add(new ChannelRawData.SortPoint(tc, tc2, (short)(sortID + 1)));
                                     trodeChannelData.SpikeSortedUnitIdentityTmp[spikeTmpIndex] = (short)(sortID + 1);
 
-                                    if (trodeChannelData.NumNewPlotSpikes < 150) {
+                                    if (trodeChannelData.NumNewPlotSpikes < Constants.MAX_PLOT_SPIKES) {
                                         trodeChannelData.SpikeSortedUnitIdentityForPlots[trodeChannelData.NumNewPlotSpikes] = (short)(sortID + 1);
                                     }
 
@@ -737,7 +737,7 @@ namespace MiteVex.DataStructures {
                                     }
                                     trodeChannelData.RasterDataForChannel.AddSpike(spikeTimestamp, trodeChannelData.SpikeSortedUnitIdentityTmp[spikeTmpIndex], adb.VirtualAcquisitionSampleRate);
 
-                                    if (trodeChannelData.NumNewPlotSpikes < 150) {
+                                    if (trodeChannelData.NumNewPlotSpikes < Constants.MAX_PLOT_SPIKES) {
                                         trodeChannelData.NumNewPlotSpikes++;
                                     }
                                 }
