@@ -344,8 +344,7 @@ namespace MiteVex.Tests
             Assert.True(Script.RunEnvironment.LoadedAndNotStopped);
 
             Press("Start all stations");
-            RunningProgram.Wait(() => !Script.RunEnvironment.LoadedAndNotStopped, 10);
-            Assert.Equal("Done", ClassicCell(5));
+            RunningProgram.Wait(() => ClassicCell(5) == "Done" && !Script.RunEnvironment.LoadedAndNotStopped, 10);
             Assert.Equal(2, decimal.Parse(ClassicCell(6)));
             Assert.DoesNotContain(program.Robot.Messages, m => m.StartsWith("Script already running"));
         }
