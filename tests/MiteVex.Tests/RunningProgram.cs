@@ -26,6 +26,7 @@ namespace MiteVex.Tests
         public readonly DialogRobot Robot = new DialogRobot();
         private readonly Thread thread;
         private Exception mainException;
+        private bool windowThreadStuck;
 
         public RunningProgram()
         {
@@ -44,16 +45,27 @@ namespace MiteVex.Tests
                 catch (Exception e) { mainException = e; }
             });
             thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true; // a program that does not end does not keep the test run alive
             thread.Start();
             Wait(() => Program.formMain != null && Program.formMain.IsHandleCreated && Program.formMain.Visible, 180);
         }
 
         internal FormMain Main => Program.formMain;
 
-        /// <summary>Runs f on the program's window thread.</summary>
-        public T Run<T>(Func<T> f) => (T)Main.Invoke(f);
+        /// <summary>
+        /// Runs f on the program's window thread. A window thread that does not answer within two
+        /// minutes fails the test, and every later call at once, instead of holding up the run.
+        /// </summary>
+        public T Run<T>(Func<T> f)
+        {
+            Assert.False(windowThreadStuck, "the program's window thread stopped answering in an earlier call");
+            IAsyncResult call = Main.BeginInvoke(f);
+            windowThreadStuck = !call.AsyncWaitHandle.WaitOne(TimeSpan.FromMinutes(2));
+            Assert.False(windowThreadStuck, "the program's window thread did not answer");
+            return (T)Main.EndInvoke(call);
+        }
 
-        public void Run(Action a) => Main.Invoke(a);
+        public void Run(Action a) => Run(() => { a(); return true; });
 
         /// <summary>
         /// Chooses the station's device in Tools > Basic setup and waits for the relaunched interface.
