@@ -63,13 +63,27 @@ namespace MiteVex.Tests
             timer.Dispose();
         }
 
-        /// <summary>Reads a .plx file with the library's reader, its message boxes answered.</summary>
+        /// <summary>
+        /// Reads a .plx file with the library's reader, its message boxes answered. While the program
+        /// runs, the read runs on its window thread, so that one thread pumps messages: the reader
+        /// pumps them too (DoEvents), and under Mono a second thread that pumps beside the program's
+        /// window thread can deadlock with it in the X11 driver.
+        /// </summary>
         public static ClassLibraryShared.DataFilesPlexon ReadPlx(string path)
         {
-            var reader = new ClassLibraryShared.DataFilesPlexon(TextBox());
-            using (new Dialogs())
-                Xunit.Assert.True(reader.ReadDisplayAllHeaders(null, new RichTextBox(), path, new ClassLibraryShared.FileBase.SelectiveLoadParameters()));
-            return reader;
+            ClassLibraryShared.DataFilesPlexon Read()
+            {
+                var reader = new ClassLibraryShared.DataFilesPlexon(TextBox());
+                using (new Dialogs())
+                    Xunit.Assert.True(reader.ReadDisplayAllHeaders(null, new RichTextBox(), path, new ClassLibraryShared.FileBase.SelectiveLoadParameters()));
+                return reader;
+            }
+            Form main = Program.formMain;
+            if (main == null || !main.IsHandleCreated)
+                return Read();
+            IAsyncResult call = main.BeginInvoke((Func<ClassLibraryShared.DataFilesPlexon>)Read);
+            Xunit.Assert.True(call.AsyncWaitHandle.WaitOne(TimeSpan.FromMinutes(2)), "the program's window thread did not answer");
+            return (ClassLibraryShared.DataFilesPlexon)main.EndInvoke(call);
         }
     }
 
