@@ -78,12 +78,7 @@ namespace MiteVex.Tests
                     Xunit.Assert.True(reader.ReadDisplayAllHeaders(null, new RichTextBox(), path, new ClassLibraryShared.FileBase.SelectiveLoadParameters()));
                 return reader;
             }
-            Form main = Program.formMain;
-            if (main == null || !main.IsHandleCreated)
-                return Read();
-            IAsyncResult call = main.BeginInvoke((Func<ClassLibraryShared.DataFilesPlexon>)Read);
-            Xunit.Assert.True(call.AsyncWaitHandle.WaitOne(TimeSpan.FromMinutes(2)), "the program's window thread did not answer");
-            return (ClassLibraryShared.DataFilesPlexon)main.EndInvoke(call);
+            return Program.formMain != null && Program.formMain.IsHandleCreated ? RunningProgram.OnWindowThread(Read) : Read();
         }
     }
 

@@ -26,7 +26,7 @@ namespace MiteVex.Tests
         public readonly DialogRobot Robot = new DialogRobot();
         private readonly Thread thread;
         private Exception mainException;
-        private bool windowThreadStuck;
+        private static bool windowThreadStuck;
 
         public RunningProgram()
         {
@@ -56,13 +56,16 @@ namespace MiteVex.Tests
         /// Runs f on the program's window thread. A window thread that does not answer within two
         /// minutes fails the test, and every later call at once, instead of holding up the run.
         /// </summary>
-        public T Run<T>(Func<T> f)
+        public T Run<T>(Func<T> f) => OnWindowThread(f);
+
+        /// <summary>Run, for callers without the fixture at hand.</summary>
+        internal static T OnWindowThread<T>(Func<T> f)
         {
             Assert.False(windowThreadStuck, "the program's window thread stopped answering in an earlier call");
-            IAsyncResult call = Main.BeginInvoke(f);
+            IAsyncResult call = Program.formMain.BeginInvoke(f);
             windowThreadStuck = !call.AsyncWaitHandle.WaitOne(TimeSpan.FromMinutes(2));
             Assert.False(windowThreadStuck, "the program's window thread did not answer");
-            return (T)Main.EndInvoke(call);
+            return (T)Program.formMain.EndInvoke(call);
         }
 
         public void Run(Action a) => Run(() => { a(); return true; });
