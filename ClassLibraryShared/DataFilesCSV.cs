@@ -724,6 +724,7 @@ namespace ClassLibraryShared
                                     }
                                     else
                                     {
+                                        haveData = true; // so it'll be displayed
                                         // Min and max start at the opposite extremes, so the first
                                         // sample sets both.
                                         short maxVal = unchecked((short)0x8000);
@@ -1415,16 +1416,13 @@ namespace ClassLibraryShared
                             }
                             else
                             {
-                                // This test reads the value already stored from an earlier line or
-                                // the base Init, not maxV, and the next branch repeats the same
-                                // test, so only the first scaling branch or the plain cast can be
-                                // reached.
-                                if ((SpikeMaxMagnitudeMV_singleSided * 1000) < 65535)
+                                // The largest factor whose scaled value still fits a ushort is used.
+                                if ((maxV * 1000) < 65535)
                                 {
                                     PreAmpGain = 1000;
                                     SpikeMaxMagnitudeMV_singleSided = (ushort)(maxV * PreAmpGain);
                                 }
-                                else if ((SpikeMaxMagnitudeMV_singleSided * 1000) < 65535)
+                                else if ((maxV * 10) < 65535)
                                 {
                                     PreAmpGain = 10;
                                     SpikeMaxMagnitudeMV_singleSided = (ushort)(maxV * PreAmpGain);
@@ -1443,20 +1441,23 @@ namespace ClassLibraryShared
                             double maxV = GetDouble(val);
                             if (maxV == Math.Round(maxV))
                             {
-                                SlowMaxMagnitudeMV_singleSided = (ushort)maxV;
-                                PreAmpGain = 1;
+                                // The spike line comes first and may have set the shared gain, which
+                                // scales this value too.
+                                if (PreAmpGain == 0)
+                                    PreAmpGain = 1;
+                                SlowMaxMagnitudeMV_singleSided = (ushort)(maxV * PreAmpGain);
                             }
                             else
                             {
                                 // The same scaling as the spike voltage applies here, and both
                                 // lines write the one PreAmpGain field, so whichever of the two
                                 // lines comes later in the file sets the gain.
-                                if ((SlowMaxMagnitudeMV_singleSided * 1000) < 65535)
+                                if ((maxV * 1000) < 65535)
                                 {
                                     PreAmpGain = 1000;
                                     SlowMaxMagnitudeMV_singleSided = (ushort)(maxV * PreAmpGain);
                                 }
-                                else if ((SlowMaxMagnitudeMV_singleSided * 1000) < 65535)
+                                else if ((maxV * 10) < 65535)
                                 {
                                     PreAmpGain = 10;
                                     SlowMaxMagnitudeMV_singleSided = (ushort)(maxV * PreAmpGain);

@@ -386,6 +386,9 @@ namespace ClassLibraryShared
 			}
 
 			bool headerWritten = WriteHeader(CurrentReadHeader, saveParameters);
+			// The written header is the read header itself, whose counts already hold every item,
+			// so the writes below must not count them into it again.
+			mostRecentlyWrittenHeader = null;
 			// The original value is restored even when the header write failed, so the in-memory
 			// header stays unchanged.
 			CurrentReadHeader.LastTimestampTicks = originalLastTimestamp;
@@ -2211,8 +2214,7 @@ namespace ClassLibraryShared
 		/// </summary>
 		public void QueueSpikeVoltages(short channelID, short trodalness, long timeStampTicks, double[] waveformVoltages, short numVoltageSamples, short unit, double scaleFactor)
 		{
-			// Insertion below starts from the head. A block earlier than the head is still placed
-			// after it.
+			// Insertion below starts from the head. A block earlier than the head becomes the new head.
 			LinkedListNode<DataBlockHeader> node = blocks.First;
 
 			DataBlockHeader block = new DataBlockHeader();
@@ -2232,8 +2234,8 @@ namespace ClassLibraryShared
 				block.waveformData[i] = (short)q;
 			}
 
-			// With an empty queue the block simply becomes the first entry.
-			if (node == null)
+			// With an empty queue, or when it is earlier than the head, the block becomes the first entry.
+			if (node == null || timeStampTicks < node.Value.GetEntireTimestamp())
 			{
 				blocks.AddFirst(block);
 				return;
@@ -3055,7 +3057,7 @@ namespace ClassLibraryShared
 							break; // outside the currently valid range
 
 						int ccID = dataArray.ContinuousChanArray[cc].ChannelID;
-						if (ContinuousCounts[ccID] != dataArray.EventAndContinuousCounts.NumCountedContinuousSamples[cc])
+						if (ccID < ContinuousCounts.Length && ContinuousCounts[ccID] != dataArray.EventAndContinuousCounts.NumCountedContinuousSamples[cc])
 						{
 							// Counts are out of sync, mark for resave
 							headerContinChanged = true;

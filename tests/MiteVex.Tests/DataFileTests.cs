@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using ClassLibraryShared;
 using Xunit;
@@ -34,7 +36,8 @@ namespace MiteVex.Tests
             for (int i = 0; i < 3; i++)
                 plx.WriteEventHeader(new DataStructuresBase.EventHeader("UserEvent" + i, i));
             plx.WriteContinuousChannelHeader(new DataFilesPlexon.PlxContinuousChannelHeader("LFP1", 1, 1000, 1, 1));
-            plx.WriteContinuousChannelHeader(new DataFilesPlexon.PlxContinuousChannelHeader("LFP2", 2, 1000, 1, 1));
+            // An ID above the header's 256 continuous counts, which the ID lookup allows.
+            plx.WriteContinuousChannelHeader(new DataFilesPlexon.PlxContinuousChannelHeader("LFP2", 300, 1000, 1, 1));
             plx.SignalHeadersFinished();
 
             double[] wave = new double[32];
@@ -44,6 +47,8 @@ namespace MiteVex.Tests
             plx.QueueSpikeVoltages(1, 1, 300, wave, 32, 0, 2048);
             plx.QueueSpikeVoltages(1, 1, 600, wave, 32, 2, 2048);
             plx.QueueSpikeVoltages(2, 1, 950, wave, 32, -1, 1024);
+            // Earlier than every queued spike: it is written first.
+            plx.QueueSpikeVoltages(2, 1, 100, wave, 32, 1, 1024);
             plx.FlushSpikeQueue();
 
             double[] lfp = new double[600];
@@ -80,7 +85,9 @@ namespace MiteVex.Tests
             Assert.Equal(new long[] { 300, 600 }, new[] { first.Spikes[0].TimestampTicks, first.Spikes[1].TimestampTicks });
             Assert.Equal(new short[] { 0, 2 }, new[] { first.Spikes[0].SortUnitID, first.Spikes[1].SortUnitID });
             Assert.Equal(-30, first.Spikes[0].RawWaveform[15]);
-            Assert.Equal(new short[] { 1, -1 }, new[] { reader.DataArray.SingleWireArray[1].Spikes[0].SortUnitID, reader.DataArray.SingleWireArray[1].Spikes[1].SortUnitID });
+            EphysDataArray.SpikeChannel second = reader.DataArray.SingleWireArray[1];
+            Assert.Equal(new long[] { 100, 900, 950 }, second.Spikes.Take(3).Select(spike => spike.TimestampTicks));
+            Assert.Equal(new short[] { 1, 1, -1 }, second.Spikes.Take(3).Select(spike => spike.SortUnitID));
             Assert.Equal(new long[] { 450 }, reader.DataArray.EventTimestampList[1].Timestamps.ToArray());
 
             var blocks = reader.DataArray.ContinuousChanArray[0].blockArray;
@@ -108,6 +115,16 @@ namespace MiteVex.Tests
             Assert.Equal(-30, first.Spikes[0].RawWaveform[15]);
             Assert.Equal(new long[] { 450 }, reader.DataArray.EventTimestampList[1].Timestamps.ToArray());
             Assert.Equal(513, reader.DataArray.ContinuousChanArray[0].blockArray[1].RawQuantizedValues[1]);
+
+            // Fractional voltages are scaled by the largest gain that fits, which the other line shares.
+            ushort[] Voltages(string lines)
+            {
+                var h = new DataFilesCSV.CSVFileHeader();
+                Assert.True(h.ReadHeader(new StreamReader(new MemoryStream(Encoding.ASCII.GetBytes(lines)))));
+                return new[] { h.SpikeMaxMagnitudeMV_singleSided, h.SlowMaxMagnitudeMV_singleSided, h.PreAmpGain };
+            }
+            Assert.Equal(new ushort[] { 705, 50, 10 }, Voltages("Max voltage for spikes (+/- mV), 70.5\nMax voltage for EEG/LFP (+/- mV), 5\n"));
+            Assert.Equal(new ushort[] { 0, 705, 10 }, Voltages("Max voltage for EEG/LFP (+/- mV), 70.5\n"));
         }
 
         /// <summary>
@@ -178,6 +195,8 @@ namespace MiteVex.Tests
                 reader.ExportContinuousDataToTextFile();
                 Assert.Equal(new[] { "Successfully saved file: " + csv }, dialogs.Messages);
             }
+            // Saving does not count the saved spikes into the header again.
+            Assert.Equal(2, reader.CurrentReadHeader.TSCounts[1, 0] + reader.CurrentReadHeader.TSCounts[1, 2]);
             EventAggregator.SelectedFileRegionTrackBarRange = new TrackbarRange();
 
             var saved = new DataFilesCSV(Dialogs.TextBox());
