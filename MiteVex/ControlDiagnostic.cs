@@ -65,11 +65,11 @@ namespace MiteVex
         public void Init(Panel _p)
         {
             latencyGraphPanel = (PanelDiagnosticPlot)_p;
-            // Checking the radio copies bufferSizeDAQ into the spinner before it is loaded, so the
-            // next two lines must come after it. A stored size above the spinner maximum of 100000
+            // Checking the radio copies bufferSizeDAQ into the spinner, whose handler saves it, so
+            // the stored size is loaded first. A stored size above the spinner maximum of 100000
             // makes the assignment throw.
-            radioButtonDaqSkew.Checked = Preferences.ShowNISkewNotSliceSkew;
             bufferSizeDAQ = Preferences.Get(Preferences.PreferenceInteger.DAQdiagnosticBufferSize);
+            radioButtonDaqSkew.Checked = Preferences.ShowNISkewNotSliceSkew;
             numericUpDownBufferSize.Value = GetCurrentBufferSize();
             // The designer set the Y value 5 before attaching its handler, so YGain stays 1.0
             // until it is computed here.

@@ -473,6 +473,26 @@ namespace MiteVex.Tests
             });
             Assert.Equal(1, window.diagnosticControl.XGain, 5);
             Assert.False(window.Visible);
+
+            // The stored DAQ buffer size outlasts a start with the DAQ-skew trace chosen.
+            bool skew = Preferences.ShowNISkewNotSliceSkew;
+            int size = Preferences.Get(Preferences.PreferenceInteger.DAQdiagnosticBufferSize);
+            try
+            {
+                Preferences.ShowNISkewNotSliceSkew = true;
+                Preferences.Set(Preferences.PreferenceInteger.DAQdiagnosticBufferSize, 1234);
+                program.Run(() =>
+                {
+                    using (var control = new ControlDiagnostic())
+                        control.Init(plot);
+                });
+                Assert.Equal(1234, Preferences.Get(Preferences.PreferenceInteger.DAQdiagnosticBufferSize));
+            }
+            finally
+            {
+                Preferences.ShowNISkewNotSliceSkew = skew;
+                Preferences.Set(Preferences.PreferenceInteger.DAQdiagnosticBufferSize, size);
+            }
         }
 
         #region Helpers
