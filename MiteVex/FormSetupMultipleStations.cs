@@ -143,19 +143,19 @@ namespace MiteVex
         private void buttonOK_Click(object sender, EventArgs e)
         {
             int NumBoxes = (int)numericUpDownNumEphysBoxes.Value;
-            Preferences.NumBoxes = NumBoxes;
-            int numNonEmptyDevices = CopyLocalMapToGlobalMap(NumBoxes);
-            globalDaqMap.saveFileFormat = fileFormatMenu[comboBoxFileformat.SelectedIndex];
-            if (comboBoxFileformat.SelectedIndex < 0)
-                comboBoxFileformat.SelectedIndex = 0;
-            // Preferences.NumBoxes and the global map are already updated at this point. Returning
-            // here keeps the dialog open without undoing those writes.
-            if (numNonEmptyDevices == 0 && !radioButtonNone.Checked)
+            // The local map holds one slot per station. Returning here, before anything is saved,
+            // keeps the dialog open and leaves the saved settings for a later Cancel.
+            if (localDaqMap.CountDevicesInUse() == 0 && !radioButtonNone.Checked)
             {
                 MessageBox.Show("You did not select any electrophysiological devices. Please select a device," +
                                 " or change experiment type to \"None\".");
                 return;
             }
+            Preferences.NumBoxes = NumBoxes;
+            CopyLocalMapToGlobalMap(NumBoxes);
+            globalDaqMap.saveFileFormat = fileFormatMenu[comboBoxFileformat.SelectedIndex];
+            if (comboBoxFileformat.SelectedIndex < 0)
+                comboBoxFileformat.SelectedIndex = 0;
             SetExperimentType();
             DialogResult = DialogResult.OK;
             Close();
@@ -530,7 +530,8 @@ namespace MiteVex
             }
             else if (radioButtonEEG_LFP.Checked)
             {
-                RequestedExperimentType = Preferences.ExperimentType.EEG_LFP;
+                // The one EEG/LFP button also stands for EEG sleep, which it keeps.
+                RequestedExperimentType = prevExperimentType == Preferences.ExperimentType.EEG_sleep ? prevExperimentType : Preferences.ExperimentType.EEG_LFP;
             }
             else if (radioButtonNone.Checked)
             {
@@ -817,7 +818,8 @@ namespace MiteVex
             {
                 DaqMap.DaqBoxDescriptor currDescriptor = localDaqMap.DaqBoxDescriptorArray[rowIndex];
                 ADBoardCollection.DeviceInfo devInfo = availableDeviceListRef[currDescriptor];
-                int val = (int)dataGridViewChamberMap.Rows[rowIndex].Cells[COL_NUM_CHANNELS].Value;
+                // The cell holds a channel count, or placeholder text for an unassigned station.
+                object val = dataGridViewChamberMap.Rows[rowIndex].Cells[COL_NUM_CHANNELS].Value;
                 string cellContents = (string)e.FormattedValue;
                 dataGridViewChamberMap.CancelEdit();
                 if (devInfo == null)
@@ -851,8 +853,13 @@ namespace MiteVex
                     return;
                 }
                 DaqMap.DaqBoxDescriptor currDescriptor = localDaqMap.DaqBoxDescriptorArray[rowIndex];
+                // An unassigned station has no descriptor to take a gain.
+                if (currDescriptor == null)
+                    return;
                 ADBoard b = null;
-                foreach (ADBoard board in EventAggregatorPhys.boardList)
+                // Without a running DAQ manager there is no board list, and the gain goes to the
+                // descriptor alone.
+                foreach (ADBoard board in EventAggregatorPhys.boardList ?? new ADBoard[0])
                 {
                     if ((board != null) &&
                         (board.deviceInstance == currDescriptor.GetDeviceInstanceIndex()))

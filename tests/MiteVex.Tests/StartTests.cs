@@ -130,12 +130,40 @@ namespace MiteVex.Tests
         public void AdvancedSetupAssignsTheStationsDeviceAndWritesTheMapFile()
         {
             File.Delete(Preferences.XmlDaqMapFile);
-            Answering<FormSetupMultipleStations>(form =>
+            int type = Preferences.Get(Preferences.PreferenceInteger.DefaultExperimentType);
+            Preferences.Set(Preferences.PreferenceInteger.DefaultExperimentType, (int)Preferences.ExperimentType.EEG_sleep);
+            bool left = false, refusedAndKept = false;
+            try
             {
-                DialogRobot.All(form).OfType<ListBox>().Single().SelectedIndex = 0;
-                program.Robot.Click(form, "Assign selected device to box 1");
-                program.Robot.Click(form, "OK");
-            }, () => Field<ToolStripMenuItem>(Main, "advancedSetupToolStripMenuItem").PerformClick());
+                Answering<FormSetupMultipleStations>(form =>
+                {
+                    // Deassigned, the station's channel cell can be left after an edit, and OK is refused before anything is saved.
+                    DataGridView grid = DialogRobot.All(form).OfType<DataGridView>().Single();
+                    Field<Button>(form, "buttonRemoveDevice").PerformClick();
+                    grid.CurrentCell = grid.Rows[0].Cells[Column(grid, "Channels")];
+                    grid.BeginEdit(false);
+                    grid.CurrentCell = grid.Rows[0].Cells[0];
+                    left = grid.CurrentCell.ColumnIndex == 0;
+                    if (!left)
+                    {
+                        form.Dispose(); // a cell that cannot be left keeps the dialog from closing
+                        return;
+                    }
+                    program.Robot.Click(form, "OK");
+                    refusedAndKept = form.Visible && !Field<DaqMap>(form, "globalDaqMap").GetDeviceFromBoxIndex(0).IsUnassigned();
+                    DialogRobot.All(form).OfType<ListBox>().Single().SelectedIndex = 0;
+                    program.Robot.Click(form, "Assign selected device to box 1");
+                    program.Robot.Click(form, "OK");
+                }, () => Field<ToolStripMenuItem>(Main, "advancedSetupToolStripMenuItem").PerformClick());
+                Assert.True(left);
+                Assert.True(refusedAndKept);
+                // EEG sleep, which the dialog shows as EEG/LFP, is kept.
+                Assert.Equal(Preferences.ExperimentType.EEG_sleep, Preferences.GetExperimentType());
+            }
+            finally
+            {
+                Preferences.Set(Preferences.PreferenceInteger.DefaultExperimentType, type);
+            }
             Assert.Contains("<UniqueID>Simulated</UniqueID>", File.ReadAllText(Preferences.XmlDaqMapFile));
             Assert.IsType<DAQ_Simulated>(EventAggregatorPhys.boardList[0]);
         }
