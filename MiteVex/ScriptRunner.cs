@@ -4078,6 +4078,8 @@ namespace MiteVex
 
 			private readonly string stringConstant;
 
+			private readonly SpecialVars specialVar;
+
 			public bool IsArray()
 			{
 				return this.op == ScriptRunner.Oper.Terminal && this.vt == ScriptRunner.VarType.Array;
@@ -4153,6 +4155,7 @@ namespace MiteVex
 			public Expr(SpecialVars specialVarType, string _name, TextLocation _textLoc)
 			{
 				this.vt = ScriptRunner.VarType.SpecialVar;
+				this.specialVar = specialVarType;
 				this.stringConstant = _name;
 				this.textLocation = _textLoc;
 			}
@@ -4426,6 +4429,24 @@ namespace MiteVex
 
                         case ScriptRunner.VarType.FloatingPointConstant:
 								return val;
+							case ScriptRunner.VarType.SpecialVar:
+								// Values that the program does not keep (BTIME, the start, end,
+								// subject, group and experiment values) read as 0.
+								e.IsExprEvalReliable = false;
+								DateTime now = DateTime.Now;
+								switch (specialVar)
+								{
+									case SpecialVars.Box: return e.ThisBoxID?.Value ?? 0; // the code editor's check runs in no box
+									case SpecialVars.CurrentDate: return now.Day;
+									case SpecialVars.CurrentHours: return now.Hour;
+									case SpecialVars.CurrentMinutes: return now.Minute;
+									case SpecialVars.CurrentMonth: return now.Month;
+									case SpecialVars.CurrentYear: return now.Year;
+									case SpecialVars.CurrentSeconds: return now.Second;
+									case SpecialVars.DateToday: return now.Year % 100 * 10000 + now.Month * 100 + now.Day;
+									case SpecialVars.SecsToday: return (int)now.TimeOfDay.TotalSeconds;
+								}
+								break;
 						}
 						break;
 					default:

@@ -30,7 +30,7 @@ namespace MiteVex.Tests
             oldScriptFolder = Preferences.ScriptFolder;
             Directory.CreateDirectory(Folder);
             Write("ex1.mpc", "\\ ex1\n^HouseLight = 1\n^Pellet = 2\n^Lever = 1\nS.S.1,\nS1,\n  #START: ON ^HouseLight ---> S2\nS2,\n  1#R^Lever: ADD A; ON ^Pellet; SHOW 1, Presses, A ---> S3\n  60\": OFF ^HouseLight ---> STOPABORTFLUSH\nS3,\n  2\": OFF ^Pellet ---> S2\n");
-            Write("ex2.mpc", "\\ ex2\nDIM C = 9\nS.S.1,\nS1,\n  #START: SET N = 0 ---> S2\nS2,\n  0.5\": ADD N; SET C(N) = N * 2; SET D = 1 + N * 2 - 2; ON 3 ---> S3\nS3,\n  10#T: OFF 3; IF N >= 3 [@Done, @More]\n          @Done: Z1 ---> S4\n          @More: ---> S2\nS4,\n  1\": ---> STOPABORTFLUSH\nS.S.2,\nS1,\n  1#Z1: SHOW 2, Trials, N ---> S1\n");
+            Write("ex2.mpc", "\\ ex2\nDIM C = 9\nS.S.1,\nS1,\n  #START: SET N = 0 ---> S2\nS2,\n  0.5\": ADD N; SET C(N) = N * 2; SET D = 1 + N * 2 - 2; SET B = BOX * 10; ON 3 ---> S3\nS3,\n  10#T: OFF 3; IF N >= 3 [@Done, @More]\n          @Done: Z1 ---> S4\n          @More: ---> S2\nS4,\n  1\": ---> STOPABORTFLUSH\nS.S.2,\nS1,\n  1#Z1: SHOW 2, Trials, N ---> S1\n");
             Write("ex3.mpc", "\\ ex3\nLIBRARY ex3.lib\n%LIGHTS%\nVAR_ALIAS Trials wanted = W\nS.S.1,\nS1,\n  #START: ---> S2\nS2,\n  0.1\": ADD N; ON ^Light ---> S3\nS3,\n  0.1\": OFF ^Light; IF N >= W [@Done, @More]\n          @Done: SHOW 3, Done, N ---> STOPABORTFLUSH\n          @More: ---> S2\n");
             Write("ex3.lib", "\\ macros for ex3\nDEFINEMACRO LIGHTS = {^Light = 4}\n");
             Write("bad.mpc", "S.S.1,\nS1,\n  #START: ON 1 ---> S7\nS2,\n  1\": OFF 1 S1\n");
@@ -391,6 +391,8 @@ namespace MiteVex.Tests
             Assert.Equal("6", Var("C(3)"));
             // An operator that binds more weakly than the product before it still applies: 1 + 3 * 2 - 2.
             Assert.Equal("5", Var("D"));
+            // A special variable reads the station's number.
+            Assert.Equal(Preferences.FirstBoxID.Value * 10, decimal.Parse(Var("B")));
 
             // STOPABORTFLUSH ends the session; output 3 went on and off once per trial.
             RunningProgram.Wait(() => !Script.RunEnvironment.LoadedAndNotStopped, 10);
