@@ -2093,9 +2093,9 @@ namespace MiteVex
             if (DevInfoNI.DIO_TaskArray == null)
                 return false;
 
-            // The DIO task is picked by the physical bank number alone, with no chamber offset,
-            // unlike the encoder paths that add (box - StartingBoxIndex) * BanksPerChamber.
-            DeviceInfoNI.DigitalTasksPerBank d = DevInfoNI.DIO_TaskArray[bankWithinBox];
+            // The DIO task slot is the chamber offset within this device times banks per chamber
+            // plus the bank, as in the encoder paths.
+            DeviceInfoNI.DigitalTasksPerBank d = DevInfoNI.DIO_TaskArray[(vui.BoxIndex - StartingBoxIndex) * this.BanksPerChamber + bankWithinBox];
 
             if (d == null)
             {

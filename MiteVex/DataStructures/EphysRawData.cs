@@ -886,12 +886,11 @@ namespace MiteVex.DataStructures {
                             if (waveformEnd > currentBufferSize)
                                 waveformEnd = currentBufferSize;    // this buffer only, bounded by next event
 
-                            sr.RunEnvironment.TXTfile.WriteValueList((long)channelTimestamp, chan.Filtered, HSconfig.SpikeWaveNumSamples + waveformStart, waveformEnd);
+                            sr.RunEnvironment.TXTfile.WriteValueList((long)channelTimestamp, chan.Filtered, HSconfig.SpikeWaveNumSamples + waveformStart, waveformEnd - waveformStart);
 
-                            // Moving the start forward by the end offset makes the next buffer's
-                            // offset begin at 0 or earlier, where it is floored to the buffer
-                            // start.
-                            chan.WaveformStartWrite += waveformEnd; // advance incremental pointer so subsequent calls on this channel will continue putting data to output file until done
+                            // Moving the start forward by the samples written brings it to the
+                            // window's end or to the next buffer's start.
+                            chan.WaveformStartWrite += waveformEnd - waveformStart; // advance incremental pointer so subsequent calls on this channel will continue putting data to output file until done
                         }
                     }
 
