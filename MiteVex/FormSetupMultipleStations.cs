@@ -161,24 +161,16 @@ namespace MiteVex
             Close();
         }
 
-        private int CopyLocalMapToGlobalMap(int NumBoxes)
+        private void CopyLocalMapToGlobalMap(int NumBoxes)
         {
             // The global map is cleared first so no station beyond NumBoxes keeps an old device.
-            // The count skips null and unassigned descriptors.
             globalDaqMap.Clear(NumBoxes);
 
-            int numNonEmptyDevices = 0;
             for (int BoxIndex = 0; BoxIndex < NumBoxes; BoxIndex++)
             {
                 DaqMap.DaqBoxDescriptor currDaqDesc = localDaqMap.GetDeviceFromBoxIndex(BoxIndex);
                 globalDaqMap.SetDevice(BoxIndex, currDaqDesc);
-                if (currDaqDesc != null)
-                {
-                    if (!currDaqDesc.IsUnassigned())
-                        numNonEmptyDevices++;
-                }
             }
-            return numNonEmptyDevices;
         }
 
         // ReSharper disable once AnnotateCanBeNullParameter
